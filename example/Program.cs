@@ -1,9 +1,40 @@
+using System;
+
 namespace GalsaVia.QoLTweaks.Example
 {
+    /// <summary>
+    /// The host's part: parse the options, build the stand-in game scene with the plug-in attached,
+    /// then feed it one stdin line at a time (EOF acts like :quit).
+    /// </summary>
     public static class Program
     {
         public static int Main(string[] args)
         {
+            var options = new GameSceneOptions();
+            for (int i = 0; i < args.Length; i++)
+            {
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                switch (args[i])
+                {
+                    case "--game": options.GameFolder = value; i++; break;
+                    case "--name": options.Name = value; i++; break;
+                    case "--steamid": options.SteamId = ulong.Parse(value); i++; break;
+                    case "--code": options.LobbyCode = value; i++; break;
+                    case "--client": options.Client = true; break;
+                    default:
+                        Console.Error.WriteLine("usage: example [--game DIR] [--name NAME] [--steamid ID] [--code CODE] [--client]");
+                        return 2;
+                }
+            }
+
+            GameScene scene = GameScene.Start(options);
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                if (!scene.Execute(line))
+                    return 0;
+            }
+            scene.Execute(":quit");
             return 0;
         }
     }

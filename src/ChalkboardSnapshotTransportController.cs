@@ -1,5 +1,4 @@
 using System.Reflection;
-using GalsaVia.QoLTweaks.Compat;
 using GalsaVia.QoLTweaks.Patches;
 using HarmonyLib;
 using UnityEngine;

@@ -13,7 +13,7 @@ using GalsaVia.QoLTweaks.Core;
 namespace GalsaVia.QoLTweaks
 {
     /// <summary>
-    /// Holds only visibility flags. Any window other than QoLMenu is recorded as the style helper.
+    /// Holds only visibility flags. Any window other than QolMenu is recorded as the style helper.
     /// </summary>
     internal static class GalsaViaWindowCoordinator
     {
@@ -22,7 +22,7 @@ namespace GalsaVia.QoLTweaks
 
         internal static void SetVisible(GalsaViaPublicWindow window, bool visible)
         {
-            if (window == GalsaViaPublicWindow.QoLMenu)
+            if (window == GalsaViaPublicWindow.QolMenu)
             {
                 _qolMenuVisible = visible;
             }
@@ -44,12 +44,8 @@ namespace GalsaVia.QoLTweaks
             // The window is marked visible before fitting, so it counts as open even when the fit
             // result later moves it.
             SetVisible(window, true);
-            // Only StyleHelper maps to its own surface, and every other window is fitted as the
-            // QoL menu.
             return WindowFitPolicy.FitForOpen(
-                window == GalsaViaPublicWindow.StyleHelper
-                    ? GalsaViaMenuSurface.StyleHelper
-                    : GalsaViaMenuSurface.QoLMenu,
+                window,
                 hasOpened,
                 current.x, current.y, current.width, current.height,
                 preferredMinWidth, preferredMinHeight, screenWidth, screenHeight);
@@ -91,7 +87,7 @@ namespace GalsaVia.QoLTweaks
         internal static int CountCompatibleRecipients()
         {
             // A null roster counts as empty, giving zero recipients.
-            PlayerIdentityEvidence[] roster = PlayerIdentityEvidenceController.GetVerifiedRoster()
+            System.Collections.Generic.IReadOnlyList<PlayerIdentityEvidence> roster = PlayerIdentityEvidenceController.GetVerifiedRoster()
                 ?? Array.Empty<PlayerIdentityEvidence>();
             return System.Linq.Enumerable.Count(roster, IsCompatibleRecipient);
         }

@@ -10,7 +10,7 @@ namespace GalsaVia.QoLTweaks
     /// </summary>
     internal static class GalsaViaHelpFrame
     {
-        internal static HelpFrameLayout Resolve(GalsaViaHelpFrameKind kind, Rect window)
+        internal static HelpFrameLayout Resolve(GalsaViaPublicWindow kind, Rect window)
         {
             return HelpFramePolicy.Resolve(kind, window.width, window.height);
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
-using Steamworks;
 using BepInEx;
 using BepInEx.Configuration;
 using Cinemachine;

@@ -215,7 +215,7 @@ namespace GalsaVia.QoLTweaks
         /// Layout rects are relative to the bar. A bar at (100, 50) with a part at (40, 0) gives
         /// (140, 50).
         /// </summary>
-        private Rect ToScreenRect(WorkRelaxOverlayRect relative)
+        private Rect ToScreenRect(WindowFitResult relative)
         {
             return new Rect(_rect.x + relative.X, _rect.y + relative.Y, relative.Width, relative.Height);
         }

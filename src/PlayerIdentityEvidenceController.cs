@@ -614,8 +614,8 @@ namespace GalsaVia.QoLTweaks
                 snapshot.LiveSteamCheckCount,
                 snapshot.LeftStaleCount,
                 snapshot.AmbiguousCount,
-                captureComplete: true,
-                error: snapshot.Error
+                captureAvailable: true,
+                errorReason: snapshot.Error
             );
         }
 
@@ -647,8 +647,8 @@ namespace GalsaVia.QoLTweaks
                 cached.LiveSteamCheckCount,
                 cached.LeftStaleCount,
                 cached.AmbiguousCount,
-                captureComplete: true,
-                error: error
+                captureAvailable: true,
+                errorReason: error
             );
         }
 
@@ -1610,9 +1610,9 @@ namespace GalsaVia.QoLTweaks
                 snapshot.LobbyMemberSteamIds,
                 snapshot.Error,
                 nativeMatches,
-                uniquePlayer: playerUnique,
-                liveTransformPresent: transformPresent,
-                playerConnected: connected
+                hasUniquePlayerId: playerUnique,
+                hasLiveTransform: transformPresent,
+                isPurrNetConnected: connected
             );
         }
 

@@ -554,7 +554,7 @@ namespace GalsaVia.QoLTweaks
                 Config.Save();
             }
 
-            // These restores run while the Harmony patches are still applied. UnpatchSelf comes
+            // These restores run while the Harmony patches are still applied. UnpatchAll comes
             // last among the teardown calls, and Instance is cleared only after it.
             HostVisibilityProtocolPatch.RestoreAll();
             PlayerRoleLabelController.RestoreAll();
@@ -579,7 +579,7 @@ namespace GalsaVia.QoLTweaks
             ChatReadabilityPatch.RestoreChatAccessibilityScale();
             ChatReadabilityPatch.RestoreChatFontSize();
             ChatReadabilityPatch.RestoreChatWindowHeight();
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(_harmony.Id);
             Log?.LogInfo("GalsaVia QoL Tweaks - Beta unloaded and Harmony patches removed.");
             Instance = null;
         }

@@ -6,9 +6,6 @@ using UnityEngine;
 
 namespace GalsaVia.QoLTweaks
 {
-    [BepInEx.BepInPlugin("com.galsavia.ontogether.qoltweaks.beta", "GalsaVia QoL Tweaks - Beta", "0.2.7")]
-    [BepInEx.BepInProcess("OnTogether.exe")]
-    [BepInEx.BepInProcess("On-Together")]
     public sealed partial class Plugin : BepInEx.BaseUnityPlugin
     {
         /// <summary>

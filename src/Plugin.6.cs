@@ -6,13 +6,8 @@ using Steamworks;
 using GalsaVia.QoLTweaks.Core;
 namespace GalsaVia.QoLTweaks
 {
-    [BepInPlugin("com.galsavia.ontogether.qoltweaks.beta", "GalsaVia QoL Tweaks - Beta", "0.2.7")]
-    [BepInProcess("OnTogether.exe")]
-    [BepInProcess("On-Together")]
     public sealed partial class Plugin : BaseUnityPlugin
     {
-        private GalsaViaCommandRegistry _commandRegistry;
-
         /// <summary>
         /// Lets the verified host open the Steam overlay profile of a SteamID64 that is not in the
         /// current lobby. It always returns a user-facing message. The overlay opens only when

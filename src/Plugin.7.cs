@@ -93,7 +93,7 @@ namespace GalsaVia.QoLTweaks
 
             // Every prior value is captured before the first write, so the catch can restore
             // config, player data, channel name and UI text together.
-            DisplayNameDraft previousConfig = CaptureDisplayNameDraft(includeExactFreshness: false);
+            DisplayNameDraft previousConfig = CaptureDisplayNameDraft(captureLiveBase: false);
             string previousPlayerDataName = dataManager.PlayerData.Name;
             string previousChannelName = textChannelManager.UserName;
             UIManager uiManager = null;

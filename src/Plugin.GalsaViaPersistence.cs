@@ -210,14 +210,14 @@ namespace GalsaVia.QoLTweaks
         }
 
         /// <summary>
-        /// A bare command runs a forced sweep here instead of toggling, unlike the default in
+        /// A bare command runs a manual sweep here instead of toggling, unlike the default in
         /// HandleToggleCommand.
         /// </summary>
         private GalsaViaCommandResult HandleAssetSweepCommand(GalsaViaCommandContext context)
         {
             if (context.Tokens.Count == 0)
             {
-                return GalsaViaCommandResult.HandledWithMessages(DescribeManualSweep(RunSweep("manual command", force: true)));
+                return GalsaViaCommandResult.HandledWithMessages(DescribeManualSweep(RunSweep("manual command", requireManualPermission: true)));
             }
 
             return HandleToggleCommand(
@@ -226,7 +226,7 @@ namespace GalsaVia.QoLTweaks
                 EnableAutoSweep,
                 RestartSweepLoop,
                 "now",
-                () => DescribeManualSweep(RunSweep("manual command", force: true)));
+                () => DescribeManualSweep(RunSweep("manual command", requireManualPermission: true)));
         }
 
         private GalsaViaCommandResult HandleTimestampCommand(GalsaViaCommandContext context)

@@ -587,8 +587,8 @@ namespace GalsaVia.QoLTweaks
                 case LobbySafetyAccessState.Host: return IdentityResyncAccess.Host;
                 case LobbySafetyAccessState.HelperReady: return IdentityResyncAccess.HelperReady;
                 case LobbySafetyAccessState.HelperWaitingForHost: return IdentityResyncAccess.HelperWaitingForHost;
-                // Any other access state is treated as Ordinary.
-                default: return IdentityResyncAccess.Ordinary;
+                // Any other access state is treated as Denied.
+                default: return IdentityResyncAccess.Denied;
             }
         }
 

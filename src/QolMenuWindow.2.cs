@@ -245,7 +245,7 @@ namespace GalsaVia.QoLTweaks
             DrawToggle("Copy Chat Messages", Plugin.EnableChatCopy, "Plain left-click opens the game's ID card. Ctrl-left-click copies only the message text. Names, timestamps, statuses, and sender labels are left out.");
             DrawToggle("Chat Links", Plugin.EnableChatUrlLinks, "Recolors safe web links. Shift-left-click once copies/warns, then repeat within 10 seconds to open.");
             DrawToggle("Local Audit Exports", Plugin.EnableLocalAuditExports, "Optional, off by default. Keeps a copy of your chat and the game log on this computer for troubleshooting, one folder per session in BepInEx/GalsaViaQoLModSuite/logs. The newest 3 sessions (or 3 days, or 24 MB) stay as plain files; older ones are zipped and kept 14 days. Nothing is uploaded. Use /auditlog folder or snapshot when you need the files.", SessionAuditController.ReconcileEnabledState);
-            DrawLocalAuditActions(withSectionHeader: false);
+            DrawLocalAuditActions(showIdentityNote: false);
         }
 
         private void DrawIdentitySafetyToggles()

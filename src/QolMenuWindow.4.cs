@@ -23,7 +23,7 @@ namespace GalsaVia.QoLTweaks
             LobbySafetyAccessState access = SteamIdModerationController.GetLocalAccessState(out isHost, out hostIdentity);
 
             // Non-host, non-helper: step off the tab instead of rendering a private panel.
-            if (access == LobbySafetyAccessState.Unavailable)
+            if (access == LobbySafetyAccessState.Denied)
             {
                 // Switching to tab 0 and resetting the scroll keeps this view from being reopened
                 // or restored in a scrolled position. The transient state is cleared so no player
@@ -98,7 +98,7 @@ namespace GalsaVia.QoLTweaks
             GUILayout.Space(10f);
             GUILayout.BeginVertical(_identitySectionBoxStyle);
             GUILayout.Label("Local Audit Exports", _labelStyle);
-            DrawLocalAuditActions(includeAssignmentExport: true);
+            DrawLocalAuditActions(showIdentityNote: true);
             GUILayout.EndVertical();
 
             GUILayout.Space(10f);
@@ -154,7 +154,7 @@ namespace GalsaVia.QoLTweaks
             GUILayout.BeginHorizontal();
             // These toggles act as a radio group. Clicking the active one returns false and leaves
             // the filter as it is, so one filter is always selected.
-            if (GUILayout.Toggle(_hostJournalFilter == HostJournalBoxFilter.Actions, new GUIContent("Actions", "Bans, unbans, kicks and mutes, newest first (the last 100)."), _buttonStyle, GUILayout.Width(80f))) { _hostJournalFilter = HostJournalBoxFilter.Actions; }
+            if (GUILayout.Toggle(_hostJournalFilter == HostJournalBoxFilter.AllActions, new GUIContent("Actions", "Bans, unbans, kicks and mutes, newest first (the last 100)."), _buttonStyle, GUILayout.Width(80f))) { _hostJournalFilter = HostJournalBoxFilter.AllActions; }
             if (GUILayout.Toggle(_hostJournalFilter == HostJournalBoxFilter.Status, new GUIContent("Status", "Lobby or health changes, plus a check-in every 5 minutes (last 20)."), _buttonStyle, GUILayout.Width(80f))) { _hostJournalFilter = HostJournalBoxFilter.Status; }
             if (GUILayout.Toggle(_hostJournalFilter == HostJournalBoxFilter.RefusedOnly, new GUIContent("Refused only", "Actions GalsaVia refused, with the reason on hover."), _buttonStyle, GUILayout.Width(110f))) { _hostJournalFilter = HostJournalBoxFilter.RefusedOnly; }
             GUILayout.FlexibleSpace();

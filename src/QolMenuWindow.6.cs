@@ -588,7 +588,7 @@ namespace GalsaVia.QoLTweaks
         private void DrawFooter()
         {
             HelpFrameLayout footer = GalsaViaHelpFrame.Resolve(
-                GalsaViaHelpFrameKind.QolMenu,
+                GalsaViaPublicWindow.QolMenu,
                 _windowRect);
             GalsaViaHelpFrame.BeginFooter(_footerBoxStyle, footer);
             string prominentState =

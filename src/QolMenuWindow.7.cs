@@ -3,14 +3,7 @@ using System.Collections.Generic;
 using BepInEx;
 using GalsaVia.QoLTweaks.Core;
 using GalsaVia.QoLTweaks.Features;
-using GalsaVia.QoLTweaks.Maintenance;
-using GalsaVia.QoLTweaks.Models;
 using GalsaVia.QoLTweaks.Patches;
-using GalsaVia.QoLTweaks.Presentation;
-using GalsaVia.QoLTweaks.Safety;
-using GalsaVia.QoLTweaks.Styling;
-using GalsaVia.QoLTweaks.Storage;
-using GalsaVia.QoLTweaks.UI;
 using UnityEngine;
 
 namespace GalsaVia.QoLTweaks

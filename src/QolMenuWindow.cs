@@ -288,7 +288,7 @@ namespace GalsaVia.QoLTweaks
 
         private float GetContentScrollHeight()
         {
-            HelpFrameLayout layout = GalsaViaHelpFrame.Resolve(GalsaViaHelpFrameKind.QolMenu, _windowRect);
+            HelpFrameLayout layout = GalsaViaHelpFrame.Resolve(GalsaViaPublicWindow.QolMenu, _windowRect);
             // The floor of 24 keeps the scroll view from getting a zero or negative height on very
             // small windows.
             return UnityEngine.Mathf.Max(24f, layout.ContentHeight);

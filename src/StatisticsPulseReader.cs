@@ -25,12 +25,12 @@ namespace GalsaVia.QoLTweaks
             unavailableReason = string.Empty;
             try
             {
-                // Observation ticks and minutes are passed as null; the snapshot is built from
-                // native totals alone.
+                // Achievement counts are passed as null; the card shows "Press Refresh to count"
+                // until Refresh adds them.
                 if (!TryCaptureNative(out NativeStatisticsSnapshot native,
                     out unavailableReason)
                     || !StatisticsPulseSnapshot.TryCreate(
-                        native, observationTicks: null, observationMinutes: null, out snapshot))
+                        native, achievementsUnlocked: null, achievementsTotal: null, out snapshot))
                 {
                     // An empty reason here means the native read succeeded and TryCreate rejected
                     // the snapshot, which is reported as an invalid focus duration.

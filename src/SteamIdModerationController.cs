@@ -59,7 +59,7 @@ internal static class SteamIdModerationController
             SteamMatchmaking.SetLobbyData(lobby, NetworkTransportKey, ModerationCapabilityPolicy.BuildNetworkTransport(owner, now));
             // Helpers are published as "owner|delegates". Readers compare the owner part with the
             // current lobby owner.
-            string helperWire = LobbyPingAuthorizationPolicy.SerializeDelegates(Plugin.GetUnifiedHelpersForOwner(owner, boundToHost: true));
+            string helperWire = LobbyPingAuthorizationPolicy.SerializeDelegates(Plugin.GetUnifiedHelpersForOwner(owner, importLegacy: true));
             string helperValue = owner + "|" + helperWire;
             // The same value goes to three keys. GetPublishedHelpers reads HelpersKey and falls
             // back to LegacyHelpersKey when it is blank.
@@ -222,7 +222,7 @@ internal static class SteamIdModerationController
             // published lobby data.
             if (NetworkManager.main != null && NetworkManager.main.isHost && SteamUser.GetSteamID() == SteamMatchmaking.GetLobbyOwner(lobby))
             {
-                return ModerationAuthorizationPolicy.IsAuthorizedIssuer(steamId, owner, Plugin.LobbyHelpers?.Value ?? string.Empty, Plugin.LobbyHelperOwnerSteamId?.Value ?? string.Empty, boundToHost: true);
+                return ModerationAuthorizationPolicy.IsAuthorizedIssuer(steamId, owner, Plugin.LobbyHelpers?.Value ?? string.Empty, Plugin.LobbyHelperOwnerSteamId?.Value ?? string.Empty, hasLobby: true);
             }
             // On other clients, a Helper is authorized only while the host's capability is fresh
             // and the published list names them.
@@ -416,7 +416,7 @@ internal static class SteamIdModerationController
         if (!ModerationProtocolPolicy.IsFresh(request, now)
             || !PlayerIdentityEvidenceController.TryResolveExact(senderSteamId, out _, out string rejection)
             || !IsUniqueSteamLobbyMember(lobby, senderSteamId)
-            || !ModerationAuthorizationPolicy.IsAuthorizedIssuer(senderSteamId, ownerSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, Plugin.LobbyHelperOwnerSteamId?.Value ?? string.Empty, boundToHost: true)
+            || !ModerationAuthorizationPolicy.IsAuthorizedIssuer(senderSteamId, ownerSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, Plugin.LobbyHelperOwnerSteamId?.Value ?? string.Empty, hasLobby: true)
             || !RememberNonce(request.Nonce))
         {
             return;
@@ -484,7 +484,7 @@ internal static class SteamIdModerationController
                 RecordNetworkRefusal(senderKey, claimedSteamId, request.TargetSteamId, decoded.Reason);
                 return true;
             }
-            if (!ModerationAuthorizationPolicy.IsAuthorizedIssuer(claimedSteamId, ownerSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, Plugin.LobbyHelperOwnerSteamId?.Value ?? string.Empty, boundToHost: true))
+            if (!ModerationAuthorizationPolicy.IsAuthorizedIssuer(claimedSteamId, ownerSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, Plugin.LobbyHelperOwnerSteamId?.Value ?? string.Empty, hasLobby: true))
             {
                 RecordNetworkRefusal(senderKey, claimedSteamId, request.TargetSteamId, "not on this host's Helper list");
                 return true;
@@ -612,7 +612,7 @@ internal static class SteamIdModerationController
             message = "Only the lobby host can do that. Nothing happened.";
             return false;
         }
-        if (!ModerationAuthorizationPolicy.IsAuthorizedIssuer(issuerSteamId, ownerSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, Plugin.LobbyHelperOwnerSteamId?.Value ?? string.Empty, boundToHost: true))
+        if (!ModerationAuthorizationPolicy.IsAuthorizedIssuer(issuerSteamId, ownerSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, Plugin.LobbyHelperOwnerSteamId?.Value ?? string.Empty, hasLobby: true))
         {
             message = "The person asking isn't an assigned Helper in this lobby. Nothing happened.";
             return false;
@@ -783,7 +783,7 @@ internal static class SteamIdModerationController
         bool protectedVictim = CloneIncidentLedger.IsProtectedVictim(targetSteamId);
         // The presence is noted before any refusal, so a refused ban still records what the target
         // looked like. The note is repeated with resolved labels once the ban goes ahead.
-        HostJournalController.NoteTarget(understood: string.Empty, understoodId: targetIndex >= 0 && targetIndex < panel.PlayerIDs.Count ? panel.PlayerIDs[targetIndex].ToString() : string.Empty, presence.ToString().ToUpperInvariant());
+        HostJournalController.NoteTarget(name: string.Empty, purrNetId: targetIndex >= 0 && targetIndex < panel.PlayerIDs.Count ? panel.PlayerIDs[targetIndex].ToString() : string.Empty, presence.ToString().ToUpperInvariant());
         if (!present && !absent && !loading)
         {
             message = "That player couldn't be matched safely, so nothing happened.";
@@ -791,7 +791,7 @@ internal static class SteamIdModerationController
         }
         if (present)
         {
-            if (!ModerationAuthorizationPolicy.CanBanTarget(targetSteamId, ownerSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, issuerSteamId, protectedVictim, boundToHost: true))
+            if (!ModerationAuthorizationPolicy.CanBanTarget(targetSteamId, ownerSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, issuerSteamId, protectedVictim, targetIsPresent: present))
             {
                 message = "That player can't be banned from here (they're the host, a Helper, you, someone being copied, or couldn't be matched safely). Nothing happened.";
                 return false;
@@ -806,7 +806,7 @@ internal static class SteamIdModerationController
         }
         else
         {
-            if (!OfflineBanPolicy.CanSave(ownerSteamId, issuerSteamId, targetSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, protectedVictim, boundToHost: true, out message))
+            if (!OfflineBanPolicy.CanSave(ownerSteamId, issuerSteamId, targetSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, protectedVictim, targetIsAbsent: absent, out message))
             {
                 return false;
             }
@@ -927,7 +927,7 @@ internal static class SteamIdModerationController
         string removedId = banData.BanServerPlayers[index];
         string removedNick = banData.BanServerPlayerNicks[index];
         // The saved pair is the only readable label for a banned SteamID; record it before removal.
-        HostJournalController.NoteTarget(understood: removedNick, understoodId: string.Empty, mark: "SAVED BAN");
+        HostJournalController.NoteTarget(name: removedNick, purrNetId: string.Empty, label: "SAVED BAN");
         banData.BanServerPlayers.RemoveAt(index);
         banData.BanServerPlayerNicks.RemoveAt(index);
         SessionAuditController.ArmPersistedModerationAudit("ban-removed", "galsavia-sidunban", targetSteamId, removedNick, SafePersona(targetSteamId), issuerSteamId, incidentId, "SAVED BAN");
@@ -1105,13 +1105,13 @@ internal static class SteamIdModerationController
                     // Helper appears only in the journal text.
                     bool ok = TryUnban(kick.TargetSteamId, local, kick.IncidentId, out string unbanMessage);
                     HostJournalController.RecordAction("unban", local, local, kick.TargetSteamId, ok, "Kick complete (requested by Steam " + kick.IssuerSteamId + "): " + unbanMessage);
-                    Plugin.AddLocalNotificationWithToast(Plugin.FormatGalsaViaAction("Kick", (ok ? "complete: the player left and the ban was lifted. " : "the player left but the ban could not be lifted: ") + unbanMessage, error: !ok));
+                    Plugin.AddLocalNotificationWithToast(Plugin.FormatGalsaViaAction("Kick", (ok ? "complete: the player left and the ban was lifted. " : "the player left but the ban could not be lifted: ") + unbanMessage, warning: !ok));
                 }
                 else if (follow == KickFollowUp.FailTowardBan)
                 {
                     HostJournalController.RecordAction("kick-timeout", local, local, kick.TargetSteamId, false,
                         "Kick incomplete: the player is still banned. Unban manually if you want. (requested by Steam " + kick.IssuerSteamId + ")");
-                    Plugin.AddLocalNotificationWithToast(Plugin.FormatGalsaViaAction("Kick", "Kick incomplete: the player is still banned. Unban manually if you want.", error: true));
+                    Plugin.AddLocalNotificationWithToast(Plugin.FormatGalsaViaAction("Kick", "Kick incomplete: the player is still banned. Unban manually if you want.", warning: true));
                 }
                 else
                 {
@@ -1122,7 +1122,7 @@ internal static class SteamIdModerationController
             catch (Exception exception)
             {
                 Plugin.Log?.LogWarning("Kick follow-up failed safely for Steam …" + Suffix(kick.TargetSteamId) + ": " + exception.GetType().Name + ": " + exception.Message + ". Kick incomplete: the player is still banned. Unban manually if you want.");
-                Plugin.AddLocalNotificationWithToast(Plugin.FormatGalsaViaAction("Kick", "Kick incomplete: the player is still banned. Unban manually if you want.", error: true));
+                Plugin.AddLocalNotificationWithToast(Plugin.FormatGalsaViaAction("Kick", "Kick incomplete: the player is still banned. Unban manually if you want.", warning: true));
             }
             finally
             {
@@ -1166,7 +1166,7 @@ internal static class SteamIdModerationController
             message = "That player couldn't be matched safely, so nothing happened.";
             return false;
         }
-        if (!ModerationAuthorizationPolicy.CanBanTarget(targetSteamId, ownerSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, issuerSteamId, CloneIncidentLedger.IsProtectedVictim(targetSteamId), boundToHost: true))
+        if (!ModerationAuthorizationPolicy.CanBanTarget(targetSteamId, ownerSteamId, Plugin.LobbyHelpers?.Value ?? string.Empty, issuerSteamId, CloneIncidentLedger.IsProtectedVictim(targetSteamId), targetIsPresent: true))
         {
             message = "That player can't be muted from here (they're the host, a Helper, you, or someone being copied). Nothing happened.";
             return false;

@@ -293,13 +293,13 @@ namespace GalsaVia.QoLTweaks
 
         private float GetContentScrollHeight()
         {
-            HelpFrameLayout layout = GalsaViaHelpFrame.Resolve(GalsaViaHelpFrameKind.StyleHelper, _windowRect);
+            HelpFrameLayout layout = GalsaViaHelpFrame.Resolve(GalsaViaPublicWindow.StyleHelper, _windowRect);
             return Mathf.Max(36f, layout.ContentHeight);
         }
 
         private float GetFooterHeight()
         {
-            return GalsaViaHelpFrame.Resolve(GalsaViaHelpFrameKind.StyleHelper, _windowRect).FooterHeight;
+            return GalsaViaHelpFrame.Resolve(GalsaViaPublicWindow.StyleHelper, _windowRect).FooterHeight;
         }
 
         private void DrawTabs()
@@ -611,7 +611,7 @@ namespace GalsaVia.QoLTweaks
 
         private void DrawFooter(string inheritedTooltip)
         {
-            HelpFrameLayout layout = GalsaViaHelpFrame.Resolve(GalsaViaHelpFrameKind.StyleHelper, _windowRect);
+            HelpFrameLayout layout = GalsaViaHelpFrame.Resolve(GalsaViaPublicWindow.StyleHelper, _windowRect);
             GalsaViaHelpFrame.BeginFooter(_footerBoxStyle, layout);
             // Below 1100 logical pixels the footer buttons wrap onto two rows.
             bool compact = _windowRect.width < 1100f;
@@ -1339,7 +1339,7 @@ namespace GalsaVia.QoLTweaks
             _boxStyle = new GUIStyle(GUI.skin.box) { stretchHeight = false, padding = new RectOffset(12, 12, 10, 10), normal = { background = panelTexture, textColor = _theme.LabelText } };
             _footerBoxStyle = new GUIStyle(GUI.skin.box) { stretchHeight = false, padding = new RectOffset(12, 12, 8, 8), normal = { background = GalsaViaUiTheme.GetSolidTexture(_theme.FooterBackground), textColor = _theme.FooterText } };
             _footerTextStyle = new GUIStyle(GUI.skin.label) { richText = false, fontSize = 14, fontStyle = FontStyle.Bold, wordWrap = true, normal = { textColor = _theme.FooterText } };
-            _textFieldStyle = GalsaViaUiTheme.CreateTextInputStyle(GUI.skin.textField, _theme, 15, multiline: true);
+            _textFieldStyle = GalsaViaUiTheme.CreateTextInputStyle(GUI.skin.textField, _theme, 15, wordWrap: true);
             // No wrapping, so long generated tag strings scroll sideways in the copy box instead
             // of breaking in the middle of tags.
             _generatedTextStyle = new GUIStyle(_textFieldStyle) { wordWrap = false };

@@ -21,7 +21,7 @@ namespace GalsaVia.QoLTweaks.Core
             // several panel rows match. Otherwise the inputs fall through to the checks below.
             if (steamLobbyMatches == 1 && liveRowMatches == 1 && (uniquePlayerId || panelMatches > 1))
             {
-                return BanTargetPresence.InSteamLobby;
+                return BanTargetPresence.Connected;
             }
 
             if (steamLobbyMatches == 0 && liveRowMatches == 1)
@@ -58,7 +58,7 @@ namespace GalsaVia.QoLTweaks.Core
             // falls through to the lobby check.
             if (targetRowFound && panelMatches == 1 && uniquePlayerId && steamLobbyMatches == 1)
             {
-                return BanTargetPresence.InSteamLobby;
+                return BanTargetPresence.Connected;
             }
 
             // Unless OfflineBanPolicy confirms absence from the lobby count, the result is

@@ -29,9 +29,9 @@ internal struct HelpFrameLayout
 
 internal static class HelpFramePolicy
 {
-    public static HelpFrameLayout Resolve(GalsaViaHelpFrameKind kind, float windowWidth, float windowHeight)
+    public static HelpFrameLayout Resolve(GalsaViaPublicWindow kind, float windowWidth, float windowHeight)
     {
-        var styleHelper = kind == GalsaViaHelpFrameKind.StyleHelper;
+        var styleHelper = kind == GalsaViaPublicWindow.StyleHelper;
         // Below 1100 wide, StyleHelper uses two action rows, so its preferred footer grows from
         // 156 to 198.
         var styleCompact = styleHelper && windowWidth < 1100f;

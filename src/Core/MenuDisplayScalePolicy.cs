@@ -49,8 +49,8 @@ internal static class MenuDisplayScalePolicy
         return new MenuDisplayScaleResult(Clamp((int)Math.Round(reportedDpi / BaselineDpi * 20f) * 5, 100, MaximumScalePercent), MenuDisplayScaleSource.ReportedDpi);
     }
 
-    internal static MenuComfortSize GetComfortSize(GalsaViaMenuSurface surface) =>
-        surface == GalsaViaMenuSurface.StyleHelper
+    internal static MenuComfortSize GetComfortSize(GalsaViaPublicWindow surface) =>
+        surface == GalsaViaPublicWindow.StyleHelper
             ? new MenuComfortSize(1220f, 1310f)
             : new MenuComfortSize(1390f, 1210f);
 

@@ -200,7 +200,7 @@ namespace GalsaVia.QoLTweaks.Core
                 return NativeIdCardInvocationState.TupleChangedAfterPanelClose;
             }
             openNativeCard();
-            return NativeIdCardInvocationState.Opened;
+            return NativeIdCardInvocationState.Invoked;
         }
     }
 

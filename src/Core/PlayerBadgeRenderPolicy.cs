@@ -34,9 +34,9 @@ namespace GalsaVia.QoLTweaks.Core
     {
         internal static bool TryResolve(string payload,long nowUnixSeconds,bool isExactCurrentOwner,out string label)
         {
-            // A label comes only from the exact current owner and only from a parsed Publish
+            // A label comes only from the exact current owner and only from a parsed Set
             // message with a non-blank label.
-            label=string.Empty;if(!isExactCurrentOwner||!RoleLabelProtocolPolicy.TryParse(payload,nowUnixSeconds,out RoleLabelProtocolMessage message,out _)||message.Action!=RoleLabelProtocolAction.Publish||string.IsNullOrWhiteSpace(message.Label))return false;
+            label=string.Empty;if(!isExactCurrentOwner||!RoleLabelProtocolPolicy.TryParse(payload,nowUnixSeconds,out RoleLabelProtocolMessage message,out _)||message.Action!=RoleLabelProtocolAction.Set||string.IsNullOrWhiteSpace(message.Label))return false;
             label=message.Label;return true;
         }
         internal static bool TrySuppressNativeHostSuffix(string renderedName,string nativeHostLabel,bool uniqueExactRow,bool ownerMatchesRow,bool nativeHostAgreement,bool customHostLabelActive,out string replacement)

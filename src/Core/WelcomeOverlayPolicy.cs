@@ -64,20 +64,4 @@ namespace GalsaVia.QoLTweaks.Core
                 + "/qol status shows what's on. The README has the full FAQ and feature list.";
         }
     }
-
-    internal struct WindowFitResult
-    {
-        public WindowFitResult(float x, float y, float width, float height)
-        {
-            X = x;
-            Y = y;
-            Width = width;
-            Height = height;
-        }
-
-        public float X { get; }
-        public float Y { get; }
-        public float Width { get; }
-        public float Height { get; }
-    }
 }

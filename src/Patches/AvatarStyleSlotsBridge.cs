@@ -342,9 +342,9 @@ internal static class AvatarStyleSlotsBridge
 
         var usable = legacyPayloads != null && LegacyConfigReimportPolicy.HasAnyPayload(legacyPayloads);
         var action = LegacyConfigReimportPolicy.Decide(
-            legacyConfigHash: _legacyConfigHash,
-            currentContentHash: currentHash,
-            currentContentHasAnyPayload: usable);
+            recordedHash: _legacyConfigHash,
+            currentHash: currentHash,
+            legacyHasAnyPayload: usable);
 
         switch (action)
         {

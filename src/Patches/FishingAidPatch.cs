@@ -147,7 +147,7 @@ namespace GalsaVia.QoLTweaks.Patches
             // Stored after the check, so the next frame compares against this one.
             _rodWasOut = rodOut;
 
-            bool hasBait = manager.CurrentBait != FishingBaitType.None;
+            bool hasBait = manager.CurrentBait != BaitType.None;
             if (hasBait)
             {
                 _announcedNoBait = false;

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using GalsaVia.QoLTweaks.Core;
 using HarmonyLib;
+using PurrNet;
 using PurrNet.Packing;
 using UnityEngine;
 using Steamworks;

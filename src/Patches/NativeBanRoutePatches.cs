@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using GalsaVia.QoLTweaks.Core;
 using HarmonyLib;
+using PurrNet;
 using UnityEngine;
 using Steamworks;
 

@@ -269,7 +269,7 @@ namespace GalsaVia.QoLTweaks.Patches
             }
 
             AuthoritativePlayerRowReconciliationPolicy.Reconcile(
-                authoritativeSnapshotUsable: true,
+                authoritativeCoverageComplete: true,
                 currentRowInstanceIds,
                 new List<int>(OwnedLanesByRowInstanceId.Keys),
                 rowInstanceId =>

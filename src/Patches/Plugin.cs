@@ -117,8 +117,8 @@ namespace GalsaVia.QoLTweaks.Patches
             var applied = _nativePresentationLease.Apply(
                 CaptureNativePresentation(NativeName),
                 rightReservation,
-                overflowMode: 0,
-                wrappingMode: 1);
+                noWrapMode: 0,
+                ellipsisMode: 1);
             ApplyNativePresentation(NativeName, applied);
         }
 

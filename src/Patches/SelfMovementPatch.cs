@@ -1,7 +1,6 @@
 using System;
 using BepInEx.Logging;
 using GalsaVia.QoLTweaks.Core;
-using GalsaVia.QoLTweaks.Utilities;
 using HarmonyLib;
 using PurrNet;
 using PurrNet.Pooling;

@@ -1,0 +1,370 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx;
+using BepInEx.Bootstrap;
+using PurrNet;
+using PurrNet.Packing;
+using Steamworks;
+using TMPro;
+using UnityEngine;
+
+namespace GalsaVia.QoLTweaks.Example
+{
+    public sealed class GameSceneOptions
+    {
+        public string GameFolder = Path.Combine(Directory.GetCurrentDirectory(), "game");
+        public string Name = "Galsa";
+        public ulong SteamId = 76561198000000001UL;
+        /// <summary>The lobby's join code; empty means the Steam lobby id, as the game uses it.</summary>
+        public string LobbyCode = string.Empty;
+        public bool Client;
+    }
+
+    /// <summary>
+    /// The host's part: the stand-in game scene (managers, local player, player panel), the plug-in
+    /// attached as BepInEx's chainloader does, and the player's input lines driving the frame loop.
+    /// </summary>
+    public sealed class GameScene
+    {
+        private const int FramesPerLine = 3;
+        private const string RemoteHostName = "Host";
+
+        public sealed class Player
+        {
+            public string Name;
+            public ulong SteamId;
+            public PlayerID Id;
+            public PlayerController Controller;
+        }
+
+        private readonly List<Player> _players = new List<Player>();
+        private ulong _nextRemoteSteamId;
+
+        public Plugin Plugin { get; private set; }
+        public Player Local { get; private set; }
+        public PlayerController LocalPlayer => Local.Controller;
+        public TextChannelManager Chat => NetworkSingleton<TextChannelManager>.I;
+        public PlayerPanelController Panel => NetworkSingleton<PlayerPanelController>.I;
+        public IReadOnlyList<Player> Players => _players;
+
+        /// <summary>The chat rows as the game's chat shows them (global, then local channel).</summary>
+        public IReadOnlyList<string> ChatRows()
+        {
+            UIManager ui = MonoSingleton<UIManager>.I;
+            return new[] { ui?.TextContentGlobalTransform, ui?.TextContentLocalTransform }
+                .Where(content => content != null)
+                .SelectMany(content => content.GetComponentsInChildren<TMP_Text>(true))
+                .Select(label => label.text)
+                .ToList();
+        }
+
+        /// <summary>Resets every stand-in, builds the scene and attaches the plug-in, then runs a few frames.</summary>
+        public static GameScene Start(GameSceneOptions options)
+        {
+            EngineHost.Reset();
+            SteamStandIn.Reset();
+            NetworkStandIn.Reset();
+            Chainloader.PluginInfos.Clear();
+            Paths.SetRoot(options.GameFolder);
+
+            var scene = new GameScene { _nextRemoteSteamId = options.SteamId + 1 };
+            SteamStandIn.Start(options.SteamId, options.Name);
+            Player host = options.Client ? new Player { Name = RemoteHostName, SteamId = scene._nextRemoteSteamId++ } : null;
+            CSteamID lobby = SteamStandIn.CreateLobby(host?.SteamId ?? options.SteamId);
+            if (host != null)
+                SteamStandIn.AddMember(host.SteamId, host.Name);
+            PlayerID localId = host != null
+                ? NetworkStandIn.StartClient(options.SteamId, host.SteamId)
+                : NetworkStandIn.StartHost(options.SteamId);
+
+            EngineHost.SetActiveScene(2, "MainScene");
+            scene.BuildManagers(options, lobby);
+            if (host != null)
+            {
+                host.Id = NetworkStandIn.AddRemotePlayer(host.SteamId);
+                scene.Spawn(host, false);
+            }
+            scene.Local = new Player { Name = options.Name, SteamId = options.SteamId, Id = localId };
+            scene.Spawn(scene.Local, true);
+
+            scene.AttachPlugin();
+            EngineHost.RunFrames(FramesPerLine);
+            return scene;
+        }
+
+        /// <summary>The main scene's managers and the HUD objects their fields point at.</summary>
+        private void BuildManagers(GameSceneOptions options, CSteamID lobby)
+        {
+            DataManager.SaveFolder = Path.Combine(Paths.GameRootPath, "SaveData");
+            var canvas = new GameObject("Canvas", typeof(RectTransform));
+            canvas.AddComponent<Canvas>();
+
+            UIManager ui = Manager<UIManager>();
+            ui.MessagePanel = Child(canvas, "MessagePanel");
+            ui.MessageInput = Child(ui.MessagePanel, "MessageInput").AddComponent<TMP_InputField>();
+            ui.TextContentGlobalTransform = Child(ui.MessagePanel, "GlobalContent").transform;
+            ui.TextContentLocalTransform = Child(ui.MessagePanel, "LocalContent").transform;
+            ui.PlayerText = Child(canvas, "PlayerText").AddComponent<TextMeshProUGUI>();
+            ui.PlayerText.text = options.Name;
+            Manager<InputManager>();
+            Manager<OverlayManager>();
+            Manager<SFXManager>();
+            Manager<SettingsController>();
+            Manager<VoiceManager>();
+            Manager<DataManager>().PlayerData.Name = options.Name;
+            Manager<MainSceneManager>();
+            MultiplayerManager multiplayer = Manager<MultiplayerManager>();
+            multiplayer.LobbyCode = string.IsNullOrEmpty(options.LobbyCode) ? lobby.m_SteamID.ToString(CultureInfo.InvariantCulture) : options.LobbyCode;
+            multiplayer.LobbyStatus = true;
+            Manager<MapManager>()._mapContent = (RectTransform)Child(canvas, "MiniMap").transform;
+
+            FishingManager fishing = Manager<FishingManager>();
+            fishing._fishIcon = (RectTransform)Child(canvas, "FishIcon").transform;
+            fishing._clickZone = (RectTransform)Child(canvas, "ClickZone").transform;
+            fishing.FishingCont = Manager<FishingController>();
+            fishing.FishingCont.FishingRod = Child(fishing.FishingCont.gameObject, "FishingRod");
+            Manager<InventoryManager>();
+            Manager<TaskManager>();
+
+            StatisticManager statistics = Manager<StatisticManager>();
+            statistics.transform.SetParent(canvas.transform, false);
+            var moods = Enumerable.Range(0, 5).Select(i => Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f)));
+            statistics.SetStatisticsPanel(Child(canvas, "StatisticsPanel"), moods);
+            GameObject statisticsButton = Child(canvas, "ButtonStatistics");
+            statisticsButton.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(statistics.OpenStatisticsPanel);
+            Child(statisticsButton, "Text").AddComponent<TextMeshProUGUI>().text = "Statistics";
+            Manager<PomodoroController>();
+
+            CustomizationUIController customization = Manager<CustomizationUIController>();
+            customization._avatarPanel = Child(canvas, "AvatarPanel");
+            customization._styleDropdownPanel = Child(customization._avatarPanel, "StyleDropdown");
+            for (int i = 0; i < 3; i++)
+            {
+                GameObject style = Child(customization._styleDropdownPanel, "Style" + (i + 1));
+                customization._styleTexts.Add(style.AddComponent<TextMeshProUGUI>());
+                customization._styleSelectedBgs.Add(Child(style, "SelectedBg"));
+            }
+            customization._styleNameInputField = Child(customization._avatarPanel, "StyleName").AddComponent<TMP_InputField>();
+            customization._styleNumText = Child(customization._avatarPanel, "StyleNum").AddComponent<TextMeshProUGUI>();
+            customization._styleNamingTooltip = Child(customization._avatarPanel, "StyleNamingTooltip");
+            customization._avatarPanel.SetActive(false);
+
+            DrawingManager drawing = Manager<DrawingManager>();
+            foreach (string board in new[] { "Chalkboard_Lobby", "Chalkboard_Garden" })
+            {
+                QuadPainterGPU painter = new GameObject(board).AddComponent<QuadPainterGPU>();
+                painter.Init(32, 32);
+                drawing.QuadPainterGPUS.Add(painter);
+            }
+
+            PlayerPanelController panel = Manager<PlayerPanelController>();
+            panel._playerPanel = Child(canvas, "PlayerPanel");
+            panel._content = Child(panel._playerPanel, "Content").transform;
+            panel._buttonInfoPanelTransfrom = (RectTransform)Child(panel._playerPanel, "ButtonInfoPopup").transform;
+            panel._buttonInfoHeaderText = Child(panel._buttonInfoPanelTransfrom.gameObject, "Header").AddComponent<TextMeshProUGUI>();
+            panel._buttonInfoText = Child(panel._buttonInfoPanelTransfrom.gameObject, "Text").AddComponent<TextMeshProUGUI>();
+            panel._buttonInfoPanelTransfrom.gameObject.SetActive(false);
+            panel._banPanel = Child(canvas, "BanPanel");
+            panel._banPanel.SetActive(false);
+            Manager<TextChannelManager>().UserName = options.Name;
+        }
+
+        private static GameObject Child(GameObject parent, string name)
+        {
+            var child = new GameObject(name, typeof(RectTransform));
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+
+        private static T Manager<T>() where T : Component
+        {
+            return new GameObject(typeof(T).Name).AddComponent<T>();
+        }
+
+        /// <summary>Spawns a player's avatar and registers it with the player panel, as the game's join RPC does.</summary>
+        private void Spawn(Player player, bool isLocal)
+        {
+            var avatar = new GameObject("Player_" + player.Name);
+            var netTransform = avatar.AddComponent<NetworkTransform>();
+            player.Controller = avatar.AddComponent<PlayerController>();
+            player.Controller._playerNameText = Child(avatar, "PlayerName").AddComponent<TextMeshProUGUI>();
+            player.Controller._playerNameText.text = player.Name;
+            var movement = avatar.AddComponent<PlayerMovementController>();
+            movement._characterController = avatar.AddComponent<CharacterController>();
+            movement._playerAnimationController = avatar.AddComponent<PlayerAnimationController>();
+            movement._playerAnimationController._playerFXController = avatar.AddComponent<PlayerFXController>();
+            var customization = avatar.AddComponent<PlayerCustomizationController>();
+            customization.IDInfo = isLocal
+                ? MonoSingleton<DataManager>.I.PlayerData.GetPlayerIdInfo()
+                : new PlayerIDInfo { Name = Encoding.Unicode.GetBytes(player.Name) };
+            Child(avatar, "TextBubble").AddComponent<TextBubbleController>();
+            foreach (NetworkIdentity identity in avatar.GetComponentsInChildren<NetworkIdentity>(true))
+                identity.GiveOwnership(player.Id);
+            if (isLocal)
+            {
+                TextChannelManager chat = Chat;
+                chat.MainPlayer = avatar.transform;
+                chat.MainPlayerController = player.Controller;
+                chat.MainMovementController = movement;
+                chat.MainCustomizationController = customization;
+                chat.MainNetTransform = netTransform;
+                chat._playerId = player.SteamId.ToString(CultureInfo.InvariantCulture);
+            }
+            _players.Add(player);
+            customization.UpdateOnNewPeopleJoin(player.SteamId.ToString(CultureInfo.InvariantCulture), netTransform, "vivox-" + player.SteamId);
+        }
+
+        /// <summary>As BepInEx's chainloader: the plug-in's PluginInfo is registered, then the component is added (Awake runs).</summary>
+        private void AttachPlugin()
+        {
+            var metadata = (BepInPlugin)Attribute.GetCustomAttribute(typeof(Plugin), typeof(BepInPlugin));
+            var info = new PluginInfo { Metadata = metadata, Location = typeof(Plugin).Assembly.Location };
+            Chainloader.PluginInfos[metadata.GUID] = info;
+            var host = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(host);
+            Plugin = host.AddComponent<Plugin>();
+            info.Instance = Plugin;
+        }
+
+        /// <summary>Runs one input line, then a few frames. Returns false once the game has quit.</summary>
+        public bool Execute(string inputLine)
+        {
+            string line = (inputLine ?? string.Empty).Trim();
+            if (line.Length == 0)
+            {
+                EngineHost.RunFrames(FramesPerLine);
+                return true;
+            }
+            if (!line.StartsWith(":", StringComparison.Ordinal))
+            {
+                // Typed into the chat, Enter sends it, and the game leaves the input.
+                TypeInChat(line);
+                Chat.OnEnterPressed();
+                MonoSingleton<UIManager>.I.MessageInput.DeactivateInputField();
+                EngineHost.RunFrames(FramesPerLine);
+                return true;
+            }
+
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            string rest = Rest(line, 1);
+            try
+            {
+                switch (words[0].ToLowerInvariant())
+                {
+                    case ":quit":
+                        EngineHost.Quit();
+                        return false;
+                    case ":draft": TypeInChat(rest); break;
+                    case ":key": EngineHost.PressKey(Key(words[1])); break;
+                    case ":hold": EngineHost.HoldKey(Key(words[1])); break;
+                    case ":release": EngineHost.ReleaseKey(Key(words[1])); break;
+                    case ":press":
+                        bool right = words.Length > 2 && words[^1].Equals("right", StringComparison.OrdinalIgnoreCase);
+                        string target = right ? rest.Substring(0, rest.Length - words[^1].Length).TrimEnd() : rest;
+                        if (!EngineHost.Press(target, right))
+                            Say("nothing to press named " + target);
+                        break;
+                    case ":click": EngineHost.ClickGui(rest); break;
+                    case ":type": EngineHost.TypeGui(int.Parse(words[1], CultureInfo.InvariantCulture), Rest(line, 2)); break;
+                    case ":show": EngineHost.Output.Write(EngineHost.DescribeLastGuiPass()); break;
+                    case ":join": Join(words[1], words.Length > 2 ? ulong.Parse(words[2], CultureInfo.InvariantCulture) : _nextRemoteSteamId++); break;
+                    case ":leave": Leave(Find(words[1])); break;
+                    case ":say": SayAs(Find(words[1]), Rest(line, 2)); break;
+                    case ":member": SteamStandIn.SetMemberDataAs(Find(words[1]).SteamId, words[2], Rest(line, 3)); break;
+                    case ":lobby":
+                        CSteamID owner = SteamMatchmaking.GetLobbyOwner(SteamStandIn.CurrentLobby);
+                        SteamStandIn.SetLobbyDataAs(owner.m_SteamID, words[1], Rest(line, 2));
+                        break;
+                    case ":move":
+                        Player mover = words[1] == "me" ? Local : Find(words[1]);
+                        mover.Controller.transform.position = new Vector3(F(words[2]), F(words[3]), F(words[4]));
+                        break;
+                    case ":disconnect":
+                        NetworkStandIn.Disconnect();
+                        MonoSingleton<MainSceneManager>.I?.ConnectionLost(NotificationStatus.DISCONNECTED);
+                        break;
+                    case ":wait":
+                        EngineHost.RunSeconds(F(words[1]));
+                        return true;
+                    default:
+                        Say("unknown input " + words[0]);
+                        break;
+                }
+            }
+            catch (Exception error) when (error is IndexOutOfRangeException || error is FormatException || error is ArgumentException || error is KeyNotFoundException)
+            {
+                Say("could not run '" + line + "': " + error.Message);
+            }
+            EngineHost.RunFrames(FramesPerLine);
+            return true;
+        }
+
+        /// <summary>Puts text into the focused chat input, as the player typing it.</summary>
+        private static void TypeInChat(string text)
+        {
+            TMP_InputField input = MonoSingleton<UIManager>.I.MessageInput;
+            input.ActivateInputField();
+            input.text = text;
+        }
+
+        /// <summary>Another player's game joins: Steam lobby, network connection, then their avatar spawns.</summary>
+        public Player Join(string name, ulong steamId)
+        {
+            var player = new Player { Name = name, SteamId = steamId };
+            SteamStandIn.AddMember(steamId, name);
+            player.Id = NetworkStandIn.AddRemotePlayer(steamId);
+            Spawn(player, false);
+            return player;
+        }
+
+        private void Leave(Player player)
+        {
+            var netTransform = player.Controller.GetComponent<NetworkTransform>();
+            Panel.DespawnHandle(netTransform);
+            NetworkStandIn.RemoveRemotePlayer(player.SteamId);
+            SteamStandIn.RemoveMember(player.SteamId);
+            UnityEngine.Object.Destroy(player.Controller.gameObject);
+            _players.Remove(player);
+        }
+
+        /// <summary>Another player's chat line arrives through the chat RPC's receiver.</summary>
+        private void SayAs(Player player, string text)
+        {
+            Vector3 position = player.Controller.transform.position;
+            BitData data = TextChannelManager.PackSendMessageAsync(Encoding.Unicode.GetBytes(text), Encoding.Unicode.GetBytes(player.Name), false, position, player.SteamId.ToString(CultureInfo.InvariantCulture));
+            bool asServer = NetworkManager.main != null && NetworkManager.main.isServer;
+            var info = new RPCInfo { manager = NetworkManager.main, sender = player.Id, asServer = asServer };
+            Chat.HandleRPCGenerated_0(new RPCPacket { data = data }, info, asServer);
+        }
+
+        private Player Find(string name)
+        {
+            return _players.FirstOrDefault(p => p != Local && p.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new ArgumentException("no player named " + name);
+        }
+
+        private static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
+
+        private static float F(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+        /// <summary>The text after the first <paramref name="skip"/> words, as typed.</summary>
+        private static string Rest(string line, int skip)
+        {
+            int i = 0;
+            for (int word = 0; word < skip; word++)
+            {
+                while (i < line.Length && line[i] != ' ')
+                    i++;
+                while (i < line.Length && line[i] == ' ')
+                    i++;
+            }
+            return line.Substring(i);
+        }
+
+        private static void Say(string text) => EngineHost.Output.WriteLine("[example] " + text);
+    }
+}

@@ -1,0 +1,13 @@
+namespace GalsaVia.QoLTweaks.Features
+{
+    /// <summary>
+    /// The first-run values the QoL menu's Customize rows offer as their default. They equal the
+    /// Config.Bind defaults in Plugin.BindConfig, so change them together.
+    /// </summary>
+    internal static class ConfigDefaults
+    {
+        public const int SweepIntervalMinutes = 40;
+        public const int RejoinHoldSeconds = Plugin.LockedReconnectLobbyGraceSeconds;
+        public const int FlyPrecisionPercent = 15;
+    }
+}

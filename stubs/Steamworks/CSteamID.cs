@@ -1,0 +1,36 @@
+// Stand-in for Steamworks.CSteamID (Steamworks.NET): a 64-bit Steam id value.
+using System;
+
+namespace Steamworks
+{
+    [Serializable]
+    public struct CSteamID : IEquatable<CSteamID>, IComparable<CSteamID>
+    {
+        public static readonly CSteamID Nil = new CSteamID();
+
+        public ulong m_SteamID;
+
+        public CSteamID(ulong ulSteamID)
+        {
+            m_SteamID = ulSteamID;
+        }
+
+        public static explicit operator CSteamID(ulong value) => new CSteamID(value);
+
+        public static explicit operator ulong(CSteamID that) => that.m_SteamID;
+
+        public static bool operator ==(CSteamID x, CSteamID y) => x.m_SteamID == y.m_SteamID;
+
+        public static bool operator !=(CSteamID x, CSteamID y) => !(x == y);
+
+        public override bool Equals(object other) => other is CSteamID id && this == id;
+
+        public bool Equals(CSteamID other) => m_SteamID == other.m_SteamID;
+
+        public override int GetHashCode() => m_SteamID.GetHashCode();
+
+        public int CompareTo(CSteamID other) => m_SteamID.CompareTo(other.m_SteamID);
+
+        public override string ToString() => m_SteamID.ToString();
+    }
+}
