@@ -19,8 +19,8 @@ namespace GalsaVia.QoLTweaks.Example
         public string GameFolder = Path.Combine(Directory.GetCurrentDirectory(), "game");
         public string Name = "Galsa";
         public ulong SteamId = 76561198000000001UL;
-        /// <summary>The lobby's join code; empty means the Steam lobby id, as the game uses it.</summary>
-        public string LobbyCode = string.Empty;
+        /// <summary>The lobby's join code, which in the game is its Steam lobby id; 0 lets Steam pick one.</summary>
+        public ulong LobbyCode;
         public bool Client;
     }
 
@@ -74,7 +74,7 @@ namespace GalsaVia.QoLTweaks.Example
             var scene = new GameScene { _nextRemoteSteamId = options.SteamId + 1 };
             SteamStandIn.Start(options.SteamId, options.Name);
             Player host = options.Client ? new Player { Name = RemoteHostName, SteamId = scene._nextRemoteSteamId++ } : null;
-            CSteamID lobby = SteamStandIn.CreateLobby(host?.SteamId ?? options.SteamId);
+            CSteamID lobby = SteamStandIn.CreateLobby(host?.SteamId ?? options.SteamId, 8, options.LobbyCode);
             if (host != null)
                 SteamStandIn.AddMember(host.SteamId, host.Name);
             PlayerID localId = host != null
@@ -118,7 +118,7 @@ namespace GalsaVia.QoLTweaks.Example
             Manager<DataManager>().PlayerData.Name = options.Name;
             Manager<MainSceneManager>();
             MultiplayerManager multiplayer = Manager<MultiplayerManager>();
-            multiplayer.LobbyCode = string.IsNullOrEmpty(options.LobbyCode) ? lobby.m_SteamID.ToString(CultureInfo.InvariantCulture) : options.LobbyCode;
+            multiplayer.LobbyCode = lobby.m_SteamID.ToString(CultureInfo.InvariantCulture);
             multiplayer.LobbyStatus = true;
             Manager<MapManager>()._mapContent = (RectTransform)Child(canvas, "MiniMap").transform;
 

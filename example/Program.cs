@@ -14,16 +14,20 @@ namespace GalsaVia.QoLTweaks.Example
             for (int i = 0; i < args.Length; i++)
             {
                 string value = i + 1 < args.Length ? args[i + 1] : null;
+                bool known;
                 switch (args[i])
                 {
-                    case "--game": options.GameFolder = value; i++; break;
-                    case "--name": options.Name = value; i++; break;
-                    case "--steamid": options.SteamId = ulong.Parse(value); i++; break;
-                    case "--code": options.LobbyCode = value; i++; break;
-                    case "--client": options.Client = true; break;
-                    default:
-                        Console.Error.WriteLine("usage: example [--game DIR] [--name NAME] [--steamid ID] [--code CODE] [--client]");
-                        return 2;
+                    case "--game": known = (options.GameFolder = value) != null; i++; break;
+                    case "--name": known = (options.Name = value) != null; i++; break;
+                    case "--steamid": known = ulong.TryParse(value, out options.SteamId); i++; break;
+                    case "--code": known = ulong.TryParse(value, out options.LobbyCode); i++; break;
+                    case "--client": known = options.Client = true; break;
+                    default: known = false; break;
+                }
+                if (!known)
+                {
+                    Console.Error.WriteLine("usage: example [--game DIR] [--name NAME] [--steamid ID] [--code LOBBYID] [--client]");
+                    return 2;
                 }
             }
 

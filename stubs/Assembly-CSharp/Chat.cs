@@ -34,8 +34,7 @@ public class TextChannelManager : NetworkSingleton<TextChannelManager>
         if (input == null) return;
         string text = input.text ?? string.Empty;
         if (text.Trim().Length == 0) return;
-        int maxLength = 250;
-        if (text.Length > maxLength) text = text.Substring(0, maxLength);
+        text = text.Substring(0, Math.Min(text.Length, 250));
         input.text = string.Empty;
         Vector3 position = MainPlayer != null ? MainPlayer.position : Vector3.zero;
         SendMessageAsync(Encoding.Unicode.GetBytes(text), Encoding.Unicode.GetBytes(UserName ?? string.Empty), IsLocalChannel, position, _playerId);

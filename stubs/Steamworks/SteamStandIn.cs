@@ -45,10 +45,10 @@ namespace Steamworks
             Names[friend] = name ?? string.Empty;
         }
 
-        /// <summary>Creates a lobby owned by ownerId (a member of it); the local user joins it and it becomes the current lobby.</summary>
-        public static CSteamID CreateLobby(ulong ownerId, int memberLimit = 8)
+        /// <summary>Creates a lobby owned by ownerId (a member of it); the local user joins it and it becomes the current lobby. A lobbyId of 0 lets Steam pick one.</summary>
+        public static CSteamID CreateLobby(ulong ownerId, int memberLimit = 8, ulong lobbyId = 0)
         {
-            var lobby = new Lobby { Id = new CSteamID(_nextLobby++), Owner = new CSteamID(ownerId), MemberLimit = memberLimit };
+            var lobby = new Lobby { Id = new CSteamID(lobbyId != 0 ? lobbyId : _nextLobby++), Owner = new CSteamID(ownerId), MemberLimit = memberLimit };
             Lobbies[lobby.Id] = lobby;
             Join(lobby, lobby.Owner);
             Join(lobby, LocalUser);
