@@ -309,6 +309,7 @@ namespace GalsaVia.QoLTweaks.Example
             TMP_InputField input = MonoSingleton<UIManager>.I.MessageInput;
             input.ActivateInputField();
             input.text = text;
+            input.caretPosition = input.text.Length;
         }
 
         /// <summary>Another player's game joins: Steam lobby, network connection, then their avatar spawns.</summary>

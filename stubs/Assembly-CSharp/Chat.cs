@@ -145,7 +145,7 @@ public class TextChannelManager : NetworkSingleton<TextChannelManager>
 
     private static void AddRow(Transform content, string text, int limit)
     {
-        Console.WriteLine("[chat] " + text);
+        UnityEngine.EngineHost.Output.WriteLine("[chat] " + text);
         if (content == null) return;
         var row = new GameObject("MessageRow");
         row.transform.SetParent(content, false);

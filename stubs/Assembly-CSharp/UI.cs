@@ -49,7 +49,7 @@ public class UIManager : MonoSingleton<UIManager>
 /// <summary>Plays the game's sound effects (the stand-in logs each one).</summary>
 public class SFXManager : MonoSingleton<SFXManager>
 {
-    private static void Play(string sound) => Console.WriteLine("[sfx] " + sound);
+    private static void Play(string sound) => UnityEngine.EngineHost.Output.WriteLine("[sfx] " + sound);
 
     public void PlayEarnTicket() => Play("EarnTicket");
 

@@ -77,6 +77,8 @@ namespace UnityEngine
         public static void PressKey(KeyCode key) => InputState.pendingPress.Add(key);
         public static void HoldKey(KeyCode key) => InputState.pendingHold.Add(key);
         public static void ReleaseKey(KeyCode key) => InputState.pendingRelease.Add(key);
+        /// <summary>Turns the mouse wheel by <paramref name="delta"/> notches (positive is away from the player) for one frame.</summary>
+        public static void Scroll(float delta) => InputState.pendingScroll += delta;
 
         public static void ClickGui(string textContains) => Gui.pendingClick = textContains;
         public static void TypeGui(int fieldIndex, string text) => Gui.pendingTyping[fieldIndex] = text;

@@ -337,9 +337,11 @@ namespace UnityEngine
 
         internal static Rect Window(int id, Rect rect, GUI.WindowFunction func, string title)
         {
-            Record("window", title);
+            // A window drawn without a title (its header drawn inside) is named by its id.
+            string name = string.IsNullOrEmpty(title) ? "#" + id : title;
+            Record("window", name);
             string outer = currentWindow;
-            currentWindow = title ?? string.Empty;
+            currentWindow = name;
             try
             {
                 func?.Invoke(id);

@@ -51,11 +51,15 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> releaseNext = new HashSet<KeyCode>();
         internal static Vector3 mousePosition;
         internal static Vector3 lastMousePosition;
+        internal static float scroll;
+        internal static float pendingScroll;
 
         internal static void BeginFrame()
         {
             down.Clear();
             up.Clear();
+            scroll = pendingScroll;
+            pendingScroll = 0f;
             foreach (KeyCode k in releaseNext)
             {
                 if (held.Remove(k)) up.Add(k);
@@ -83,6 +87,7 @@ namespace UnityEngine
             held.Clear(); down.Clear(); up.Clear();
             pendingPress.Clear(); pendingHold.Clear(); pendingRelease.Clear(); releaseNext.Clear();
             mousePosition = lastMousePosition = Vector3.zero;
+            scroll = pendingScroll = 0f;
         }
     }
 
@@ -97,9 +102,13 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition => InputState.mousePosition;
-        public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static float GetAxis(string axisName) => 0f;
-        public static float GetAxisRaw(string axisName) => 0f;
+        public static Vector2 mouseScrollDelta => new Vector2(0f, InputState.scroll);
+        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
+        // Unity's default axes: Horizontal is A/D and the arrows, Vertical is S/W and the arrows.
+        public static float GetAxisRaw(string axisName) => axisName == "Horizontal" ? Axis(KeyCode.D, KeyCode.RightArrow, KeyCode.A, KeyCode.LeftArrow)
+            : axisName == "Vertical" ? Axis(KeyCode.W, KeyCode.UpArrow, KeyCode.S, KeyCode.DownArrow) : 0f;
+        private static float Axis(KeyCode plus, KeyCode plusArrow, KeyCode minus, KeyCode minusArrow) =>
+            (GetKey(plus) || GetKey(plusArrow) ? 1f : 0f) - (GetKey(minus) || GetKey(minusArrow) ? 1f : 0f);
     }
 
     public static class Screen
