@@ -70,6 +70,10 @@ namespace GalsaVia.QoLTweaks.Example
             NetworkStandIn.Reset();
             Chainloader.PluginInfos.Clear();
             Paths.SetRoot(options.GameFolder);
+            // Each start is a new game process to the plug-in: its once-per-process shutdown latch opens again.
+            object shutdown = typeof(PluginShutdownController).GetField("Policy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            foreach (System.Reflection.FieldInfo latch in shutdown.GetType().GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
+                latch.SetValue(shutdown, 0);
 
             var scene = new GameScene { _nextRemoteSteamId = options.SteamId + 1 };
             SteamStandIn.Start(options.SteamId, options.Name);
@@ -91,6 +95,7 @@ namespace GalsaVia.QoLTweaks.Example
             scene.Local = new Player { Name = options.Name, SteamId = options.SteamId, Id = localId };
             scene.Spawn(scene.Local, true);
 
+            NetworkStandIn.Delivered += scene.OnDelivered;
             scene.AttachPlugin();
             EngineHost.RunFrames(FramesPerLine);
             return scene;
@@ -106,8 +111,9 @@ namespace GalsaVia.QoLTweaks.Example
             UIManager ui = Manager<UIManager>();
             ui.MessagePanel = Child(canvas, "MessagePanel");
             ui.MessageInput = Child(ui.MessagePanel, "MessageInput").AddComponent<TMP_InputField>();
-            ui.TextContentGlobalTransform = Child(ui.MessagePanel, "GlobalContent").transform;
-            ui.TextContentLocalTransform = Child(ui.MessagePanel, "LocalContent").transform;
+            // Each message list is a scroll view's content: panel > scroll view > viewport > content.
+            ui.TextContentGlobalTransform = Child(Child(Child(ui.MessagePanel, "GlobalScrollView"), "Viewport"), "GlobalContent").transform;
+            ui.TextContentLocalTransform = Child(Child(Child(ui.MessagePanel, "LocalScrollView"), "Viewport"), "LocalContent").transform;
             ui.PlayerText = Child(canvas, "PlayerText").AddComponent<TextMeshProUGUI>();
             ui.PlayerText.text = options.Name;
             Manager<InputManager>();
@@ -144,19 +150,28 @@ namespace GalsaVia.QoLTweaks.Example
             customization._styleDropdownPanel = Child(customization._avatarPanel, "StyleDropdown");
             for (int i = 0; i < 3; i++)
             {
+                int index = i;
                 GameObject style = Child(customization._styleDropdownPanel, "Style" + (i + 1));
-                customization._styleTexts.Add(style.AddComponent<TextMeshProUGUI>());
+                style.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => customization.ButtonSelectStyle(index));
+                customization._styleTexts.Add(Child(style, "Name").AddComponent<TextMeshProUGUI>());
                 customization._styleSelectedBgs.Add(Child(style, "SelectedBg"));
             }
+            GameObject avatarButton = Child(canvas, "ButtonAvatar");
+            avatarButton.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(customization.ButtonOpenCustomizationUI);
+            GameObject closeAvatar = Child(customization._avatarPanel, "ButtonCloseAvatar");
+            closeAvatar.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => customization.CloseAvatarPanel(true));
             customization._styleNameInputField = Child(customization._avatarPanel, "StyleName").AddComponent<TMP_InputField>();
             customization._styleNumText = Child(customization._avatarPanel, "StyleNum").AddComponent<TextMeshProUGUI>();
             customization._styleNamingTooltip = Child(customization._avatarPanel, "StyleNamingTooltip");
             customization._avatarPanel.SetActive(false);
 
             DrawingManager drawing = Manager<DrawingManager>();
-            foreach (string board in new[] { "Chalkboard_Lobby", "Chalkboard_Garden" })
+            // The game's three boards where its world has them: the river stage, then the classroom board's two faces.
+            var boards = new[] { ("Chalkboard_Stage", new Vector3(38.909f, 1.601f, -12.322f)), ("Chalkboard_ClassroomA", new Vector3(-19.605f, 4.999f, 7.912f)), ("Chalkboard_ClassroomB", new Vector3(-19.62f, 4.999f, 7.954f)) };
+            foreach ((string board, Vector3 position) in boards)
             {
                 QuadPainterGPU painter = new GameObject(board).AddComponent<QuadPainterGPU>();
+                painter.transform.position = position;
                 painter.Init(32, 32);
                 drawing.QuadPainterGPUS.Add(painter);
             }
@@ -170,6 +185,10 @@ namespace GalsaVia.QoLTweaks.Example
             panel._buttonInfoPanelTransfrom.gameObject.SetActive(false);
             panel._banPanel = Child(canvas, "BanPanel");
             panel._banPanel.SetActive(false);
+            TemporaryPhoto idCard = Manager<TemporaryPhoto>();
+            idCard.transform.SetParent(canvas.transform, false);
+            idCard._nameText = Child(idCard.gameObject, "IdCardName").AddComponent<TextMeshProUGUI>();
+            idCard.gameObject.SetActive(false);
             Manager<TextChannelManager>().UserName = options.Name;
         }
 
@@ -198,10 +217,15 @@ namespace GalsaVia.QoLTweaks.Example
             movement._playerAnimationController = avatar.AddComponent<PlayerAnimationController>();
             movement._playerAnimationController._playerFXController = avatar.AddComponent<PlayerFXController>();
             var customization = avatar.AddComponent<PlayerCustomizationController>();
+            if (!isLocal)
+                customization._customizationData.AppearanceToShapeAndColors.Values.First().ShapeIndex = _players.Count + 1; // each player has their own look
             customization.IDInfo = isLocal
                 ? MonoSingleton<DataManager>.I.PlayerData.GetPlayerIdInfo()
                 : new PlayerIDInfo { Name = Encoding.Unicode.GetBytes(player.Name) };
-            Child(avatar, "TextBubble").AddComponent<TextBubbleController>();
+            // The bubble hangs over the avatar in the world (a plain Transform, not a screen RectTransform).
+            TextBubbleController bubble = new GameObject("TextBubble").AddComponent<TextBubbleController>();
+            bubble.transform.SetParent(avatar.transform, false);
+            bubble._textBubble = Child(bubble.gameObject, "BubbleText").AddComponent<TextMeshProUGUI>();
             foreach (NetworkIdentity identity in avatar.GetComponentsInChildren<NetworkIdentity>(true))
                 identity.GiveOwnership(player.Id);
             if (isLocal)
@@ -262,13 +286,19 @@ namespace GalsaVia.QoLTweaks.Example
                     case ":key": EngineHost.PressKey(Key(words[1])); break;
                     case ":hold": EngineHost.HoldKey(Key(words[1])); break;
                     case ":release": EngineHost.ReleaseKey(Key(words[1])); break;
+                    case ":scroll": EngineHost.Scroll(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
                     case ":press":
                         bool right = words.Length > 2 && words[^1].Equals("right", StringComparison.OrdinalIgnoreCase);
                         string target = right ? rest.Substring(0, rest.Length - words[^1].Length).TrimEnd() : rest;
                         if (!EngineHost.Press(target, right))
                             Say("nothing to press named " + target);
                         break;
-                    case ":click": EngineHost.ClickGui(rest); break;
+                    case ":click":
+                        // A trailing "#N" picks the N-th control with that text.
+                        int hash = rest.LastIndexOf(" #", StringComparison.Ordinal);
+                        if (hash > 0 && int.TryParse(rest.Substring(hash + 2), out int nth)) EngineHost.ClickGui(rest.Substring(0, hash), nth);
+                        else EngineHost.ClickGui(rest);
+                        break;
                     case ":type": EngineHost.TypeGui(int.Parse(words[1], CultureInfo.InvariantCulture), Rest(line, 2)); break;
                     case ":show": EngineHost.Output.Write(EngineHost.DescribeLastGuiPass()); break;
                     case ":join": Join(words[1], words.Length > 2 ? ulong.Parse(words[2], CultureInfo.InvariantCulture) : _nextRemoteSteamId++); break;
@@ -320,6 +350,23 @@ namespace GalsaVia.QoLTweaks.Example
             player.Id = NetworkStandIn.AddRemotePlayer(steamId);
             Spawn(player, false);
             return player;
+        }
+
+        /// <summary>A player's game that gets the ban RPC leaves the lobby.</summary>
+        private void OnDelivered(string channel, object payload)
+        {
+            if (channel != PlayerController.BanChannel || !(payload is BitData data))
+                return;
+            PlayerID target = default;
+            using (BitPacker packer = BitPackerPool.Get())
+            {
+                packer.WriteBitDataWithoutConsumingIt(data);
+                packer.ResetPositionAndMode(true);
+                Packer<PlayerID>.Read(packer, ref target);
+            }
+            Player player = _players.FirstOrDefault(p => p != Local && p.Id.Equals(target));
+            if (player != null)
+                Leave(player);
         }
 
         private void Leave(Player player)

@@ -388,7 +388,7 @@ namespace GalsaVia.QoLTweaks
         {
             string mode = (PingSoundMode?.Value ?? "ticket").Trim().ToLowerInvariant();
             // A null, blank or unrecognized mode maps to "ticket".
-            return mode == "change" || mode == "error" || mode == "task" || mode == "ticket" ? mode : "ticket";
+            return mode == "click" || mode == "change" || mode == "error" || mode == "task" || mode == "ticket" ? mode : "ticket";
         }
 
         private GalsaViaCommandResult HandlePingSoundCommand(GalsaViaCommandContext context)

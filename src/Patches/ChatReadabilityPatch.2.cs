@@ -753,7 +753,7 @@ namespace GalsaVia.QoLTweaks.Patches
                 // faded text keeps a full-strength edge.
                 outline.useGraphicAlpha = false;
 
-                Shadow shadow = text.gameObject.GetComponent<Shadow>() ?? text.gameObject.AddComponent<Shadow>();
+                Shadow shadow = GetPlainShadow(text.gameObject) ?? text.gameObject.AddComponent<Shadow>();
                 shadow.effectColor = shadowColor;
                 shadow.effectDistance = shadowDistance;
                 shadow.useGraphicAlpha = false;
@@ -834,7 +834,7 @@ namespace GalsaVia.QoLTweaks.Patches
             }
 
             Outline outline = text.gameObject.GetComponent<Outline>();
-            Shadow shadow = text.gameObject.GetComponent<Shadow>();
+            Shadow shadow = GetPlainShadow(text.gameObject);
             state = new TextReadabilityState
             {
                 Text = text,
@@ -851,6 +851,15 @@ namespace GalsaVia.QoLTweaks.Patches
 
             OriginalTextStates[id] = state;
             return state;
+        }
+
+        /// <summary>
+        /// Outline derives from Shadow, so GetComponent&lt;Shadow&gt; can return the Outline; this
+        /// finds the plain Shadow only.
+        /// </summary>
+        private static Shadow GetPlainShadow(GameObject gameObject)
+        {
+            return Array.Find(gameObject.GetComponents<Shadow>(), effect => effect.GetType() == typeof(Shadow));
         }
 
         private static Color GetOutlineColorForText(TextMeshProUGUI text)
@@ -932,7 +941,7 @@ namespace GalsaVia.QoLTweaks.Patches
                     state.OutlineUseGraphicAlpha);
 
                 RestoreUiEffect(
-                    text.gameObject.GetComponent<Shadow>(),
+                    GetPlainShadow(text.gameObject),
                     state.HadShadow,
                     state.ShadowColor,
                     state.ShadowDistance,

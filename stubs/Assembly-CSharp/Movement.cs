@@ -23,6 +23,7 @@ public class GameSettings : ScriptableSingleton<GameSettings>
 {
     public float WalkSpeed = 4f;
     public float TurboMultiplier = 1.8f;
+    public float PopsicleMultiplier = 0.5f;
     public float JumpSpeed = 5f;
     public float FallAcceleration = 20f;
     public float ZoomSpeed = 2f;
@@ -128,6 +129,8 @@ public class PlayerMovementController : NetworkBehaviour
         direction.y = 0f;
         if (direction.sqrMagnitude > 1f) direction = direction.normalized;
         float speed = settings.WalkSpeed * (IsTurbo ? settings.TurboMultiplier : 1f);
+        PlayerFXController fx = GetComponent<PlayerFXController>();
+        if (fx != null && fx.IsPopsicleDouble) speed *= settings.PopsicleMultiplier;
         bool grounded = _characterController == null || _characterController.isGrounded;
         if (grounded && SpeedY < 0f) SpeedY = 0f;
         if (grounded && Input.GetKeyDown(KeyCode.Space)) SpeedY = settings.JumpSpeed;

@@ -163,8 +163,9 @@ public class PlayerPanelController : NetworkSingleton<PlayerPanelController>
         int count = Math.Min(PlayerSteamIDs.Count, PlayerTransforms.Count);
         for (int i = 0; i < count; i++)
         {
-            var row = new GameObject("PlayerItem").AddComponent<PlayerItemController>();
+            var row = new GameObject("PlayerItem", typeof(RectTransform)).AddComponent<PlayerItemController>();
             if (_content != null) row.transform.SetParent(_content, false);
+            ((RectTransform)row.transform).sizeDelta = new Vector2(900f, 48f);
             NetworkTransform netTransform = PlayerTransforms[i];
             bool isSelf = netTransform != null && netTransform.isOwner;
             string name = i < IDInfos.Count ? IDInfos[i].DisplayName : string.Empty;
@@ -271,9 +272,9 @@ public class PlayerItemController : MonoBehaviour
         _playerSteamId = playerSteamId ?? string.Empty;
         IsSelf = isSelf;
         IsHost = isHost;
-        if (_playerNameText == null) _playerNameText = NewChild("PlayerName").AddComponent<TextMeshProUGUI>();
+        if (_playerNameText == null) _playerNameText = Place(NewChild("PlayerName"), 0f, 12f, 320f).AddComponent<TextMeshProUGUI>();
         _playerNameText.text = playerName;
-        Transform buttons = transform.Find("Buttons") ?? NewChild("Buttons").transform;
+        Transform buttons = transform.Find("Buttons") ?? Place(NewChild("Buttons"), 1f, -8f, 200f).transform;
         if (_steamButton == null) _steamButton = NewButton(buttons, "ButtonSteam", ButtonSteam);
         if (_muteButton == null) _muteButton = NewButton(buttons, "ButtonMute", ButtonMutePlayer);
         if (_reportButton == null) _reportButton = NewButton(buttons, "ButtonReport", ButtonReport);
@@ -313,15 +314,26 @@ public class PlayerItemController : MonoBehaviour
 
     private GameObject NewChild(string childName)
     {
-        var child = new GameObject(childName);
+        var child = new GameObject(childName, typeof(RectTransform));
         child.transform.SetParent(transform, false);
+        return child;
+    }
+
+    /// <summary>The row prefab's layout: a child pinned to the row's left (0) or right (1) edge.</summary>
+    private static GameObject Place(GameObject child, float side, float x, float width)
+    {
+        var rect = (RectTransform)child.transform;
+        rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(side, 0.5f);
+        rect.anchoredPosition = new Vector2(x, 0f);
+        rect.sizeDelta = new Vector2(width, 40f);
         return child;
     }
 
     private static Button NewButton(Transform parent, string buttonName, UnityEngine.Events.UnityAction onClick)
     {
-        var go = new GameObject(buttonName);
+        var go = new GameObject(buttonName, typeof(RectTransform));
         go.transform.SetParent(parent, false);
+        Place(go, 1f, -44f * (parent.childCount - 1), 40f);
         var button = go.AddComponent<Button>();
         button.onClick.AddListener(onClick);
         return button;

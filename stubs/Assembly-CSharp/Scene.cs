@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using PurrNet;
 using Steamworks;
 using TMPro;
@@ -67,6 +68,8 @@ public class MainSceneManager : MonoSingleton<MainSceneManager>
         _returnMenuStarted = true;
         MonoSingleton<MultiplayerManager>.I?.QuitSession();
         IsInMenu = true;
+        EngineHost.SetActiveScene(1, "MainMenu");
+        if (MonoSingleton<MainMenuUIController>.I == null) new GameObject("MainMenuUIController").AddComponent<MainMenuUIController>();
         Debug.Log("Returned to the main menu.");
     }
 
@@ -75,18 +78,36 @@ public class MainSceneManager : MonoSingleton<MainSceneManager>
     {
         _returnMenuStarted = false;
         IsInMenu = false;
+        EngineHost.SetActiveScene(2, "MainScene");
+        if (MonoSingleton<MainMenuUIController>.I != null) Destroy(MonoSingleton<MainMenuUIController>.I.gameObject);
     }
 }
 
 /// <summary>What the game's lobby layer reports about the lobby it is in.</summary>
 public class LobbyInfo
 {
+    public string lobbyId = string.Empty;
+    public string Name = string.Empty;
     public List<string> Members = new List<string>();
     public int MaxPlayers;
 }
 
+/// <summary>The game's Steam lobby provider: a lobby list request with the given data filters (every stand-in lobby is within any distance).</summary>
+public class LobbyProvider
+{
+    public Task<List<LobbyInfo>> SearchLobbiesAsync(int distance, int maxRoomsToFind, Dictionary<string, string> filters)
+    {
+        var found = new List<LobbyInfo>();
+        foreach (CSteamID lobby in SteamStandIn.SearchLobbies(filters, maxRoomsToFind))
+            found.Add(new LobbyInfo { lobbyId = lobby.ToString(), Name = SteamMatchmaking.GetLobbyData(lobby, "Name"), MaxPlayers = SteamMatchmaking.GetLobbyMemberLimit(lobby) });
+        return Task.FromResult(found);
+    }
+}
+
 public class LobbyManager
 {
+    public LobbyProvider CurrentProvider { get; } = new LobbyProvider();
+
     public LobbyInfo CurrentLobby
     {
         get
@@ -124,11 +145,11 @@ public class MultiplayerManager : MonoSingleton<MultiplayerManager>
         IsConnecting = true;
         _notificationState = NotificationStatus.CONNECTING;
         CSteamID owner = ulong.TryParse(code, out ulong id) ? SteamMatchmaking.GetLobbyOwner(new CSteamID(id)) : CSteamID.Nil;
-        if (owner == CSteamID.Nil)
+        if (owner == CSteamID.Nil || !SteamStandIn.JoinLobby(new CSteamID(id)))
         {
             IsConnecting = false;
-            _notificationState = NotificationStatus.LOBBY_NOT_FOUND;
-            Debug.Log("Lobby " + code + " was not found.");
+            _notificationState = owner == CSteamID.Nil ? NotificationStatus.LOBBY_NOT_FOUND : NotificationStatus.LOBBY_FULL;
+            Debug.Log("Lobby " + code + " could not be joined: " + _notificationState + ".");
             return;
         }
         ulong local = SteamUser.GetSteamID().m_SteamID;

@@ -95,11 +95,10 @@ namespace Steamworks
             return SteamStandIn.Find(steamIDLobby)?.Owner ?? CSteamID.Nil;
         }
 
-        /// <summary>Members are visible only to a user in the lobby; 0 otherwise.</summary>
+        /// <summary>The count of a known lobby, as Steam gives it for lobbies with data at hand; 0 for an unknown lobby. Member ids are visible only to a user in the lobby.</summary>
         public static int GetNumLobbyMembers(CSteamID steamIDLobby)
         {
-            var lobby = SteamStandIn.Find(steamIDLobby);
-            return lobby != null && lobby.Members.Contains(SteamStandIn.LocalUser) ? lobby.Members.Count : 0;
+            return SteamStandIn.Find(steamIDLobby)?.Members.Count ?? 0;
         }
 
         public static CSteamID GetLobbyMemberByIndex(CSteamID steamIDLobby, int iMember)

@@ -45,14 +45,17 @@ namespace Steamworks
             Names[friend] = name ?? string.Empty;
         }
 
-        /// <summary>Creates a lobby owned by ownerId (a member of it); the local user joins it and it becomes the current lobby. A lobbyId of 0 lets Steam pick one.</summary>
-        public static CSteamID CreateLobby(ulong ownerId, int memberLimit = 8, ulong lobbyId = 0)
+        /// <summary>Creates a lobby owned by ownerId (a member of it); unless localJoins is false, the local user joins it and it becomes the current lobby. A lobbyId of 0 lets Steam pick one.</summary>
+        public static CSteamID CreateLobby(ulong ownerId, int memberLimit = 8, ulong lobbyId = 0, bool localJoins = true)
         {
             var lobby = new Lobby { Id = new CSteamID(lobbyId != 0 ? lobbyId : _nextLobby++), Owner = new CSteamID(ownerId), MemberLimit = memberLimit };
             Lobbies[lobby.Id] = lobby;
             Join(lobby, lobby.Owner);
-            Join(lobby, LocalUser);
-            CurrentLobby = lobby.Id;
+            if (localJoins)
+            {
+                Join(lobby, LocalUser);
+                CurrentLobby = lobby.Id;
+            }
             return lobby.Id;
         }
 
@@ -64,10 +67,29 @@ namespace Steamworks
             Join(RequireCurrent(), member);
         }
 
-        /// <summary>A user leaves the current lobby; their member data goes, and Steam hands ownership to a remaining member.</summary>
-        public static void RemoveMember(ulong id)
+        /// <summary>A user leaves the current lobby (or the given one); their member data goes, and Steam hands ownership to a remaining member.</summary>
+        public static void RemoveMember(ulong id, CSteamID lobbyId = default)
         {
-            Leave(RequireCurrent(), new CSteamID(id));
+            Leave(lobbyId == CSteamID.Nil ? RequireCurrent() : Find(lobbyId) ?? throw new ArgumentException("No lobby " + lobbyId), new CSteamID(id));
+        }
+
+        /// <summary>A lobby list request: the known lobbies whose data equals every filter, at most max of them (all lobbies here are close by).</summary>
+        public static List<CSteamID> SearchLobbies(IDictionary<string, string> filters, int max)
+        {
+            var found = new List<CSteamID>();
+            foreach (var lobby in Lobbies.Values)
+            {
+                bool matches = true;
+                foreach (var filter in filters ?? new Dictionary<string, string>())
+                {
+                    matches &= lobby.Data.TryGetValue(filter.Key, out string value) && string.Equals(value, filter.Value, StringComparison.OrdinalIgnoreCase);
+                }
+                if (matches && found.Count < max)
+                {
+                    found.Add(lobby.Id);
+                }
+            }
+            return found;
         }
 
         /// <summary>The member's own client writes its member data.</summary>
@@ -80,10 +102,23 @@ namespace Steamworks
             }
         }
 
-        /// <summary>The given user's client writes lobby data; only the owner's write takes effect, as on Steam.</summary>
-        public static bool SetLobbyDataAs(ulong ownerId, string key, string value)
+        /// <summary>The given user's client writes data of the current lobby (or the given one); only the owner's write takes effect, as on Steam.</summary>
+        public static bool SetLobbyDataAs(ulong ownerId, string key, string value, CSteamID lobbyId = default)
         {
-            return WriteLobbyData(CurrentLobby, new CSteamID(ownerId), key, value);
+            return WriteLobbyData(lobbyId == CSteamID.Nil ? CurrentLobby : lobbyId, new CSteamID(ownerId), key, value);
+        }
+
+        /// <summary>The local user joins an existing lobby that has room, as SteamMatchmaking.JoinLobby does; it becomes the current lobby.</summary>
+        public static bool JoinLobby(CSteamID lobbyId)
+        {
+            var lobby = Find(lobbyId);
+            if (lobby == null || (lobby.Members.Count >= lobby.MemberLimit && !lobby.Members.Contains(LocalUser)))
+            {
+                return false;
+            }
+            Join(lobby, LocalUser);
+            CurrentLobby = lobby.Id;
+            return true;
         }
 
         /// <summary>The local user leaves the current lobby.</summary>
@@ -96,12 +131,12 @@ namespace Steamworks
             CurrentLobby = CSteamID.Nil;
         }
 
+        // Lobby ids keep counting across a reset: Steam never hands out a lobby id twice.
         public static void Reset()
         {
             Names.Clear();
             Friends.Clear();
             Lobbies.Clear();
-            _nextLobby = FirstLobbyId;
             LocalUser = CSteamID.Nil;
             CurrentLobby = CSteamID.Nil;
             Initialized = false;

@@ -255,7 +255,12 @@ namespace UnityEngine
         public CollisionFlags Move(Vector3 motion)
         {
             if (!enabled) return CollisionFlags.None;
-            transform.position += motion;
+            // The scene's ground is the plane y = 0 (or where the character already stands below it).
+            Vector3 next = transform.position + motion;
+            float floor = Mathf.Min(0f, transform.position.y);
+            isGrounded = motion.y <= 0f && next.y <= floor;
+            if (isGrounded) next.y = floor;
+            transform.position = next;
             velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
             collisionFlags = isGrounded ? CollisionFlags.Below : CollisionFlags.None;
             return collisionFlags;

@@ -80,7 +80,12 @@ namespace UnityEngine
         /// <summary>Turns the mouse wheel by <paramref name="delta"/> notches (positive is away from the player) for one frame.</summary>
         public static void Scroll(float delta) => InputState.pendingScroll += delta;
 
-        public static void ClickGui(string textContains) => Gui.pendingClick = textContains;
+        /// <summary>Clicks the <paramref name="occurrence"/>-th IMGUI button or toggle (1 = first) whose text contains the text.</summary>
+        public static void ClickGui(string textContains, int occurrence = 1)
+        {
+            Gui.pendingClick = textContains;
+            Gui.pendingClickOccurrence = occurrence;
+        }
         public static void TypeGui(int fieldIndex, string text) => Gui.pendingTyping[fieldIndex] = text;
 
         public static string DescribeLastGuiPass()
@@ -128,7 +133,7 @@ namespace UnityEngine
         }
 
         private static bool HasClickTarget(GameObject go) =>
-            go.GetComponents<IPointerClickHandler>().Any(h => !(h is Behaviour b) || b.enabled);
+            go.GetComponents<IPointerClickHandler>().Any(h => (!(h is Behaviour b) || b.enabled) && !(h is UI.Selectable s && !s.IsInteractable()));
 
         public static void Quit()
         {

@@ -237,6 +237,8 @@ namespace UnityEngine
     {
         internal static List<GuiRecord> lastPass = new List<GuiRecord>();
         internal static string pendingClick;
+        internal static int pendingClickOccurrence = 1;
+        private static int clickMatches;
         internal static readonly Dictionary<int, string> pendingTyping = new Dictionary<int, string>();
         private static List<GuiRecord> current = new List<GuiRecord>();
         private static string currentWindow;
@@ -272,6 +274,7 @@ namespace UnityEngine
             {
                 current = new List<GuiRecord>();
                 fieldIndex = 0;
+                clickMatches = 0;
                 Event.current = e;
                 foreach (MonoBehaviour mb in Engine.behaviours.ToArray())
                 {
@@ -312,6 +315,7 @@ namespace UnityEngine
             Record(kind, text);
             if (pendingClick == null || !GUI.enabled || string.IsNullOrEmpty(text)) return false;
             if (text.IndexOf(pendingClick, StringComparison.OrdinalIgnoreCase) < 0) return false;
+            if (++clickMatches < pendingClickOccurrence) return false;
             pendingClick = null;
             GUI.changed = true;
             return true;

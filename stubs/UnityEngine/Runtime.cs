@@ -31,11 +31,11 @@ namespace UnityEngine
             realtime += seconds;
         }
 
+        // The clocks and the frame count keep running across a reset, as they do in one game
+        // process: a scene started later never sees time or frames go backwards.
         internal static void ResetClock()
         {
-            realtime = 0;
-            time = unscaledTime = deltaTime = unscaledDeltaTime = 0f;
-            frameCount = 0;
+            deltaTime = unscaledDeltaTime = 0f;
             timeScale = 1f;
         }
     }

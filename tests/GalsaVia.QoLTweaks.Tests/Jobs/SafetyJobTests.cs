@@ -1,0 +1,365 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using GalsaVia.QoLTweaks.Core;
+using GalsaVia.QoLTweaks.Example;
+using PurrNet;
+using Steamworks;
+using UnityEngine;
+using Xunit;
+
+namespace GalsaVia.QoLTweaks.Tests.Jobs
+{
+    public class SafetyJobTests
+    {
+        private const string Host = "76561198000000001";
+        private const string Ann = "76561190000000001";
+        private const string Bob = "76561190000000002";
+
+        private static void Play(Action<GameScene> job, bool client = false)
+        {
+            string gameFolder = Path.Combine(Path.GetTempPath(), "qol-h16-" + Guid.NewGuid().ToString("N"));
+            GameScene scene = GameScene.Start(new GameSceneOptions { GameFolder = gameFolder, Client = client });
+            try
+            {
+                job(scene);
+            }
+            finally
+            {
+                scene.Execute(":quit");
+                Directory.Delete(gameFolder, true);
+            }
+        }
+
+        private static bool Chat(GameScene scene, string text) => scene.ChatRows().Any(row => row.Contains(text));
+
+        private static string LobbyData(string key) => SteamMatchmaking.GetLobbyData(SteamStandIn.CurrentLobby, key);
+
+        private static string[] Banned() => MonoSingleton<DataManager>.I.BanData.BanServerPlayers.ToArray();
+
+        private static bool Drew(string text) => EngineHost.LastGuiPass.Any(record => record.Text.Contains(text));
+
+        // The verified roster is cached for 2 s of wall time; the stand-in's frame clock runs much faster.
+        private static void RosterSettles() => PlayerIdentityEvidenceController.InvalidateRosterCache();
+
+        [Fact]
+        public void HelperCommandsAndRosterButtonsPublishTheHelpersLobbyData()
+        {
+            Play(scene =>
+            {
+                scene.Execute(":join Ann " + Ann);
+                scene.Execute("/helper add Nobody");
+                Assert.True(Chat(scene, "Helpers: No verified current player matches 'Nobody'."));
+
+                scene.Execute("/helper add Ann");
+                Assert.True(Chat(scene, "Helpers: authorized Steam …000001."));
+                Assert.Equal(Host + "|" + Ann, LobbyData("galsavia_helpers"));
+                scene.Execute("/helper list");
+                Assert.True(Chat(scene, "Helpers: Steam …000001. One host-scoped list"));
+                scene.Execute("/helper remove Ann");
+                Assert.True(Chat(scene, "Helpers: revoked Steam …000001."));
+                Assert.DoesNotContain(Ann, LobbyData("galsavia_helpers"));
+
+                scene.Execute(":key Home");
+                scene.Execute(":click Host Tools");
+                scene.Execute(":click #02  Ann");
+                scene.Execute(":click Add Helper");
+                Assert.Equal(Host + "|" + Ann, LobbyData("galsavia_mod_helpers"));
+                scene.Execute(":click Clear All Helpers");
+                Assert.True(Chat(scene, "Helpers: cleared. Only the host remains authorized."));
+                Assert.DoesNotContain(Ann, LobbyData("galsavia_helpers"));
+            });
+        }
+
+        [Fact]
+        public void HelperNamedByTheHostGetsToastSafetyTabAndAccessAnswer()
+        {
+            Play(scene =>
+            {
+                string owner = SteamMatchmaking.GetLobbyOwner(SteamStandIn.CurrentLobby).ToString();
+                scene.Execute(":key Home");
+                Assert.True(Drew("Credits / Other"));
+                Assert.False(Drew("Safety"));
+
+                scene.Execute(":lobby galsavia_helpers " + owner + "|" + Host);
+                scene.Execute(":lobby galsavia_qol_moderation " + ModerationCapabilityPolicy.Build(owner, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+                scene.Execute(":wait 6");
+                Assert.True(Drew("Helper tools are on for you in this lobby."));
+
+                scene.Execute(":click Safety");
+                scene.Execute(":click Check My Access");
+                Assert.True(Chat(scene, "Helper / Safety access: this host added you as a Helper."));
+            }, client: true);
+        }
+
+        [Fact]
+        public void SidwhoListsLooksUpCopiesAndOpensTheSteamProfile()
+        {
+            Play(scene =>
+            {
+                scene.Execute(":join Ann " + Ann);
+                RosterSettles();
+                scene.Execute("/sidwho list");
+                Assert.True(Chat(scene, "Lobby Safety: 2 verified player row(s)."));
+                scene.Execute("/sidwho Ann");
+                Assert.True(Chat(scene, "Found player | row #2 | Ann"));
+                Assert.True(Chat(scene, "SteamID64: " + Ann + " | PlayerID 2"));
+                scene.Execute("/sidwho Zed");
+                Assert.True(Chat(scene, "Couldn't find that player (No verified current player matches 'Zed'). Nothing was done."));
+                scene.Execute("/sidwho copy Ann");
+                Assert.Contains(Ann, GUIUtility.systemCopyBuffer);
+
+                scene.Execute(":key Home");
+                scene.Execute(":click Host Tools");
+                scene.Execute(":click #02  Ann");
+                GUIUtility.systemCopyBuffer = string.Empty;
+                scene.Execute(":click Copy SteamID64");
+                Assert.Equal(Ann, GUIUtility.systemCopyBuffer);
+                TextWriter console = Console.Out;
+                var overlay = new StringWriter();
+                Console.SetOut(overlay);
+                try
+                {
+                    scene.Execute(":click Open Steam Profile");
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+                Assert.Contains("ActivateGameOverlayToUser steamid " + Ann, overlay.ToString());
+            });
+        }
+
+        [Fact]
+        public void PlayerClaimingAnotherSteamIdRaisesTheMismatchAlert()
+        {
+            Play(scene =>
+            {
+                scene.Execute(":join Ann " + Ann);
+                // Mallory's game claims Bob's Steam id in its join; the connection is Mallory's own account.
+                GameScene.Player mallory = scene.Join("Mallory", 76561190000000009UL);
+                scene.Panel.PlayerSteamIDs[scene.Panel.PlayerTransforms.IndexOf(mallory.Controller.GetComponent<NetworkTransform>())] = Bob;
+                RosterSettles();
+                scene.Execute(":wait 6");
+                Assert.True(Chat(scene, "GalsaVia found a player whose Steam ID doesn't match Steam's own record."));
+                Assert.True(Drew("GalsaVia found a player whose Steam ID"));
+            });
+        }
+
+        [Fact]
+        public void SidBanNeedsPreviewAndExactConfirmThenSidUnbanLiftsIt()
+        {
+            Play(scene =>
+            {
+                scene.Execute(":join Ann " + Ann);
+                scene.Execute("/sidban Ann");
+                Assert.True(Chat(scene, "SID ban: Use a clone incident ID, full SteamID64, or unique 6+ digit suffix."));
+                scene.Execute("/sidban " + Ann);
+                Assert.True(Chat(scene, "Ban preview for " + Ann + ": check their Steam profile"));
+                Assert.Empty(Banned());
+                scene.Execute("/sidban " + Ann + " confirm");
+                Assert.True(Chat(scene, "SID ban: Banned Steam …000001."));
+                Assert.Equal(new[] { Ann }, Banned());
+                Assert.True(Chat(scene, "Ann has left the lobby."));
+
+                scene.Execute("/sidunban 000001");
+                Assert.True(Chat(scene, "SID unban PREVIEW: " + Ann + "."));
+                scene.Execute("/sidunban 000001 confirm");
+                Assert.True(Chat(scene, "SID unban: confirmation does not match the previewed target; no action was taken."));
+                scene.Execute("/sidunban " + Ann + " confirm");
+                Assert.True(Chat(scene, "SID unban: Ban lifted for Steam …000001."));
+                Assert.Empty(Banned());
+            });
+        }
+
+        [Fact]
+        public void SidKickBansUntilThePlayerLeavesThenLiftsTheBan()
+        {
+            Play(scene =>
+            {
+                scene.Execute(":join Bob " + Bob);
+                scene.Execute("/sidkick " + Bob + " confirm");
+                Assert.True(Chat(scene, "SID kick: preview expired or lobby changed."));
+                scene.Execute("/sidkick " + Bob);
+                scene.Execute("/sidkick " + Bob + " confirm");
+                Assert.True(Chat(scene, "SID kick: Kick started"));
+                Assert.True(Chat(scene, "Bob has left the lobby."));
+                Assert.True(Chat(scene, "complete: the player left and the ban was lifted."));
+                Assert.Empty(Banned());
+                string journal = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "GalsaViaQoLModSuite", "trackers", "host-journal.jsonl"));
+                Assert.Contains("Kick complete", journal);
+            });
+        }
+
+        [Fact]
+        public void SidMuteStopsRelayingThatPlayersChatUntilSidUnmute()
+        {
+            Play(scene =>
+            {
+                scene.Execute(":join Ann " + Ann);
+                scene.Execute(":join Bob " + Bob);
+                scene.Execute("/sidmute " + Ann);
+                scene.Execute("/sidmute " + Ann + " confirm");
+                Assert.True(Chat(scene, "SID mute: Lobby-wide mute on"));
+                scene.Execute(":say Ann muted line");
+                scene.Execute(":say Bob still heard");
+                Assert.False(Chat(scene, "muted line"));
+                Assert.True(Chat(scene, "Bob: still heard"));
+
+                scene.Execute("/sidunmute " + Ann);
+                scene.Execute("/sidunmute " + Ann + " confirm");
+                Assert.True(Chat(scene, "SID unmute: Lobby-wide mute off"));
+                scene.Execute(":say Ann heard again");
+                Assert.True(Chat(scene, "Ann: heard again"));
+            });
+        }
+
+        [Fact]
+        public void GamesOwnBanButtonGoesThroughTheHostCheckAndJournal()
+        {
+            Play(scene =>
+            {
+                scene.Execute(":join Ann " + Ann);
+                scene.Execute(":press ButtonBan");
+                Assert.True(Chat(scene, "Player row ban"));
+                Assert.Equal(new[] { Ann }, Banned());
+                string journal = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "GalsaViaQoLModSuite", "trackers", "host-journal.jsonl"));
+                Assert.Contains("\"surface\":\"Player row\",\"action\":\"ban\",\"targetSteamId\":\"" + Ann + "\"", journal);
+            });
+        }
+
+        [Fact]
+        public void HelpersNetworkCarriedRequestIsCheckedAndCarriedOutByTheHost()
+        {
+            Play(scene =>
+            {
+                scene.Execute(":join Ann " + Ann);
+                scene.Execute(":join Bob " + Bob);
+                long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                scene.Execute(":say Bob " + ModerationProtocolPolicy.Build("mute", Ann, "none", now, "bobnonce0001"));
+                Assert.False(Chat(scene, "Helper action done"));
+
+                scene.Execute("/helper add Ann");
+                scene.Execute(":say Ann " + ModerationProtocolPolicy.Build("mute", Bob, "none", now, "annnonce0001"));
+                Assert.True(Chat(scene, "Helper action done: Lobby-wide mute on"));
+                Assert.False(Chat(scene, "!bsmod:"));
+                scene.Execute(":say Bob after");
+                Assert.False(Chat(scene, "Bob: after"));
+            });
+        }
+
+        private static void CloneJoins(GameScene scene)
+        {
+            scene.Execute(":join Ann " + Ann);
+            scene.Execute(":wait 7");
+            scene.Execute(":join Galsa 76561190000000003");
+            RosterSettles();
+            scene.Execute(":wait 7");
+        }
+
+        [Fact]
+        public void CloneShieldPostsAPublicAlertWhenANewPlayerCopiesAName()
+        {
+            Play(scene =>
+            {
+                int sentBefore = NetworkStandIn.Sent.Count;
+                CloneJoins(scene);
+                Assert.True(Chat(scene, "Galsa: [Clone Shield] Galsa (ID ...000001) was potentially cloned by Galsa (ID ...000003) (exact styled name)."));
+                Assert.Contains(NetworkStandIn.Sent.Skip(sentBefore), sent => sent.channel == TextChannelManager.Channel);
+                Assert.DoesNotContain(scene.ChatRows(), row => row.Contains("cloned by Ann"));
+            });
+        }
+
+        [Fact]
+        public void CloneIncidentIsListedThenResolvedForTheLobby()
+        {
+            Play(scene =>
+            {
+                CloneJoins(scene);
+                scene.Execute("/sidlist");
+                Assert.True(Chat(scene, "C001 | protected victim …000001 | suspect …000003 | exact styled name."));
+                scene.Execute("/sidban 000001");
+                Assert.True(Chat(scene, "SID ban blocked: Steam …000001 is the protected victim"));
+                scene.Execute("/sidincident C009 resolve");
+                scene.Execute("/sidincident C001 resolve");
+                Assert.True(Chat(scene, "C001 resolved. It clears for everyone with QoL"));
+                scene.Execute("/sidincident status");
+                Assert.True(Chat(scene, "Clone incidents: 0 open, 1 closed locally."));
+            });
+        }
+
+        [Fact]
+        public void IdsyncReportsRefreshesAndRepairsPlayerMatching()
+        {
+            Play(scene =>
+            {
+                scene.Execute(":join Ann " + Ann);
+                scene.Execute("/idsync status");
+                Assert.True(Chat(scene, "Player matching: healthy."));
+                scene.Execute("/idsync bogus");
+                Assert.True(Chat(scene, "/idsync takes one word: status, refresh, repair, or request."));
+                scene.Execute("/idsync request");
+                Assert.True(Chat(scene, "Only an assigned Helper can ask the host to recheck player matches."));
+                scene.Execute("/idsync refresh");
+                Assert.True(Chat(scene, "Player list refreshed. No player action was taken."));
+                // The recheck waits for a 500 ms wall-clock quiet window after the last roster change.
+                Thread.Sleep(600);
+                scene.Execute("/idsync repair");
+                Assert.False(Chat(scene, "still settling"));
+                Assert.True(Chat(scene, "Player matching"));
+            });
+        }
+
+        [Fact]
+        public void CommunitySafetyListAddsOnlyMissingEntriesFromTheServedList()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            string served = "{\"BanServerPlayers\":[\"" + Ann + "\",\"76561190000000077\"],\"BanServerPlayerNicks\":[\"Ann\",\"Spammer\"]}";
+            var server = new Thread(() =>
+            {
+                try
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    byte[] body = Encoding.UTF8.GetBytes(served);
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+                catch (HttpListenerException)
+                {
+                }
+            });
+            server.Start();
+            Play(scene =>
+            {
+                EngineHost.WebBaseAddress = "http://127.0.0.1:" + port;
+                scene.Execute(":join Ann " + Ann);
+                scene.Execute("/sidban " + Ann);
+                scene.Execute("/sidban " + Ann + " confirm");
+                scene.Execute("/communitybans refresh");
+                Assert.True(Chat(scene, "Checking the Community Safety List now."));
+                var clock = Stopwatch.StartNew();
+                while (Banned().Length < 2 && clock.Elapsed < TimeSpan.FromSeconds(10))
+                    scene.Execute(":wait 0.1");
+                scene.Execute(":wait 0.1");
+                Assert.Equal(new[] { Ann, "76561190000000077" }, Banned());
+                Assert.Equal(new[] { "Ann", "Spammer" }, MonoSingleton<DataManager>.I.BanData.BanServerPlayerNicks);
+                Assert.True(File.Exists(ModSuitePaths.Current.AttestationPath));
+                scene.Execute("/communitybans status");
+                Assert.True(Chat(scene, "Community Safety List: on."));
+            });
+            listener.Stop();
+            server.Join();
+        }
+    }
+}
