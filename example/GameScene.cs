@@ -144,6 +144,7 @@ namespace GalsaVia.QoLTweaks.Example
             statisticsButton.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(statistics.OpenStatisticsPanel);
             Child(statisticsButton, "Text").AddComponent<TextMeshProUGUI>().text = "Statistics";
             Manager<PomodoroController>();
+            Manager<AchievementManager>();
 
             CustomizationUIController customization = Manager<CustomizationUIController>();
             customization._avatarPanel = Child(canvas, "AvatarPanel");

@@ -187,7 +187,7 @@ namespace GalsaVia.QoLTweaks
             // Both blocks run before any preview is stored, so a refused target leaves the
             // previous pending action untouched.
             if (CloneIncidentLedger.IsProtectedVictim(target.SteamId))
-                return GalsaViaCommandResult.HandledWithMessages("SID ban blocked: Steam " + FormatSteamIdSuffix(target.SteamId) + " is the protected victim in an open Clone Shield incident. Use the C# incident to target its suspect.");
+                return GalsaViaCommandResult.HandledWithMessages("SID ban blocked: " + FormatSteamIdSuffix(target.SteamId) + " is the protected victim in an open Clone Shield incident. Use the C# incident to target its suspect.");
             if (SteamIdModerationController.IsAuthorizedCurrentIssuer(target.SteamId))
                 return GalsaViaCommandResult.HandledWithMessages("SID ban blocked: the selected Steam account is the current host or an assigned Helper. No preview or pending action was created.");
 
@@ -253,7 +253,7 @@ namespace GalsaVia.QoLTweaks
             // Unmute is exempt from both blocks, so a protected victim, the host or a Helper can
             // still be unmuted.
             if (action != "unmute" && CloneIncidentLedger.IsProtectedVictim(target.SteamId))
-                return GalsaViaCommandResult.HandledWithMessages(label + " blocked: Steam " + FormatSteamIdSuffix(target.SteamId) + " is the protected victim in an open Clone Shield incident.");
+                return GalsaViaCommandResult.HandledWithMessages(label + " blocked: " + FormatSteamIdSuffix(target.SteamId) + " is the protected victim in an open Clone Shield incident.");
             if (action != "unmute" && SteamIdModerationController.IsAuthorizedCurrentIssuer(target.SteamId))
                 return GalsaViaCommandResult.HandledWithMessages(label + " blocked: the selected Steam account is the current host or an assigned Helper. No preview or pending action was created.");
             _pendingModerationAction = BuildPendingModeration(action, target, offlineVictim);

@@ -74,7 +74,7 @@ namespace GalsaVia.QoLTweaks.Patches
                     // gives false.
                     bool resume = pausedValue is bool paused && !paused;
                     WorkRelaxRuntimeController.ObservePomodoroState(
-                        string.Equals(mode, "Study", StringComparison.Ordinal), resume);
+                        string.Equals(mode, "Study", StringComparison.Ordinal), !resume);
                     return;
                 }
 

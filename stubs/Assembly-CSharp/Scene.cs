@@ -80,6 +80,9 @@ public class MainSceneManager : MonoSingleton<MainSceneManager>
         IsInMenu = false;
         EngineHost.SetActiveScene(2, "MainScene");
         if (MonoSingleton<MainMenuUIController>.I != null) Destroy(MonoSingleton<MainMenuUIController>.I.gameObject);
+        // The loaded main scene brings its own manager, so each visit has a new scene instance.
+        new GameObject(name).AddComponent<MainSceneManager>()._sweepUI = _sweepUI;
+        Destroy(gameObject);
     }
 }
 

@@ -81,7 +81,14 @@ public class StatisticManager : MonoSingleton<StatisticManager>
     public void UpdatePomodoroTime()
     {
         StatisticsData data = Data;
-        if (data != null) data.SecondsPlayed += Time.deltaTime;
+        if (data == null) return;
+        // Pomodoro (study) time is kept in seconds; the activity durations below are minutes.
+        data.SecondsPlayed += Time.deltaTime;
+        data.TotalFocusDuration += Time.deltaTime;
+        data.TodayFocusDuration += Time.deltaTime;
+        data.WeekFocusDuration += Time.deltaTime;
+        data.MonthFocusDuration += Time.deltaTime;
+        data.DailyMaxFocus = Math.Max(data.DailyMaxFocus, data.TodayFocusDuration);
     }
 
     /// <summary>A focus session finished.</summary>
@@ -122,11 +129,6 @@ public class StatisticManager : MonoSingleton<StatisticManager>
         float minutes = CurrentFocusSeconds / 60f;
         var field = typeof(StatisticsData).GetField(focusType + "FocusDuration");
         field.SetValue(data, (float)field.GetValue(data) + minutes);
-        data.TotalFocusDuration += minutes;
-        data.TodayFocusDuration += minutes;
-        data.WeekFocusDuration += minutes;
-        data.MonthFocusDuration += minutes;
-        data.DailyMaxFocus = Math.Max(data.DailyMaxFocus, data.TodayFocusDuration);
         data.AverageDailyFocus = data.TotalFocusDuration / Math.Max(1, data.TotalDayOfFocus);
         CurrentFocusSeconds = 0f;
     }
@@ -174,7 +176,9 @@ public class PomodoroController : MonoSingleton<PomodoroController>
         if (IsPaused || RemainingSeconds <= 0f) return;
         RemainingSeconds -= Time.deltaTime;
         if (PomodoroType == PomodoroType.Study) MonoSingleton<StatisticManager>.I?.UpdatePomodoroTime();
-        if (RemainingSeconds <= 0f) IsPaused = true;
+        if (RemainingSeconds > 0f) return;
+        IsPaused = true;
+        if (PomodoroType == PomodoroType.Study) MonoSingleton<StatisticManager>.I?.UpdateFocusStatistics();
     }
 }
 

@@ -83,7 +83,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 int rows = scene.ChatRows().Count;
                 scene.Execute(":leave Bob");
                 Assert.Equal(rows, scene.ChatRows().Count);
-                Assert.Contains("EnableLeaveNotifications = false", File.ReadAllText(Directory.GetFiles(BepInEx.Paths.ConfigPath, "*.cfg").Single(f => File.ReadAllText(f).Contains("EnableLeaveNotifications"))));
+                Assert.Contains("EnableLeaveNotifications = false", Config());
             });
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using GalsaVia.QoLTweaks.Core;
 using GalsaVia.QoLTweaks.Example;
 using PurrNet;
@@ -29,9 +28,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
 
             public Game(bool client = false, ulong lobbyCode = 0)
             {
-                // A new game process: the clock-keyed poll slot and the roster cache start fresh, as on a first load.
-                typeof(Plugin).Assembly.GetType("GalsaVia.QoLTweaks.LobbyAnnouncementController")
-                    .GetField("_nextPollAt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
+                // The roster cache lives 2 s of real time; the simulated clock does not age it.
                 PlayerIdentityEvidenceController.InvalidateRosterCache();
                 Scene = GameScene.Start(new GameSceneOptions { GameFolder = _folder, Client = client, LobbyCode = lobbyCode });
                 EngineHost.Output = Log;
@@ -276,7 +273,11 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         public void HostJournalRecordsMuteAndHealthRowsAndCopiesThem()
         {
             using var game = new Game();
-            game.Run(":join Remy 76561198000000042", "/sidmute 76561198000000042", "/sidmute 76561198000000042 confirm", "/hh run");
+            // The journal skips a status row equal to the last one written in this process.
+            typeof(HostJournalController).GetField("_lastStatusKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            game.Run(":join Remy 76561198000000042");
+            PlayerIdentityEvidenceController.InvalidateRosterCache();
+            game.Run("/sidmute 76561198000000042", "/sidmute 76561198000000042 confirm", "/hh run");
             string[] lines = File.ReadAllLines(HostJournalController.FilePath);
             Assert.Contains(lines, line => line.Contains("\"mute\"") && line.Contains("76561198000000042"));
             Assert.Contains(lines, line => line.Contains("\"status\"") && line.Contains("healthy"));

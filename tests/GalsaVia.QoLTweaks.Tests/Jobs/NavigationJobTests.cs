@@ -203,6 +203,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
             scene.Execute(":disconnect");
             scene.Execute(":wait 60");
             Assert.Contains("playable scene confirmed", log.ToString());
+            Assert.Contains("Welcome: Reconnect Guard returned you to the same lobby", log.ToString());
             Assert.Equal(1, Rows(scene, "GalsaVia QoL v0.2.7:"));
             Assert.Equal(1, Rows(scene, "Tip: "));
         }, client: true);

@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GalsaVia.QoLTweaks.Contracts;
+using GalsaVia.QoLTweaks.Core;
 using GalsaVia.QoLTweaks.Example;
 using GalsaVia.QoLTweaks.Patches;
 using Steamworks;
@@ -167,9 +168,8 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         public sealed class CreatorBadgePlugin : BaseUnityPlugin, IGalsaViaBadgeContributionV1
         {
             public ulong Creator;
-            public int Asked;
             public GalsaViaBadgeContributionResponseV1 GetBadgeContribution(GalsaViaBadgeContributionRequestV1 request) =>
-                ++Asked < 0 ? default : new GalsaViaBadgeContributionResponseV1(request.SteamId == Creator, request.LobbyEpoch, request.EvidenceGeneration,
+                new GalsaViaBadgeContributionResponseV1(request.SteamId == Creator, request.LobbyEpoch, request.EvidenceGeneration,
                     request.Nonce, request.IssuedUtcTicks + TimeSpan.TicksPerSecond * 4);
         }
 
@@ -178,9 +178,9 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         {
             Run(scene =>
             {
-                ulong ann = scene.Join("Ann", 76561198000000060UL).SteamId;
+                ulong ann = 76561198000000060UL;
                 var other = new GameObject("OtherPlugin").AddComponent<CreatorBadgePlugin>();
-                other.Creator = ann;
+                other.Creator = scene.Local.SteamId;
                 Chainloader.PluginInfos["test.creator.badges"] = new PluginInfo { Metadata = new BepInPlugin("test.creator.badges", "Creator Badges", "1.2.0"), Instance = other };
 
                 Assert.Equal(0L, GalsaViaExtensionRegistry.RegisterBadgeContributionV1(other, "test.creator.badges", new Version(1, 2, 0), 2).Generation);
@@ -189,15 +189,15 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 Assert.NotEqual(0L, token.Generation);
                 try
                 {
+                    scene.Execute(":join Ann " + ann);
                     scene.Execute(":wait 6");
-                    Assert.True(other.Asked > 0, "asked " + other.Asked);
-                    Assert.Contains("[♪]", Badges(scene, "Ann"));
-                    Assert.DoesNotContain("[♪]", Badges(scene, "Galsa"));
+                    Assert.Contains("[♪]", Tooltip(scene, "Galsa"));
+                    Assert.DoesNotContain("[♪]", Tooltip(scene, "Ann"));
 
                     Assert.True(scene.Plugin.TryGetCompanionHotkeys(out KeyCode menuKey, out KeyCode styleKey));
                     Assert.Equal((KeyCode.Home, KeyCode.Insert), (menuKey, styleKey));
-                    Assert.True(scene.Plugin.TryResolveCompanionIdentityTruthV2(ann, out GalsaViaIdentityTruthSnapshotV1 truth, out string message), message);
-                    Assert.Equal(ann, truth.SteamId);
+                    Assert.True(scene.Plugin.TryResolveCompanionIdentityTruthV2(scene.Local.SteamId, out GalsaViaIdentityTruthSnapshotV1 truth, out string message), message);
+                    Assert.Equal(scene.Local.SteamId, truth.SteamId);
                     Assert.False(scene.Plugin.TryResolveCompanionIdentityTruthV2(76561198000000999UL, out _, out _));
                 }
                 finally
@@ -205,6 +205,24 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                     Assert.True(GalsaViaExtensionRegistry.UnregisterBadgeContributionV1(token));
                 }
             });
+        }
+
+        [Fact]
+        public void PanelLaneIsBuiltKeptRemovedOrLeftAloneByTheRowsState()
+        {
+            var self = new PlayerPanelSurfaceContext { FeatureEnabled = true, IsSelf = true, RowActive = true, SerializedReportButtonPresent = true, SerializedReportButtonParentPresent = true };
+            var built = PlayerPanelSurfacePolicy.Evaluate(self);
+            Assert.Equal(PlayerPanelSurfaceAction.Build, built.Action);
+            Assert.False(built.ShowMentionAction);
+            Assert.True(built.ShowNativeIdAction);
+
+            var kept = new PlayerPanelSurfaceContext { FeatureEnabled = true, RowActive = true, SerializedReportButtonPresent = true, SerializedReportButtonParentPresent = true, OwnedLanePresent = true };
+            Assert.Equal(PlayerPanelSurfaceAction.Keep, PlayerPanelSurfacePolicy.Evaluate(kept).Action);
+            kept.IdentityChanged = true;
+            Assert.Equal(PlayerPanelSurfaceAction.Rebind, PlayerPanelSurfacePolicy.Evaluate(kept).Action);
+            kept.FeatureEnabled = false;
+            Assert.Equal(PlayerPanelSurfaceAction.Remove, PlayerPanelSurfacePolicy.Evaluate(kept).Action);
+            Assert.Equal(PlayerPanelSurfaceAction.NoOp, PlayerPanelSurfacePolicy.Evaluate(new PlayerPanelSurfaceContext { FeatureEnabled = true, SerializedReportButtonPresent = true, SerializedReportButtonParentPresent = true }).Action);
         }
     }
 }

@@ -10,6 +10,7 @@ using GalsaVia.QoLTweaks.Core;
 using GalsaVia.QoLTweaks.Example;
 using PurrNet;
 using Steamworks;
+using BepInEx;
 using UnityEngine;
 using Xunit;
 
@@ -21,10 +22,13 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         private const string Ann = "76561190000000001";
         private const string Bob = "76561190000000002";
 
+        private static ulong _lobbyCode = 109775242000000000UL;
+
+        // Each session gets its own lobby, so the plug-in's per-lobby state (mutes, nonces) starts fresh.
         private static void Play(Action<GameScene> job, bool client = false)
         {
             string gameFolder = Path.Combine(Path.GetTempPath(), "qol-h16-" + Guid.NewGuid().ToString("N"));
-            GameScene scene = GameScene.Start(new GameSceneOptions { GameFolder = gameFolder, Client = client });
+            GameScene scene = GameScene.Start(new GameSceneOptions { GameFolder = gameFolder, Client = client, LobbyCode = ++_lobbyCode });
             try
             {
                 job(scene);
@@ -38,6 +42,9 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
 
         private static bool Chat(GameScene scene, string text) => scene.ChatRows().Any(row => row.Contains(text));
 
+        private static void Seen(GameScene scene, string text) =>
+            Assert.True(Chat(scene, text), "no chat row with '" + text + "' in:\n" + string.Join("\n", scene.ChatRows()));
+
         private static string LobbyData(string key) => SteamMatchmaking.GetLobbyData(SteamStandIn.CurrentLobby, key);
 
         private static string[] Banned() => MonoSingleton<DataManager>.I.BanData.BanServerPlayers.ToArray();
@@ -47,31 +54,38 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         // The verified roster is cached for 2 s of wall time; the stand-in's frame clock runs much faster.
         private static void RosterSettles() => PlayerIdentityEvidenceController.InvalidateRosterCache();
 
+        private static void Join(GameScene scene, string name, string steamId)
+        {
+            scene.Execute(":join " + name + " " + steamId);
+            RosterSettles();
+        }
+
         [Fact]
         public void HelperCommandsAndRosterButtonsPublishTheHelpersLobbyData()
         {
             Play(scene =>
             {
-                scene.Execute(":join Ann " + Ann);
+                Join(scene, "Ann", Ann);
                 scene.Execute("/helper add Nobody");
-                Assert.True(Chat(scene, "Helpers: No verified current player matches 'Nobody'."));
+                Seen(scene, "Helpers: No verified current player matches 'Nobody'.");
 
                 scene.Execute("/helper add Ann");
-                Assert.True(Chat(scene, "Helpers: authorized Steam …000001."));
+                Seen(scene, "Helpers: authorized Steam …000001.");
                 Assert.Equal(Host + "|" + Ann, LobbyData("galsavia_helpers"));
                 scene.Execute("/helper list");
-                Assert.True(Chat(scene, "Helpers: Steam …000001. One host-scoped list"));
+                Seen(scene, "Helpers: Steam …000001. One host-scoped list");
                 scene.Execute("/helper remove Ann");
-                Assert.True(Chat(scene, "Helpers: revoked Steam …000001."));
+                Seen(scene, "Helpers: revoked Steam …000001.");
                 Assert.DoesNotContain(Ann, LobbyData("galsavia_helpers"));
 
+                RosterSettles();
                 scene.Execute(":key Home");
                 scene.Execute(":click Host Tools");
                 scene.Execute(":click #02  Ann");
                 scene.Execute(":click Add Helper");
                 Assert.Equal(Host + "|" + Ann, LobbyData("galsavia_mod_helpers"));
                 scene.Execute(":click Clear All Helpers");
-                Assert.True(Chat(scene, "Helpers: cleared. Only the host remains authorized."));
+                Seen(scene, "Helpers: cleared. Only the host remains authorized.");
                 Assert.DoesNotContain(Ann, LobbyData("galsavia_helpers"));
             });
         }
@@ -93,7 +107,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
 
                 scene.Execute(":click Safety");
                 scene.Execute(":click Check My Access");
-                Assert.True(Chat(scene, "Helper / Safety access: this host added you as a Helper."));
+                Seen(scene, "Helper / Safety access: this host added you as a Helper.");
             }, client: true);
         }
 
@@ -102,15 +116,14 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         {
             Play(scene =>
             {
-                scene.Execute(":join Ann " + Ann);
-                RosterSettles();
+                Join(scene, "Ann", Ann);
                 scene.Execute("/sidwho list");
-                Assert.True(Chat(scene, "Lobby Safety: 2 verified player row(s)."));
+                Seen(scene, "Lobby Safety: 2 verified player row(s).");
                 scene.Execute("/sidwho Ann");
-                Assert.True(Chat(scene, "Found player | row #2 | Ann"));
-                Assert.True(Chat(scene, "SteamID64: " + Ann + " | PlayerID 2"));
+                Seen(scene, "Found player | row #2 | Ann");
+                Seen(scene, "SteamID64: " + Ann + " | PlayerID 2");
                 scene.Execute("/sidwho Zed");
-                Assert.True(Chat(scene, "Couldn't find that player (No verified current player matches 'Zed'). Nothing was done."));
+                Seen(scene, "Couldn't find that player (No verified current player matches 'Zed'). Nothing was done.");
                 scene.Execute("/sidwho copy Ann");
                 Assert.Contains(Ann, GUIUtility.systemCopyBuffer);
 
@@ -140,13 +153,13 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         {
             Play(scene =>
             {
-                scene.Execute(":join Ann " + Ann);
+                Join(scene, "Ann", Ann);
                 // Mallory's game claims Bob's Steam id in its join; the connection is Mallory's own account.
                 GameScene.Player mallory = scene.Join("Mallory", 76561190000000009UL);
                 scene.Panel.PlayerSteamIDs[scene.Panel.PlayerTransforms.IndexOf(mallory.Controller.GetComponent<NetworkTransform>())] = Bob;
                 RosterSettles();
                 scene.Execute(":wait 6");
-                Assert.True(Chat(scene, "GalsaVia found a player whose Steam ID doesn't match Steam's own record."));
+                Seen(scene, "GalsaVia found a player whose Steam ID doesn't match Steam's own record.");
                 Assert.True(Drew("GalsaVia found a player whose Steam ID"));
             });
         }
@@ -156,23 +169,23 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         {
             Play(scene =>
             {
-                scene.Execute(":join Ann " + Ann);
+                Join(scene, "Ann", Ann);
                 scene.Execute("/sidban Ann");
-                Assert.True(Chat(scene, "SID ban: Use a clone incident ID, full SteamID64, or unique 6+ digit suffix."));
+                Seen(scene, "SID ban: Use a clone incident ID, full SteamID64, or unique 6+ digit suffix.");
                 scene.Execute("/sidban " + Ann);
-                Assert.True(Chat(scene, "Ban preview for " + Ann + ": check their Steam profile"));
+                Seen(scene, "Ban preview for " + Ann + ": check their Steam profile");
                 Assert.Empty(Banned());
                 scene.Execute("/sidban " + Ann + " confirm");
-                Assert.True(Chat(scene, "SID ban: Banned Steam …000001."));
+                Seen(scene, "SID ban: Banned Steam …000001.");
                 Assert.Equal(new[] { Ann }, Banned());
-                Assert.True(Chat(scene, "Ann has left the lobby."));
+                Seen(scene, "Ann has left the lobby.");
 
                 scene.Execute("/sidunban 000001");
-                Assert.True(Chat(scene, "SID unban PREVIEW: " + Ann + "."));
+                Seen(scene, "SID unban PREVIEW: " + Ann + ".");
                 scene.Execute("/sidunban 000001 confirm");
-                Assert.True(Chat(scene, "SID unban: confirmation does not match the previewed target; no action was taken."));
+                Seen(scene, "SID unban: confirmation does not match the previewed target; no action was taken.");
                 scene.Execute("/sidunban " + Ann + " confirm");
-                Assert.True(Chat(scene, "SID unban: Ban lifted for Steam …000001."));
+                Seen(scene, "SID unban: Ban lifted for Steam …000001.");
                 Assert.Empty(Banned());
             });
         }
@@ -182,14 +195,14 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         {
             Play(scene =>
             {
-                scene.Execute(":join Bob " + Bob);
+                Join(scene, "Bob", Bob);
                 scene.Execute("/sidkick " + Bob + " confirm");
-                Assert.True(Chat(scene, "SID kick: preview expired or lobby changed."));
+                Seen(scene, "SID kick: preview expired or lobby changed.");
                 scene.Execute("/sidkick " + Bob);
                 scene.Execute("/sidkick " + Bob + " confirm");
-                Assert.True(Chat(scene, "SID kick: Kick started"));
-                Assert.True(Chat(scene, "Bob has left the lobby."));
-                Assert.True(Chat(scene, "complete: the player left and the ban was lifted."));
+                Seen(scene, "SID kick: Kick started");
+                Seen(scene, "Bob has left the lobby.");
+                Seen(scene, "complete: the player left and the ban was lifted.");
                 Assert.Empty(Banned());
                 string journal = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "GalsaViaQoLModSuite", "trackers", "host-journal.jsonl"));
                 Assert.Contains("Kick complete", journal);
@@ -201,21 +214,23 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         {
             Play(scene =>
             {
-                scene.Execute(":join Ann " + Ann);
-                scene.Execute(":join Bob " + Bob);
+                // The host drops an earlier lobby's mutes on its first member-data poll here, at most once per wall-clock second.
+                Thread.Sleep(1100);
+                Join(scene, "Ann", Ann);
+                Join(scene, "Bob", Bob);
                 scene.Execute("/sidmute " + Ann);
                 scene.Execute("/sidmute " + Ann + " confirm");
-                Assert.True(Chat(scene, "SID mute: Lobby-wide mute on"));
+                Seen(scene, "SID mute: Lobby-wide mute on");
                 scene.Execute(":say Ann muted line");
                 scene.Execute(":say Bob still heard");
                 Assert.False(Chat(scene, "muted line"));
-                Assert.True(Chat(scene, "Bob: still heard"));
+                Seen(scene, "Bob: still heard");
 
                 scene.Execute("/sidunmute " + Ann);
                 scene.Execute("/sidunmute " + Ann + " confirm");
-                Assert.True(Chat(scene, "SID unmute: Lobby-wide mute off"));
+                Seen(scene, "SID unmute: Lobby-wide mute off");
                 scene.Execute(":say Ann heard again");
-                Assert.True(Chat(scene, "Ann: heard again"));
+                Seen(scene, "Ann: heard again");
             });
         }
 
@@ -224,9 +239,9 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         {
             Play(scene =>
             {
-                scene.Execute(":join Ann " + Ann);
+                Join(scene, "Ann", Ann);
                 scene.Execute(":press ButtonBan");
-                Assert.True(Chat(scene, "Player row ban"));
+                Seen(scene, "Player row ban");
                 Assert.Equal(new[] { Ann }, Banned());
                 string journal = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "GalsaViaQoLModSuite", "trackers", "host-journal.jsonl"));
                 Assert.Contains("\"surface\":\"Player row\",\"action\":\"ban\",\"targetSteamId\":\"" + Ann + "\"", journal);
@@ -238,15 +253,15 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         {
             Play(scene =>
             {
-                scene.Execute(":join Ann " + Ann);
-                scene.Execute(":join Bob " + Bob);
+                Join(scene, "Ann", Ann);
+                Join(scene, "Bob", Bob);
                 long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 scene.Execute(":say Bob " + ModerationProtocolPolicy.Build("mute", Ann, "none", now, "bobnonce0001"));
                 Assert.False(Chat(scene, "Helper action done"));
 
                 scene.Execute("/helper add Ann");
                 scene.Execute(":say Ann " + ModerationProtocolPolicy.Build("mute", Bob, "none", now, "annnonce0001"));
-                Assert.True(Chat(scene, "Helper action done: Lobby-wide mute on"));
+                Seen(scene, "Helper action done: Lobby-wide mute on");
                 Assert.False(Chat(scene, "!bsmod:"));
                 scene.Execute(":say Bob after");
                 Assert.False(Chat(scene, "Bob: after"));
@@ -255,10 +270,9 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
 
         private static void CloneJoins(GameScene scene)
         {
-            scene.Execute(":join Ann " + Ann);
+            Join(scene, "Ann", Ann);
             scene.Execute(":wait 7");
-            scene.Execute(":join Galsa 76561190000000003");
-            RosterSettles();
+            Join(scene, "Galsa", "76561190000000003");
             scene.Execute(":wait 7");
         }
 
@@ -269,7 +283,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
             {
                 int sentBefore = NetworkStandIn.Sent.Count;
                 CloneJoins(scene);
-                Assert.True(Chat(scene, "Galsa: [Clone Shield] Galsa (ID ...000001) was potentially cloned by Galsa (ID ...000003) (exact styled name)."));
+                Seen(scene, "Galsa: [Clone Shield] Galsa (ID ...000001) was potentially cloned by Galsa (ID ...000003) (exact styled name).");
                 Assert.Contains(NetworkStandIn.Sent.Skip(sentBefore), sent => sent.channel == TextChannelManager.Channel);
                 Assert.DoesNotContain(scene.ChatRows(), row => row.Contains("cloned by Ann"));
             });
@@ -282,14 +296,14 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
             {
                 CloneJoins(scene);
                 scene.Execute("/sidlist");
-                Assert.True(Chat(scene, "C001 | protected victim …000001 | suspect …000003 | exact styled name."));
-                scene.Execute("/sidban 000001");
-                Assert.True(Chat(scene, "SID ban blocked: Steam …000001 is the protected victim"));
+                Seen(scene, "C001 | protected victim …000001 | suspect …000003 | exact styled name.");
+                scene.Execute("/sidban " + Host);
+                Seen(scene, "SID ban blocked: Steam …000001 is the protected victim");
                 scene.Execute("/sidincident C009 resolve");
                 scene.Execute("/sidincident C001 resolve");
-                Assert.True(Chat(scene, "C001 resolved. It clears for everyone with QoL"));
+                Seen(scene, "C001 resolved. It clears for everyone with QoL");
                 scene.Execute("/sidincident status");
-                Assert.True(Chat(scene, "Clone incidents: 0 open, 1 closed locally."));
+                Seen(scene, "Clone incidents: 0 open, 1 closed locally.");
             });
         }
 
@@ -298,20 +312,19 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         {
             Play(scene =>
             {
-                scene.Execute(":join Ann " + Ann);
-                scene.Execute("/idsync status");
-                Assert.True(Chat(scene, "Player matching: healthy."));
+                Join(scene, "Ann", Ann);
                 scene.Execute("/idsync bogus");
-                Assert.True(Chat(scene, "/idsync takes one word: status, refresh, repair, or request."));
+                Seen(scene, "/idsync takes one word: status, refresh, repair, or request.");
                 scene.Execute("/idsync request");
-                Assert.True(Chat(scene, "Only an assigned Helper can ask the host to recheck player matches."));
+                Seen(scene, "Only an assigned Helper can ask the host to recheck player matches.");
                 scene.Execute("/idsync refresh");
-                Assert.True(Chat(scene, "Player list refreshed. No player action was taken."));
+                Seen(scene, "Player list refreshed. No player action was taken.");
                 // The recheck waits for a 500 ms wall-clock quiet window after the last roster change.
                 Thread.Sleep(600);
                 scene.Execute("/idsync repair");
-                Assert.False(Chat(scene, "still settling"));
-                Assert.True(Chat(scene, "Player matching"));
+                Assert.False(Chat(scene, "The player list is still settling."));
+                scene.Execute("/idsync status");
+                Seen(scene, "Player matching: healthy.");
             });
         }
 
@@ -343,11 +356,11 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
             Play(scene =>
             {
                 EngineHost.WebBaseAddress = "http://127.0.0.1:" + port;
-                scene.Execute(":join Ann " + Ann);
+                Join(scene, "Ann", Ann);
                 scene.Execute("/sidban " + Ann);
                 scene.Execute("/sidban " + Ann + " confirm");
                 scene.Execute("/communitybans refresh");
-                Assert.True(Chat(scene, "Checking the Community Safety List now."));
+                Seen(scene, "Checking the Community Safety List now.");
                 var clock = Stopwatch.StartNew();
                 while (Banned().Length < 2 && clock.Elapsed < TimeSpan.FromSeconds(10))
                     scene.Execute(":wait 0.1");
@@ -356,10 +369,47 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 Assert.Equal(new[] { "Ann", "Spammer" }, MonoSingleton<DataManager>.I.BanData.BanServerPlayerNicks);
                 Assert.True(File.Exists(ModSuitePaths.Current.AttestationPath));
                 scene.Execute("/communitybans status");
-                Assert.True(Chat(scene, "Community Safety List: on."));
+                Seen(scene, "Community Safety List: up to date, 2 names.");
             });
             listener.Stop();
             server.Join();
+        }
+
+        [Fact]
+        public void HelperRequestsNeedAFreshHostLeaseAndAWellFormedRequest()
+        {
+            long now = 1_000_000;
+            string lease = ModerationCapabilityPolicy.Build(Host, now);
+            Assert.True(ModerationCapabilityPolicy.IsFresh(lease, Host, now + 20));
+            Assert.False(ModerationCapabilityPolicy.IsFresh(lease, Host, now + 21));
+            Assert.False(ModerationCapabilityPolicy.IsFresh(lease, Ann, now));
+            Assert.False(ModerationCapabilityPolicy.IsFresh(ModerationCapabilityPolicy.BuildNetworkTransport(Host, now), Host, now));
+
+            Assert.True(ModerationProtocolPolicy.TryParseMemberData(ModerationProtocolPolicy.BuildMemberData("kick", Bob, "C7", now, "nonce1234"), out ModerationRequest request));
+            Assert.Equal(("kick", Bob, "C7"), (request.Action, request.TargetSteamId, request.IncidentId));
+            Assert.Equal(string.Empty, ModerationProtocolPolicy.BuildMemberData("kick", Bob, "none", now, "short"));
+            Assert.False(ModerationProtocolPolicy.TryParse(ModerationProtocolPolicy.Build("kick", "Bob", "none", now, "nonce1234"), out _));
+        }
+
+        [Fact]
+        public void KickLiftsItsBanOnlyOnceThePlayerIsGone()
+        {
+            Assert.Equal(KickFollowUp.Unban, KickFollowUpPolicy.Decide(0, 0, false));
+            Assert.Equal(KickFollowUp.Wait, KickFollowUpPolicy.Decide(1, TimeSpan.FromSeconds(5).Ticks, false));
+            Assert.Equal(KickFollowUp.FailTowardBan, KickFollowUpPolicy.Decide(1, TimeSpan.FromSeconds(21).Ticks, false));
+            Assert.Equal(KickFollowUp.Cancelled, KickFollowUpPolicy.Decide(0, 0, true));
+        }
+
+        [Fact]
+        public void CommunityListOnlyAddsMissingPairsAndRejectsABadDocument()
+        {
+            Assert.True(CommunityBanListMergePolicy.TryBuildAdditions(new[] { Ann }, new[] { "Ann" }, new[] { Ann, Bob }, new[] { "Ann", "Bob" }, out CommunityBanAddition[] additions, out _));
+            Assert.Equal(new[] { Bob }, additions.Select(addition => addition.SteamId));
+            Assert.False(CommunityBanListMergePolicy.TryBuildAdditions(new string[0], new string[0], new[] { Bob, Bob }, new[] { "Bob", "Bob" }, out _, out string duplicate));
+            Assert.Contains("duplicate", duplicate);
+            Assert.False(CommunityBanListMergePolicy.TryBuildAdditions(new string[0], new string[0], new[] { "not-an-id" }, new[] { "X" }, out _, out string invalid));
+            Assert.Contains("invalid SteamID64", invalid);
+            Assert.False(CommunityBanListMergePolicy.TryBuildAdditions(new string[0], new string[0], new[] { Bob }, new string[0], out _, out _));
         }
     }
 }
