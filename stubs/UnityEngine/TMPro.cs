@@ -70,7 +70,8 @@ namespace TMPro
 
         public Vector2 GetPreferredValues(string text)
         {
-            string[] lines = (text ?? string.Empty).Split('\n');
+            // Rich-text tags take no room, as in TextMesh Pro.
+            string[] lines = System.Text.RegularExpressions.Regex.Replace(text ?? string.Empty, "<[^<>]*>", string.Empty).Split('\n');
             float w = 0f;
             foreach (string l in lines) w = Math.Max(w, l.Length * (fontSize * 0.5f + characterSpacing * 0.01f * fontSize));
             return new Vector2(w + margin.x + margin.z, lines.Length * fontSize * 1.2f + margin.y + margin.w);

@@ -117,6 +117,17 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 Assert.StartsWith("1|", SteamMatchmaking.GetLobbyMemberData(lobby, SteamUser.GetSteamID(), "galsavia_qol_client_v1"));
                 Assert.Equal("0.2.7", SteamMatchmaking.GetLobbyMemberData(lobby, SteamUser.GetSteamID(), "galsavia_qol_client_version"));
 
+                // A newcomer under the host's name opens a clone incident: victim [V], suspect [S].
+                scene.Execute(":join Galsa 76561190000000003");
+                for (int i = 0; i < 4; i++)
+                {
+                    PlayerIdentityEvidenceController.InvalidateRosterCache();
+                    scene.Execute(":wait 3");
+                }
+                Assert.Contains("[V]", Badges(scene, "Galsa"));
+                Assert.Contains("[S]", scene.Panel.PlayerItemControllers.Last(row => row._playerNameText.text == "Galsa")
+                    .GetComponentInChildren<GalsaViaPlayerBadgeMarker>(true).Label.text);
+
             });
         }
 
