@@ -28,7 +28,7 @@ namespace GalsaVia.QoLTweaks.Core
 
     /// <summary>
     /// Classifies the loaded BepInEx plugin GUIDs. A GUID is matched by its last dot-separated
-    /// part, which names the mod: "com.someone.ontogether.chalky" is Chalky and any last part
+    /// part, which names the mod: "com.someone.chalky" is Chalky and any last part
     /// containing "sweep" is a cleanup mod. Letters and digits only are compared, ignoring case,
     /// so "Simple_QOL" matches "simpleqol". GalsaVia's own GUIDs never count.
     /// </summary>

@@ -14,7 +14,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
 {
     public class MaintenanceJobTests
     {
-        private const string ConfigName = "com.galsavia.ontogether.qoltweaks.beta.cfg";
+        private const string ConfigName = Plugin.PluginGuid + ".cfg";
 
         /// <summary>Starts the scene in a fresh game folder (prepare may lay out files first), runs the body, then quits and cleans up.</summary>
         private static void Run(Action<GameScene, string, StringWriter> body, Action<string> prepare = null)
@@ -76,14 +76,14 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
             Run((scene, folder, log) =>
             {
                 // Another mod finishes loading after GalsaVia; the delayed recheck picks it up.
-                Chainloader.PluginInfos["com.othermodder.ontogether.assetsweeper"] = new PluginInfo();
+                Chainloader.PluginInfos["com.othermodder.assetsweeper"] = new PluginInfo();
                 scene.Execute(":wait 4");
                 scene.Execute(":key F8");
                 scene.Execute("/assetsweep");
                 Assert.Contains(scene.ChatRows(), row => row.EndsWith(Plugin.ManualSweepPausedNotice));
                 Assert.Contains(Plugin.ManualSweepPausedNotice, Toasts());
                 Assert.DoesNotContain("phase=start", log.ToString());
-                Assert.Contains("Another cleanup mod is loaded (com.othermodder.ontogether.assetsweeper)", log.ToString());
+                Assert.Contains("Another cleanup mod is loaded (com.othermodder.assetsweeper)", log.ToString());
             });
 
             PluginCompatibilityResult both = PluginCompatibility.Evaluate(new[] { "com.galsavia.sweeptools", "a.b.Andrew_Sweep" }, true, false, true);

@@ -203,7 +203,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 customization.SelectPart(CustomizationType.Outfit, (int)OutfitType.Hat, 4);
                 customization.CloseAvatarPanel(true);
 
-                string store = File.ReadAllText(Path.Combine(Paths.ConfigPath, "com.galsavia.ontogether.qol-avatar-styles.store"));
+                string store = File.ReadAllText(Directory.GetFiles(Paths.ConfigPath, "*.store").Single());
                 Assert.Contains("selected=4", store);
                 string[] payloads = store.Split('\n').Where(line => line.StartsWith("payload=")).ToArray();
                 Assert.Equal(6, payloads.Length);

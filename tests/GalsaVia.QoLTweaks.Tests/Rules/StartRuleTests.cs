@@ -9,11 +9,11 @@ namespace GalsaVia.QoLTweaks.Tests.Rules
         [Fact]
         public void CompatibilityStandsDownOnlyWhatTheSettingsAsk()
         {
-            var none = PluginCompatibility.Evaluate(new[] { "com.galsavia.ontogether.sweep" }, true, false, true);
+            var none = PluginCompatibility.Evaluate(new[] { "com.galsavia.sweep" }, true, false, true);
             Assert.True(none.AutoSweepAllowed && none.ManualSweepAllowed && none.ChatTweaksAllowed && none.HostHealthRepairsAllowed);
             Assert.Empty(none.Reasons);
 
-            var guids = new[] { "com.othermod.ontogether.sweep", "com.x.ontogether.Simple_QOL", "com.x.desync", "com.examplemodder.ontogether.chalky" };
+            var guids = new[] { "com.othermod.sweep", "com.x.Simple_QOL", "com.x.desync", "com.examplemodder.chalky" };
             var strict = PluginCompatibility.Evaluate(guids, true, false, true);
             Assert.False(strict.AutoSweepAllowed);
             Assert.False(strict.ManualSweepAllowed);
