@@ -3,14 +3,10 @@ using System;
 namespace GalsaVia.QoLTweaks.Contracts
 {
     /// <summary>
-    /// The identity members shared by the identity snapshot and the badge request.
+    /// Marks the identity snapshot and the badge request, which carry the same identity members.
     /// </summary>
     public interface IGalsaViaIdentityTruthV1
     {
-        ulong SteamId { get; }
-        ulong PurrNetId { get; }
-        long LobbyEpoch { get; }
-        long EvidenceGeneration { get; }
     }
 
     /// <summary>
@@ -91,7 +87,6 @@ namespace GalsaVia.QoLTweaks.Contracts
     [Flags]
     public enum GalsaViaHostCapabilityActionMaskV1
     {
-        None = 0,
         RefreshSnapshot = 1,
         ResetMovement = 2,
         AuditNativeModeration = 4

@@ -34,10 +34,9 @@ namespace GalsaVia.QoLTweaks.Core
 
     internal readonly struct PlayerPanelSurfaceDecision
     {
-        internal PlayerPanelSurfaceDecision(PlayerPanelSurfaceAction action, string reason, bool rebindAnchor = false, bool rebindIdentityAndListeners = false, bool showMentionAction = false, bool showNativeIdAction = false)
+        internal PlayerPanelSurfaceDecision(PlayerPanelSurfaceAction action, bool rebindAnchor = false, bool rebindIdentityAndListeners = false, bool showMentionAction = false, bool showNativeIdAction = false)
         {
             Action = action;
-            Reason = reason ?? string.Empty;
             RebindAnchor = rebindAnchor;
             RebindIdentityAndListeners = rebindIdentityAndListeners;
             ShowMentionAction = showMentionAction;
@@ -45,7 +44,6 @@ namespace GalsaVia.QoLTweaks.Core
         }
 
         internal PlayerPanelSurfaceAction Action { get; }
-        internal string Reason { get; }
         internal bool RebindAnchor { get; }
         internal bool RebindIdentityAndListeners { get; }
         internal bool ShowMentionAction { get; }
@@ -62,20 +60,18 @@ namespace GalsaVia.QoLTweaks.Core
         internal static PlayerPanelSurfaceDecision Evaluate(PlayerPanelSurfaceContext ctx)
         {
             if (ctx == null)
-                return new PlayerPanelSurfaceDecision(PlayerPanelSurfaceAction.NoOp, "no context");
+                return new PlayerPanelSurfaceDecision(PlayerPanelSurfaceAction.NoOp);
             if (!ctx.FeatureEnabled || ctx.RuntimeHierarchyObserved
                 || !ctx.SerializedReportButtonPresent || !ctx.SerializedReportButtonParentPresent)
                 return new PlayerPanelSurfaceDecision(
-                    ctx.OwnedLanePresent ? PlayerPanelSurfaceAction.Remove : PlayerPanelSurfaceAction.NoOp,
-                    !ctx.FeatureEnabled ? "feature off" : "no serialized report anchor");
+                    ctx.OwnedLanePresent ? PlayerPanelSurfaceAction.Remove : PlayerPanelSurfaceAction.NoOp);
             if (!ctx.RowActive)
-                return new PlayerPanelSurfaceDecision(PlayerPanelSurfaceAction.NoOp, "row inactive");
+                return new PlayerPanelSurfaceDecision(PlayerPanelSurfaceAction.NoOp);
             bool changed = ctx.IdentityChanged || ctx.PanelChanged || ctx.AnchorChanged;
             if (ctx.OwnedLanePresent && !changed)
-                return new PlayerPanelSurfaceDecision(PlayerPanelSurfaceAction.Keep, "lane current (pomo " + ctx.PomoState + ")");
+                return new PlayerPanelSurfaceDecision(PlayerPanelSurfaceAction.Keep);
             return new PlayerPanelSurfaceDecision(
                 ctx.OwnedLanePresent ? PlayerPanelSurfaceAction.Rebind : PlayerPanelSurfaceAction.Build,
-                ctx.OwnedLanePresent ? "row identity, panel or anchor changed" : "no lane yet",
                 rebindAnchor: !ctx.OwnedLanePresent || ctx.AnchorChanged,
                 rebindIdentityAndListeners: ctx.OwnedLanePresent && changed,
                 showMentionAction: !ctx.IsSelf,

@@ -28,8 +28,6 @@ namespace GalsaVia.QoLTweaks.Core
         internal void Reset()
         {
             _hasObservation = false;
-            _width = 0f;
-            _fingerprint = 0;
         }
     }
 }

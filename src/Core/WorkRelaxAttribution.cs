@@ -46,18 +46,19 @@ namespace GalsaVia.QoLTweaks.Core
         }
     }
 
-    /// <summary>A delta already written to the ledger, waiting for the next reconciliation.</summary>
+    /// <summary>
+    /// A delta already written to the ledger, waiting for the next reconciliation. Reconciliation
+    /// matches by key alone, so the family is not kept.
+    /// </summary>
     internal readonly struct AttributedMetricDelta
     {
         internal AttributedMetricDelta(string metricKey, WorkRelaxMetricFamily family, double amount)
         {
             MetricKey = metricKey;
-            Family = family;
             Amount = amount;
         }
 
         internal string MetricKey { get; }
-        internal WorkRelaxMetricFamily Family { get; }
         internal double Amount { get; }
     }
 

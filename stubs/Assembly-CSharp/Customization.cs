@@ -27,8 +27,7 @@ public enum OutfitType
 public enum CustomizationPageType
 {
     Avatar,
-    AvatarStyles,
-    Pet
+    AvatarStyles
 }
 
 public enum CustomizationType

@@ -124,9 +124,6 @@ public class DataManager : MonoSingleton<DataManager>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SavePlayerStatistics() => Save("StatisticsData", StatisticsData);
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SaveSettingsData() => Save("SettingsData", SettingsData);
-
     private static string PathOf(string name) => Path.Combine(SaveFolder, name + ".json");
 
     private static T Load<T>(string name) where T : new()

@@ -4,14 +4,7 @@ using System.Runtime.CompilerServices;
 
 public enum ShopItemType
 {
-    None,
     CanteenWater,
-    CanteenTea,
-    ChalkWhite,
-    ChalkRed,
-    BaitWorm,
-    FishingRod,
-    Bobber,
     Hat
 }
 
@@ -36,8 +29,6 @@ public class InventoryManager : MonoSingleton<InventoryManager>
 /// <summary>Decides when the player may start a focus session or keep fishing.</summary>
 public class TaskManager : MonoSingleton<TaskManager>
 {
-    public int CompletedTasks;
-
     private static bool IsPlayerFree()
     {
         PlayerMovementController movement = NetworkSingleton<TextChannelManager>.I?.MainMovementController;

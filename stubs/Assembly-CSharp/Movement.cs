@@ -6,10 +6,7 @@ using UnityEngine;
 
 public enum MovementState
 {
-    NORMAL,
-    SIT,
-    FISHING,
-    FOCUS
+    NORMAL
 }
 
 public enum ResolutionMode

@@ -12,11 +12,7 @@ using UnityEngine.UI;
 
 public enum PlayerPanelButtonType
 {
-    Steam,
-    Mute,
-    Ignore,
-    Report,
-    Ban
+    Steam
 }
 
 public enum PomoState
@@ -45,7 +41,6 @@ public struct PlayerIDInfo
 public class ReportData
 {
     public string SteamId;
-    public string Reason;
 }
 
 public class PlayerController : NetworkBehaviour
@@ -204,7 +199,7 @@ public class PlayerPanelController : NetworkSingleton<PlayerPanelController>
         _buttonInfoPanelTransfrom.gameObject.SetActive(true);
         if (buttonTransform != null) _buttonInfoPanelTransfrom.position = buttonTransform.position;
         if (_buttonInfoHeaderText != null) _buttonInfoHeaderText.text = buttonType.ToString();
-        if (_buttonInfoText != null) _buttonInfoText.text = buttonType == PlayerPanelButtonType.Steam ? "Open Steam profile" : buttonType + " this player";
+        if (_buttonInfoText != null) _buttonInfoText.text = "Open Steam profile";
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -262,7 +257,6 @@ public class PlayerItemController : MonoBehaviour
     public Button _reportButton;
     public Button _banButton;
     public bool IsHost;
-    public bool IsSelf;
     public PomoState CurrentPomoState;
 
     /// <summary>Fills the row for one player: name text and its buttons (the row prefab's children).</summary>
@@ -270,7 +264,6 @@ public class PlayerItemController : MonoBehaviour
     public void Init(string playerSteamId, bool isSelf, bool isHost, string playerName)
     {
         _playerSteamId = playerSteamId ?? string.Empty;
-        IsSelf = isSelf;
         IsHost = isHost;
         if (_playerNameText == null) _playerNameText = Place(NewChild("PlayerName"), 0f, 12f, 320f).AddComponent<TextMeshProUGUI>();
         _playerNameText.text = playerName;
@@ -303,7 +296,7 @@ public class PlayerItemController : MonoBehaviour
     /// <summary>Queues a report of this player for the host's report panel.</summary>
     public void ButtonReport()
     {
-        NetworkSingleton<PlayerPanelController>.I?.WaitingReports.Enqueue(new ReportData { SteamId = _playerSteamId, Reason = "Reported from the player list" });
+        NetworkSingleton<PlayerPanelController>.I?.WaitingReports.Enqueue(new ReportData { SteamId = _playerSteamId });
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -15,8 +15,7 @@ public enum NotificationStatus
     CONNECTING,
     DISCONNECTED,
     LOBBY_FULL,
-    LOBBY_NOT_FOUND,
-    BANNED
+    LOBBY_NOT_FOUND
 }
 
 public class MainSceneManager : MonoSingleton<MainSceneManager>
@@ -25,7 +24,6 @@ public class MainSceneManager : MonoSingleton<MainSceneManager>
     public float _sweepTimer;
     public GameObject _sweepUI;
     private bool _returnMenuStarted;
-    public bool IsInMenu;
 
     /// <summary>The game's own timed cleanup: every SweepDuration seconds it unloads unused assets.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -67,7 +65,6 @@ public class MainSceneManager : MonoSingleton<MainSceneManager>
         if (_returnMenuStarted) return;
         _returnMenuStarted = true;
         MonoSingleton<MultiplayerManager>.I?.QuitSession();
-        IsInMenu = true;
         EngineHost.SetActiveScene(1, "MainMenu");
         if (MonoSingleton<MainMenuUIController>.I == null) new GameObject("MainMenuUIController").AddComponent<MainMenuUIController>();
         Debug.Log("Returned to the main menu.");
@@ -77,7 +74,6 @@ public class MainSceneManager : MonoSingleton<MainSceneManager>
     public void EnterMainScene()
     {
         _returnMenuStarted = false;
-        IsInMenu = false;
         EngineHost.SetActiveScene(2, "MainScene");
         if (MonoSingleton<MainMenuUIController>.I != null) Destroy(MonoSingleton<MainMenuUIController>.I.gameObject);
         // The loaded main scene brings its own manager, so each visit has a new scene instance.
@@ -182,7 +178,6 @@ public class MultiplayerManager : MonoSingleton<MultiplayerManager>
 public class MainMenuUIController : MonoSingleton<MainMenuUIController>
 {
     public TMP_InputField CreateSessionNameInputField;
-    public string SessionName = string.Empty;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
@@ -190,11 +185,10 @@ public class MainMenuUIController : MonoSingleton<MainMenuUIController>
         if (CreateSessionNameInputField != null) CreateSessionNameInputField.characterLimit = 30;
     }
 
-    /// <summary>Creates a session named from the input field and hosts it.</summary>
+    /// <summary>Creates a session and hosts it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ButtonPlay()
     {
-        SessionName = CreateSessionNameInputField != null ? CreateSessionNameInputField.text : string.Empty;
         MonoSingleton<MultiplayerManager>.I?.HostSession();
     }
 }

@@ -222,14 +222,11 @@ public class PlayerFocusController : NetworkBehaviour
 
 public class ToDoItemController : MonoBehaviour
 {
-    public string Text;
     public bool IsDone;
 }
 
 public class TodoController : MonoBehaviour
 {
-    public List<ToDoItemController> Items = new List<ToDoItemController>();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ToggleTodo(ToDoItemController item)
     {

@@ -33,80 +33,12 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description)
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
-            AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
-
-        public AcceptableValueBase AcceptableValues { get; }
-
-        public object[] Tags { get; }
-
-        public static ConfigDescription Empty { get; } = new ConfigDescription(string.Empty);
-    }
-
-    public abstract class AcceptableValueBase
-    {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-
-        public abstract object Clamp(object value);
-
-        public abstract string ToDescriptionString();
-    }
-
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            if (maxValue.CompareTo(minValue) < 0)
-            {
-                throw new ArgumentException("maxValue has to be higher than minValue");
-            }
-            MinValue = minValue;
-            MaxValue = maxValue;
-        }
-
-        public virtual T MinValue { get; }
-
-        public virtual T MaxValue { get; }
-
-        public override object Clamp(object value)
-        {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
-            return value;
-        }
-
-        public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0)
-            {
-                throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-            }
-            AcceptableValues = acceptableValues;
-        }
-
-        public virtual T[] AcceptableValues { get; }
-
-        /// <summary>A value outside the list becomes the list's first value, as in BepInEx.</summary>
-        public override object Clamp(object value) =>
-            value is T v && AcceptableValues.Any(x => x.Equals(v)) ? value : AcceptableValues[0];
-
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()));
     }
 
     public abstract class ConfigEntryBase
@@ -116,11 +48,7 @@ namespace BepInEx.Configuration
             ConfigFile = configFile ?? throw new ArgumentNullException(nameof(configFile));
             Definition = definition ?? throw new ArgumentNullException(nameof(definition));
             SettingType = settingType;
-            Description = configDescription ?? ConfigDescription.Empty;
-            if (Description.AcceptableValues != null && !SettingType.IsAssignableFrom(Description.AcceptableValues.ValueType))
-            {
-                throw new ArgumentException("configDescription.AcceptableValues is for a different type than the type of this setting");
-            }
+            Description = configDescription;
             DefaultValue = defaultValue;
         }
 
@@ -151,9 +79,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        protected T ClampValue<T>(T value) =>
-            Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
-
         internal void WriteDescription(TextWriter writer)
         {
             if (!string.IsNullOrEmpty(Description.Description))
@@ -162,11 +87,7 @@ namespace BepInEx.Configuration
             }
             writer.WriteLine("# Setting type: " + SettingType.Name);
             writer.WriteLine("# Default value: " + TomlTypeConverter.ConvertToString(DefaultValue, SettingType));
-            if (Description.AcceptableValues != null)
-            {
-                writer.WriteLine(Description.AcceptableValues.ToDescriptionString());
-            }
-            else if (SettingType.IsEnum)
+            if (SettingType.IsEnum)
             {
                 writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
                 if (SettingType.IsDefined(typeof(FlagsAttribute), true))
@@ -184,7 +105,7 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
             : base(configFile, definition, typeof(T), defaultValue, configDescription)
         {
-            _typedValue = ClampValue(defaultValue);
+            _typedValue = defaultValue;
         }
 
         /// <summary>Raised after a change of Value (the file is saved first when SaveOnConfigSet).</summary>
@@ -195,13 +116,15 @@ namespace BepInEx.Configuration
             get => _typedValue;
             set
             {
-                value = ClampValue(value);
                 if (Equals(_typedValue, value))
                 {
                     return;
                 }
                 _typedValue = value;
-                ConfigFile.OnSettingChanged(this);
+                if (ConfigFile.SaveOnConfigSet)
+                {
+                    ConfigFile.Save();
+                }
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -268,9 +191,6 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
 
@@ -332,14 +252,6 @@ namespace BepInEx.Configuration
                     }
                     writer.WriteLine();
                 }
-            }
-        }
-
-        internal void OnSettingChanged(ConfigEntryBase changed)
-        {
-            if (SaveOnConfigSet)
-            {
-                Save();
             }
         }
     }

@@ -17,16 +17,9 @@ namespace BepInEx.Logging
         All = Fatal | Error | Warning | Message | Info | Debug,
     }
 
-    public interface ILogSource
-    {
-        string SourceName { get; }
-
-        event EventHandler<LogEventArgs> LogEvent;
-    }
-
     public class LogEventArgs : EventArgs
     {
-        public LogEventArgs(object data, LogLevel level, ILogSource source)
+        public LogEventArgs(object data, LogLevel level, ManualLogSource source)
         {
             Data = data;
             Level = level;
@@ -37,12 +30,12 @@ namespace BepInEx.Logging
 
         public LogLevel Level { get; protected set; }
 
-        public ILogSource Source { get; protected set; }
+        public ManualLogSource Source { get; protected set; }
 
         public override string ToString() => $"[{Level,-7}:{Source.SourceName,10}] {Data}";
     }
 
-    public class ManualLogSource : ILogSource
+    public class ManualLogSource
     {
         private static StreamWriter _diskLog;
 
@@ -64,13 +57,9 @@ namespace BepInEx.Logging
             LogEvent?.Invoke(this, args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-
         public void LogError(object data) => Log(LogLevel.Error, data);
 
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);
 

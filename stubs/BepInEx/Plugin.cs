@@ -38,10 +38,7 @@ namespace BepInEx
     {
         public BepInProcess(string ProcessName)
         {
-            this.ProcessName = ProcessName;
         }
-
-        public string ProcessName { get; protected set; }
     }
 
     /// <summary>What the chainloader knows of a loaded plug-in; the host fills it.</summary>
@@ -58,22 +55,15 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        /// <summary>As BepInEx: metadata from [BepInPlugin], Info from the chainloader (or new), a log source named after the plug-in, config at ConfigPath/GUID.cfg.</summary>
+        /// <summary>As BepInEx: metadata from [BepInPlugin], a log source named after the plug-in, config at ConfigPath/GUID.cfg.</summary>
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException("Can't create an instance of " + GetType().FullName
                     + " because it inherits from BaseUnityPlugin and the BepInPlugin attribute is missing.");
-            if (!Bootstrap.Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
-            {
-                info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
-            }
-            Info = info;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
-
-        public PluginInfo Info { get; }
 
         protected ManualLogSource Logger { get; }
 
@@ -88,17 +78,13 @@ namespace BepInEx
 
         public static string ConfigPath { get; private set; }
 
-        public static string PluginPath { get; private set; }
-
-        /// <summary>Host call: lays out an install under gameRoot (BepInEx/, BepInEx/config, BepInEx/plugins) and starts BepInEx/LogOutput.log afresh.</summary>
+        /// <summary>Host call: lays out an install under gameRoot (BepInEx/, BepInEx/config) and starts BepInEx/LogOutput.log afresh.</summary>
         public static void SetRoot(string gameRoot)
         {
             GameRootPath = Path.GetFullPath(gameRoot);
             BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
             Directory.CreateDirectory(ConfigPath);
-            Directory.CreateDirectory(PluginPath);
             ManualLogSource.OpenDiskLog(Path.Combine(BepInExRootPath, "LogOutput.log"));
         }
     }

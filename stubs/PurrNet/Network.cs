@@ -12,8 +12,6 @@ namespace PurrNet
     [Serializable]
     public readonly struct PlayerID : IEquatable<PlayerID>
     {
-        public static readonly PlayerID Server = new PlayerID(0, false);
-
         public PlayerID(PackedULong id, bool isBot)
         {
             this.id = id;
@@ -141,8 +139,6 @@ namespace PurrNet
 
         /// <summary>Hands the object to a player (the server's call in PurrNet).</summary>
         public void GiveOwnership(PlayerID player) => _owner = player;
-
-        public void RemoveOwnership() => _owner = null;
     }
 
     public class NetworkBehaviour : NetworkIdentity
@@ -193,9 +189,7 @@ namespace PurrNet.Transports
 {
     public enum ConnectionState
     {
-        Connecting,
         Connected,
-        Disconnecting,
         Disconnected,
     }
 

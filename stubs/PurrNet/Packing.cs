@@ -37,8 +37,6 @@ namespace PurrNet.Packing
         {
             this.bytes = bytes ?? Array.Empty<byte>();
         }
-
-        public int length => bytes?.Length ?? 0;
     }
 
     public class BitPacker : IDisposable
@@ -47,8 +45,6 @@ namespace PurrNet.Packing
         private int _position;
         private int _length;
         private bool _readMode;
-
-        public int length => _length;
 
         public void ResetPositionAndMode(bool readMode)
         {
@@ -146,26 +142,14 @@ namespace PurrNet.Packing
                 case bool flag:
                     packer.WriteBytes(new[] { flag ? (byte)1 : (byte)0 });
                     break;
-                case byte b:
-                    packer.WriteBytes(new[] { b });
-                    break;
                 case int i:
                     packer.WriteBytes(BitConverter.GetBytes(i));
-                    break;
-                case long l:
-                    packer.WriteBytes(BitConverter.GetBytes(l));
                     break;
                 case ulong u:
                     packer.WriteBytes(BitConverter.GetBytes(u));
                     break;
-                case PackedULong p:
-                    packer.WriteBytes(BitConverter.GetBytes(p.value));
-                    break;
                 case float f:
                     packer.WriteBytes(BitConverter.GetBytes(f));
-                    break;
-                case double d:
-                    packer.WriteBytes(BitConverter.GetBytes(d));
                     break;
                 case PlayerID player:
                     Write(packer, typeof(ulong), player.id.value);
@@ -191,20 +175,16 @@ namespace PurrNet.Packing
                 ulong id = (ulong)Read(packer, typeof(ulong));
                 return new PlayerID(id, (bool)Read(packer, typeof(bool)));
             }
-            int size = type == typeof(bool) || type == typeof(byte) ? 1
+            int size = type == typeof(bool) ? 1
                 : type == typeof(int) || type == typeof(float) ? 4
-                : type == typeof(long) || type == typeof(ulong) || type == typeof(PackedULong) || type == typeof(double) ? 8
+                : type == typeof(ulong) ? 8
                 : throw new NotSupportedException("No packer for " + type);
             Span<byte> raw = stackalloc byte[size];
             packer.ReadBytes(raw);
             if (type == typeof(bool)) return raw[0] != 0;
-            if (type == typeof(byte)) return raw[0];
             if (type == typeof(int)) return BitConverter.ToInt32(raw);
-            if (type == typeof(long)) return BitConverter.ToInt64(raw);
             if (type == typeof(ulong)) return BitConverter.ToUInt64(raw);
-            if (type == typeof(PackedULong)) return new PackedULong(BitConverter.ToUInt64(raw));
-            if (type == typeof(float)) return BitConverter.ToSingle(raw);
-            return BitConverter.ToDouble(raw);
+            return BitConverter.ToSingle(raw);
         }
     }
 }

@@ -4,7 +4,7 @@ using System;
 namespace Steamworks
 {
     [Serializable]
-    public struct CSteamID : IEquatable<CSteamID>, IComparable<CSteamID>
+    public struct CSteamID : IEquatable<CSteamID>
     {
         public static readonly CSteamID Nil = new CSteamID();
 
@@ -14,8 +14,6 @@ namespace Steamworks
         {
             m_SteamID = ulSteamID;
         }
-
-        public static explicit operator CSteamID(ulong value) => new CSteamID(value);
 
         public static explicit operator ulong(CSteamID that) => that.m_SteamID;
 
@@ -28,8 +26,6 @@ namespace Steamworks
         public bool Equals(CSteamID other) => m_SteamID == other.m_SteamID;
 
         public override int GetHashCode() => m_SteamID.GetHashCode();
-
-        public int CompareTo(CSteamID other) => m_SteamID.CompareTo(other.m_SteamID);
 
         public override string ToString() => m_SteamID.ToString();
     }

@@ -21,52 +21,32 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private Color[] pixels;
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             base.width = width;
             base.height = height;
             format = textureFormat;
-            pixels = new Color[Math.Max(0, width * height)];
         }
 
         public TextureFormat format { get; }
-        public bool isReadable => true;
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
-        }
+        public void SetPixel(int x, int y, Color color) { }
 
-        public Color GetPixel(int x, int y) =>
-            pixels.Length == 0 ? Color.clear : pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public void SetPixels(Color[] colors) { if (colors != null && colors.Length == pixels.Length) pixels = (Color[])colors.Clone(); }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-
     }
 
     public class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth) { base.width = width; base.height = height; this.depth = depth; }
         public int depth { get; set; }
-        public Color clearedTo { get; internal set; }
         public static RenderTexture active { get; set; }
     }
 
     public static class GL
     {
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor)
-        {
-            if (clearColor && RenderTexture.active != null) RenderTexture.active.clearedTo = backgroundColor;
-        }
-
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth) => Clear(clearDepth, clearColor, backgroundColor);
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
     }
 
     public sealed class Sprite : Object
@@ -103,44 +83,23 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private readonly System.Collections.Generic.Dictionary<int, object> values = new System.Collections.Generic.Dictionary<int, object>();
-
-        public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {
             shader = source?.shader;
             name = source?.name;
-            if (source != null) { foreach (var kv in source.values) values[kv.Key] = kv.Value; color = source.color; }
+            if (source != null) color = source.color;
         }
 
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
-        public Texture mainTexture { get; set; }
 
-        public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out object v) && v is Color c ? c : Color.clear;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => values.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+        public void SetColor(int nameID, Color value) { }
+        public void SetFloat(int nameID, float value) { }
     }
 
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
-        public Material material { get; set; }
-        public Material sharedMaterial { get => material; set => material = value; }
-        public Material[] materials { get; set; } = Array.Empty<Material>();
-        public Material[] sharedMaterials { get => materials; set => materials = value; }
-    }
-
-    public class SkinnedMeshRenderer : Renderer
-    {
     }
 
     public class Camera : Behaviour
@@ -148,16 +107,6 @@ namespace UnityEngine
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefaultEnabled("MainCamera");
 
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; }
-        public RenderTexture targetTexture { get; set; }
-        public float depth { get; set; }
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
 
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
@@ -165,12 +114,6 @@ namespace UnityEngine
             if (local.z <= 0f) return new Vector3(-1f, -1f, local.z);
             float f = Screen.height / 2f / (float)Math.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
             return new Vector3(Screen.width / 2f + local.x * f / local.z, Screen.height / 2f + local.y * f / local.z, local.z);
-        }
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 s = WorldToScreenPoint(position);
-            return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
         }
     }
 
@@ -188,32 +131,16 @@ namespace UnityEngine
 
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
     }
 
     public class AudioClip : Object
     {
-        public float length { get; set; }
-        public int samples { get; set; }
-        public int channels { get; set; } = 1;
-        public int frequency { get; set; } = 44100;
     }
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
         public bool mute { get; set; }
-        public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
-        public bool loop { get; set; }
-        public bool playOnAwake { get; set; } = true;
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = clip != null;
-        public void Stop() => isPlaying = false;
     }
 
     public class RuntimeAnimatorController : Object { }
@@ -221,26 +148,19 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         public AnimatorCullingMode cullingMode { get; set; }
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
     }
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
     }
 
     public class CharacterController : Collider
@@ -248,9 +168,6 @@ namespace UnityEngine
         public Vector3 velocity { get; private set; }
         public bool isGrounded { get; set; } = true;
         public CollisionFlags collisionFlags { get; private set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public Vector3 center { get; set; }
 
         public CollisionFlags Move(Vector3 motion)
         {
@@ -272,10 +189,6 @@ namespace UnityEngine
         private bool emissionEnabled = true;
 
         public EmissionModule emission => new EmissionModule(this);
-        public bool isPlaying { get; private set; } = true;
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
-        public void Clear() { }
 
         public struct EmissionModule
         {
@@ -295,10 +208,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public Camera worldCamera { get; set; }
-        public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public bool isRootCanvas => rootCanvas == this;
 
         public Canvas rootCanvas
         {
@@ -319,19 +228,10 @@ namespace UnityEngine
 
     public class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public class CanvasRenderer : Component
     {
-        public bool cullTransparentMesh { get; set; }
-        public Color GetColor() => color;
-        public void SetColor(Color c) => color = c;
-        private Color color = Color.white;
-        public void SetAlpha(float a) { color.a = a; }
-        public float GetAlpha() => color.a;
     }
 }

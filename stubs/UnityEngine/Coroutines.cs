@@ -14,19 +14,9 @@ namespace UnityEngine
         internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waitingOn;
-        internal float waitUntil;
         internal int lastStepFrame;
         internal bool done;
     }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -56,20 +46,6 @@ namespace UnityEngine
         public override void Reset() { until = -1f; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         private readonly int doneAtFrame;
@@ -77,13 +53,6 @@ namespace UnityEngine
         internal AsyncOperation(int doneAtFrame) { this.doneAtFrame = doneAtFrame; }
 
         public virtual bool isDone => Time.frameCount >= doneAtFrame;
-        public virtual float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-
-        public event Action<AsyncOperation> completed;
-
-        internal void RaiseCompleted() => completed?.Invoke(this);
 
         /// <summary>Blocks until the operation can end (web requests); frame-bound operations just report.</summary>
         internal virtual void WaitForEnd() { }
@@ -146,12 +115,6 @@ namespace UnityEngine
         {
             switch (co.waitingOn)
             {
-                case null:
-                case WaitForEndOfFrame _:
-                case WaitForFixedUpdate _:
-                    return true;
-                case WaitForSeconds _:
-                    return Time.time >= co.waitUntil;
                 case CustomYieldInstruction cyi:
                     return !cyi.keepWaiting;
                 case AsyncOperation op:
@@ -195,7 +158,6 @@ namespace UnityEngine
                     co.stack.Push(nested);
                     continue;
                 }
-                if (y is WaitForSeconds wfs) co.waitUntil = Time.time + wfs.seconds;
                 co.waitingOn = y;
                 // A custom instruction that is already satisfied still waits one frame, like Unity.
                 return;

@@ -91,8 +91,6 @@ namespace UnityEngine
             }
         }
 
-        internal static bool HasMessage(Object o, string name) => FindMessage(o.GetType(), name) != null;
-
         internal static void SendMessage(Object target, string name)
         {
             MethodInfo m = FindMessage(target.GetType(), name);

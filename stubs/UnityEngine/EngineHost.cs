@@ -122,11 +122,7 @@ namespace UnityEngine
             if (target == null) return false;
             var data = new PointerEventData(EventSystem.current)
             {
-                button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left,
-                position = new Vector2(MousePosition.x, MousePosition.y),
-                pointerPress = target,
-                pointerClick = target,
-                clickCount = 1
+                button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left
             };
             ExecuteEvents.Execute<IPointerClickHandler>(target, data, (h, d) => h.OnPointerClick((PointerEventData)d));
             return true;

@@ -10,7 +10,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
-
     public sealed class GameObject : Object
     {
         [NonSerialized] internal readonly List<Component> components = new List<Component>();
@@ -18,7 +17,6 @@ namespace UnityEngine
         [NonSerialized] private Scene createdIn;
         [NonSerialized] private bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         public GameObject(string name, params Type[] components)
@@ -39,7 +37,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
 
         public Scene scene
         {
@@ -51,7 +48,6 @@ namespace UnityEngine
         }
 
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -81,31 +77,14 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c.IsAlive && type.IsInstanceOfType(c));
-        public Component GetComponent(string type) => components.FirstOrDefault(c => c.IsAlive && c.GetType().Name == type);
         public T[] GetComponents<T>() => components.Where(c => c.IsAlive && c is T).Cast<T>().ToArray();
-        public Component[] GetComponents(Type type) => components.Where(c => c.IsAlive && type.IsInstanceOfType(c)).ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) =>
-            Engine.InChildren(this, includeInactive).FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Engine.InChildren(this, includeInactive).OfType<T>().ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
-            Engine.InChildren(this, includeInactive).Where(type.IsInstanceOfType).ToArray();
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => Engine.InParents(this, includeInactive).OfType<T>().ToArray();
-        public Component GetComponentInParent(Type type) => Engine.InParents(this, false).FirstOrDefault(type.IsInstanceOfType);
-
-        public void SendMessage(string methodName)
-        {
-            foreach (Component c in components.ToArray()) Engine.SendMessage(c, methodName);
-        }
 
         public static GameObject Find(string name)
         {
@@ -128,7 +107,6 @@ namespace UnityEngine
             }
             return null;
         }
-
     }
 
     public class Component : Object
@@ -137,30 +115,15 @@ namespace UnityEngine
 
         public GameObject gameObject { get => owner; internal set => owner = value; }
         public Transform transform => owner?.transform;
-        public string tag { get => owner?.tag; set { if (owner != null) owner.tag = value; } }
         public bool CompareTag(string tag) => owner != null && owner.tag == tag;
 
         internal override string GetObjectName() => owner != null ? owner.name : base.GetObjectName();
         internal override void SetObjectName(string value) { if (owner != null) owner.name = value; else base.SetObjectName(value); }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public Component[] GetComponents(Type type) => owner.GetComponents(type);
-        public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
-        public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => owner.GetComponentInChildren(type, includeInactive);
-        public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => owner.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => owner.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => owner.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => owner.GetComponentsInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => owner.GetComponentInParent(type);
-        public void SendMessage(string methodName) => owner.SendMessage(methodName);
     }
 
     public class Behaviour : Component
@@ -189,9 +152,5 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine);
 
         public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, routine, null);
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, null, routine);
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
         ValidateCommand = 13, ExecuteCommand = 14, DragExited = 15, ContextClick = 16, MouseEnterWindow = 20, MouseLeaveWindow = 21
     }
 
-
     public sealed class Event
     {
         private EventType eventType;
@@ -26,9 +25,6 @@ namespace UnityEngine
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; }
-        public bool isKey => rawType == EventType.KeyDown || rawType == EventType.KeyUp;
-        public bool isMouse => rawType <= EventType.MouseDrag || rawType == EventType.ContextClick;
 
         public void Use() => eventType = EventType.Used;
     }
@@ -36,14 +32,8 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum TextClipping { Overflow = 0, Clip = 1, Ellipsis = 2 }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum FocusType { Native = 0, Keyboard = 1, Passive = 2 }
 
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-        public int fontSize { get; set; } = 13;
-    }
+    public class Font : Object { }
 
     public class RectOffset
     {
@@ -55,8 +45,6 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
-        public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
-        public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
         public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
     }
@@ -71,14 +59,9 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public GUIContent() : this(string.Empty) { }
         public GUIContent(string text) : this(text, null, string.Empty) { }
         public GUIContent(string text, string tooltip) : this(text, null, tooltip) { }
-        public GUIContent(Texture image) : this(string.Empty, image, string.Empty) { }
-        public GUIContent(string text, Texture image) : this(text, image, string.Empty) { }
-        public GUIContent(Texture image, string tooltip) : this(string.Empty, image, tooltip) { }
         public GUIContent(string text, Texture image, string tooltip) { this.text = text; this.image = image; this.tooltip = tooltip; }
-        public GUIContent(GUIContent src) : this(src.text, src.image, src.tooltip) { }
 
         public string text { get; set; }
         public string tooltip { get; set; }
@@ -106,7 +89,6 @@ namespace UnityEngine
         }
 
         public static GUIStyle none => noneStyle ??= new GUIStyle { name = "none" };
-        public static implicit operator GUIStyle(string str) => GUI.skin.GetStyle(str);
 
         public string name { get; set; } = string.Empty;
         public GUIStyleState normal { get; set; } = new GUIStyleState();
@@ -162,12 +144,6 @@ namespace UnityEngine
             return lines * lineHeight + padding.vertical;
         }
 
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
-        {
-            maxWidth = CalcSize(content).x;
-            minWidth = wordWrap ? Math.Min(maxWidth, CharWidth * 4 + padding.horizontal) : maxWidth;
-        }
-
         public override string ToString() => "GUIStyle '" + name + "'";
     }
 
@@ -180,48 +156,16 @@ namespace UnityEngine
             label = Make("label", 2);
             button = Make("button", 6);
             textField = Make("textfield", 3);
-            textArea = Make("textarea", 3);
-            textArea.wordWrap = true;
-            toggle = Make("toggle", 2);
             window = Make("window", 8);
-            horizontalSlider = Make("horizontalslider", 0);
-            horizontalSliderThumb = Make("horizontalsliderthumb", 0);
-            verticalSlider = Make("verticalslider", 0);
-            verticalSliderThumb = Make("verticalsliderthumb", 0);
-            horizontalScrollbar = Make("horizontalscrollbar", 0);
-            horizontalScrollbarThumb = Make("horizontalscrollbarthumb", 0);
             verticalScrollbar = Make("verticalscrollbar", 0);
-            verticalScrollbarThumb = Make("verticalscrollbarthumb", 0);
-            scrollView = Make("scrollview", 0);
         }
 
-        public Font font { get; set; }
         public GUIStyle box { get; set; }
         public GUIStyle label { get; set; }
         public GUIStyle button { get; set; }
         public GUIStyle textField { get; set; }
-        public GUIStyle textArea { get; set; }
-        public GUIStyle toggle { get; set; }
         public GUIStyle window { get; set; }
-        public GUIStyle horizontalSlider { get; set; }
-        public GUIStyle horizontalSliderThumb { get; set; }
-        public GUIStyle verticalSlider { get; set; }
-        public GUIStyle verticalSliderThumb { get; set; }
-        public GUIStyle horizontalScrollbar { get; set; }
-        public GUIStyle horizontalScrollbarThumb { get; set; }
         public GUIStyle verticalScrollbar { get; set; }
-        public GUIStyle verticalScrollbarThumb { get; set; }
-        public GUIStyle scrollView { get; set; }
-        public GUIStyle[] customStyles { get; set; } = Array.Empty<GUIStyle>();
-
-        private IEnumerable<GUIStyle> All => new[]
-        {
-            box, label, button, textField, textArea, toggle, window, horizontalSlider, horizontalSliderThumb, verticalSlider,
-            verticalSliderThumb, horizontalScrollbar, horizontalScrollbarThumb, verticalScrollbar, verticalScrollbarThumb, scrollView
-        }.Concat(customStyles ?? Array.Empty<GUIStyle>());
-
-        public GUIStyle FindStyle(string styleName) => All.FirstOrDefault(s => s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase));
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? GUIStyle.none;
     }
 
     public sealed class GUILayoutOption
@@ -230,7 +174,6 @@ namespace UnityEngine
         internal readonly object value;
         internal GUILayoutOption(string kind, object value) { this.kind = kind; this.value = value; }
     }
-
 
     /// <summary>Recorder behind the IMGUI stand-in: runs the OnGUI passes of a frame and keeps the last one.</summary>
     internal static class Gui
@@ -302,7 +245,7 @@ namespace UnityEngine
         private static Event NewEvent(EventType type, int button = 0)
         {
             Vector3 mp = InputState.mousePosition;
-            return new Event { type = type, button = button, mousePosition = new Vector2(mp.x, Screen.height - mp.y), clickCount = 1 };
+            return new Event { type = type, button = button, mousePosition = new Vector2(mp.x, Screen.height - mp.y) };
         }
 
         internal static void Record(string kind, string text)
@@ -413,124 +356,69 @@ namespace UnityEngine
 
         private static string T(GUIContent c) => c?.text;
 
-        public static void Label(Rect position, string text) => Gui.Label("label", text);
-        public static void Label(Rect position, GUIContent content) => Gui.Label("label", T(content));
-        public static void Label(Rect position, Texture image) { }
         public static void Label(Rect position, string text, GUIStyle style) => Gui.Label("label", text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Gui.Label("label", T(content));
-        public static void Label(Rect position, Texture image, GUIStyle style) { }
 
-        public static void Box(Rect position, string text) => Gui.Label("box", text);
-        public static void Box(Rect position, GUIContent content) => Gui.Label("box", T(content));
-        public static void Box(Rect position, Texture image) { }
         public static void Box(Rect position, string text, GUIStyle style) => Gui.Label("box", text);
         public static void Box(Rect position, GUIContent content, GUIStyle style) => Gui.Label("box", T(content));
-        public static void Box(Rect position, Texture image, GUIStyle style) { }
 
-        public static bool Button(Rect position, string text) => Gui.Clicked("button", text);
         public static bool Button(Rect position, GUIContent content) => Gui.Clicked("button", T(content));
-        public static bool Button(Rect position, Texture image) => Gui.Clicked("button", string.Empty);
         public static bool Button(Rect position, string text, GUIStyle style) => Gui.Clicked("button", text);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Gui.Clicked("button", T(content));
-        public static bool Button(Rect position, Texture image, GUIStyle style) => Gui.Clicked("button", string.Empty);
-
-
-
-
 
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
 
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Gui.Window(id, clientRect, func, text);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => Gui.Window(id, clientRect, func, T(content));
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Gui.Window(id, clientRect, func, text);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent title, GUIStyle style) => Gui.Window(id, clientRect, func, T(title));
 
-        public static void DragWindow() { }
         public static void DragWindow(Rect position) { }
         public static void BringWindowToFront(int windowID) { }
-
-
     }
 
     public class GUILayout
     {
         private static string T(GUIContent c) => c?.text;
 
-        public static void Label(Texture image, params GUILayoutOption[] options) { }
-        public static void Label(string text, params GUILayoutOption[] options) => Gui.Label("label", text);
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => Gui.Label("label", T(content));
-        public static void Label(Texture image, GUIStyle style, params GUILayoutOption[] options) { }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Gui.Label("label", text);
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Gui.Label("label", T(content));
 
-        public static void Box(Texture image, params GUILayoutOption[] options) { }
-        public static void Box(string text, params GUILayoutOption[] options) => Gui.Label("box", text);
-        public static void Box(GUIContent content, params GUILayoutOption[] options) => Gui.Label("box", T(content));
-        public static void Box(Texture image, GUIStyle style, params GUILayoutOption[] options) { }
         public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => Gui.Label("box", text);
-        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Gui.Label("box", T(content));
 
-        public static bool Button(Texture image, params GUILayoutOption[] options) => Gui.Clicked("button", string.Empty);
         public static bool Button(string text, params GUILayoutOption[] options) => Gui.Clicked("button", text);
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => Gui.Clicked("button", T(content));
-        public static bool Button(Texture image, GUIStyle style, params GUILayoutOption[] options) => Gui.Clicked("button", string.Empty);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Gui.Clicked("button", text);
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Gui.Clicked("button", T(content));
 
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Gui.Clicked("toggle", text) ? !value : value;
-        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => Gui.Clicked("toggle", T(content)) ? !value : value;
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Gui.Clicked("toggle", text) ? !value : value;
         public static bool Toggle(bool value, GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Gui.Clicked("toggle", T(content)) ? !value : value;
 
-        public static string TextField(string text, params GUILayoutOption[] options) => Gui.Field(text, -1);
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => Gui.Field(text, maxLength);
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => Gui.Field(text, -1);
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => Gui.Field(text, maxLength);
-        public static string TextArea(string text, params GUILayoutOption[] options) => Gui.Field(text, -1);
-        public static string TextArea(string text, int maxLength, params GUILayoutOption[] options) => Gui.Field(text, maxLength);
         public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => Gui.Field(text, -1);
         public static string TextArea(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => Gui.Field(text, maxLength);
 
-        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => Gui.Grid(selected, texts);
         public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options) => Gui.Grid(selected, texts);
-        public static int SelectionGrid(int selected, GUIContent[] contents, int xCount, GUIStyle style, params GUILayoutOption[] options) => Gui.Grid(selected, contents.Select(T));
-
 
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
 
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] options) => Gui.Label("box", text);
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) => Gui.Label("box", text);
         public static void EndVertical() { }
 
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, GUIStyle background, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
 
-        public static void BeginArea(Rect screenRect) { }
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
-        public static void BeginArea(Rect screenRect, string text) => Gui.Label("box", text);
-        public static void BeginArea(Rect screenRect, string text, GUIStyle style) => Gui.Label("box", text);
-        public static void BeginArea(Rect screenRect, GUIContent content, GUIStyle style) => Gui.Label("box", T(content));
         public static void EndArea() { }
-
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
         public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("minWidth", minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption("maxWidth", maxWidth);
         public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("minHeight", minHeight);
         public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption("maxHeight", maxHeight);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandWidth", expand);
@@ -539,8 +427,6 @@ namespace UnityEngine
 
     public class GUILayoutUtility
     {
-        private static Rect last = new Rect(0f, 0f, 1f, 1f);
-
         private static float Opt(GUILayoutOption[] options, string kind, float fallback)
         {
             GUILayoutOption o = options?.LastOrDefault(x => x.kind == kind);
@@ -548,29 +434,12 @@ namespace UnityEngine
         }
 
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) =>
-            last = new Rect(0f, 0f, Opt(options, "width", width), Opt(options, "height", height));
-        public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options) => GetRect(width, height, options);
-        public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-        {
-            Vector2 size = (style ?? GUIStyle.none).CalcSize(content);
-            return GetRect(size.x, size.y, options);
-        }
-        public static Rect GetLastRect() => last;
+            new Rect(0f, 0f, Opt(options, "width", width), Opt(options, "height", height));
     }
 
     public class GUIUtility
     {
-        private static int nextControlId;
         public static string systemCopyBuffer { get; set; } = string.Empty;
         public static int keyboardControl { get; set; }
-
-        public static int GetControlID(FocusType focus) => ++nextControlId;
-        public static int GetControlID(int hint, FocusType focus) => ++nextControlId;
-
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
-        {
-            var p = new Vector3(pivotPoint.x, pivotPoint.y, 0f);
-            GUI.matrix = Matrix4x4.Translate(p) * Matrix4x4.Scale(new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.Translate(-p) * GUI.matrix;
-        }
     }
 }

@@ -11,9 +11,7 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         internal byte[] bytes = Array.Empty<byte>();
-        public byte[] data => bytes;
         public string text => Encoding.UTF8.GetString(bytes);
-        public bool isDone { get; internal set; }
         public void Dispose() { }
     }
 
@@ -32,7 +30,6 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
         private static readonly HttpClient Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
-        private readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private Task task;
         private volatile bool done;
@@ -48,13 +45,9 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public long responseCode { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
-        public string error { get; private set; }
         public bool isDone => done;
-        public float downloadProgress => done ? 1f : 0f;
 
-        public void SetRequestHeader(string name, string value) => requestHeaders[name] = value;
         public string GetResponseHeader(string name) => responseHeaders.TryGetValue(name, out string v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => new Dictionary<string, string>(responseHeaders);
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -62,7 +55,8 @@ namespace UnityEngine.Networking
             string baseAddress = EngineHost.WebBaseAddress;
             if (string.IsNullOrEmpty(baseAddress))
             {
-                Fail(Result.ConnectionError, "Cannot resolve destination host");
+                result = Result.ConnectionError;
+                done = true;
                 return op;
             }
             var original = new Uri(url);
@@ -77,40 +71,18 @@ namespace UnityEngine.Networking
             try
             {
                 using var message = new HttpRequestMessage(new HttpMethod(method), target);
-                foreach (KeyValuePair<string, string> h in requestHeaders) message.Headers.TryAddWithoutValidation(h.Key, h.Value);
                 using HttpResponseMessage response = await Client.SendAsync(message, cts.Token).ConfigureAwait(false);
                 byte[] body = await response.Content.ReadAsByteArrayAsync(cts.Token).ConfigureAwait(false);
                 foreach (var h in response.Headers) responseHeaders[h.Key] = string.Join(", ", h.Value);
                 foreach (var h in response.Content.Headers) responseHeaders[h.Key] = string.Join(", ", h.Value);
                 responseCode = (long)response.StatusCode;
-                if (downloadHandler != null) { downloadHandler.bytes = body; downloadHandler.isDone = true; }
-                if (response.IsSuccessStatusCode)
-                {
-                    result = Result.Success;
-                }
-                else
-                {
-                    result = Result.ProtocolError;
-                    error = "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase;
-                }
+                if (downloadHandler != null) downloadHandler.bytes = body;
+                result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
             }
-            catch (OperationCanceledException)
+            catch (Exception)
             {
                 result = Result.ConnectionError;
-                error = "Request timeout";
             }
-            catch (Exception e)
-            {
-                result = Result.ConnectionError;
-                error = e.Message;
-            }
-            done = true;
-        }
-
-        private void Fail(Result r, string message)
-        {
-            result = r;
-            error = message;
             done = true;
         }
 
@@ -124,11 +96,6 @@ namespace UnityEngine.Networking
             catch (AggregateException)
             {
             }
-        }
-
-        public void Abort()
-        {
-            if (!done) Fail(Result.ConnectionError, "Request aborted");
         }
 
         public void Dispose() => downloadHandler?.Dispose();

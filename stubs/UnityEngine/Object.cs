@@ -47,8 +47,6 @@ namespace UnityEngine
 
         private static bool IsNullOrDead(Object o) => ReferenceEquals(o, null) || o.destroyed;
 
-        public static implicit operator bool(Object exists) => !IsNullOrDead(exists);
-
         public static bool operator ==(Object x, Object y)
         {
             bool xn = ReferenceEquals(x, null), yn = ReferenceEquals(y, null);
@@ -67,13 +65,6 @@ namespace UnityEngine
             Engine.QueueDestroy(obj);
         }
 
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-        {
-            if (IsNullOrDead(obj)) return;
-            Engine.DestroyNow(obj, true);
-        }
-
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -81,27 +72,14 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             Engine.LiveObjects(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => Engine.LiveObjects(type, false).ToArray();
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Engine.LiveObjects(type, includeInactive).ToArray();
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, true);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)Engine.Clone(original, parent, worldPositionStays);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var clone = (T)Engine.Clone(original, null, true);
-            Transform t = (clone as GameObject)?.transform ?? (clone as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return clone;
-        }
-        public static Object Instantiate(Object original) => Engine.Clone(original, null, true);
 
         /// <summary>Plain copy for non-scene objects (textures, materials...).</summary>
         internal virtual Object CloneShallow()
@@ -134,13 +112,11 @@ namespace UnityEngine
     public static class Resources
     {
         public static Object[] FindObjectsOfTypeAll(Type type) => Engine.LiveObjects(type, true).ToArray();
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.LiveObjects(typeof(T), true).Cast<T>().ToArray();
 
         public static AsyncOperation UnloadUnusedAssets()
         {
             GC.Collect();
             return new AsyncOperation(Time.frameCount + 1);
         }
-
     }
 }

@@ -15,8 +15,6 @@ namespace UnityEngine.SceneManagement
         public int buildIndex { get; }
         public string name { get; }
         public bool isLoaded => name != null;
-        public bool IsValid() => name != null;
-        public int handle => buildIndex;
         public bool Equals(Scene other) => buildIndex == other.buildIndex && name == other.name;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(buildIndex, name);
@@ -30,7 +28,6 @@ namespace UnityEngine.SceneManagement
         private static Scene active = DefaultScene;
 
         public static Scene GetActiveScene() => active;
-        public static int sceneCount => 1;
 
         internal static void SetActive(Scene scene) => active = scene;
         internal static void ResetScene() => active = DefaultScene;
@@ -41,12 +38,10 @@ namespace UnityEngine.Profiling
 {
     public static class Profiler
     {
-        public static bool enabled { get; set; }
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
         public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
         public static long GetMonoHeapSizeLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
-        public static long GetTotalUnusedReservedMemoryLong() => Math.Max(0L, GetTotalReservedMemoryLong() - GetTotalAllocatedMemoryLong());
     }
 }
 
@@ -71,7 +66,6 @@ namespace Unity.Services.Vivox
         public static VivoxServiceInternal Instance { get; } = new VivoxServiceInternal();
 
         public int TotalCalls { get; private set; }
-        public IReadOnlyDictionary<GameObject, int> CallsPerParticipant => calls;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Set3DPosition(GameObject participantObject, string channelName, bool allowPanning = true)
@@ -83,7 +77,6 @@ namespace Unity.Services.Vivox
         }
 
         public int CallCount(GameObject participantObject) => calls.TryGetValue(participantObject, out int n) ? n : 0;
-        public bool TryGetPosition(GameObject participantObject, out Vector3 position) => positions.TryGetValue(participantObject, out position);
 
         public void Clear()
         {
@@ -103,8 +96,6 @@ namespace UnityEngine
             IncludeFields = true,
             TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { UnityFieldsOnly } }
         };
-
-        private static readonly JsonSerializerOptions PrettyOptions = new JsonSerializerOptions(Options) { WriteIndented = true };
 
         /// <summary>Like Unity: public fields and [SerializeField] private fields, no properties.</summary>
         private static void UnityFieldsOnly(JsonTypeInfo info)
@@ -127,9 +118,5 @@ namespace UnityEngine
         }
 
         public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default : JsonSerializer.Deserialize<T>(json, Options);
-        public static object FromJson(string json, Type type) => string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize(json, type, Options);
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint) =>
-            obj == null ? string.Empty : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? PrettyOptions : Options);
     }
 }

@@ -32,9 +32,6 @@ namespace TMPro
     {
         public static int ID_OutlineColor = Shader.PropertyToID("_OutlineColor");
         public static int ID_OutlineWidth = Shader.PropertyToID("_OutlineWidth");
-        public static int ID_FaceColor = Shader.PropertyToID("_FaceColor");
-        public static int ID_FaceDilate = Shader.PropertyToID("_FaceDilate");
-        public static int ID_UnderlayColor = Shader.PropertyToID("_UnderlayColor");
     }
 
     public abstract class TMP_Text : MaskableGraphic
@@ -42,7 +39,6 @@ namespace TMPro
         private string value = string.Empty;
 
         public virtual string text { get => value; set => this.value = value ?? string.Empty; }
-        public void SetText(string sourceText) => text = sourceText;
         public TMP_FontAsset font { get; set; }
         public virtual Material fontSharedMaterial { get; set; }
         public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
@@ -55,18 +51,11 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public bool enableWordWrapping { get => textWrappingMode != TextWrappingModes.NoWrap; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
         public bool richText { get; set; } = true;
         public Vector4 margin { get; set; }
         public float characterSpacing { get; set; }
         public float wordSpacing { get; set; }
-        public float lineSpacing { get; set; }
-        public bool isRightToLeftText { get; set; }
-        public Color faceColor { get => color; set => color = value; }
         public float outlineWidth { get; set; }
-        public Color32 outlineColor { get; set; }
-        public float preferredWidth => GetPreferredValues(text).x;
-        public float preferredHeight => GetPreferredValues(text).y;
 
         public Vector2 GetPreferredValues(string text)
         {
@@ -77,24 +66,16 @@ namespace TMPro
             return new Vector2(w + margin.x + margin.z, lines.Length * fontSize * 1.2f + margin.y + margin.w);
         }
 
-        public Vector2 GetPreferredValues(string text, float width, float height) => GetPreferredValues(text);
         public void UpdateMeshPadding() { }
-        public void ForceMeshUpdate() { }
-        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing) { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
-
-    public class TextMeshPro : TMP_Text { }
 
     public class TMP_InputField : Selectable
     {
         public class SubmitEvent : UnityEvent<string> { }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SelectionEvent : UnityEvent<string> { }
-
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 
         private string value = string.Empty;
         private bool focused;
@@ -105,16 +86,8 @@ namespace TMPro
         public SelectionEvent onSelect { get; set; } = new SelectionEvent();
         public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
         public TMP_Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
         public int characterLimit { get; set; }
-        public ContentType contentType { get; set; }
-        public LineType lineType { get; set; }
-        public bool readOnly { get; set; }
-        public bool richText { get; set; } = true;
         public int caretPosition { get; set; }
-        public int stringPosition { get => caretPosition; set => caretPosition = value; }
-        public int selectionAnchorPosition { get; set; }
-        public int selectionFocusPosition { get; set; }
         public bool isFocused => focused;
 
         public string text
@@ -170,8 +143,5 @@ namespace TMPro
             base.Select();
             ActivateInputField();
         }
-
-        public void MoveTextEnd(bool shift) => caretPosition = value.Length;
-        public void MoveTextStart(bool shift) => caretPosition = 0;
     }
 }

@@ -19,8 +19,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, parentRef)) return;
@@ -100,9 +98,7 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public virtual Vector3 localPosition { get => localPos; set => localPos = value; }
-        public Quaternion localRotation { get => localRot; set => localRot = value; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -116,16 +112,12 @@ namespace UnityEngine
             set => localRot = parentRef == null ? value : Quaternion.Inverse(parentRef.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-
         public Vector3 lossyScale => parentRef == null ? localScl : Vector3.Scale(parentRef.lossyScale, localScl);
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -133,9 +125,6 @@ namespace UnityEngine
             Vector3 v = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
         }
-
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
 
         /// <summary>Copies placement and hierarchy into a replacement transform (Transform becoming RectTransform).</summary>
         internal void MoveInto(Transform other)
@@ -160,12 +149,6 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(anchoredPosition.x, anchoredPosition.y, localPos.z);
-            set { anchoredPosition = new Vector2(value.x, value.y); localPos.z = value.z; }
-        }
 
         private Rect ParentRect => parentRef is RectTransform p ? p.rect : new Rect(0f, 0f, Screen.width, Screen.height);
 
@@ -255,8 +238,6 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-
-        public void ForceUpdateRectTransforms() { }
     }
 
     public static class RectTransformUtility
@@ -272,14 +253,6 @@ namespace UnityEngine
             Vector3 local = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
             localPoint = new Vector2(local.x, local.y);
             return true;
-        }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
-        {
-            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local);
-            return rect.rect.Contains(local);
         }
     }
 }
