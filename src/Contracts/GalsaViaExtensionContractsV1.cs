@@ -3,10 +3,14 @@ using System;
 namespace GalsaVia.QoLTweaks.Contracts
 {
     /// <summary>
-    /// Marks the identity snapshot and the badge request, which carry the same identity members.
+    /// The identity members shared by the identity snapshot and the badge request.
     /// </summary>
     public interface IGalsaViaIdentityTruthV1
     {
+        ulong SteamId { get; }
+        ulong PurrNetId { get; }
+        long LobbyEpoch { get; }
+        long EvidenceGeneration { get; }
     }
 
     /// <summary>

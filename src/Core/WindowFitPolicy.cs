@@ -18,12 +18,17 @@ namespace GalsaVia.QoLTweaks.Core
         public float Height { get; }
     }
 
-    /// <summary>The pair SharedWindowLayoutPolicy.CreatePair lays out; nothing reads its windows.</summary>
+    /// <summary>The two windows SharedWindowLayoutPolicy.CreatePair lays out side by side.</summary>
     internal readonly struct SharedWindowPairLayout
     {
         public SharedWindowPairLayout(WindowFitResult first, WindowFitResult second)
         {
+            First = first;
+            Second = second;
         }
+
+        public WindowFitResult First { get; }
+        public WindowFitResult Second { get; }
     }
 
     /// <summary>
