@@ -22,6 +22,8 @@ namespace GalsaVia.QoLTweaks.Example
         /// <summary>The lobby's join code, which in the game is its Steam lobby id; 0 lets Steam pick one.</summary>
         public ulong LobbyCode;
         public bool Client;
+        /// <summary>Where web requests go instead of the internet (a server on this machine); null: offline.</summary>
+        public string WebBaseAddress;
     }
 
     /// <summary>
@@ -70,6 +72,8 @@ namespace GalsaVia.QoLTweaks.Example
             NetworkStandIn.Reset();
             Chainloader.PluginInfos.Clear();
             Paths.SetRoot(options.GameFolder);
+            EngineHost.WebBaseAddress = options.WebBaseAddress;
+            EngineHost.KeepPlayerPrefsIn(Path.Combine(options.GameFolder, "PlayerPrefs.json"));
             // Each start is a new game process to the plug-in: its once-per-process shutdown latch opens again.
             object shutdown = typeof(PluginShutdownController).GetField("Policy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
             foreach (System.Reflection.FieldInfo latch in shutdown.GetType().GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
@@ -111,6 +115,7 @@ namespace GalsaVia.QoLTweaks.Example
             UIManager ui = Manager<UIManager>();
             ui.MessagePanel = Child(canvas, "MessagePanel");
             ui.MessageInput = Child(ui.MessagePanel, "MessageInput").AddComponent<TMP_InputField>();
+            ui.MessageInput.textComponent = Child(ui.MessageInput.gameObject, "InputText").AddComponent<TextMeshProUGUI>();
             // Each message list is a scroll view's content: panel > scroll view > viewport > content.
             ui.TextContentGlobalTransform = Child(Child(Child(ui.MessagePanel, "GlobalScrollView"), "Viewport"), "GlobalContent").transform;
             ui.TextContentLocalTransform = Child(Child(Child(ui.MessagePanel, "LocalScrollView"), "Viewport"), "LocalContent").transform;
@@ -161,6 +166,15 @@ namespace GalsaVia.QoLTweaks.Example
             avatarButton.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(customization.ButtonOpenCustomizationUI);
             GameObject closeAvatar = Child(customization._avatarPanel, "ButtonCloseAvatar");
             closeAvatar.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => customization.CloseAvatarPanel(true));
+            // The part options: a shape for each outfit piece.
+            foreach (OutfitType piece in Enum.GetValues<OutfitType>())
+            {
+                for (int shape = 1; shape <= 4; shape++)
+                {
+                    int index = shape;
+                    Child(customization._avatarPanel, piece + "Shape" + shape).AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => customization.SelectPart(CustomizationType.Outfit, (int)piece, index));
+                }
+            }
             customization._styleNameInputField = Child(customization._avatarPanel, "StyleName").AddComponent<TMP_InputField>();
             customization._styleNumText = Child(customization._avatarPanel, "StyleNum").AddComponent<TextMeshProUGUI>();
             customization._styleNamingTooltip = Child(customization._avatarPanel, "StyleNamingTooltip");
@@ -301,10 +315,15 @@ namespace GalsaVia.QoLTweaks.Example
                         else EngineHost.ClickGui(rest);
                         break;
                     case ":type": EngineHost.TypeGui(int.Parse(words[1], CultureInfo.InvariantCulture), Rest(line, 2)); break;
-                    case ":show": EngineHost.Output.Write(EngineHost.DescribeLastGuiPass()); break;
+                    case ":show": EngineHost.Output.Write(EngineHost.DescribeLastGuiPass() + EngineHost.DescribeActiveUiTexts() + MiniMapDots()); break;
                     case ":join": Join(words[1], words.Length > 2 ? ulong.Parse(words[2], CultureInfo.InvariantCulture) : _nextRemoteSteamId++); break;
                     case ":leave": Leave(Find(words[1])); break;
-                    case ":say": SayAs(Find(words[1]), Rest(line, 2)); break;
+                    case ":say": SayAs(Find(words[1]), Rest(line, 2), false); break;
+                    case ":saylocal": SayAs(Find(words[1]), Rest(line, 2), true); break;
+                    case ":friend":
+                        Player friend = Find(words[1]);
+                        SteamStandIn.AddFriend(friend.SteamId, friend.Name);
+                        break;
                     case ":member": SteamStandIn.SetMemberDataAs(Find(words[1]).SteamId, words[2], Rest(line, 3)); break;
                     case ":lobby":
                         CSteamID owner = SteamMatchmaking.GetLobbyOwner(SteamStandIn.CurrentLobby);
@@ -380,14 +399,23 @@ namespace GalsaVia.QoLTweaks.Example
             _players.Remove(player);
         }
 
-        /// <summary>Another player's chat line arrives through the chat RPC's receiver.</summary>
-        private void SayAs(Player player, string text)
+        /// <summary>Another player's chat line arrives through the chat RPC's receiver, on the global or the local channel.</summary>
+        private void SayAs(Player player, string text, bool isLocal)
         {
             Vector3 position = player.Controller.transform.position;
-            BitData data = TextChannelManager.PackSendMessageAsync(Encoding.Unicode.GetBytes(text), Encoding.Unicode.GetBytes(player.Name), false, position, player.SteamId.ToString(CultureInfo.InvariantCulture));
+            BitData data = TextChannelManager.PackSendMessageAsync(Encoding.Unicode.GetBytes(text), Encoding.Unicode.GetBytes(player.Name), isLocal, position, player.SteamId.ToString(CultureInfo.InvariantCulture));
             bool asServer = NetworkManager.main != null && NetworkManager.main.isServer;
             var info = new RPCInfo { manager = NetworkManager.main, sender = player.Id, asServer = asServer };
             Chat.HandleRPCGenerated_0(new RPCPacket { data = data }, info, asServer);
+        }
+
+        /// <summary>The minimap's player dots with their colours (a Steam friend's dot is green).</summary>
+        private static string MiniMapDots()
+        {
+            var dots = new StringBuilder();
+            foreach (UnityEngine.UI.Image dot in MonoSingleton<MapManager>.I._mapContent.GetComponentsInChildren<UnityEngine.UI.Image>(false))
+                dots.Append("ui ").Append(dot.name).AppendFormat(": dot #{0:X2}{1:X2}{2:X2}", (int)(dot.color.r * 255), (int)(dot.color.g * 255), (int)(dot.color.b * 255)).AppendLine();
+            return dots.ToString();
         }
 
         private Player Find(string name)

@@ -22,11 +22,12 @@ namespace GalsaVia.QoLTweaks.Example
                     case "--steamid": known = ulong.TryParse(value, out options.SteamId); i++; break;
                     case "--code": known = ulong.TryParse(value, out options.LobbyCode); i++; break;
                     case "--client": known = options.Client = true; break;
+                    case "--web": known = (options.WebBaseAddress = value) != null; i++; break;
                     default: known = false; break;
                 }
                 if (!known)
                 {
-                    Console.Error.WriteLine("usage: example [--game DIR] [--name NAME] [--steamid ID] [--code LOBBYID] [--client]");
+                    Console.Error.WriteLine("usage: example [--game DIR] [--name NAME] [--steamid ID] [--code LOBBYID] [--client] [--web URL]");
                     return 2;
                 }
             }

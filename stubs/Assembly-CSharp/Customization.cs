@@ -187,7 +187,8 @@ public class CustomizationUIController : MonoSingleton<CustomizationUIController
         }
         _isStyleChanged = false;
         IsAnyCustomize = false;
-        if (_avatarPanel != null) _avatarPanel.SetActive(false);
+        // Only the close button's path leaves the screen; a close from a style change keeps it open.
+        if (notFromStyleChanged && _avatarPanel != null) _avatarPanel.SetActive(false);
     }
 
     /// <summary>Puts the lemonade-stand hat on the worn outfit and saves it.</summary>

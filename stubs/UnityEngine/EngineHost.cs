@@ -15,15 +15,18 @@ namespace UnityEngine
         public string Window { get; }
         public string Kind { get; }
         public string Text { get; }
+        /// <summary>False for a control drawn while GUI.enabled was off: greyed out, a click does nothing.</summary>
+        public bool Enabled { get; }
 
-        public GuiRecord(string window, string kind, string text)
+        public GuiRecord(string window, string kind, string text, bool enabled = true)
         {
             Window = window;
             Kind = kind;
             Text = text;
+            Enabled = enabled;
         }
 
-        public override string ToString() => Kind + ": " + Text;
+        public override string ToString() => Kind + ": " + Text + (Enabled ? string.Empty : " (disabled)");
     }
 
     public static class EngineHost
@@ -94,7 +97,18 @@ namespace UnityEngine
             foreach (GuiRecord r in Gui.lastPass)
             {
                 if (r.Kind == "window") sb.Append("window: ").AppendLine(r.Text);
-                else sb.Append(r.Window != null ? "  " : string.Empty).Append(r.Kind).Append(": ").AppendLine(r.Text);
+                else sb.Append(r.Window != null ? "  " : string.Empty).AppendLine(r.ToString());
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>The Unity UI labels (TextMesh Pro) active in the scene, each after its object's name.</summary>
+        public static string DescribeActiveUiTexts()
+        {
+            var sb = new StringBuilder();
+            foreach (TMPro.TMP_Text label in Engine.LiveObjects(typeof(TMPro.TMP_Text), false).Cast<TMPro.TMP_Text>())
+            {
+                if (label.isActiveAndEnabled && label.text.Length > 0) sb.Append("ui ").Append(label.name).Append(": ").AppendLine(label.text);
             }
             return sb.ToString();
         }
@@ -139,7 +153,11 @@ namespace UnityEngine
             }
             Engine.DestroyAll(true);
             Coroutines.Clear();
+            PlayerPrefs.Save();
         }
+
+        /// <summary>Keeps PlayerPrefs in this file between runs, and reads what it holds now.</summary>
+        public static void KeepPlayerPrefsIn(string file) => PlayerPrefs.Load(file);
 
         public static void Reset()
         {
@@ -147,7 +165,7 @@ namespace UnityEngine
             Coroutines.Clear();
             Time.ResetClock();
             InputState.Reset();
-            PlayerPrefs.DeleteAll();
+            PlayerPrefs.Load(null);
             Gui.Reset();
             SceneManager.ResetScene();
             WebBaseAddress = null;

@@ -250,7 +250,7 @@ namespace UnityEngine
 
         internal static void Record(string kind, string text)
         {
-            current.Add(new GuiRecord(currentWindow, kind, text ?? string.Empty));
+            current.Add(new GuiRecord(currentWindow, kind, text ?? string.Empty, kind == "window" || GUI.enabled));
         }
 
         internal static bool Clicked(string kind, string text)

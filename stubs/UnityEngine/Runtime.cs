@@ -1,6 +1,8 @@
-// Stand-in for UnityEngine.Time, Input, Screen, Cursor, Application, Debug, PlayerPrefs and KeyCode (Unity engine): simulated clock, host-fed input, in-memory prefs.
+// Stand-in for UnityEngine.Time, Input, Screen, Cursor, Application, Debug, PlayerPrefs and KeyCode (Unity engine): simulated clock, host-fed input, prefs kept in a file the host names.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
 
 namespace UnityEngine
 {
@@ -146,7 +148,26 @@ namespace UnityEngine
         public static void SetString(string key, string value) => values[key] = value;
         public static bool HasKey(string key) => values.ContainsKey(key);
         public static void DeleteAll() => values.Clear();
-        public static void Save() { }
+
+        /// <summary>Writes the prefs to their file, as Unity does on Save and at quit.</summary>
+        public static void Save()
+        {
+            if (file == null) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, JsonSerializer.Serialize(values));
+        }
+
+        // The file that keeps the prefs between runs (null: in memory only); its values are read at once.
+        private static string file;
+
+        internal static void Load(string path)
+        {
+            values.Clear();
+            file = path;
+            if (path == null || !File.Exists(path)) return;
+            foreach (KeyValuePair<string, JsonElement> pair in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path)))
+                values[pair.Key] = pair.Value.ValueKind == JsonValueKind.Number ? pair.Value.GetInt32() : (object)pair.Value.GetString();
+        }
     }
 
     public enum KeyCode

@@ -198,10 +198,10 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 CustomizationUIController customization = MonoSingleton<CustomizationUIController>.I;
                 Assert.Equal(9, customization._styleDropdownPanel.transform.childCount);
 
-                // Picking slot 5 closes the panel with the worn native slot saved; the player's edit then closes into slot 5.
-                Do(scene, ":press StyleSlot_5");
-                customization.SelectPart(CustomizationType.Outfit, (int)OutfitType.Hat, 4);
-                customization.CloseAvatarPanel(true);
+                // Picking slot 5 saves the worn native slot and keeps the panel open; the player's edit then closes into slot 5.
+                Do(scene, ":press StyleSlot_5", ":press HatShape4");
+                Assert.True(customization._avatarPanel.activeSelf);
+                Do(scene, ":press ButtonCloseAvatar");
 
                 string store = File.ReadAllText(Directory.GetFiles(Paths.ConfigPath, "*.store").Single());
                 Assert.Contains("selected=4", store);
