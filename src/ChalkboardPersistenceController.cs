@@ -748,7 +748,7 @@ namespace GalsaVia.QoLTweaks
             board.GetQuadImage_Original_1(default(PlayerID), board.PaintColors, default(RPCInfo));
             IReadOnlyList<PlayerIdentityEvidence> roster = PlayerIdentityEvidenceController.GetVerifiedRoster() ?? Array.Empty<PlayerIdentityEvidence>();
             PlayerPanelController panel = NetworkSingleton<PlayerPanelController>.I;
-            string localId = board.localPlayerForced.ToString();
+            string localId = PurrNetPlayerIdPolicy.Format((ulong)board.localPlayerForced.id);
             int sent = 0;
             int compatibleEligible = 0;
             int skipped = 0;
@@ -767,7 +767,7 @@ namespace GalsaVia.QoLTweaks
                     continue;
                 }
                 PlayerID recipient = panel.PlayerIDs[rosterIndex];
-                if (!string.Equals(recipient.ToString(), evidence.NetworkPlayerId, StringComparison.Ordinal) || recipient == board.localPlayerForced)
+                if (!string.Equals(PurrNetPlayerIdPolicy.Format((ulong)recipient.id), evidence.NetworkPlayerId, StringComparison.Ordinal) || recipient == board.localPlayerForced)
                 {
                     if (compatibleRecipient) skipped++;
                     continue;

@@ -359,7 +359,7 @@ namespace GalsaVia.QoLTweaks
                 _message = Plugin.Instance != null ? Plugin.Instance.PreviewSidLiveActionFromQolMenu(action, steamId) : "SID preview is not ready yet.";
                 MarkActionQuiet(_message);
             }
-            GUI.enabled = !isProtectedRole && readiness.IsReady && (!isHost || moderationSurface.CanExecuteHostRemove);
+            GUI.enabled = !isProtectedRole && readiness.IsReady && (!isHost || moderationSurface.CanArmHostRemove);
             if (GUILayout.Button(new GUIContent(readiness.IsReady ? confirmLabelBase + "  •  " + readiness.SecondsRemaining + "s" : "Preview Required", readiness.IsReady ? "Confirm the matching exact-player preview before its visible countdown expires." : "Create a matching preview first; confirmation stays disabled until then."), readiness.IsReady ? _enabledButtonStyle : _disabledButtonStyle, GUILayout.Height(32f)))
             {
                 _message = Plugin.Instance != null ? Plugin.Instance.ConfirmSidLiveActionFromQolMenu(action, steamId) : "SID confirmation is not ready yet.";

@@ -221,6 +221,7 @@ namespace GalsaVia.QoLTweaks
                 text.IndexOf("not ready", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 text.IndexOf("no saved position", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 text.IndexOf("unknown multiplier", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                text.IndexOf("needs a multiplier", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 text.IndexOf("use a number", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 MarkDraft(text.Length > 0 ? text : "Self movement action did not run.");

@@ -244,6 +244,8 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         {
             Run((scene, folder, log) =>
             {
+                scene.Execute(":join Ann");
+                PlayerIdentityEvidenceController.InvalidateRosterCache();
                 QuadPainterGPU board = MonoSingleton<DrawingManager>.I.QuadPainterGPUS[1];
                 board.Paint(3, 4, 2);
                 scene.Execute("/chalk save sketch 1");
@@ -262,6 +264,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 scene.Execute("/chalk restore sketch 1");
                 Assert.EndsWith("Loaded 'sketch' onto board 1. A backup of the old board was saved first.", scene.ChatRows().Last());
                 Assert.Equal(2, board.PaintColors[3].Ints[4]);
+                Assert.Equal(2, NetworkStandIn.Sent.Count(sent => sent.channel == QuadPainterGPU.ImageChannel)); // the clear and the load reach Ann
                 scene.Execute("/chalk save ../up 1");
                 Assert.EndsWith("Chalkboard name must be 1-40 letters, numbers, underscores, or hyphens.", scene.ChatRows().Last());
             });

@@ -159,7 +159,10 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 scene.Execute(":click Customize");
                 MenuRow(scene, "Speed x", "2", "Save");
                 float rowWalk = Walk(scene);
+                MenuRow(scene, "Speed x", "zz", "Save");
 
+                Assert.Contains(EngineHost.LastGuiPass, r => r.Text == "State: Draft — Self movement: speed needs a multiplier from 0.25 to 5, or reset.");
+                Assert.DoesNotContain(EngineHost.LastGuiPass, r => r.Kind == "box" && r.Text.Contains("needs a multiplier"));
                 Assert.Equal(6f, fastWalk, 2);
                 Assert.Contains(scene.ChatRows(), row => row.Contains("speed saved at 5x."));
                 Assert.Contains(scene.ChatRows(), row => row.Contains("speed needs a multiplier from 0.25 to 5, or reset."));

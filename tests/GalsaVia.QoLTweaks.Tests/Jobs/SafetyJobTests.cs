@@ -235,6 +235,27 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         }
 
         [Fact]
+        public void HostToolsRowConfirmsKickAndMuteAfterTheirOwnPreview()
+        {
+            Play(scene =>
+            {
+                Join(scene, "Ann", Ann);
+                Join(scene, "Bob", Bob);
+                scene.Execute(":key Home");
+                scene.Execute(":click Host Tools");
+                scene.Execute(":click #02  Ann");
+                scene.Execute(":click Preview Mute");
+                scene.Execute(":click Confirm Mute");
+                Seen(scene, "SID mute: Lobby-wide mute on");
+                scene.Execute(":click #03  Bob");
+                scene.Execute(":click Preview Kick");
+                scene.Execute(":click Confirm Kick");
+                Seen(scene, "SID kick: Kick started");
+                Seen(scene, "Bob has left the lobby.");
+            });
+        }
+
+        [Fact]
         public void GamesOwnBanButtonGoesThroughTheHostCheckAndJournal()
         {
             Play(scene =>
