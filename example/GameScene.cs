@@ -133,8 +133,16 @@ namespace GalsaVia.QoLTweaks.Example
             fishing._clickZone = (RectTransform)Child(canvas, "ClickZone").transform;
             fishing.FishingCont = Manager<FishingController>();
             fishing.FishingCont.FishingRod = Child(fishing.FishingCont.gameObject, "FishingRod");
-            Manager<InventoryManager>();
+            // The player owns a few canteen waters; the HUD's drink button uses one.
+            InventoryManager inventory = Manager<InventoryManager>();
+            inventory.IncreaseItemCount(ShopItemType.CanteenWater, 3);
+            Child(canvas, "ButtonDrink").AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => inventory.UseItem(ShopItemType.CanteenWater));
             Manager<TaskManager>();
+            Child(canvas, "ButtonFocus").AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => Chat.MainPlayer?.GetComponent<PlayerFocusController>()?.ButtonFocus());
+            // The lake: a trigger volume tagged "Lake", 40 m across around (-60, 0, 60).
+            var lake = new GameObject("Lake") { tag = "Lake" };
+            lake.transform.position = new Vector3(-60f, 0f, 60f);
+            lake.AddComponent<BoxCollider>().size = new Vector3(40f, 6f, 40f);
 
             StatisticManager statistics = Manager<StatisticManager>();
             statistics.transform.SetParent(canvas.transform, false);
@@ -184,11 +192,16 @@ namespace GalsaVia.QoLTweaks.Example
             panel._buttonInfoHeaderText = Child(panel._buttonInfoPanelTransfrom.gameObject, "Header").AddComponent<TextMeshProUGUI>();
             panel._buttonInfoText = Child(panel._buttonInfoPanelTransfrom.gameObject, "Text").AddComponent<TextMeshProUGUI>();
             panel._buttonInfoPanelTransfrom.gameObject.SetActive(false);
+            Child(canvas, "ButtonPlayerPanel").AddComponent<UnityEngine.UI.Button>().onClick.AddListener(panel.ButtonOpenPanel);
+            Child(panel._playerPanel, "ButtonClosePanel").AddComponent<UnityEngine.UI.Button>().onClick.AddListener(panel.ButtonClosePanel);
             panel._banPanel = Child(canvas, "BanPanel");
+            Child(panel._banPanel, "ReportBan").AddComponent<UnityEngine.UI.Button>().onClick.AddListener(panel.ButtonBan);
             panel._banPanel.SetActive(false);
             TemporaryPhoto idCard = Manager<TemporaryPhoto>();
             idCard.transform.SetParent(canvas.transform, false);
             idCard._nameText = Child(idCard.gameObject, "IdCardName").AddComponent<TextMeshProUGUI>();
+            idCard._banButton = Child(idCard.gameObject, "IdCardBan").AddComponent<UnityEngine.UI.Button>();
+            idCard._banButton.onClick.AddListener(idCard.ButtonBan);
             idCard.gameObject.SetActive(false);
             Manager<TextChannelManager>().UserName = options.Name;
         }
@@ -217,6 +230,7 @@ namespace GalsaVia.QoLTweaks.Example
             movement._characterController = avatar.AddComponent<CharacterController>();
             movement._playerAnimationController = avatar.AddComponent<PlayerAnimationController>();
             movement._playerAnimationController._playerFXController = avatar.AddComponent<PlayerFXController>();
+            avatar.AddComponent<PlayerFocusController>();
             var customization = avatar.AddComponent<PlayerCustomizationController>();
             if (!isLocal)
                 customization._customizationData.AppearanceToShapeAndColors.Values.First().ShapeIndex = _players.Count + 1; // each player has their own look

@@ -1,6 +1,7 @@
 // Stand-in for the game's inventory and task classes (InventoryManager, ShopItemType, TaskManager, PetManager).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using UnityEngine;
 
 public enum ShopItemType
 {
@@ -23,6 +24,15 @@ public class InventoryManager : MonoSingleton<InventoryManager>
     {
         ItemCounts.TryGetValue(itemType, out int held);
         ItemCounts[itemType] = held > count ? held - count : 0;
+    }
+
+    /// <summary>Uses one held item (drinks canteen water): it spends one from the count.</summary>
+    public void UseItem(ShopItemType itemType)
+    {
+        ItemCounts.TryGetValue(itemType, out int held);
+        if (held > 0) DecreaseItemCount(itemType, 1);
+        ItemCounts.TryGetValue(itemType, out int left);
+        Debug.Log(held > 0 ? "Used " + itemType + ": " + left + " left." : "No " + itemType + " to use.");
     }
 }
 

@@ -1,4 +1,5 @@
 // Stand-in for the game's movement and input classes (PlayerMovementController, PlayerAnimationController, PlayerFXController, InputManager, GameSettings, OverlayManager and their enums).
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Cinemachine;
 using PurrNet;
@@ -109,6 +110,8 @@ public class PlayerMovementController : NetworkBehaviour
     private void Update()
     {
         if (!isOwner) return;
+        // The lake is a trigger volume tagged "Lake": the player is in the lake while inside it.
+        _isLake = FindObjectsOfType<BoxCollider>().Any(lake => lake.CompareTag("Lake") && lake.bounds.Contains(transform.position));
         InputManager input = MonoSingleton<InputManager>.I;
         if (input != null && input.IsMouseButton1) SetCameraRotation(new Vector2(input.MouseX, input.MouseY));
         if (MovementState == MovementState.NORMAL) MovePlayer();

@@ -208,6 +208,12 @@ public class PlayerPanelController : NetworkSingleton<PlayerPanelController>
         if (_buttonInfoPanelTransfrom != null) _buttonInfoPanelTransfrom.gameObject.SetActive(false);
     }
 
+    /// <summary>The HUD's player-panel button: shows the panel.</summary>
+    public void ButtonOpenPanel()
+    {
+        if (_playerPanel != null) _playerPanel.SetActive(true);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ButtonClosePanel()
     {
@@ -272,6 +278,7 @@ public class PlayerItemController : MonoBehaviour
         if (_muteButton == null) _muteButton = NewButton(buttons, "ButtonMute", ButtonMutePlayer);
         if (_reportButton == null) _reportButton = NewButton(buttons, "ButtonReport", ButtonReport);
         if (_banButton == null) _banButton = NewButton(buttons, "ButtonBan", ButtonBan);
+        _reportButton.gameObject.SetActive(!isSelf);
         _banButton.gameObject.SetActive(!isSelf && NetworkSingleton<TextChannelManager>.I != null && NetworkSingleton<TextChannelManager>.I.isHost);
     }
 
@@ -296,7 +303,11 @@ public class PlayerItemController : MonoBehaviour
     /// <summary>Queues a report of this player for the host's report panel.</summary>
     public void ButtonReport()
     {
-        NetworkSingleton<PlayerPanelController>.I?.WaitingReports.Enqueue(new ReportData { SteamId = _playerSteamId });
+        PlayerPanelController panel = NetworkSingleton<PlayerPanelController>.I;
+        if (panel == null) return;
+        panel.WaitingReports.Enqueue(new ReportData { SteamId = _playerSteamId });
+        // The ban panel shows the report at once unless it is already showing one.
+        if (panel._currentReportData == null) panel.CheckWaitingReport();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -349,7 +360,13 @@ public class TemporaryPhoto : MonoSingleton<TemporaryPhoto>
         if (index < 0) return;
         _playerSteamId = panel.PlayerSteamIDs[index];
         if (_nameText != null) _nameText.text = panel.IDInfos[index].DisplayName;
-        if (_banButton != null) _banButton.interactable = true;
+        if (_banButton != null)
+        {
+            // As on the player rows: only the host may ban, and never themselves.
+            TextChannelManager chat = NetworkSingleton<TextChannelManager>.I;
+            _banButton.interactable = true;
+            _banButton.gameObject.SetActive(chat != null && chat.isHost && pc != chat.MainPlayerController);
+        }
         gameObject.SetActive(true);
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's scene and session classes (MainSceneManager, MultiplayerManager, MainMenuUIController, VoiceManager, NotificationStatus): the main scene's timed asset sweep, lobby join/quit and return to menu.
+// Stand-in for the game's scene and session classes (MainSceneManager, MultiplayerManager, MainMenuUIController, VoiceManager, NotificationStatus): the main scene's timed asset sweep, lobby join/quit, return to menu and the lobby's voice channel.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using PurrNet;
 using Steamworks;
 using TMPro;
+using Unity.Services.Vivox;
 using UnityEngine;
 
 public enum NotificationStatus
@@ -193,9 +194,23 @@ public class MainMenuUIController : MonoSingleton<MainMenuUIController>
     }
 }
 
+/// <summary>Voice follows the lobby: it is in the lobby's Vivox channel, and sends each participant's 3D position every frame.</summary>
 public class VoiceManager : MonoSingleton<VoiceManager>
 {
     public bool IsJoined;
     public bool IsVoiceLobbyOff;
     public string LobbyIDName = string.Empty;
+
+    private void Update()
+    {
+        MultiplayerManager multiplayer = MonoSingleton<MultiplayerManager>.I;
+        LobbyIDName = multiplayer != null && multiplayer.LobbyStatus && !IsVoiceLobbyOff ? multiplayer.LobbyCode ?? string.Empty : string.Empty;
+        IsJoined = LobbyIDName.Length > 0;
+        PlayerPanelController panel = NetworkSingleton<PlayerPanelController>.I;
+        if (!IsJoined || panel == null) return;
+        foreach (NetworkTransform participant in panel.PlayerTransforms)
+        {
+            if (participant != null) VivoxServiceInternal.Instance.Set3DPosition(participant.gameObject, LobbyIDName);
+        }
+    }
 }

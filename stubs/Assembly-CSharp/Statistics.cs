@@ -212,11 +212,28 @@ public class PlayerFocusController : NetworkBehaviour
         if (_isFocus && MonoSingleton<StatisticManager>.I != null) MonoSingleton<StatisticManager>.I.CurrentFocusSeconds += Time.deltaTime;
     }
 
+    /// <summary>Whether the player may focus where they stand (the task manager's free-focus check: not in the lake).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsFocusable()
     {
         TaskManager tasks = MonoSingleton<TaskManager>.I;
-        return tasks != null && tasks.IsReadyForAreaFocus();
+        return tasks != null && tasks.IsReadyForFreeFocus();
+    }
+
+    /// <summary>The HUD's focus button: starts focusing here if the game allows it, or ends the focus.</summary>
+    public void ButtonFocus()
+    {
+        if (IsFocus)
+        {
+            IsFocus = false;
+            Debug.Log("Focus ended.");
+        }
+        else if (IsFocusable())
+        {
+            IsFocus = true;
+            Debug.Log("Focus started (" + FocusType + ").");
+        }
+        else Debug.Log("You can't focus here.");
     }
 }
 

@@ -157,6 +157,10 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        /// <summary>The box in world space (the stand-in leaves out rotation and scale).</summary>
+        public Bounds bounds => new Bounds(transform.position + center, size);
     }
 
     public class CapsuleCollider : Collider

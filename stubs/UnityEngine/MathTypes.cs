@@ -1,4 +1,4 @@
-// Stand-in for Unity's math value types (Unity engine): Vector2/3/4, Vector2Int, Quaternion, Color, Color32, Rect, Mathf, Matrix4x4, Random.
+// Stand-in for Unity's math value types (Unity engine): Vector2/3/4, Vector2Int, Quaternion, Color, Color32, Rect, Bounds, Mathf, Matrix4x4, Random.
 using System;
 
 namespace UnityEngine
@@ -75,6 +75,17 @@ namespace UnityEngine
         public override bool Equals(object obj) => obj is Vector3 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+    }
+
+    /// <summary>An axis-aligned box: center and full size.</summary>
+    public struct Bounds
+    {
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; }
+
+        public bool Contains(Vector3 point) =>
+            Math.Abs(point.x - center.x) <= size.x / 2f && Math.Abs(point.y - center.y) <= size.y / 2f && Math.Abs(point.z - center.z) <= size.z / 2f;
     }
 
     public struct Vector4 : IEquatable<Vector4>

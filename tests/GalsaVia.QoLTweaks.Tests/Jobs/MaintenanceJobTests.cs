@@ -139,15 +139,11 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 var voice = Unity.Services.Vivox.VivoxServiceInternal.Instance;
                 GameObject me = scene.LocalPlayer.gameObject;
                 GameObject remy = scene.Players.Single(p => p.Name == "Remy").Controller.gameObject;
-                for (int i = 0; i < 10; i++)
-                {
-                    voice.Set3DPosition(me, "lobby");
-                    voice.Set3DPosition(remy, "lobby");
-                    EngineHost.RunFrames(2); // ten updates in 2/3 s
-                }
-                Assert.InRange(voice.CallCount(me), 1, 4);
-                Assert.Equal(voice.CallCount(me), voice.CallCount(remy));
-                Assert.Equal(2 * voice.CallCount(me), voice.TotalCalls);
+                voice.Clear();
+                scene.Execute(":wait 1"); // the game's voice manager sends both positions every frame, 30 times
+                Assert.InRange(voice.CallCount(me), 3, 4);
+                Assert.InRange(voice.CallCount(remy), 3, 4);
+                Assert.Equal(voice.CallCount(me) + voice.CallCount(remy), voice.TotalCalls);
             });
         }
 

@@ -218,17 +218,22 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
             Run((scene, folder) =>
             {
                 var movement = scene.LocalPlayer.GetComponent<PlayerMovementController>();
-                var tasks = MonoSingleton<TaskManager>.I;
-                movement._isLake = true;
-                bool lakeOn = tasks.IsReadyForFreeFocus();
+                var focus = scene.LocalPlayer.GetComponent<PlayerFocusController>();
+                scene.Execute(":move me -60 0 60"); // in the lake
+                scene.Execute(":press ButtonFocus");
+                bool lakeOn = focus.IsFocus;
                 bool lakeReportedOn = movement.IsLake;
+                scene.Execute(":press ButtonFocus");
                 scene.Execute("/focusanywhere");
-                bool lakeOff = tasks.IsReadyForFreeFocus();
+                scene.Execute(":press ButtonFocus");
+                bool lakeOff = focus.IsFocus;
+                scene.Execute(":move me 0 0 0");
+                scene.Execute(":press ButtonFocus");
 
                 Assert.True(lakeOn);
                 Assert.False(lakeReportedOn);
                 Assert.False(lakeOff);
-                Assert.True(movement.IsLake);
+                Assert.True(focus.IsFocus);
             });
         }
 
@@ -238,9 +243,10 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
             Run((scene, folder) =>
             {
                 var inventory = MonoSingleton<InventoryManager>.I;
-                inventory.IncreaseItemCount(ShopItemType.CanteenWater, 2);
+                int canteen = inventory.ItemCounts[ShopItemType.CanteenWater];
+                scene.Execute(":press ButtonDrink");
+                int kept = inventory.ItemCounts[ShopItemType.CanteenWater];
                 inventory.IncreaseItemCount(ShopItemType.Hat, 2);
-                inventory.DecreaseItemCount(ShopItemType.CanteenWater, 1);
                 inventory.DecreaseItemCount(ShopItemType.Hat, 1);
 
                 // A hand cast: rod out, press and let go, wait for the bite, click it.
@@ -253,12 +259,13 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 string saved = File.ReadAllText(Path.Combine(folder, "SaveData", "PlayerDataZip.json"));
 
                 scene.Execute("/unlimitedconsumables");
-                inventory.DecreaseItemCount(ShopItemType.CanteenWater, 1);
+                scene.Execute(":press ButtonDrink");
 
+                Assert.Equal(canteen, kept);
                 Assert.Equal(1, inventory.ItemCounts[ShopItemType.Hat]);
                 Assert.Equal(3, MonoSingleton<DataManager>.I.PlayerDataZip.BaitCounts[0]);
                 Assert.Matches(@"""BaitCounts"":\s*\[\s*3,", saved);
-                Assert.Equal(1, inventory.ItemCounts[ShopItemType.CanteenWater]);
+                Assert.Equal(canteen - 1, inventory.ItemCounts[ShopItemType.CanteenWater]);
             }, worms: 3);
         }
 

@@ -71,14 +71,14 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 Assert.Equal("@Ann ", MonoSingleton<UIManager>.I.MessageInput.text);
 
                 Assert.False(scene.Panel._playerPanel.activeSelf);
-                scene.Panel._playerPanel.SetActive(true);
+                scene.Execute(":press ButtonPlayerPanel");
                 RowButton(scene, "Bob", "Button_GalsaViaNativeId").OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
                 TemporaryPhoto card = MonoSingleton<TemporaryPhoto>.I;
                 Assert.True(card.gameObject.activeSelf);
                 Assert.Equal("Bob", card._nameText.text);
                 Assert.Equal(scene.Players.First(p => p.Name == "Bob").SteamId.ToString(), card._playerSteamId);
 
-                scene.Panel._playerPanel.SetActive(true);
+                scene.Execute(":press ButtonPlayerPanel");
                 Row(scene, "Ann")._steamButton.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
                 string popup = scene.Panel._buttonInfoHeaderText.text + "\n" + scene.Panel._buttonInfoText.text;
                 _out.WriteLine(popup);
