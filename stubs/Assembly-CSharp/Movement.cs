@@ -100,18 +100,17 @@ public class PlayerMovementController : NetworkBehaviour
     public bool _isLake;
     public PlayerAnimationController _playerAnimationController;
 
+    /// <summary>The lake is a trigger volume tagged "Lake": the player is in the lake while standing inside it.</summary>
     public bool IsLake
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get => _isLake;
+        get => _isLake = FindObjectsOfType<BoxCollider>().Any(lake => lake.CompareTag("Lake") && lake.bounds.Contains(transform.position));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (!isOwner) return;
-        // The lake is a trigger volume tagged "Lake": the player is in the lake while inside it.
-        _isLake = FindObjectsOfType<BoxCollider>().Any(lake => lake.CompareTag("Lake") && lake.bounds.Contains(transform.position));
         InputManager input = MonoSingleton<InputManager>.I;
         if (input != null && input.IsMouseButton1) SetCameraRotation(new Vector2(input.MouseX, input.MouseY));
         if (MovementState == MovementState.NORMAL) MovePlayer();
