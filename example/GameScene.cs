@@ -156,7 +156,13 @@ namespace GalsaVia.QoLTweaks.Example
             GameObject statisticsButton = Child(canvas, "ButtonStatistics");
             statisticsButton.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(statistics.OpenStatisticsPanel);
             Child(statisticsButton, "Text").AddComponent<TextMeshProUGUI>().text = "Statistics";
-            Manager<PomodoroController>();
+            PomodoroController pomodoro = Manager<PomodoroController>();
+            Child(canvas, "ButtonStartStudy").AddComponent<UnityEngine.UI.Button>().onClick.AddListener(pomodoro.ButtonStartStudy);
+            Child(canvas, "ButtonStartBreak").AddComponent<UnityEngine.UI.Button>().onClick.AddListener(pomodoro.ButtonStartBreak);
+            // The to-do list with one item and its check button.
+            TodoController todo = Manager<TodoController>();
+            ToDoItemController todoItem = Child(todo.gameObject, "TodoItem").AddComponent<ToDoItemController>();
+            Child(todoItem.gameObject, "ButtonCheckTodo").AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => todo.ToggleTodo(todoItem));
             Manager<AchievementManager>();
 
             CustomizationUIController customization = Manager<CustomizationUIController>();
@@ -173,7 +179,7 @@ namespace GalsaVia.QoLTweaks.Example
             GameObject avatarButton = Child(canvas, "ButtonAvatar");
             avatarButton.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(customization.ButtonOpenCustomizationUI);
             GameObject closeAvatar = Child(customization._avatarPanel, "ButtonCloseAvatar");
-            closeAvatar.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => customization.CloseAvatarPanel(true));
+            closeAvatar.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(customization.ButtonCloseAvatarPanel);
             // The part options: a shape for each outfit piece.
             foreach (OutfitType piece in Enum.GetValues<OutfitType>())
             {

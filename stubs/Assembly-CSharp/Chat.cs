@@ -150,6 +150,8 @@ public class TextChannelManager : NetworkSingleton<TextChannelManager>
         var row = new GameObject("MessageRow");
         row.transform.SetParent(content, false);
         row.AddComponent<TextMeshProUGUI>().text = text;
+        // Each row is a button, as the game's chat rows are.
+        row.AddComponent<UnityEngine.UI.Button>();
         int excess = content.childCount - Math.Max(limit, 1);
         for (int i = 0; i < excess; i++)
         {

@@ -187,8 +187,13 @@ public class CustomizationUIController : MonoSingleton<CustomizationUIController
         }
         _isStyleChanged = false;
         IsAnyCustomize = false;
-        // Only the close button's path leaves the screen; a close from a style change keeps it open.
-        if (notFromStyleChanged && _avatarPanel != null) _avatarPanel.SetActive(false);
+    }
+
+    /// <summary>The avatar screen's Close button: closes the edit, then leaves the screen.</summary>
+    public void ButtonCloseAvatarPanel()
+    {
+        CloseAvatarPanel(true);
+        if (_avatarPanel != null) _avatarPanel.SetActive(false);
     }
 
     /// <summary>Puts the lemonade-stand hat on the worn outfit and saves it.</summary>
@@ -254,10 +259,9 @@ public class CustomizationUIController : MonoSingleton<CustomizationUIController
     {
     }
 
-    /// <summary>Waits a frame for the avatar to update, then takes the slot's thumbnail.</summary>
+    /// <summary>Waits a frame for the avatar to update, then takes the slot's thumbnail (a renderer's work: nothing to take here).</summary>
     private IEnumerator WaitAndCapture()
     {
         yield return null;
-        SetCharacter();
     }
 }

@@ -110,6 +110,7 @@ public class StatisticManager : MonoSingleton<StatisticManager>
             data.DayOfYear = DateTime.Now.DayOfYear;
         }
         data.LongestStreak = Math.Max(data.LongestStreak, data.CurrentStreak);
+        MonoSingleton<AchievementManager>.I?.CheckStatistics(data);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -158,6 +159,15 @@ public class AchievementManager : MonoSingleton<AchievementManager>
 
     public void UnlockAchievement(Achievement achievement) => _unlocked.Add(achievement);
 
+    /// <summary>Unlocks each achievement the statistics have reached.</summary>
+    public void CheckStatistics(StatisticsData data)
+    {
+        if (data.TotalSessionCount >= 1) UnlockAchievement(Achievement.FirstFocus);
+        if (data.ToDoCompleted >= 1) UnlockAchievement(Achievement.FirstTodo);
+        if (data.CurrentStreak >= 3) UnlockAchievement(Achievement.ThreeDayStreak);
+        if (data.TotalCompleteSessions >= 10) UnlockAchievement(Achievement.TenSessions);
+    }
+
     public bool GetAchievement(Achievement achievement) => _unlocked.Contains(achievement);
 }
 
@@ -167,6 +177,7 @@ public class PomodoroController : MonoSingleton<PomodoroController>
     public Sprite PomoSprite;
     private Sprite _breakBgSprite;
     public float RemainingSeconds;
+    public float StudyMinutes = 25f, BreakMinutes = 5f;
 
     public PomodoroType PomodoroType { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
     public bool IsPaused { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = true;
@@ -179,6 +190,19 @@ public class PomodoroController : MonoSingleton<PomodoroController>
         if (RemainingSeconds > 0f) return;
         IsPaused = true;
         if (PomodoroType == PomodoroType.Study) MonoSingleton<StatisticManager>.I?.UpdateFocusStatistics();
+    }
+
+    /// <summary>The Start button: a study pomodoro of the set length.</summary>
+    public void ButtonStartStudy() => Begin(PomodoroType.Study, StudyMinutes);
+
+    /// <summary>The Break button: a break of the set length.</summary>
+    public void ButtonStartBreak() => Begin(PomodoroType.Break, BreakMinutes);
+
+    private void Begin(PomodoroType type, float minutes)
+    {
+        PomodoroType = type;
+        RemainingSeconds = minutes * 60f;
+        IsPaused = false;
     }
 }
 
@@ -250,6 +274,8 @@ public class TodoController : MonoBehaviour
         if (item == null) return;
         item.IsDone = !item.IsDone;
         StatisticsData data = MonoSingleton<DataManager>.I?.StatisticsData;
-        if (data != null && item.IsDone) data.ToDoCompleted++;
+        if (data == null || !item.IsDone) return;
+        data.ToDoCompleted++;
+        MonoSingleton<AchievementManager>.I?.CheckStatistics(data);
     }
 }

@@ -221,8 +221,13 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 Run(scene, ":wait 1", ":press hello", ":release LeftShift");
                 Assert.Contains("[Application.OpenURL] https://example.org/page", output.ToString());
 
-                Run(scene, "/copychat", ":say Ann second line");
-                Assert.False(EngineHost.Press("second line", false));
+                // A plain left click on a verified sender's row opens that sender's ID card.
+                Run(scene, ":wait 1", ":press hello");
+                Assert.Equal("Ann", MonoSingleton<TemporaryPhoto>.I._nameText.text);
+                Assert.True(MonoSingleton<TemporaryPhoto>.I.gameObject.activeSelf);
+
+                Run(scene, "/copychat", ":say Ann second line", ":hold LeftControl", ":press second line", ":release LeftControl");
+                Assert.Equal("https://example.org/page", GUIUtility.systemCopyBuffer);
             });
         }
 

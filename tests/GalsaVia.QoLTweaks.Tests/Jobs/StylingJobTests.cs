@@ -201,7 +201,9 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 // Picking slot 5 saves the worn native slot and keeps the panel open; the player's edit then closes into slot 5.
                 Do(scene, ":press StyleSlot_5", ":press HatShape4");
                 Assert.True(customization._avatarPanel.activeSelf);
-                Do(scene, ":press ButtonCloseAvatar");
+                Do(scene, ":press ButtonCloseAvatar", "");
+                Assert.False(customization._avatarPanel.activeSelf);
+                Assert.Equal(4, scene.Chat.MainCustomizationController._customizationData.OutfitToShapeAndColors[OutfitType.Hat].ShapeIndex);
 
                 string store = File.ReadAllText(Directory.GetFiles(Paths.ConfigPath, "*.store").Single());
                 Assert.Contains("selected=4", store);
@@ -277,21 +279,20 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         {
             Run(scene =>
             {
-                RunPomodoro(scene, 90);
-                new GameObject("Todo").AddComponent<TodoController>().ToggleTodo(new GameObject("Item").AddComponent<ToDoItemController>());
-                MonoSingleton<AchievementManager>.I.UnlockAchievement(Achievement.FirstFocus);
+                // A study pomodoro of the game's length and a checked to-do; the game unlocks its first-focus and first-to-do achievements.
+                Do(scene, ":press ButtonStartStudy", ":wait 1501", ":press ButtonCheckTodo");
 
                 Do(scene, ":key Home", "");
                 List<string> card = In(Menu);
                 string Metric(string title) => card[card.IndexOf(title) + 1];
-                Assert.Equal("0h 01m", Metric("Total focus"));
+                Assert.Equal("0h 25m", Metric("Total focus"));
                 Assert.Equal("1", Metric("Today's sessions"));
                 Assert.Equal("1", Metric("Task checks recorded"));
                 Assert.Equal("Press Refresh to count", Metric("Achievements unlocked"));
 
                 Do(scene, ":click Refresh", "");
                 card = In(Menu);
-                Assert.Equal("1 / 4", Metric("Achievements unlocked"));
+                Assert.Equal("2 / 4", Metric("Achievements unlocked"));
             });
         }
 
