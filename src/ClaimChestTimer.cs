@@ -132,9 +132,11 @@ namespace GalsaVia.QoLTweaks
 
         internal bool WaitForBackgroundWrite(int timeoutMilliseconds)
         {
-            // Negative timeouts, including Infinite (-1), are clamped to 0, which turns the call
-            // into an immediate poll.
-            return _backgroundIdle.WaitOne(Math.Max(0, timeoutMilliseconds));
+            // Infinite (-1) waits without limit. Other negative timeouts are clamped to 0, which
+            // turns the call into an immediate poll.
+            return _backgroundIdle.WaitOne(timeoutMilliseconds == System.Threading.Timeout.Infinite
+                ? timeoutMilliseconds
+                : Math.Max(0, timeoutMilliseconds));
         }
 
         private void Save(WorkRelaxLedger ledger, bool flushToDisk)
