@@ -179,7 +179,12 @@ namespace GalsaVia.QoLTweaks.Core
                 }
 
                 builder.Append(character);
-                if (character == '<' && i + 1 < text.Length && CouldStartRichTextTag(text[i + 1]))
+                var next = i + 1;
+                while (next < text.Length && char.IsControl(text[next]))
+                {
+                    next++;
+                }
+                if (character == '<' && next < text.Length && CouldStartRichTextTag(text[next]))
                 {
                     // ZERO WIDTH SPACE breaks TMP markup without adding a visible glyph. Raw
                     // signed message strings are tainted input until every insertion site passes
