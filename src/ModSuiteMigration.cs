@@ -183,12 +183,11 @@ namespace GalsaVia.QoLTweaks
                         }
                     }
 
-                    // Any earlier pre-layout zip, whatever its date, counts. A retry after a
-                    // failed start then does not pack a second copy.
-                    bool alreadyArchived = new DirectoryInfo(layout.Archive).GetFiles("*-pre-0.2.7-layout.zip").Length > 0;
+                    // Every attempt packs the current files. A retry after a failed start then
+                    // also archives what was logged since; an earlier attempt's zip is kept.
                     string copyArchive = Path.Combine(layout.Archive, ModSuiteLayoutPolicy.ArchiveFileName(localNow, "pre-0.2.7-layout"));
                     string copyError;
-                    if (!alreadyArchived && !ModSuiteZip.TryCreate(copyArchive, archiveEntries, out copyError))
+                    if (!ModSuiteZip.TryCreate(copyArchive, archiveEntries, out copyError))
                     {
                         throw new IOException("the copy of the old folders could not be packed: " + copyError);
                     }

@@ -297,6 +297,34 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         }
 
         [Fact]
+        public void RetriedMoveArchivesTheSessionsLoggedAfterAFailedAttempt()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "qol-retry-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                string session = Path.Combine(root, "GalsaViaAudit", "session-1");
+                Directory.CreateDirectory(session);
+                File.WriteAllText(Path.Combine(session, "chat.jsonl"), "{}\n");
+                // An earlier start packed its zip and failed before the marker was written.
+                string archive = Path.Combine(root, "GalsaViaQoLModSuite", "archive");
+                Directory.CreateDirectory(archive);
+                System.IO.Compression.ZipFile.Open(Path.Combine(archive, "2026-01-01_000000-pre-0.2.7-layout.zip"), System.IO.Compression.ZipArchiveMode.Create).Dispose();
+
+                Assert.True(ModSuiteMigration.Run(root, Path.Combine(root, "config"), DateTime.Now, null).MovedOldFiles);
+                Assert.False(Directory.Exists(session));
+                Assert.Contains(Directory.GetFiles(archive, "*.zip"), zip =>
+                {
+                    using var read = System.IO.Compression.ZipFile.OpenRead(zip);
+                    return read.Entries.Any(entry => entry.Name == "chat.jsonl");
+                });
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
         public void AutomaticCleanupSchedulingRules()
         {
             var schedule = new SweepSchedulePolicy();
