@@ -190,7 +190,7 @@ internal static class NativeIdCardController
             CurrentRowIndex = currentIndex,
             CurrentRowReferenceMatches = currentRow != null && expectedRow != null && ReferenceEquals(currentRow, expectedRow),
             CurrentRowSteamId = rowSteamId,
-            CurrentRowListSteamId = currentRow == null ? string.Empty : panel!.PlayerSteamIDs[currentIndex] ?? string.Empty,
+            CurrentRowListSteamId = rowListSteamId,
             CurrentRowPlayerId = rowPlayerId,
             HasLiveNetworkTransform = networkTransform != null,
             NativeListsAligned = nativeListsAligned,
