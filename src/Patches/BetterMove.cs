@@ -159,11 +159,11 @@ namespace GalsaVia.QoLTweaks.Patches
     internal static class BetterMovePopsiclePatch
     {
         [HarmonyPrefix]
-        private static bool Prefix()
+        private static bool Prefix(PlayerFXController __instance)
         {
-            // Returning false skips the game's own SetPopsicle while slow walk is active, so it
-            // cannot change the flag raised around MovePlayer and SetWalk.
-            return !Plugin.ShouldApplyBetterMove || !BetterMoveState.IsSlowWalkActive;
+            // Returning false skips the game's own SetPopsicle on the local player while slow walk
+            // is active, so it cannot change the flag raised around MovePlayer and SetWalk.
+            return !Plugin.ShouldApplyBetterMove || !BetterMoveState.IsSlowWalkActive || !BetterMoveMovementPatch.IsLocalOwner(__instance.GetComponent<PlayerMovementController>());
         }
     }
 }
