@@ -44,11 +44,11 @@ namespace GalsaVia.QoLTweaks.Patches
                 raw.ResetPositionAndMode(true);
                 byte[] payload = null;
                 Packer<byte[]>.Read(raw, ref payload);
-                // An empty or oversized payload passes through undecoded. For example, 1024 bytes
+                // An empty or oversized payload is not decoded. For example, 1024 bytes
                 // of UTF-16 is at most 512 characters.
                 if (payload == null || payload.Length == 0 || payload.Length > 1024)
                 {
-                    return true;
+                    return !SteamIdModerationController.ShouldDropChatFromSender(info.sender);
                 }
 
                 // Trimming means leading whitespace cannot hide a reserved prefix.

@@ -222,8 +222,10 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 scene.Execute("/sidmute " + Ann + " confirm");
                 Seen(scene, "SID mute: Lobby-wide mute on");
                 scene.Execute(":say Ann muted line");
+                scene.Execute(":say Ann muted " + new string('x', 600));
                 scene.Execute(":say Bob still heard");
                 Assert.False(Chat(scene, "muted line"));
+                Assert.False(Chat(scene, "muted xxx"));
                 Seen(scene, "Bob: still heard");
 
                 scene.Execute("/sidunmute " + Ann);
