@@ -170,9 +170,10 @@ namespace GalsaVia.QoLTweaks.Patches
             }
 
             string source = GetNativeNameSourceText();
-            // An identical replacement writes nothing and records no state.
+            // An identical replacement records no state; any earlier replacement is restored.
             if (string.Equals(source, replacement, StringComparison.Ordinal))
             {
+                RestoreNativeName();
                 return;
             }
 
