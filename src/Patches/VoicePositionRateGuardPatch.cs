@@ -34,8 +34,8 @@ namespace GalsaVia.QoLTweaks.Patches
         }
 
         /// <summary>
-        /// When this cap is reached the whole table is cleared, not one entry, so every tracked
-        /// participant restarts its interval.
+        /// When this cap is reached one entry, the most recently seen, is evicted, so the other
+        /// tracked participants keep their intervals.
         /// </summary>
         private const int MaximumTrackedObjects = 64;
         private const float StaleStateSeconds = 30f;
@@ -115,8 +115,8 @@ namespace GalsaVia.QoLTweaks.Patches
                 state.Participant == null ||
                 !ReferenceEquals(state.Participant.Target, participantObject))
             {
-                if (States.Count >= MaximumTrackedObjects)
-                    States.Clear();
+                if (!States.ContainsKey(key) && States.Count >= MaximumTrackedObjects)
+                    EvictMostRecentlySeen();
                 state = new PositionState
                 {
                     Participant = new WeakReference(participantObject)
@@ -145,6 +145,26 @@ namespace GalsaVia.QoLTweaks.Patches
             state.LastForwardedAt = now;
             state.Channel = channelName;
             return true;
+        }
+
+        private static void EvictMostRecentlySeen()
+        {
+            // Stale and dead entries are pruned first, so this only runs when all are active.
+            int victim = 0;
+            bool found = false;
+            float latest = float.MinValue;
+            foreach (KeyValuePair<int, PositionState> pair in States)
+            {
+                float seen = pair.Value != null ? pair.Value.LastSeenAt : float.MaxValue;
+                if (!found || seen > latest)
+                {
+                    found = true;
+                    latest = seen;
+                    victim = pair.Key;
+                }
+            }
+            if (found)
+                States.Remove(victim);
         }
 
         private static void PruneIfNeeded(float now)
