@@ -772,6 +772,7 @@ namespace GalsaVia.QoLTweaks
             // The waits add up to 45 seconds before the last round. Each round then searches
             // distances 1 to 3, allowing up to 8 seconds per search.
             var waits = new[] { 5, 5, 10, 10, 15 };
+            var joinInProgressAtStart = IsPlayerJoinInProgress();
             foreach (var wait in waits)
             {
                 yield return new WaitForSecondsRealtime(wait);
@@ -808,6 +809,11 @@ namespace GalsaVia.QoLTweaks
                     }
                 }
 
+                if (ShouldStopReplacementLobbyDiscovery(joinInProgressAtStart))
+                {
+                    yield break;
+                }
+
                 // Exactly one candidate is joined. More than one ends the search without guessing,
                 // and none moves on to the next wait.
                 if (candidates.Count == 1)
@@ -836,6 +842,23 @@ namespace GalsaVia.QoLTweaks
             _replacementLobbyDiscoveryCoroutine = null;
             AddLocalNotificationWithToast(ReconnectLobbyNotFoundNotice);
             ReturnToMenuAfterFailedReconnectCore();
+        }
+
+        private bool ShouldStopReplacementLobbyDiscovery(bool joinInProgressAtStart)
+        {
+            if (!ReconnectRejoinHoldPolicy.ShouldAbortImmediately(
+                EnableReconnectGuard.Value,
+                IsPlayerJoinInProgress(),
+                joinInProgressAtStart))
+            {
+                return false;
+            }
+
+            Log.LogWarning("Reconnect Guard replacement-lobby search stopped: guard turned off or a join was started; no automatic rejoin.");
+            _lastLobbyRejoinInProgress = false;
+            _replacementLobbyDiscoveryCoroutine = null;
+            AddLocalNotificationWithToast(ReconnectStoppedNotice);
+            return true;
         }
 
         /// <summary>
