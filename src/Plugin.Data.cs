@@ -828,9 +828,14 @@ namespace GalsaVia.QoLTweaks
             {
                 try
                 {
-                    // An exception here leaves Begin after Steam cleanup is finished, so the local
-                    // cleanup block does not run for that call.
+                    // An exception here is logged, and the local cleanup block still runs for that
+                    // call.
                     steamCleanup?.Invoke(steam);
+                }
+                catch (System.Exception ex)
+                {
+                    Plugin.Log?.LogWarning("Steam shutdown cleanup failed: " +
+                        ex.GetType().Name + ": " + ex.Message);
                 }
                 finally
                 {
