@@ -549,7 +549,7 @@ namespace GalsaVia.QoLTweaks
 
                 // An empty payload is treated as a failure and clears the key instead of
                 // publishing nothing.
-                string payload = RescueReceiverCapabilityPolicy.BuildPayload("0.2.7", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                string payload = RescueReceiverCapabilityPolicy.BuildPayload(PluginVersion, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 if (payload.Length == 0)
                 {
                     ClearRescueReceiverCapability();

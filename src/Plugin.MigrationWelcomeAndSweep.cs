@@ -507,7 +507,7 @@ namespace GalsaVia.QoLTweaks
             // tip is being retried.
             bool primaryMessageShown = _welcomePrimaryShownForLobby ||
                 AddLocalNotification(NavigationCalloutPolicy.BuildPrimaryWelcomeMessage(
-                    "0.2.7",
+                    PluginVersion,
                     QolMenuKey.Value.ToString(),
                     StyleMenuKey.Value.ToString()));
             _welcomePrimaryShownForLobby = primaryMessageShown;

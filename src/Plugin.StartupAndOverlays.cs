@@ -512,7 +512,7 @@ namespace GalsaVia.QoLTweaks
                 };
             }
             // Build the body per frame so a changed hotkey is reflected the next time the window is drawn.
-            _welcomeOverlayBody = WelcomeOverlayPolicy.BuildBody("0.2.7", QolMenuKey.Value.ToString(), StyleMenuKey.Value.ToString(), NoclipFlyKey.Value.ToString(), ManualSweepKey.Value.ToString());
+            _welcomeOverlayBody = WelcomeOverlayPolicy.BuildBody(PluginVersion, QolMenuKey.Value.ToString(), StyleMenuKey.Value.ToString(), NoclipFlyKey.Value.ToString(), ManualSweepKey.Value.ToString());
             // The text width is 440 minus 32, the box padding of 16 on each side.
             _welcomeOverlayBodyHeight = _welcomeOverlayBodyStyle.CalcHeight(new GUIContent(_welcomeOverlayBody), 440f - 32f);
             float windowHeight = WelcomeOverlayPolicy.WindowHeight(
@@ -651,7 +651,7 @@ namespace GalsaVia.QoLTweaks
             if (_guideSections == null || !string.Equals(_guideSectionsKey, hotkeyKey, StringComparison.Ordinal))
             {
                 _guideSectionsKey = hotkeyKey;
-                _guideSections = GuideOverlayPolicy.BuildSections("0.2.7", QolMenuKey.Value.ToString(), StyleMenuKey.Value.ToString(), NoclipFlyKey.Value.ToString(), ManualSweepKey.Value.ToString());
+                _guideSections = GuideOverlayPolicy.BuildSections(PluginVersion, QolMenuKey.Value.ToString(), StyleMenuKey.Value.ToString(), NoclipFlyKey.Value.ToString(), ManualSweepKey.Value.ToString());
             }
             foreach (GuideSection section in _guideSections)
             {

@@ -40,7 +40,7 @@ namespace GalsaVia.QoLTweaks
             long processStart = SafeProcessStartUtcTicks(process);
             long now = DateTime.UtcNow.Ticks;
             _current = SessionRunMarkerPolicy.CreateRunning(
-                "0.2.7+20261025.round5h-rc7", process.Id,
+                Plugin.PluginBuildIdentity, process.Id,
                 processStart > 0 ? processStart : now, now, "runtime");
             AtomicWrite(_path, SessionRunMarkerPolicy.Serialize(_current));
             // realtimeSinceStartup ignores time scale, so the 5 s cadence is not stretched by it.
