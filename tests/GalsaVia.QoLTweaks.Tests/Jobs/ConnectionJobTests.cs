@@ -21,7 +21,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         /// <summary>A started game: every line's OnGUI pass is kept so toasts that come and go can be checked.</summary>
         private sealed class Game : IDisposable
         {
-            private readonly string _folder = Path.Combine(Path.GetTempPath(), "qol-h15-" + Guid.NewGuid().ToString("N"));
+            private readonly string _folder = Path.Combine(Path.GetTempPath(), "qol-connection-" + Guid.NewGuid().ToString("N"));
             private readonly List<string> _passes = new List<string>();
             public readonly GameScene Scene;
             public readonly StringWriter Log = new StringWriter();

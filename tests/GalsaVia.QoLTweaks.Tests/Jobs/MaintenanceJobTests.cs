@@ -19,7 +19,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         /// <summary>Starts the scene in a fresh game folder (prepare may lay out files first), runs the body, then quits and cleans up.</summary>
         private static void Run(Action<GameScene, string, StringWriter> body, Action<string> prepare = null)
         {
-            string gameFolder = Path.Combine(Path.GetTempPath(), "qol-h14-" + Guid.NewGuid().ToString("N"));
+            string gameFolder = Path.Combine(Path.GetTempPath(), "qol-maintenance-" + Guid.NewGuid().ToString("N"));
             var log = new StringWriter();
             EngineHost.Output = log;
             prepare?.Invoke(gameFolder);

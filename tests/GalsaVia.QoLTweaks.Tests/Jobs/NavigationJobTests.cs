@@ -18,7 +18,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         /// <summary>Starts the scene in a fresh game folder, runs the job, quits and cleans up; the log goes to a string.</summary>
         private static void Run(Action<GameScene, StringWriter> job, bool client = false)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "qol-h11-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Path.GetTempPath(), "qol-navigation-" + Guid.NewGuid().ToString("N"));
             var log = new StringWriter();
             EngineHost.Output = log;
             GameScene scene = GameScene.Start(new GameSceneOptions { GameFolder = folder, Client = client });

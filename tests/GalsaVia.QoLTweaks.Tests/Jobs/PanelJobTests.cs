@@ -22,7 +22,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
 
         private static void Run(Action<GameScene> job, bool client = false)
         {
-            string gameFolder = Path.Combine(Path.GetTempPath(), "qol-h17-" + Guid.NewGuid().ToString("N"));
+            string gameFolder = Path.Combine(Path.GetTempPath(), "qol-panel-" + Guid.NewGuid().ToString("N"));
             GameScene scene = GameScene.Start(new GameSceneOptions { GameFolder = gameFolder, Client = client });
             try
             {

@@ -27,7 +27,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         // Each session gets its own lobby, so the plug-in's per-lobby state (mutes, nonces) starts fresh.
         private static void Play(Action<GameScene> job, bool client = false)
         {
-            string gameFolder = Path.Combine(Path.GetTempPath(), "qol-h16-" + Guid.NewGuid().ToString("N"));
+            string gameFolder = Path.Combine(Path.GetTempPath(), "qol-safety-" + Guid.NewGuid().ToString("N"));
             GameScene scene = GameScene.Start(new GameSceneOptions { GameFolder = gameFolder, Client = client, LobbyCode = ++_lobbyCode });
             try
             {

@@ -19,7 +19,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
         /// <summary>Starts the scene in a fresh game folder, runs the job, quits and cleans up.</summary>
         private static void Run(Action<GameScene> job, Action<string> afterQuit = null)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "qol-h18-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Path.GetTempPath(), "qol-styling-" + Guid.NewGuid().ToString("N"));
             var log = new StringWriter();
             EngineHost.Output = log;
             // The Work / Relax tracker is static and would keep the ledger of an earlier test's game folder.
