@@ -709,7 +709,7 @@ internal static class AvatarStyleSlotsBridge
 
         // Snapshot immediately. Later UI resets/sends can reuse the same live
         // CustomizationData object, which otherwise changes the external data.
-        var externalSaleData = new CustomizationData(savedIds);
+        var externalSaveData = new CustomizationData(savedIds);
 
         if (notFromStyleChanged) {
             PointerExitStyleNamingMethod?.Invoke(controller, null);
@@ -726,9 +726,9 @@ internal static class AvatarStyleSlotsBridge
 
         // Keep memory coherent with the editor, store the extended slot and
         // put the native snapshot back.
-        MonoSingleton<DataManager>.I.CustomizationData = new CustomizationData(externalSaleData);
+        MonoSingleton<DataManager>.I.CustomizationData = new CustomizationData(externalSaveData);
         // Saved from the early copy, not from the live controller object.
-        SaveExtendedData(new CustomizationDataIDs3(externalSaleData), _activeExtendedSlot);
+        SaveExtendedData(new CustomizationDataIDs3(externalSaveData), _activeExtendedSlot);
         // The native snapshot goes back only after the extended slot is stored.
         RestoreNativeSlotSnapshot();
 
@@ -739,7 +739,7 @@ internal static class AvatarStyleSlotsBridge
 
         // Apply the saved look to the live character.
         if (NetworkSingleton<TextChannelManager>.I != null) {
-            NetworkSingleton<TextChannelManager>.I.MainCustomizationController.ApplyCustomization(externalSaleData);
+            NetworkSingleton<TextChannelManager>.I.MainCustomizationController.ApplyCustomization(externalSaveData);
         }
 
         controller.IsAnyCustomize = true;

@@ -378,7 +378,7 @@ namespace GalsaVia.QoLTweaks.Patches
             // the anchored y is rebuilt from that edge so the bottom stays put and the window
             // grows or shrinks upward. With pivot 0.5, height 200 and anchored y 0, the edge is
             // -100. At a new height of 300 the anchored y becomes -100 + 150 = 50.
-            float originalVerticalCenter = rectTransform.anchoredPosition.y
+            float originalBottomEdge = rectTransform.anchoredPosition.y
                 - (runtimeHeight * Mathf.Clamp01(rectTransform.pivot.y));
             // The height comes from the captured baseline, never from the current rect, so
             // repeated refreshes do not compound. A baseline of 200 at a scale of 1.25 gives 250
@@ -387,7 +387,7 @@ namespace GalsaVia.QoLTweaks.Patches
             rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, correctedHeight);
             rectTransform.anchoredPosition = new Vector2(
                 rectTransform.anchoredPosition.x,
-                originalVerticalCenter + (correctedHeight * Mathf.Clamp01(rectTransform.pivot.y)));
+                originalBottomEdge + (correctedHeight * Mathf.Clamp01(rectTransform.pivot.y)));
 
             if (clampToScreen)
             {
@@ -978,9 +978,9 @@ namespace GalsaVia.QoLTweaks.Patches
         /// <summary>
         /// Takes Shadow so one method serves both effects, since Outline derives from Shadow.
         /// </summary>
-        private static void RestoreUiEffect(Shadow outline, bool hadEffect, Color color, Vector2 distance, bool useGraphicAlpha)
+        private static void RestoreUiEffect(Shadow effect, bool hadEffect, Color color, Vector2 distance, bool useGraphicAlpha)
         {
-            if (outline == null)
+            if (effect == null)
             {
                 return;
             }
@@ -989,13 +989,13 @@ namespace GalsaVia.QoLTweaks.Patches
             // its old values back.
             if (!hadEffect)
             {
-                Object.Destroy(outline);
+                Object.Destroy(effect);
                 return;
             }
 
-            outline.effectColor = color;
-            outline.effectDistance = distance;
-            outline.useGraphicAlpha = useGraphicAlpha;
+            effect.effectColor = color;
+            effect.effectDistance = distance;
+            effect.useGraphicAlpha = useGraphicAlpha;
         }
 
         private static void ApplyPersistentBackdrop(Transform content)

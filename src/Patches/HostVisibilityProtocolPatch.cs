@@ -38,7 +38,7 @@ namespace GalsaVia.QoLTweaks.Patches {
         /// Starts far in the past so the age check in Tick fails until a valid payload has arrived.
         /// </summary>
         private static float _lastReceivedAt = -100f;
-        private static int _lastReportedRendererCount;
+        private static int _lastReportedHiddenCount;
         private static string _ownerSteam = string.Empty;
         private const string MemberDataKey = "galsavia_visibility_v2";
         /// <summary>
@@ -195,8 +195,8 @@ namespace GalsaVia.QoLTweaks.Patches {
             // Logged only when the count changes, to avoid a line every 0.5 s. Only the last four
             // characters of the owner ID are written.
             int count = RendererStates.Count + CanvasStates.Count + TextStates.Count;
-            if (count != _lastReportedRendererCount) {
-                _lastReportedRendererCount = count;
+            if (count != _lastReportedHiddenCount) {
+                _lastReportedHiddenCount = count;
                 string suffix = _ownerSteam.Length > 4 ? _ownerSteam.Substring(_ownerSteam.Length - 4) : _ownerSteam;
                 Plugin.Log?.LogDebug("GalsaVia hidden visibility receiver: owner *" + suffix + ", avatar visuals hidden=" + count + ".");
             }
@@ -228,7 +228,7 @@ namespace GalsaVia.QoLTweaks.Patches {
             _hostRoot = null;
             _nextValidationAt = 0f;
             _ownerSteam = string.Empty;
-            _lastReportedRendererCount = 0;
+            _lastReportedHiddenCount = 0;
             if (count > 0) Plugin.Log?.LogDebug("GalsaVia hidden visibility receiver: restored=" + count + ".");
         }
 
@@ -242,7 +242,7 @@ namespace GalsaVia.QoLTweaks.Patches {
             _hostRoot = null;
             _ownerSteam = string.Empty;
             _lastReceivedAt = -100f;
-            _lastReportedRendererCount = 0;
+            _lastReportedHiddenCount = 0;
             if (count > 0) Plugin.Log?.LogDebug("GalsaVia hidden visibility receiver: released=" + count + " without replay (" + reason + ").");
         }
 

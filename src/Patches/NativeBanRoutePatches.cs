@@ -232,8 +232,8 @@ namespace GalsaVia.QoLTweaks.Patches
         {
             object reportData = CurrentReportDataField?.GetValue(__instance);
             // Report data of any other type gives a null Steam ID.
-            string steamId = reportData is ReportData templateData
-                ? templateData.SteamId
+            string steamId = reportData is ReportData report
+                ? report.SteamId
                 : null;
             bool banned = NativeBanRouter.TryRouteHostBan("Report", steamId, out bool handled);
             if (!handled)

@@ -362,13 +362,13 @@ namespace GalsaVia.QoLTweaks.Patches
         {
             // VICTIM and SUSPECT entries are dropped here because they appear as flag counts
             // below.
-            string[] nonVictimRoles = (evidence.Role ?? string.Empty).Split('•')
+            string[] otherRoles = (evidence.Role ?? string.Empty).Split('•')
                 .Select(role => role.Trim())
                 .Where(role => role.Length > 0 && !role.StartsWith("VICTIM", StringComparison.Ordinal) && !role.StartsWith("SUSPECT", StringComparison.Ordinal))
                 .ToArray();
             int victim = CloneIncidentLedger.Snapshot.Count(item => string.Equals(item.VictimSteamId, evidence.SteamId, StringComparison.Ordinal));
             int suspect = CloneIncidentLedger.Snapshot.Count(item => string.Equals(item.SuspectSteamId, evidence.SteamId, StringComparison.Ordinal));
-            string role = nonVictimRoles.Length == 0 ? "PLAYER" : string.Join("/", nonVictimRoles);
+            string role = otherRoles.Length == 0 ? "PLAYER" : string.Join("/", otherRoles);
             // For example, Role "HOST • VICTIM" with two victim incidents and none as suspect
             // gives "HOST • flags V2/S0". With no roles and no incidents the result is just
             // "PLAYER".
