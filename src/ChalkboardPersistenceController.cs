@@ -230,7 +230,7 @@ namespace GalsaVia.QoLTweaks
                 // Both load and clear share this key, so a new request overwrites any pending one
                 // from this member. Member data persists, and the host re-reads it every poll; the
                 // nonce is what keeps a request from running twice.
-                SteamMatchmaking.SetLobbyMemberData(lobby, "galsavia_chalk_request_v2", payload);
+                SteamMatchmaking.SetLobbyMemberData(lobby, ChalkboardModerationPolicy.MemberDataKey, payload);
                 return WithLoggedDetail(
                     $"Request sent quietly to the host to load '{normalized}' onto board {index}; they'll double-check before changing the board.",
                     ChalkboardModerationController.BuildTruth("load-request", index, DescribeBoardScene(board, index), normalized, "pending-host", "not-observed"));
@@ -515,7 +515,7 @@ namespace GalsaVia.QoLTweaks
             {
                 string nonce = Guid.NewGuid().ToString("N").Substring(0, 16);
                 string payload = ChalkboardModerationPolicy.BuildMemberData(index, fingerprint, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), nonce);
-                SteamMatchmaking.SetLobbyMemberData(lobby, "galsavia_chalk_request_v2", payload);
+                SteamMatchmaking.SetLobbyMemberData(lobby, ChalkboardModerationPolicy.MemberDataKey, payload);
                 return WithLoggedDetail("Request sent quietly to the host; they'll double-check before changing the board.", ChalkboardModerationController.BuildTruth("clear-request", index, DescribeBoardScene(board, index), "host-pre-action-required", "pending-host", "not-observed"));
             }
             catch (Exception exception)
@@ -552,7 +552,7 @@ namespace GalsaVia.QoLTweaks
                 string senderSteamId = ((ulong)sender).ToString();
                 // The host's own entry is skipped because local commands are executed directly.
                 if (string.Equals(senderSteamId, localSteamId, StringComparison.Ordinal)) continue;
-                string data = SteamMatchmaking.GetLobbyMemberData(lobby, sender, "galsavia_chalk_request_v2");
+                string data = SteamMatchmaking.GetLobbyMemberData(lobby, sender, ChalkboardModerationPolicy.MemberDataKey);
                 if (!ChalkboardModerationPolicy.TryParseMemberData(data, out ChalkboardClearRequest request)) continue;
                 ProcessHelperClearRequest(lobby, senderSteamId, request);
             }

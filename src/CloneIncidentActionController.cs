@@ -192,7 +192,7 @@ namespace GalsaVia.QoLTweaks
                 // This key must match the one PollHostMemberDataRequests reads.
                 SteamMatchmaking.SetLobbyMemberData(
                     lobby,
-                    "galsavia_incident_request_v2",
+                    CloneIncidentResolutionProtocolPolicy.MemberDataKey,
                     payload);
             }
             catch (Exception exception)
@@ -411,7 +411,7 @@ namespace GalsaVia.QoLTweaks
                     if (!CloneIncidentResolutionProtocolPolicy.TryParseMemberDataRequest(
                             SteamMatchmaking.GetLobbyMemberData(
                                 lobby, member,
-                                "galsavia_incident_request_v2"),
+                                CloneIncidentResolutionProtocolPolicy.MemberDataKey),
                             out request))
                     {
                         continue;

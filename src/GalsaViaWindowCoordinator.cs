@@ -108,7 +108,7 @@ namespace GalsaVia.QoLTweaks
             try
             {
                 string raw = Steamworks.SteamMatchmaking.GetLobbyMemberData(lobby,
-                    new Steamworks.CSteamID(steamId), "galsavia_qol_client_v1");
+                    new Steamworks.CSteamID(steamId), CompatibleClientPresencePolicy.MemberDataKey);
                 // Freshness is judged against the current Unix time in seconds.
                 return CompatibleClientPresencePolicy.IsFresh(raw,
                     DateTimeOffset.UtcNow.ToUnixTimeSeconds());

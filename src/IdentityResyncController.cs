@@ -234,7 +234,7 @@ namespace GalsaVia.QoLTweaks
                 // The request lives in this member's own lobby data under a versioned key. The
                 // host reads that key on every poll, so only the nonce memory stops a repeat run
                 // while the request is still fresh.
-                SteamMatchmaking.SetLobbyMemberData(lobby, "galsavia_idsync_request_v1", value);
+                SteamMatchmaking.SetLobbyMemberData(lobby, IdentityResyncRequestProtocol.MemberDataKey, value);
                 _lastTransaction = "helper-request-published: generation=" + generation;
                 return GalsaViaCommandResult.HandledWithMessages("Asked the host to recheck player matches. They'll double-check everything first. No player action was taken.");
             }
@@ -274,7 +274,7 @@ namespace GalsaVia.QoLTweaks
                 if (string.Equals(memberValue, hostOwner, StringComparison.Ordinal)) continue;
 
                 // Missing data becomes empty text, which TryParse then rejects.
-                var raw = SteamMatchmaking.GetLobbyMemberData(hostLobby, member, "galsavia_idsync_request_v1") ?? string.Empty;
+                var raw = SteamMatchmaking.GetLobbyMemberData(hostLobby, member, IdentityResyncRequestProtocol.MemberDataKey) ?? string.Empty;
                 if (!IdentityResyncRequestProtocol.TryParse(raw, out var request, out _)) continue;
                 // A request is used only when it is fresh, was made for this scope, generation and
                 // host capability, and comes from a single authorized member. Its nonce must also

@@ -83,7 +83,7 @@ namespace GalsaVia.QoLTweaks
             string nonce = Guid.NewGuid().ToString("N").Substring(0, 16);
             SteamMatchmaking.SetLobbyMemberData(
                 lobby,
-                "galsavia_announce",
+                LobbyAnnouncementPolicy.MemberDataKey,
                 LobbyAnnouncementPolicy.Build(now, nonce, text));
             _lastSentUnixSeconds = now;
             string localId = ((ulong)SteamUser.GetSteamID()).ToString(
@@ -176,7 +176,7 @@ namespace GalsaVia.QoLTweaks
                     // Data from members who are neither owner nor published helper is never read.
                     if (!isHost && !helpers.Contains(memberId)) continue;
                     string rawAnnouncement = SteamMatchmaking.GetLobbyMemberData(
-                        lobby, member, "galsavia_announce");
+                        lobby, member, LobbyAnnouncementPolicy.MemberDataKey);
                     if (!LobbyAnnouncementPolicy.TryParse(
                             rawAnnouncement,
                             steamNow,

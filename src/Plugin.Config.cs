@@ -113,19 +113,19 @@ namespace GalsaVia.QoLTweaks
             // whatever the file says.
             EnableNoclipFly = Config.Bind("Self Movement", "EnableNoclipFly", false,
                 "Self-only noclip/fly mode. Always reset off when GalsaVia loads or unloads. Controls: WASD, Space/E up, Ctrl/Q down, Shift boost, Alt precision, middle mouse rotates.");
-            FlyPrecisionPercent = Config.Bind("Self Movement", "FlyPrecisionPercent", 15,
+            FlyPrecisionPercent = Config.Bind("Self Movement", "FlyPrecisionPercent", FlyCameraPolicy.DefaultPrecisionPercent,
                 "Fly speed while holding Alt, as a percent of normal fly speed (5-50). Lower is finer for careful positioning.");
-            FlyRotateButton = Config.Bind("Self Movement", "FlyRotateButton", "Mouse2",
+            FlyRotateButton = Config.Bind("Self Movement", "FlyRotateButton", FlyCameraPolicy.DefaultRotateButton,
                 "Mouse button that rotates the camera while flying: Mouse2 (middle, default), Mouse3, Mouse4, or Mouse1 (right, same as normal play).");
             EnableExtendedZoom = Config.Bind("Self Movement", "EnableExtendedZoom", true,
                 "Scroll zoom reaches much closer and farther than normal (0.2x-4x the game's range) everywhere except desk mode. Turning it off snaps the camera back into the normal range.");
             EnableFishingAid = Config.Bind("Accessibility", "EnableFishingAid", false,
                 "Accessibility fishing aid for sore or unsteady hands. Off by default. Take out your rod with the fishing key (H) near water and stand still: it finds the water, casts, answers bites, plays the reel mini-game, and recasts until you put the rod away. A cast by hand sets your preferred spot.");
-            FishingAidReactionSeconds = Config.Bind("Accessibility", "FishingAidReactionSeconds", 0.7f,
+            FishingAidReactionSeconds = Config.Bind("Accessibility", "FishingAidReactionSeconds", FishingAidPolicy.DefaultReactionSeconds,
                 "Seconds the fishing aid waits before answering a bite (0.1-1.5).");
-            FishingAidClicksPerSecond = Config.Bind("Accessibility", "FishingAidClicksPerSecond", 7f,
+            FishingAidClicksPerSecond = Config.Bind("Accessibility", "FishingAidClicksPerSecond", FishingAidPolicy.DefaultClicksPerSecond,
                 "Clicks per second in the reel mini-game's last round (3-15).");
-            FishingAidReleaseSeconds = Config.Bind("Accessibility", "FishingAidReleaseSeconds", 3.5f,
+            FishingAidReleaseSeconds = Config.Bind("Accessibility", "FishingAidReleaseSeconds", FishingAidPolicy.DefaultReleaseSeconds,
                 "Seconds a catch stays on screen before the fishing aid presses Release/Recycle so it can cast again sooner (0.2-5).");
             // Any change, on or off, resets the fishing aid runtime, so each toggle starts the aid
             // from a reset state.

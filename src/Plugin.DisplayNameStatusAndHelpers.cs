@@ -555,7 +555,7 @@ namespace GalsaVia.QoLTweaks
                     ClearRescueReceiverCapability();
                     return;
                 }
-                SteamMatchmaking.SetLobbyMemberData(lobbyId, "galsavia_qol_rescue_receiver_v1", payload);
+                SteamMatchmaking.SetLobbyMemberData(lobbyId, RescueReceiverCapabilityPolicy.MemberDataKey, payload);
                 // Recorded so a later clear knows which lobby holds the key.
                 _rescueReceiverCapabilityLobby = lobbyId;
             }
@@ -582,7 +582,7 @@ namespace GalsaVia.QoLTweaks
             }
             try
             {
-                SteamMatchmaking.SetLobbyMemberData(lobby, "galsavia_qol_rescue_receiver_v1", string.Empty);
+                SteamMatchmaking.SetLobbyMemberData(lobby, RescueReceiverCapabilityPolicy.MemberDataKey, string.Empty);
             }
             catch
             {
@@ -603,7 +603,7 @@ namespace GalsaVia.QoLTweaks
             }
             try
             {
-                SteamMatchmaking.SetLobbyMemberData(lobby, "galsavia_qol_rescue_receiver_v1", string.Empty);
+                SteamMatchmaking.SetLobbyMemberData(lobby, RescueReceiverCapabilityPolicy.MemberDataKey, string.Empty);
             }
             catch
             {

@@ -346,7 +346,7 @@ internal static class SteamIdModerationController
         {
             // The value stays set until overwritten. The host sees it on every poll, and the nonce
             // keeps it from running again.
-            SteamMatchmaking.SetLobbyMemberData(lobby, "galsavia_moderation_request_v2", value);
+            SteamMatchmaking.SetLobbyMemberData(lobby, ModerationProtocolPolicy.MemberDataKey, value);
         }
         catch (Exception exception)
         {
@@ -397,7 +397,7 @@ internal static class SteamIdModerationController
                 {
                     continue;
                 }
-                string value = SteamMatchmaking.GetLobbyMemberData(lobby, member, "galsavia_moderation_request_v2");
+                string value = SteamMatchmaking.GetLobbyMemberData(lobby, member, ModerationProtocolPolicy.MemberDataKey);
                 if (!ModerationProtocolPolicy.TryParseMemberData(value, out ModerationRequest request))
                 {
                     continue;

@@ -457,7 +457,7 @@ internal static class AvatarStyleSlotsBridge
         }
 
         // Index 2 is the third native row, the same as NativeSlotCount - 1.
-        var templateRow = FindSharedRow(nativeTexts[2].transform, nativeBgs[NativeSlotCount - 1].transform);
+        var templateRow = FindSharedRow(nativeTexts[NativeSlotCount - 1].transform, nativeBgs[NativeSlotCount - 1].transform);
         if (templateRow == null || templateRow.transform.parent == null)
         {
             Plugin.Log?.LogWarning("Avatar Styles 4-9 skipped: no safe vanilla style row root was found.");
@@ -482,7 +482,7 @@ internal static class AvatarStyleSlotsBridge
             // Replace only the native slot-3 label/background slots on the clone.
             // Do not blanket-disable its other images, which may provide shared
             // row interaction highlights that exist in the live vanilla object.
-            var clonedText = FindMatchingText(templateRow, nativeTexts[2], clone);
+            var clonedText = FindMatchingText(templateRow, nativeTexts[NativeSlotCount - 1], clone);
             var clonedBg = FindMatchingObject(templateRow, nativeBgs[NativeSlotCount - 1], clone);
             if (clonedText == null || clonedBg == null) {
                 UnityEngine.Object.Destroy(clone);
@@ -584,7 +584,7 @@ internal static class AvatarStyleSlotsBridge
                 if (StyleTextsField?.GetValue(controller) is List<TextMeshProUGUI> nativeTexts && nativeTexts.Count >= NativeSlotCount)
                 {
                     var nativeBgsList = (List<GameObject>)StyleSelectedBgsField.GetValue(controller);
-                    var nativeRow = FindSharedRow(nativeTexts[2].transform, nativeBgsList[NativeSlotCount - 1].transform);
+                    var nativeRow = FindSharedRow(nativeTexts[NativeSlotCount - 1].transform, nativeBgsList[NativeSlotCount - 1].transform);
                     rowHeight = Mathf.Abs(nativeRow?.GetComponent<RectTransform>()?.rect.height ?? 0f);
                 }
                 // Shrinks by one row height per removed row, but never below one row. A 400-high

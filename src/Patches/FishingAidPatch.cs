@@ -125,7 +125,7 @@ namespace GalsaVia.QoLTweaks.Patches
                     _fishReleased = false;
                 }
 
-                if (FishingAidPolicy.ShouldAutoRelease(true, true, _fishReleased, now - _fishShownSince, Plugin.FishingAidReleaseSeconds?.Value ?? 3.5f))
+                if (FishingAidPolicy.ShouldAutoRelease(true, true, _fishReleased, now - _fishShownSince, Plugin.FishingAidReleaseSeconds?.Value ?? FishingAidPolicy.DefaultReleaseSeconds))
                 {
                     _fishReleased = true;
                     manager.ButtonReleaseFish();
@@ -262,7 +262,7 @@ namespace GalsaVia.QoLTweaks.Patches
                         if (!_biteAnswered && FishingAidPolicy.ShouldAnswerBite(
                             true, true, true,
                             now - _biteSince,
-                            Plugin.FishingAidReactionSeconds?.Value ?? 0.7f))
+                            Plugin.FishingAidReactionSeconds?.Value ?? FishingAidPolicy.DefaultReactionSeconds))
                         {
                             _biteAnswered = true;
                             FishingAidInput.Press();
@@ -316,7 +316,7 @@ namespace GalsaVia.QoLTweaks.Patches
                     true,
                     counter,
                     sinceLastClick,
-                    Plugin.FishingAidClicksPerSecond?.Value ?? 7.0f))
+                    Plugin.FishingAidClicksPerSecond?.Value ?? FishingAidPolicy.DefaultClicksPerSecond))
             {
                 _lastClickAt = now;
                 FishingAidInput.Press();

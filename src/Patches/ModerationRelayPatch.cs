@@ -54,15 +54,15 @@ namespace GalsaVia.QoLTweaks.Patches
                 // Trimming means leading whitespace cannot hide a reserved prefix.
                 string text = Encoding.Unicode.GetString(payload).Trim();
                 if (text.StartsWith(
-                    "!bsincident:v1:resolve:",
+                    CloneIncidentResolutionProtocolPolicy.Prefix,
                     StringComparison.Ordinal) ||
                     text.StartsWith(
-                        "!bsmod:v1:",
+                        ModerationProtocolPolicy.Prefix,
                         StringComparison.Ordinal))
                 {
                     reservedProtocolWasSeen = true;
                     if (text.StartsWith(
-                            "!bsmod:v1:",
+                            ModerationProtocolPolicy.Prefix,
                             StringComparison.Ordinal) &&
                         ModerationProtocolPolicy.TryParse(text, out GalsaVia.QoLTweaks.Core.ModerationRequest parsed))
                     {

@@ -102,7 +102,7 @@ namespace GalsaVia.QoLTweaks.Patches
                         continue;
                     }
                     CSteamID senderSteam = new CSteamID(parsed);
-                    string data = SteamMatchmaking.GetLobbyMemberData(lobby, senderSteam, "galsavia_rescue_v2");
+                    string data = SteamMatchmaking.GetLobbyMemberData(lobby, senderSteam, RescueProtocolPolicy.MemberDataKey);
                     // Cheap checks come first: parse, local target, and an already-seen nonce.
                     if (!RescueProtocolPolicy.TryParseMemberData(data, out RescueRequest request) ||
                         !RescueProtocolPolicy.IsLocalTarget(request, me, localPlayerId) ||
@@ -224,7 +224,7 @@ namespace GalsaVia.QoLTweaks.Patches
             // The lease records lobby, owner, issuer and long-haul state, and it is rechecked
             // every frame.
             _followLease = new RescueFollowLease(((ulong)lobby).ToString(), ownerSteam, senderSteam, request.Action == "hooklong");
-            _cooldownUntil = Time.unscaledTime + 1f;
+            _cooldownUntil = Time.unscaledTime + RescueProtocolPolicy.CooldownSeconds;
             // The player lands 1.25 units along world +x from the owner, not on top of them.
             ApplyLocalRescuePosition(chat, _ownerTransform.position + Vector3.right * 1.25f, true);
             // This zero forces an owner sync on the first follow frame.

@@ -20,9 +20,9 @@ namespace GalsaVia.QoLTweaks.Patches {
         private static float _nextCompatiblePublishAt;
         private static ulong _compatibleLobbyKey;
         /// <summary>
-        /// The two client keys, "galsavia_qol_client_v1" and "galsavia_qol_client_version", are
-        /// repeated as literals in three methods. Rename them everywhere at once, or stale values
-        /// stay behind in the lobby.
+        /// The two client keys come from CompatibleClientPresencePolicy and are used in three
+        /// methods, so renaming them there reaches every method and leaves no stale values in
+        /// the lobby.
         /// </summary>
         internal const string MemberDataKey = "galsavia_role_label_v1";
         private const float PublishIntervalSeconds = 2f;
@@ -153,7 +153,7 @@ namespace GalsaVia.QoLTweaks.Patches {
             // early. This path writes all three keys directly and uses the snapshot instead of
             // live Steam checks.
             if (snapshot != null && snapshot.SteamWasReady && snapshot.Lobby != CSteamID.Nil)
-            { try { SteamMatchmaking.SetLobbyMemberData(snapshot.Lobby, MemberDataKey, string.Empty); SteamMatchmaking.SetLobbyMemberData(snapshot.Lobby, "galsavia_qol_client_v1", string.Empty); SteamMatchmaking.SetLobbyMemberData(snapshot.Lobby, "galsavia_qol_client_version", string.Empty); } catch {} }
+            { try { SteamMatchmaking.SetLobbyMemberData(snapshot.Lobby, MemberDataKey, string.Empty); SteamMatchmaking.SetLobbyMemberData(snapshot.Lobby, CompatibleClientPresencePolicy.MemberDataKey, string.Empty); SteamMatchmaking.SetLobbyMemberData(snapshot.Lobby, CompatibleClientPresencePolicy.VersionMemberDataKey, string.Empty); } catch {} }
             _localHostLabelOverride = string.Empty; _nextRolePublishAt = _nextCompatiblePublishAt = 0f; _compatibleLobbyKey = 0uL;
         }
         internal static void RestoreAll()
@@ -193,12 +193,12 @@ namespace GalsaVia.QoLTweaks.Patches {
         /// version is written before presence inside one try, so a throw skips both timer updates.
         /// </summary>
         private static void PublishCompatibleClientHeartbeat()
-        { if (PluginShutdownController.IsShuttingDown) return; if (!SteamManager.Initialized || !Plugin.TryGetRescueLobby(out CSteamID lobby) || lobby == CSteamID.Nil) { _compatibleLobbyKey = 0uL; _nextCompatiblePublishAt = 0f; return; } ulong lobbyKey = (ulong)lobby; if (_compatibleLobbyKey != lobbyKey) { _compatibleLobbyKey = lobbyKey; _nextCompatiblePublishAt = 0f; _nextVersionPublishAt = 0f; } if (Time.unscaledTime < _nextCompatiblePublishAt) return; if (!CompatibleClientPresencePolicy.TryBuild(DateTimeOffset.UtcNow.ToUnixTimeSeconds(), out string payload)) return; try { if (Time.unscaledTime >= _nextVersionPublishAt && CompatibleClientPresencePolicy.TryBuildVersionPayload(Plugin.PluginVersion, out string versionPayload)) { SteamMatchmaking.SetLobbyMemberData(lobby, "galsavia_qol_client_version", versionPayload); _nextVersionPublishAt = Time.unscaledTime + VersionPublishIntervalSeconds; } SteamMatchmaking.SetLobbyMemberData(lobby, "galsavia_qol_client_v1", payload); _nextCompatiblePublishAt = Time.unscaledTime + 2f; } catch (Exception exception) { Plugin.Log?.LogDebug("Compatible-client heartbeat skipped: " + exception.GetType().Name); } }
+        { if (PluginShutdownController.IsShuttingDown) return; if (!SteamManager.Initialized || !Plugin.TryGetRescueLobby(out CSteamID lobby) || lobby == CSteamID.Nil) { _compatibleLobbyKey = 0uL; _nextCompatiblePublishAt = 0f; return; } ulong lobbyKey = (ulong)lobby; if (_compatibleLobbyKey != lobbyKey) { _compatibleLobbyKey = lobbyKey; _nextCompatiblePublishAt = 0f; _nextVersionPublishAt = 0f; } if (Time.unscaledTime < _nextCompatiblePublishAt) return; if (!CompatibleClientPresencePolicy.TryBuild(DateTimeOffset.UtcNow.ToUnixTimeSeconds(), out string payload)) return; try { if (Time.unscaledTime >= _nextVersionPublishAt && CompatibleClientPresencePolicy.TryBuildVersionPayload(Plugin.PluginVersion, out string versionPayload)) { SteamMatchmaking.SetLobbyMemberData(lobby, CompatibleClientPresencePolicy.VersionMemberDataKey, versionPayload); _nextVersionPublishAt = Time.unscaledTime + VersionPublishIntervalSeconds; } SteamMatchmaking.SetLobbyMemberData(lobby, CompatibleClientPresencePolicy.MemberDataKey, payload); _nextCompatiblePublishAt = Time.unscaledTime + PublishIntervalSeconds; } catch (Exception exception) { Plugin.Log?.LogDebug("Compatible-client heartbeat skipped: " + exception.GetType().Name); } }
         /// <summary>
         /// Timers are reset even when the Steam call throws, so a later heartbeat starts fresh.
         /// </summary>
         private static void ClearCompatibleClientHeartbeat()
-        { if (PluginShutdownController.IsShuttingDown) return; try { if (SteamManager.Initialized && Plugin.TryGetRescueLobby(out CSteamID lobby) && lobby != CSteamID.Nil) { SteamMatchmaking.SetLobbyMemberData(lobby, "galsavia_qol_client_v1", string.Empty); SteamMatchmaking.SetLobbyMemberData(lobby, "galsavia_qol_client_version", string.Empty); } } catch {} _compatibleLobbyKey = 0uL; _nextCompatiblePublishAt = 0f; }
+        { if (PluginShutdownController.IsShuttingDown) return; try { if (SteamManager.Initialized && Plugin.TryGetRescueLobby(out CSteamID lobby) && lobby != CSteamID.Nil) { SteamMatchmaking.SetLobbyMemberData(lobby, CompatibleClientPresencePolicy.MemberDataKey, string.Empty); SteamMatchmaking.SetLobbyMemberData(lobby, CompatibleClientPresencePolicy.VersionMemberDataKey, string.Empty); } } catch {} _compatibleLobbyKey = 0uL; _nextCompatiblePublishAt = 0f; }
         private static bool TryPublishRoleLabel(CSteamID lobby, RoleLabelProtocolAction action, string label, out string error)
         {
             if (PluginShutdownController.IsShuttingDown) { error = "Role-label member-data publish is unavailable during shutdown."; return false; }

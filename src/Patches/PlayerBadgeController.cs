@@ -559,7 +559,7 @@ namespace GalsaVia.QoLTweaks.Patches
                         _lobbyEpoch,
                         _companionEvidenceGeneration,
                         nowUtcTicks,
-                        nowUtcTicks + 10000000L);
+                        nowUtcTicks + TimeSpan.TicksPerSecond);
                 // Uses this poll's captured payload when one exists, otherwise reads Steam member
                 // data directly.
                 string payload = GetCompatibleClientPayload(
@@ -569,7 +569,7 @@ namespace GalsaVia.QoLTweaks.Patches
                 string receiver = SteamMatchmaking.GetLobbyMemberData(
                     lobby,
                     new CSteamID(exactSteamId),
-                    "galsavia_qol_rescue_receiver_v1");
+                    RescueReceiverCapabilityPolicy.MemberDataKey);
                 if (GalsaVia.QoLTweaks.Core.ClientCapabilitySnapshotController.TryResolve(
                         truth,
                         lobby.m_SteamID,
@@ -635,7 +635,7 @@ namespace GalsaVia.QoLTweaks.Patches
 
                 string steamId = member.m_SteamID.ToString(CultureInfo.InvariantCulture);
                 string payload =
-                    SteamMatchmaking.GetLobbyMemberData(lobby, member, "galsavia_qol_client_v1")
+                    SteamMatchmaking.GetLobbyMemberData(lobby, member, CompatibleClientPresencePolicy.MemberDataKey)
                     ?? string.Empty;
                 CurrentLobbyMemberSteamIds.Add(steamId);
                 CompatibleClientPayloadsBySteamId[steamId] = payload;
@@ -645,7 +645,7 @@ namespace GalsaVia.QoLTweaks.Patches
                 }
 
                 string version =
-                    SteamMatchmaking.GetLobbyMemberData(lobby, member, "galsavia_qol_client_version")
+                    SteamMatchmaking.GetLobbyMemberData(lobby, member, CompatibleClientPresencePolicy.VersionMemberDataKey)
                     ?? string.Empty;
                 // A version that does not parse is stored as empty rather than shown raw.
                 CompatibleClientVersionsBySteamId[steamId] =
@@ -739,7 +739,7 @@ namespace GalsaVia.QoLTweaks.Patches
             string version = SteamMatchmaking.GetLobbyMemberData(
                 lobby,
                 new CSteamID(exactSteamId),
-                "galsavia_qol_client_version") ?? string.Empty;
+                CompatibleClientPresencePolicy.VersionMemberDataKey) ?? string.Empty;
             return CompatibleClientPresencePolicy.TryParseVersion(version, out string normalized)
                 ? normalized
                 : string.Empty;
@@ -758,7 +758,7 @@ namespace GalsaVia.QoLTweaks.Patches
             return SteamMatchmaking.GetLobbyMemberData(
                 lobby,
                 new CSteamID(exactSteamId),
-                "galsavia_qol_client_v1") ?? string.Empty;
+                CompatibleClientPresencePolicy.MemberDataKey) ?? string.Empty;
         }
 
         /// <summary>
@@ -908,7 +908,7 @@ namespace GalsaVia.QoLTweaks.Patches
                     ? SteamMatchmaking.GetLobbyMemberData(
                         lobby,
                         owner,
-                        "galsavia_role_label_v1")
+                        PlayerRoleLabelController.MemberDataKey)
                     : string.Empty,
                 nowUtcSeconds,
                 rowIsOwner && marker.OwnerRow.IsHost,
@@ -1286,7 +1286,7 @@ namespace GalsaVia.QoLTweaks.Patches
                     _lobbyEpoch,
                     _companionEvidenceGeneration,
                     nowUtcTicks,
-                    nowUtcTicks + 10000000L);
+                    nowUtcTicks + TimeSpan.TicksPerSecond);
                 resultMessage = "public QoL exact canonical identity truth resolved";
                 return true;
             }
@@ -1338,11 +1338,11 @@ namespace GalsaVia.QoLTweaks.Patches
                         SteamMatchmaking.GetLobbyMemberData(
                             lobby,
                             member,
-                            "galsavia_qol_client_v1"),
+                            CompatibleClientPresencePolicy.MemberDataKey),
                         SteamMatchmaking.GetLobbyMemberData(
                             lobby,
                             member,
-                            "galsavia_qol_rescue_receiver_v1"),
+                            RescueReceiverCapabilityPolicy.MemberDataKey),
                         DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                         out snapshot);
                 resultMessage = resolved

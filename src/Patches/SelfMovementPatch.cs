@@ -170,7 +170,7 @@ namespace GalsaVia.QoLTweaks.Patches
                 }
                 else if (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt))
                 {
-                    boost = FlyCameraPolicy.PrecisionMultiplier(Plugin.FlyPrecisionPercent?.Value ?? 15);
+                    boost = FlyCameraPolicy.PrecisionMultiplier(Plugin.FlyPrecisionPercent?.Value ?? FlyCameraPolicy.DefaultPrecisionPercent);
                 }
 
                 // With a multiplier of 1 this is 8 units/s, or 20 units/s with Shift. At 60 fps
@@ -193,7 +193,7 @@ namespace GalsaVia.QoLTweaks.Patches
 
         private static void ApplyFlyRotation(PlayerMovementController instance, InputManager input)
         {
-            string configured = Plugin.FlyRotateButton?.Value ?? "Mouse2";
+            string configured = Plugin.FlyRotateButton?.Value ?? FlyCameraPolicy.DefaultRotateButton;
             // Enum.Parse runs only when the configured string changes, not every frame.
             if (!string.Equals(configured, _cachedRotateButtonName, StringComparison.Ordinal))
             {

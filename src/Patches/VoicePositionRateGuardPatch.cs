@@ -129,7 +129,7 @@ namespace GalsaVia.QoLTweaks.Patches
             state.LastSeenAt = now;
             // The 0.25 s minimum interval gives the 4 Hz rate.
             if (!VoicePositionRatePolicy.ShouldForward(
-                    now, state.LastForwardedAt, channelName, state.Channel, 0.25f))
+                    now, state.LastForwardedAt, channelName, state.Channel, VoicePositionRatePolicy.DefaultMinimumIntervalSeconds))
             {
                 if (!_activationLogged)
                 {
