@@ -283,9 +283,8 @@ namespace GalsaVia.QoLTweaks.Patches
                 return;
             }
 
-            int appliedCount = 0;
-            appliedCount += ApplyChatFontSizeToContent(ui?.TextContentLocalTransform, scale);
-            appliedCount += ApplyChatFontSizeToContent(ui?.TextContentGlobalTransform, scale);
+            ApplyChatFontSizeToContent(ui?.TextContentLocalTransform, scale);
+            ApplyChatFontSizeToContent(ui?.TextContentGlobalTransform, scale);
         }
 
         private static int ApplyChatFontSizeToContent(Transform content, float scale)

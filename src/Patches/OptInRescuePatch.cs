@@ -214,8 +214,7 @@ namespace GalsaVia.QoLTweaks.Patches
                 return RescueApplyResult.Deferred;
             }
 
-            var ownerTransform = playerPanel.PlayerTransforms[ownerIndex]?.transform;
-            _ownerTransform = ownerTransform;
+            _ownerTransform = playerPanel.PlayerTransforms[ownerIndex]?.transform;
             if (_ownerTransform == null)
             {
                 return RescueApplyResult.Deferred;
