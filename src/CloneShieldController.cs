@@ -105,11 +105,11 @@ namespace GalsaVia.QoLTweaks
                 }
                 int idInfoCount = panel.IDInfos?.Count ?? 0;
                 int transformCount = panel.PlayerTransforms?.Count ?? 0;
-                int intentCount = panel.PlayerSteamIDs?.Count ?? 0;
+                int steamIdCount = panel.PlayerSteamIDs?.Count ?? 0;
                 int playerIdCount = panel.PlayerIDs?.Count ?? 0;
                 // The loop covers the longest of the three lists, and every index read below is
                 // bounds-checked against its own list.
-                int count = Math.Max(intentCount, Math.Max(idInfoCount, transformCount));
+                int count = Math.Max(steamIdCount, Math.Max(idInfoCount, transformCount));
                 if (count == 0)
                 {
                     // A natural empty panel after all verified players leave is lifecycle, not alignment failure.

@@ -61,13 +61,13 @@ namespace GalsaVia.QoLTweaks
             {
                 string path = ModSuitePaths.Current.AttestationPath;
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
-                string text = path + ".tmp";
+                string temporaryPath = path + ".tmp";
                 string backup = path + ".bak";
                 string json = Core.CommunityBanSyncPolicy.BuildAttestationJson(CurrentStatus);
                 // UTF-8 without a byte-order mark.
-                System.IO.File.WriteAllText(text, json, new System.Text.UTF8Encoding(false));
-                if (System.IO.File.Exists(path)) System.IO.File.Replace(text, path, backup, true);
-                else System.IO.File.Move(text, path);
+                System.IO.File.WriteAllText(temporaryPath, json, new System.Text.UTF8Encoding(false));
+                if (System.IO.File.Exists(path)) System.IO.File.Replace(temporaryPath, path, backup, true);
+                else System.IO.File.Move(temporaryPath, path);
             }
             catch (Exception ex)
             {

@@ -139,9 +139,9 @@ namespace GalsaVia.QoLTweaks
             // The direction of the hover and press tint depends on the text colour's luminance,
             // not the fill's. Bright text darkens the fill by 8% on hover and 18% on press. Dark
             // text lightens it by 11% and 20%.
-            bool lightSurface = RelativeLuminance(text) >= 0.5f;
-            Color hover = Color.Lerp(fill, lightSurface ? Color.black : Color.white, lightSurface ? 0.08f : 0.11f);
-            Color active = Color.Lerp(fill, lightSurface ? Color.black : Color.white, lightSurface ? 0.18f : 0.20f);
+            bool lightText = RelativeLuminance(text) >= 0.5f;
+            Color hover = Color.Lerp(fill, lightText ? Color.black : Color.white, lightText ? 0.08f : 0.11f);
+            Color active = Color.Lerp(fill, lightText ? Color.black : Color.white, lightText ? 0.18f : 0.20f);
             ApplyState(style.normal, fill, border, text);
             // Hover and focus also lighten the border 16% toward white.
             ApplyState(style.hover, hover, Color.Lerp(border, Color.white, 0.16f), text);

@@ -28,7 +28,7 @@ namespace GalsaVia.QoLTweaks
             if (_lastSnapshot != null && elapsed >= 0L && elapsed < RefreshIntervalTicks)
                 return _lastSnapshot;
 
-            var access = SteamIdModerationController.GetLocalAccessState(out bool steamAvailable, out _);
+            var access = SteamIdModerationController.GetLocalAccessState(out bool isHost, out _);
             string roster;
             PlayerIdentityEvidenceController.GetVerifiedRoster(out roster);
             var identityCoverage = PlayerIdentityEvidenceController.GetCachedIdentityResyncCoverage();
@@ -49,7 +49,7 @@ namespace GalsaVia.QoLTweaks
             // Absent optional PlayerLimit is a normal controlled host state, but a loaded
             // replacement surface must be complete before GalsaVia reports a healthy host.
             bool playerLimitsReady = !playerLimitStatus.IsLoaded || playerLimitCeilingReady;
-            bool terminationAvailable = GalsaViaExtensionRegistry.HasLiveHostCapabilityProvider();
+            bool hostCapabilityProviderLive = GalsaViaExtensionRegistry.HasLiveHostCapabilityProvider();
             // The nonce stays positive. If the increment wraps to zero or below, the counter
             // restarts at 1.
             long nonce = Interlocked.Increment(ref _capabilityNonce);
@@ -61,15 +61,15 @@ namespace GalsaVia.QoLTweaks
             GalsaViaHostCapabilitySnapshotV1 capability = default(GalsaViaHostCapabilitySnapshotV1);
             // The short-circuit means the capability is only read when a live provider exists. If
             // the read fails, capability stays default.
-            HasCapabilitySnapshot = terminationAvailable && GalsaViaExtensionRegistry.TryReadHostCapability(steamAvailable, nonce, ticks, out capability);
+            HasCapabilitySnapshot = hostCapabilityProviderLive && GalsaViaExtensionRegistry.TryReadHostCapability(isHost, nonce, ticks, out capability);
             LastCapabilitySnapshot = HasCapabilitySnapshot ? capability : default(GalsaViaHostCapabilitySnapshotV1);
             _lastSnapshot = HostConsoleReadinessPolicy.Resolve(
-                access == LobbySafetyAccessState.Host && steamAvailable,
+                access == LobbySafetyAccessState.Host && isHost,
                 identityCoverage.Ready,
                 Plugin.HostCleanupLaneHealthy,
                 Plugin.HostReconnectLaneHealthy,
                 playerLimitsReady,
-                terminationAvailable,
+                hostCapabilityProviderLive,
                 HasCapabilitySnapshot && capability.State == GalsaViaHostCapabilityStateV1.Ready,
                 false,
                 false);
@@ -99,13 +99,13 @@ namespace GalsaVia.QoLTweaks
         /// </summary>
         internal static bool TryExecuteCapability(GalsaViaHostCapabilityActionV1 action, out string message)
         {
-            bool steamAvailable;
+            bool isHost;
             string hostReason;
-            var access = SteamIdModerationController.GetLocalAccessState(out steamAvailable, out hostReason);
+            var access = SteamIdModerationController.GetLocalAccessState(out isHost, out hostReason);
             long ticks = DateTime.UtcNow.Ticks;
             long nonce = Interlocked.Increment(ref _capabilityNonce);
             GalsaViaHostCapabilityReceiptV1 receipt;
-            if (access != LobbySafetyAccessState.Host || !steamAvailable || nonce <= 0L ||
+            if (access != LobbySafetyAccessState.Host || !isHost || nonce <= 0L ||
                 !GalsaViaExtensionRegistry.TryExecuteHostCapability(
                     action,
                     true,
@@ -135,14 +135,14 @@ namespace GalsaVia.QoLTweaks
             bool ignore = type.GetMethod("ButtonIgnorePlayer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) != null;
             bool report = type.GetMethod("ButtonReport", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) != null;
             bool remove = type.GetMethod("ButtonBan", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) != null;
-            return "Game moderation buttons: Mute=" + OnOff(mute) +
-                ", Ignore=" + OnOff(ignore) +
-                ", Report=" + OnOff(report) +
-                ", Host Remove=" + OnOff(remove) +
+            return "Game moderation buttons: Mute=" + ReadyOrUnavailable(mute) +
+                ", Ignore=" + ReadyOrUnavailable(ignore) +
+                ", Report=" + ReadyOrUnavailable(report) +
+                ", Host Remove=" + ReadyOrUnavailable(remove) +
                 ". Read-only check complete; no player action was taken.";
         }
 
-        private static string OnOff(bool value)
+        private static string ReadyOrUnavailable(bool value)
         {
             return value ? "ready" : "unavailable";
         }

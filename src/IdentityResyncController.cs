@@ -68,11 +68,11 @@ namespace GalsaVia.QoLTweaks
             ObserveRuntimeShape(nowMilliseconds);
             // Record the state of play this command acted on.
             Plugin.Log?.LogInfo("[GalsaViaIdentityResync] command status: " + BuildStatus());
-            var revoked = SteamIdModerationController.GetLocalAccessState(out _, out _);
+            var accessState = SteamIdModerationController.GetLocalAccessState(out _, out _);
             var plan = IdentityResyncPlanPolicy.Plan(
                 context?.CommandName ?? "idsync",
                 context?.Arguments ?? string.Empty,
-                MapAccess(revoked));
+                MapAccess(accessState));
             // A refusal carries the policy's own reason plus the plain status. Nothing else runs.
             if (!plan.Allowed) return GalsaViaCommandResult.HandledWithMessages(plan.Reason, BuildPlainStatus());
 
@@ -464,28 +464,28 @@ namespace GalsaVia.QoLTweaks
 
                 var panel = NetworkSingleton<PlayerPanelController>.I;
                 // When no panel exists, the instance id is recorded as 0.
-                var scopeInstanceId = panel != null ? panel.GetInstanceID() : 0;
+                var panelInstanceId = panel != null ? panel.GetInstanceID() : 0;
 
                 // This hash folds in every active player-panel row's instance id and
                 // the panel's player keys, so a panel rebuild changes the shape and
                 // is picked up by trigger detection.
-                var rowInstance = 0;
-                var rowKeys = 1469598103934665603L;
+                var activeRowCount = 0;
+                var rowSignature = 1469598103934665603L;
                 if (panel?.PlayerItemControllers != null)
                 {
                     foreach (var item in panel.PlayerItemControllers)
                     {
                         // Inactive rows are neither counted nor hashed.
                         if (item == null || item.gameObject == null || !item.gameObject.activeSelf) continue;
-                        rowInstance++;
-                        rowKeys = Mix(rowKeys, item.GetInstanceID());
+                        activeRowCount++;
+                        rowSignature = Mix(rowSignature, item.GetInstanceID());
                     }
                 }
                 // The hash depends on order, so the same ids in a new order still change the
                 // shape. A null Steam id is folded in as empty text and a null transform as 0.
-                if (panel?.PlayerSteamIDs != null) foreach (var value in panel.PlayerSteamIDs) rowKeys = Mix(rowKeys, value ?? string.Empty);
-                if (panel?.PlayerIDs != null) foreach (var value in panel.PlayerIDs) rowKeys = Mix(rowKeys, value.GetHashCode());
-                if (panel?.PlayerTransforms != null) foreach (var value in panel.PlayerTransforms) rowKeys = Mix(rowKeys, value != null ? value.GetInstanceID() : 0);
+                if (panel?.PlayerSteamIDs != null) foreach (var value in panel.PlayerSteamIDs) rowSignature = Mix(rowSignature, value ?? string.Empty);
+                if (panel?.PlayerIDs != null) foreach (var value in panel.PlayerIDs) rowSignature = Mix(rowSignature, value.GetHashCode());
+                if (panel?.PlayerTransforms != null) foreach (var value in panel.PlayerTransforms) rowSignature = Mix(rowSignature, value != null ? value.GetInstanceID() : 0);
 
                 var steamMembers = new List<string>();
                 var memberCount = SteamMatchmaking.GetNumLobbyMembers(lobby);
@@ -506,9 +506,9 @@ namespace GalsaVia.QoLTweaks
                 shape = new IdentityResyncRuntimeShape(
                     IdentityResyncRequestProtocol.FingerprintScope(lobbyText, ownerText),
                     IdentityResyncRequestProtocol.FingerprintCapability("owner|" + ownerText),
-                    scopeInstanceId,
-                    rowInstance,
-                    rowKeys,
+                    panelInstanceId,
+                    activeRowCount,
+                    rowSignature,
                     IdentityAuthorityFingerprintPolicy.Build(steamMembers),
                     IdentityAuthorityFingerprintPolicy.Build(networkAuthorities));
                 return true;

@@ -60,7 +60,7 @@ namespace GalsaVia.QoLTweaks
                 return "Announce: add a short message, like /announce Restarting in 5 minutes.";
             bool isHost;
             LobbySafetyAccessState accessState =
-                SteamIdModerationController.GetLocalAccessState(out isHost, out string localHostId);
+                SteamIdModerationController.GetLocalAccessState(out isHost, out _);
             if (accessState != LobbySafetyAccessState.Host &&
                 accessState != LobbySafetyAccessState.HelperReady)
             {

@@ -152,9 +152,9 @@ internal static class ModSuiteRetention
             }
         }
 
-        var ceiling = EnforceFolderCeiling(layout, current, ceilingBytes);
+        var evictedCount = EnforceFolderCeiling(layout, current, ceilingBytes);
         return $"archived {archived} sessions, removed {pruned} old zips"
-            + (ceiling > 0 ? $", removed {ceiling} oldest items over the size ceiling" : string.Empty);
+            + (evictedCount > 0 ? $", removed {evictedCount} oldest items over the size ceiling" : string.Empty);
     }
 
     private static int EnforceFolderCeiling(ModSuiteLayout layout, string current, long ceilingBytes)
@@ -208,9 +208,9 @@ internal static class ModSuiteRetention
 
         // These are the bytes outside the zips and session folders, which eviction cannot reduce.
         // For example, a 1.2 GB root with 1.0 GB of items leaves 0.2 GB fixed.
-        var currentModSuiteBytes = rootBytes - items.Sum(item => item.Bytes);
+        var nonEvictableBytes = rootBytes - items.Sum(item => item.Bytes);
         var removed = 0;
-        foreach (var key in ModSuiteLayoutPolicy.FolderCeilingEvictions(items, currentModSuiteBytes, ceilingBytes))
+        foreach (var key in ModSuiteLayoutPolicy.FolderCeilingEvictions(items, nonEvictableBytes, ceilingBytes))
         {
             var item = paths[key];
             if (!ModSuiteLayoutPolicy.IsDeletableOwnedPath(item.FullName, layout.BepInExRoot, layout.ConfigRoot))

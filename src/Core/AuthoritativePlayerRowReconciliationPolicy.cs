@@ -30,16 +30,16 @@ namespace GalsaVia.QoLTweaks.Core
 
             // Owned ids of zero are ignored. Each missing owned id is pruned once, and the return
             // value counts distinct ids.
-            int[] damaged = ownedRowInstanceIds
+            int[] missingOwnedIds = ownedRowInstanceIds
                 .Where(rowInstanceId => rowInstanceId != 0 && !currentRows.Contains(rowInstanceId))
                 .Distinct()
                 .ToArray();
-            foreach (int rowInstanceId in damaged)
+            foreach (int rowInstanceId in missingOwnedIds)
             {
                 pruneOwnedRow(rowInstanceId);
             }
 
-            return damaged.Length;
+            return missingOwnedIds.Length;
         }
     }
 }

@@ -153,16 +153,16 @@ namespace GalsaVia.QoLTweaks.Core
         {
             // Candidate order is the priority. Null entries are skipped, and the first complete
             // store wins.
-            for (int slot = 0; slot < candidatesInOrder.Count; slot++)
+            for (int index = 0; index < candidatesInOrder.Count; index++)
             {
                 int selected;
                 string[] names;
                 string[] payloads;
                 string legacyConfigHash;
-                if (candidatesInOrder[slot] != null &&
-                    TryParse(candidatesInOrder[slot], slotCount, out selected, out legacyConfigHash, out names, out payloads))
+                if (candidatesInOrder[index] != null &&
+                    TryParse(candidatesInOrder[index], slotCount, out selected, out legacyConfigHash, out names, out payloads))
                 {
-                    return slot;
+                    return index;
                 }
             }
 

@@ -91,8 +91,8 @@ namespace GalsaVia.QoLTweaks.Core
             {
                 // Needs at least two tokens, so a lone "confirm" never toasts. For example,
                 // ["123", "confirm"] toasts and ["123"] does not.
-                bool sid = tokens != null && tokens.Count >= 2;
-                return sid &&
+                bool hasTwoTokens = tokens != null && tokens.Count >= 2;
+                return hasTwoTokens &&
                        string.Equals(
                            (tokens[tokens.Count - 1] ?? string.Empty).Trim(),
                            "confirm",

@@ -82,11 +82,11 @@ internal sealed class GalsaViaReportProjection
         => BuildEffectiveBalances(events, corrections).TryGetValue(metricKey, out var allocation) ? allocation : new ModeAllocation();
     internal static GalsaViaEffectiveEvent ResolveEffectiveEvent(WorkRelaxLedgerEvent primary, IEnumerable<WorkRelaxLedgerEvent> corrections)
     {
-        WorkRelaxAttributionMode current = ParseMode(primary.Mode); string currentEventId = primary.EventId; var IdsInSession = new HashSet<string>(StringComparer.Ordinal) { primary.EventId }; List<string> audit = new();
+        WorkRelaxAttributionMode current = ParseMode(primary.Mode); string currentEventId = primary.EventId; var chainIds = new HashSet<string>(StringComparer.Ordinal) { primary.EventId }; List<string> audit = new();
         // Corrections replay oldest first. One applies only if it targets the primary or a
         // correction already applied in this chain, parses as Move/Undo, and its from-mode equals
         // the current mode. Applied ids join the chain so later corrections can target them.
-        foreach (var correction in corrections.OrderBy(item => item.UtcTicks)) { if (correction.TargetEventId == null || !IdsInSession.Contains(correction.TargetEventId) || !TryParseCorrection(correction, out var from, out var to) || from != current) continue; current = to; currentEventId = correction.EventId; IdsInSession.Add(correction.EventId); audit.Add((correction.Source ?? "Correction") + " [" + correction.EventId + "]"); }
+        foreach (var correction in corrections.OrderBy(item => item.UtcTicks)) { if (correction.TargetEventId == null || !chainIds.Contains(correction.TargetEventId) || !TryParseCorrection(correction, out var from, out var to) || from != current) continue; current = to; currentEventId = correction.EventId; chainIds.Add(correction.EventId); audit.Add((correction.Source ?? "Correction") + " [" + correction.EventId + "]"); }
         return new GalsaViaEffectiveEvent(primary, current, currentEventId, new ReadOnlyCollection<string>(audit));
     }
     private static GalsaViaReportView View(GalsaViaReportFilter filter, IEnumerable<GalsaViaReportMetric> metrics, IEnumerable<GalsaViaMoodObservation> moods, IEnumerable<GalsaViaAchievementObservation> achievements, NativeAchievementSummary? achievementSummary, DateTime referenceUtc)

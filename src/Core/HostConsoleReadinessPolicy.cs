@@ -68,7 +68,7 @@ internal static class HostConsoleReadinessPolicy
     /// <summary>
     /// HostState is derived like the others, so a non-host snapshot shows HostState "Degraded".
     /// </summary>
-    private static HostConsoleSnapshot Snapshot(HostConsoleOverallState state, bool host, bool roster, bool cleanup, bool reconnect, bool playerLimit, bool providerRequired, bool providerHealthy, bool relayRequired, bool relayHealthy, string provider, string relay, string reason) => new(state, host, roster, cleanup, reconnect, playerLimit, providerRequired, providerHealthy, relayRequired, relayHealthy, OnOff(host), OnOff(roster), OnOff(cleanup), OnOff(reconnect), OnOff(playerLimit), provider, relay, reason);
+    private static HostConsoleSnapshot Snapshot(HostConsoleOverallState state, bool host, bool roster, bool cleanup, bool reconnect, bool playerLimit, bool providerRequired, bool providerHealthy, bool relayRequired, bool relayHealthy, string provider, string relay, string reason) => new(state, host, roster, cleanup, reconnect, playerLimit, providerRequired, providerHealthy, relayRequired, relayHealthy, ReadyOrDegraded(host), ReadyOrDegraded(roster), ReadyOrDegraded(cleanup), ReadyOrDegraded(reconnect), ReadyOrDegraded(playerLimit), provider, relay, reason);
 
     /// <summary>
     /// Only the first failure in this order is reported. Example: roster and cleanup both failing
@@ -91,5 +91,5 @@ internal static class HostConsoleReadinessPolicy
     /// healthy, Ready (optional). Optional and not healthy, Optional / off.
     /// </summary>
     private static string OptionalState(bool required, bool healthy) => required ? healthy ? "Ready" : "Degraded" : healthy ? "Ready (optional)" : "Optional / off";
-    private static string OnOff(bool value) => value ? "Ready" : "Degraded";
+    private static string ReadyOrDegraded(bool value) => value ? "Ready" : "Degraded";
 }

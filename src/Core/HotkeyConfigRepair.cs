@@ -82,9 +82,9 @@ namespace GalsaVia.QoLTweaks.Core
                         // the later, lower-priority binding loses. For example, if j is on its
                         // default "F5" and i was set to "F5", j is turned off. If both are on
                         // their defaults, i is turned off.
-                        var bDefaulted = Same(keys[i], bindings[i].Default);
-                        var aDefaulted = Same(keys[j], bindings[j].Default) && !bDefaulted;
-                        var loser = aDefaulted ? j : i;
+                        var iOnDefault = Same(keys[i], bindings[i].Default);
+                        var onlyJOnDefault = Same(keys[j], bindings[j].Default) && !iOnDefault;
+                        var loser = onlyJOnDefault ? j : i;
                         var other = loser == i ? j : i;
                         messages.Add(bindings[loser].Label + " hotkey turned off: " + keys[loser]
                             + " is already the " + bindings[other].Label + " key. Pick a new one"

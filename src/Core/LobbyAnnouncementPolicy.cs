@@ -247,21 +247,21 @@ namespace GalsaVia.QoLTweaks.Core
 
             // Keys look like "steam:123|scene:Lobby", which gives "123". The first ':' must come
             // before "|scene:", because the scene part's own ':' must not be read as the provider.
-            int provider = visitKey.IndexOf(':');
+            int providerEnd = visitKey.IndexOf(':');
             int sceneStart = visitKey.IndexOf(ScenePrefix, StringComparison.Ordinal);
-            if (provider < 0 || sceneStart < 0 || provider > sceneStart)
+            if (providerEnd < 0 || sceneStart < 0 || providerEnd > sceneStart)
             {
                 return string.Empty;
             }
 
-            string key = visitKey.Substring(0, provider);
-            if (!string.Equals(key, "steam", StringComparison.Ordinal) &&
-                !string.Equals(key, "code", StringComparison.Ordinal))
+            string provider = visitKey.Substring(0, providerEnd);
+            if (!string.Equals(provider, "steam", StringComparison.Ordinal) &&
+                !string.Equals(provider, "code", StringComparison.Ordinal))
             {
                 return string.Empty;
             }
 
-            return visitKey.Substring(provider + 1, sceneStart - provider - 1).Trim();
+            return visitKey.Substring(providerEnd + 1, sceneStart - providerEnd - 1).Trim();
         }
 
         /// <summary>True when the visit's lobby is the reconnect target and also the lobby

@@ -49,10 +49,10 @@ namespace GalsaVia.QoLTweaks.Core
 
             for (int i = 1; i < opcodes.Count; i++)
             {
-                float configured;
+                float operandValue;
                 if (string.Equals(opcodes[i], "ldc.r4", StringComparison.Ordinal) &&
-                    TryParseInvariant(operands[i], out configured) &&
-                    configured == GameSquaredMeters &&
+                    TryParseInvariant(operands[i], out operandValue) &&
+                    operandValue == GameSquaredMeters &&
                     string.Equals(opcodes[i - 1], "call", StringComparison.Ordinal) &&
                     operands[i - 1] != null &&
                     operands[i - 1].IndexOf("SqrMagnitude", StringComparison.Ordinal) >= 0)

@@ -237,10 +237,10 @@ internal static class ModerationProtocolPolicy
 
     internal static bool IsSteamId64(string value)
     {
-        ulong ignored;
+        ulong parsed;
         // The ID must be exactly 17 characters and parse to a nonzero ulong.
         return value != null && value.Length == 17 &&
-               ulong.TryParse(value, out ignored) && ignored != 0;
+               ulong.TryParse(value, out parsed) && parsed != 0;
     }
 
     private static bool IsIncident(string value)

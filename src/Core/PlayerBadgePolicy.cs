@@ -36,8 +36,8 @@ namespace GalsaVia.QoLTweaks.Core
             if(referenced&&(evidence.CreatorContributionFresh||(evidence.OwnerPublishedCreatorHostLabelFresh&&evidence.OwnerMatchesRow&&evidence.NativeHostAgreement)))result.Add(PlayerBadgeKind.Creator);
             // The tooltip has one line per badge, joined by newline. Only CompatibleClient carries
             // the peer version.
-            string active=string.Join("\n",result.Select(kind=>kind==PlayerBadgeKind.CompatibleClient?DescribeCompatibleClient(evidence.CompatibleClientVersion):Describe(kind)));
-            return BuildPresentation(result,active,capacity);
+            string tooltipText=string.Join("\n",result.Select(kind=>kind==PlayerBadgeKind.CompatibleClient?DescribeCompatibleClient(evidence.CompatibleClientVersion):Describe(kind)));
+            return BuildPresentation(result,tooltipText,capacity);
         }
         internal static PlayerBadgePresentation Collapse(PlayerBadgePresentation source,int capacity)
         {
