@@ -44,8 +44,7 @@ namespace GalsaVia.QoLTweaks.Core
                 return live;
             }
 
-            string stale = RichTextDraftPolicy.RepairLegacy(staleSavedBaseName).Value;
-            return stale;
+            return RichTextDraftPolicy.RepairLegacy(staleSavedBaseName).Value;
         }
 
         // Reconcile the visible label with the saved style state rather than trusting either
