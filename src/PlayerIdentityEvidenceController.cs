@@ -108,9 +108,9 @@ namespace GalsaVia.QoLTweaks
         )
         {
             string helperReason;
-            bool helperReady;
+            bool isHost;
             if (SteamIdModerationController.GetLocalAccessState(
-                    out helperReady,
+                    out isHost,
                     out helperReason
                 ) != LobbySafetyAccessState.HelperReady)
                 return null;
@@ -442,7 +442,7 @@ namespace GalsaVia.QoLTweaks
         /// </summary>
         internal static IReadOnlyList<PlayerIdentityEvidence> ResolveLookupMatches(string query, out string error)
         {
-            if (!Plugin.CanUseLobbySafety(out bool authorized))
+            if (!Plugin.CanUseLobbySafety(out _))
             {
                 error = "Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.";
                 return Array.Empty<PlayerIdentityEvidence>();
@@ -547,7 +547,7 @@ namespace GalsaVia.QoLTweaks
 
         internal static IReadOnlyList<PlayerIdentityEvidence> GetVerifiedRoster()
         {
-            if (!Plugin.CanUseLobbySafety(out bool authorized))
+            if (!Plugin.CanUseLobbySafety(out _))
                 return Array.Empty<PlayerIdentityEvidence>();
 
             return CaptureRosterSnapshot().Verified;
@@ -555,7 +555,7 @@ namespace GalsaVia.QoLTweaks
 
         internal static IReadOnlyList<PlayerIdentityEvidence> GetVerifiedRoster(out string status)
         {
-            if (!Plugin.CanUseLobbySafety(out bool authorized))
+            if (!Plugin.CanUseLobbySafety(out _))
             {
                 status = "Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.";
                 return Array.Empty<PlayerIdentityEvidence>();
@@ -601,7 +601,7 @@ namespace GalsaVia.QoLTweaks
         internal static IdentityResyncCoverage GetIdentityResyncCoverage()
         {
             // Only the already-bounded game and Steam roster state is observed.
-            if (!Plugin.CanUseLobbySafety(out bool authorized))
+            if (!Plugin.CanUseLobbySafety(out _))
                 return GetCachedIdentityResyncCoverage();
 
             var snapshot = CaptureRosterSnapshot();
@@ -826,7 +826,7 @@ namespace GalsaVia.QoLTweaks
         /// </summary>
         internal static IReadOnlyList<string> GetLookupSuggestions()
         {
-            if (!Plugin.CanUseLobbySafety(out bool authorized))
+            if (!Plugin.CanUseLobbySafety(out _))
                 return Array.Empty<string>();
 
             var suggestions = new List<string> { "list" };
@@ -998,7 +998,7 @@ namespace GalsaVia.QoLTweaks
             // Role claims and the reporter-local incident rows are private
             // safety context. They need the same Host/Helper access as the
             // roster and are not derived from a game-supplied role label.
-            if (!Plugin.CanUseLobbySafety(out bool safetyAuthorized)) return context;
+            if (!Plugin.CanUseLobbySafety(out _)) return context;
 
             var roles = new Dictionary<string, List<string>>(StringComparer.Ordinal);
             foreach (string id in lobbyIds)

@@ -327,10 +327,10 @@ namespace GalsaVia.QoLTweaks
         {
             // The trimmed config value wins when it is non-blank. Otherwise the current in-game
             // name is used, or empty if it cannot be read.
-            string base64Name = (StatusBaseName.Value ?? string.Empty).Trim();
-            if (!string.IsNullOrWhiteSpace(base64Name))
+            string configuredBaseName = (StatusBaseName.Value ?? string.Empty).Trim();
+            if (!string.IsNullOrWhiteSpace(configuredBaseName))
             {
-                return base64Name;
+                return configuredBaseName;
             }
 
             try

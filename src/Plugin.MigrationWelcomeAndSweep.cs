@@ -805,25 +805,25 @@ namespace GalsaVia.QoLTweaks
 
                 _sweepAutosaveDeferralLogged = false;
                 bool hasNativeState = false;
-                float remainingNativeSeconds = 0f;
-                float elapsedNativeSeconds = 0f;
-                bool batchInProgress = false;
+                float vanillaTimerSeconds = 0f;
+                float vanillaDurationSeconds = 0f;
+                bool vanillaSweepActive = false;
                 if (due)
                 {
                     // Native sweep state is read only when a sweep is due. Otherwise the zero
                     // defaults go to the policy.
                     hasNativeState = ReadNativeSweepCoordinationState(
-                        out remainingNativeSeconds,
-                        out elapsedNativeSeconds,
-                        out batchInProgress);
+                        out vanillaTimerSeconds,
+                        out vanillaDurationSeconds,
+                        out vanillaSweepActive);
                 }
                 var nativeDecision = NativeAssetSweepPolicy.DecideAutomaticSweep(
                     due,
                     _sweepOperationGate.IsRunning,
                     hasNativeState,
-                    remainingNativeSeconds,
-                    elapsedNativeSeconds,
-                    batchInProgress);
+                    vanillaTimerSeconds,
+                    vanillaDurationSeconds,
+                    vanillaSweepActive);
 
                 if (nativeDecision == NativeSweepCoordinationDecision.Run)
                 {

@@ -153,7 +153,7 @@ namespace GalsaVia.QoLTweaks
                 return ConfirmPendingModeration("ban", targetQuery);
             if (string.IsNullOrWhiteSpace(targetQuery))
                 return GalsaViaCommandResult.HandledWithMessages("SID ban: use a verified current row, C# incident, or exact SteamID64. The active host may also preview an exact off-roster SteamID64. Review the preview, then add confirm within 30 seconds.");
-            if (!SteamIdModerationController.CanLocalIssue(out bool sessionReady, out string sessionError))
+            if (!SteamIdModerationController.CanLocalIssue(out bool isHost, out string sessionError))
                 return GalsaViaCommandResult.HandledWithMessages("SID ban: " + sessionError);
 
             // A roster error stops the preview. An empty list alone does not.
@@ -165,9 +165,9 @@ namespace GalsaVia.QoLTweaks
             // verified roster. Anything else goes through the resolver.
             bool offlineSteamId = ModerationProtocolPolicy.IsSteamId64(targetQuery)
                 && !currentVerified.Contains(targetQuery, StringComparer.Ordinal);
-            // When sessionReady is false, this path treats the issuer as not the active host, so a
+            // When isHost is false, this path treats the issuer as not the active host, so a
             // Helper cannot preview an off-roster ID.
-            if (offlineSteamId && !sessionReady)
+            if (offlineSteamId && !isHost)
                 return GalsaViaCommandResult.HandledWithMessages("SID ban: only the active lobby host can preview an exact SteamID64 that is not in the current lobby. Helpers must select a verified current player.");
             ModerationTarget target;
             if (offlineSteamId)
@@ -230,9 +230,9 @@ namespace GalsaVia.QoLTweaks
                     (action == "kick" ? "Kick = ban through the game's own flow, wait until the player is gone (max 20 s), then unban; if they are still here at 20 s the ban stays and you are told." :
                     action == "mute" ? "Mute = the host stops relaying that player's chat to everyone for this hosting session, including the host; the muted player's own messages stop appearing for them too, so they will notice. Voice is unaffected." :
                     "Unmute lifts a lobby-wide mute (an exact SteamID64 works even if the player already left)."));
-            if (!SteamIdModerationController.CanLocalIssue(out bool sessionReady, out string sessionError))
+            if (!SteamIdModerationController.CanLocalIssue(out bool isHost, out string sessionError))
                 return GalsaViaCommandResult.HandledWithMessages(label + ": " + sessionError);
-            bool offlineVictim = false;
+            bool targetWasOffline = false;
             string[] currentVerified = PlayerIdentityEvidenceController.GetVerifiedCurrentSteamIds(out string verificationError)
                 .ToArray();
             if (!string.IsNullOrWhiteSpace(verificationError))
@@ -244,7 +244,7 @@ namespace GalsaVia.QoLTweaks
             {
                 // An exact SteamID64 may lift a lobby-wide mute after the player has left.
                 target = new ModerationTarget(targetQuery, "none");
-                offlineVictim = true;
+                targetWasOffline = true;
             }
             else if (!ModerationTargetResolver.TryResolve(targetQuery, currentVerified, out target, out string targetError))
             {
@@ -256,9 +256,9 @@ namespace GalsaVia.QoLTweaks
                 return GalsaViaCommandResult.HandledWithMessages(label + " blocked: " + FormatSteamIdSuffix(target.SteamId) + " is the protected victim in an open Clone Shield incident.");
             if (action != "unmute" && SteamIdModerationController.IsAuthorizedCurrentIssuer(target.SteamId))
                 return GalsaViaCommandResult.HandledWithMessages(label + " blocked: the selected Steam account is the current host or an assigned Helper. No preview or pending action was created.");
-            _pendingModerationAction = BuildPendingModeration(action, target, offlineVictim);
-            string suffix = target.IncidentId == "none" ? target.SteamId : target.IncidentId;
-            return GalsaViaCommandResult.HandledWithMessages(label + " preview for " + target.SteamId + (target.IncidentId == "none" ? string.Empty : " from " + target.IncidentId) + ": check their Steam profile, then type /sid" + action + " " + suffix + " confirm within the countdown. The host checks the player is still here before acting; an assigned Helper's request goes through the host.");
+            _pendingModerationAction = BuildPendingModeration(action, target, targetWasOffline);
+            string confirmationToken = target.IncidentId == "none" ? target.SteamId : target.IncidentId;
+            return GalsaViaCommandResult.HandledWithMessages(label + " preview for " + target.SteamId + (target.IncidentId == "none" ? string.Empty : " from " + target.IncidentId) + ": check their Steam profile, then type /sid" + action + " " + confirmationToken + " confirm within the countdown. The host checks the player is still here before acting; an assigned Helper's request goes through the host.");
         }
 
         private GalsaViaCommandResult HandleSidUnbanCommand(GalsaViaCommandContext context)
@@ -274,12 +274,12 @@ namespace GalsaVia.QoLTweaks
                 return ConfirmPendingModeration("unban", targetQuery);
             if (string.IsNullOrWhiteSpace(targetQuery))
                 return GalsaViaCommandResult.HandledWithMessages("SID unban: host may use a full SteamID64 or unique 6+ digit suffix. Helpers must use the exact full SteamID64. Review the preview, then add confirm within 30 seconds.");
-            if (!SteamIdModerationController.CanLocalIssue(out bool sessionReady, out string sessionError))
+            if (!SteamIdModerationController.CanLocalIssue(out bool isHost, out string sessionError))
                 return GalsaViaCommandResult.HandledWithMessages("SID unban: " + sessionError);
             ModerationTarget target;
             // The host resolves against its own ban list, which allows a unique suffix. A Helper
             // must give the exact SteamID64 and is not checked against any list here.
-            if (sessionReady)
+            if (isHost)
             {
                 if (!ModerationTargetResolver.TryResolve(targetQuery, SteamIdModerationController.GetBannedSteamIds(), out target, out string targetError))
                     return GalsaViaCommandResult.HandledWithMessages("SID unban: " + targetError);
@@ -333,7 +333,7 @@ namespace GalsaVia.QoLTweaks
                 // promised no kick, so a player who joined needs a new live preview.
                 if (actionRequest.TargetWasOffline)
                 {
-                    if (!SteamIdModerationController.CanLocalIssue(out bool stillReady, out string sessionError) || !stillReady || !ModerationProtocolPolicy.IsSteamId64(actionRequest.TargetSteamId) ||
+                    if (!SteamIdModerationController.CanLocalIssue(out bool isHost, out string sessionError) || !isHost || !ModerationProtocolPolicy.IsSteamId64(actionRequest.TargetSteamId) ||
                         CloneIncidentLedger.IsProtectedVictim(actionRequest.TargetSteamId))
                     {
                         _pendingModerationAction = null;
@@ -392,8 +392,8 @@ namespace GalsaVia.QoLTweaks
             bool sent = SteamIdModerationController.TrySendHelperRequest(action, actionRequest.TargetSteamId, actionRequest.IncidentId, out string message);
             if (sent && action == "kick" || sent && action == "mute" || sent && action == "unmute")
             {
-                // The note is added only when the issuer can issue but sessionReady is false.
-                if (SteamIdModerationController.CanLocalIssue(out bool sessionReady, out _) && !sessionReady)
+                // The note is added only when the issuer can issue but isHost is false.
+                if (SteamIdModerationController.CanLocalIssue(out bool isHost, out _) && !isHost)
                     message += " The host acts only if its GalsaVia build accepts kick and mute (round 4 or later); an older host ignores this request silently.";
             }
             return GalsaViaCommandResult.HandledWithMessages((sent ? "SID " + action + ": " : "SID " + action + " rejected: ") + message);

@@ -306,7 +306,7 @@ namespace GalsaVia.QoLTweaks
                 _nextModerationCapabilityPublishAt = Time.unscaledTime + 5f;
                 SteamIdModerationController.PublishHostCapability();
                 SteamIdModerationController.RefreshLobbyDataIfNotMember();
-                bool hasLobbySafetyAccess = CanUseLobbySafety(out bool canModerateLobbySafety);
+                bool hasLobbySafetyAccess = CanUseLobbySafety(out _);
                 bool lobbySafetyAccessChanged = _hadLobbySafetyAccess != hasLobbySafetyAccess;
                 // Losing access drops any pending moderation action. Gaining access does not bring
                 // it back.

@@ -327,15 +327,15 @@ namespace GalsaVia.QoLTweaks
                 return;
             }
 
-            var value2 = clamp(parsed);
-            entry.Value = value2;
+            var clamped = clamp(parsed);
+            entry.Value = clamped;
             Plugin.Instance?.SaveConfigFromQolMenu();
-            hydrate(value2);
+            hydrate(clamped);
             // Values above 3000 still save but add a warning. For example, 3500 saves with the
             // heads-up, while 3000 does not.
-            _message = value2 > 3000
-                ? label + " saved at " + value2 + ". Heads up: past " + 3000 + " may wrap, clip, or look visually messy."
-                : label + " saved at " + value2 + ".";
+            _message = clamped > 3000
+                ? label + " saved at " + clamped + ". Heads up: past " + 3000 + " may wrap, clip, or look visually messy."
+                : label + " saved at " + clamped + ".";
             MarkSaved(label + " saved.");
         }
 

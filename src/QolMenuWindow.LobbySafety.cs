@@ -19,8 +19,7 @@ namespace GalsaVia.QoLTweaks
             // Both out values are filled by GetLocalAccessState. isHost decides the host-only
             // cards independently of the access state.
             bool isHost;
-            string hostIdentity;
-            LobbySafetyAccessState access = SteamIdModerationController.GetLocalAccessState(out isHost, out hostIdentity);
+            LobbySafetyAccessState access = SteamIdModerationController.GetLocalAccessState(out isHost, out _);
 
             // Non-host, non-helper: step off the tab instead of rendering a private panel.
             if (access == LobbySafetyAccessState.Denied)

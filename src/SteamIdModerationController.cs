@@ -77,9 +77,9 @@ internal static class SteamIdModerationController
                     SteamMatchmaking.SetLobbyData(lobby, SteamIdTruthKey, attestation);
                 }
             }
-            catch (Exception experimental)
+            catch (Exception exception)
             {
-                Plugin.Log?.LogDebug("SteamID truth attestation publish skipped: " + experimental.GetType().Name + ": " + experimental.Message);
+                Plugin.Log?.LogDebug("SteamID truth attestation publish skipped: " + exception.GetType().Name + ": " + exception.Message);
             }
             SteamMatchmaking.SetLobbyData(lobby, MotdKey, LobbyMotdPolicy.Build(owner, Plugin.HostMotd?.Value));
         }
@@ -467,18 +467,18 @@ internal static class SteamIdModerationController
             string senderKey = info.sender.ToString();
             // Counts the roster rows that carry the sending connection's PlayerID. The policy is
             // given the count, so it can refuse zero or several rows.
-            int generationCount = CountSenderRows(info.sender, out string claimedSteamId);
+            int senderRowCount = CountSenderRows(info.sender, out string claimedSteamId);
 
             // The sender's roster rows, its live connections, the transport's SteamID and its Steam lobby
             // membership are handed to the policy, which decides whether the request may be carried out.
             PlayerPanelController netPanel = NetworkSingleton<PlayerPanelController>.I;
             // Zero when the panel is missing or connection state can't be read.
-            int liveRows = netPanel != null && TryCountLiveTargetRows(netPanel, claimedSteamId, out int nameRows, out _) ? nameRows : 0;
+            int liveRows = netPanel != null && TryCountLiveTargetRows(netPanel, claimedSteamId, out int liveRowCount, out _) ? liveRowCount : 0;
             ulong transportSteamId = SteamIdTruthReader.ReadTransportSteamId(info.sender);
             // Lobby membership counts as evidence only when the sender has exactly one roster row
             // and its claimed SteamID appears exactly once in Steam's member list.
-            bool steamLobbyMemberSafe = generationCount == 1 && CountSteamLobbyMembers(lobby, claimedSteamId) == 1;
-            NetworkCarriedRequestDecision decoded = NetworkCarriedRequestPolicy.Decide(generationCount, claimedSteamId, liveRows, transportSteamId, steamLobbyMemberSafe);
+            bool steamLobbyMemberSafe = senderRowCount == 1 && CountSteamLobbyMembers(lobby, claimedSteamId) == 1;
+            NetworkCarriedRequestDecision decoded = NetworkCarriedRequestPolicy.Decide(senderRowCount, claimedSteamId, liveRows, transportSteamId, steamLobbyMemberSafe);
             if (!decoded.Accepted)
             {
                 RecordNetworkRefusal(senderKey, claimedSteamId, request.TargetSteamId, decoded.Reason);
@@ -832,16 +832,16 @@ internal static class SteamIdModerationController
         // Absent players are saved with an "(offline)" nickname; for present players a resolved identity
         // supplies the journal and audit labels.
         string nickname = absent ? SafeOfflinePersona(targetSteamId) : SafePersona(targetSteamId);
-        string understood = nickname;
-        string typed = nickname;
-        string mark = absent ? "ABSENT" : loading ? "LOADING" : presence == BanTargetPresence.Reconnected ? "RECONNECTED" : "PLAYER";
+        string targetDisplayName = nickname;
+        string targetPersona = nickname;
+        string targetRole = absent ? "ABSENT" : loading ? "LOADING" : presence == BanTargetPresence.Reconnected ? "RECONNECTED" : "PLAYER";
         if (present && PlayerIdentityEvidenceController.TryResolveExact(targetSteamId, out PlayerIdentityEvidence identity, out _))
         {
-            understood = identity.DisplayNameRaw;
-            typed = identity.SteamPersona;
-            mark = identity.Role;
+            targetDisplayName = identity.DisplayNameRaw;
+            targetPersona = identity.SteamPersona;
+            targetRole = identity.Role;
         }
-        HostJournalController.NoteTarget(understood, targetIndex >= 0 && targetIndex < panel.PlayerIDs.Count ? panel.PlayerIDs[targetIndex].ToString() : string.Empty, mark);
+        HostJournalController.NoteTarget(targetDisplayName, targetIndex >= 0 && targetIndex < panel.PlayerIDs.Count ? panel.PlayerIDs[targetIndex].ToString() : string.Empty, targetRole);
         // The two lists stay parallel only because both appends happen together. The rollback
         // below removes the last element of each, which relies on Add appending at the end.
         banData.BanServerPlayers.Add(targetSteamId);
@@ -852,11 +852,11 @@ internal static class SteamIdModerationController
             "ban-added",
             absent ? "galsavia-sidban-offline" : loading ? "galsavia-sidban-loading" : "galsavia-sidban-live",
             targetSteamId,
-            understood,
-            typed,
+            targetDisplayName,
+            targetPersona,
             issuerSteamId,
             incidentId,
-            mark);
+            targetRole);
         try
         {
             data.SaveBanData();

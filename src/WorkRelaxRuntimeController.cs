@@ -236,20 +236,20 @@ namespace GalsaVia.QoLTweaks
                     }
                     catch (Exception ex) { reason = WorkRelaxCorrectionPolicy.PlayerMessage(ex); return false; }
                 }
-                ModeAllocation current2;
+                ModeAllocation balance;
                 // Native fields take their balance from the projection over the snapshot. Other
                 // keys are balanced from events and corrections alone.
                 if (NativeStatisticsSnapshot.FieldNames.Contains(metricKey))
                 {
                     GalsaViaReportMetric workMetric = projection.Work.Get(metricKey), relaxMetric = projection.Relax.Get(metricKey), unmatchedMetric = projection.Unclassified.Get(metricKey);
-                    current2 = new ModeAllocation(workMetric.Value, relaxMetric.Value, unmatchedMetric.Value);
+                    balance = new ModeAllocation(workMetric.Value, relaxMetric.Value, unmatchedMetric.Value);
                 }
                 else
-                    current2 = GalsaViaReportProjection.EffectiveBalance(metricKey, _ledger.Events, _ledger.Corrections);
+                    balance = GalsaViaReportProjection.EffectiveBalance(metricKey, _ledger.Events, _ledger.Corrections);
                 try
                 {
                     WorkRelaxCorrection correction = WorkRelaxCorrectionPolicy.Reclassify(
-                        metricKey, current2, fromMode, toMode, amount, targetEventId).Correction;
+                        metricKey, balance, fromMode, toMode, amount, targetEventId).Correction;
                     // A single move gets its own batch id so undo treats it as one unit.
                     AppendCorrection(correction, "batch-" + Guid.NewGuid().ToString("N"), null);
                     MarkDirty(true, "GalsaVia Report correction");
