@@ -476,7 +476,7 @@ namespace GalsaVia.QoLTweaks
             }
             string extra = manager.QuadPainterGPUS.Count > 3 ? " Other boards in this scene are left alone." : "";
             Plugin.Log?.LogInfo($"[GalsaViaChalk] boards: compatibleRecipients=" + ChalkboardModerationController.CountCompatibleRecipients() + ", snapshot=required-before-destructive-action, rollback=" + (_rollbackUnresolved ? "unresolved" : "ready") + ", vanillaObserver=not-observed.");
-            return "Chalkboards: " + string.Join("; ", known) + "." + extra + " Anyone can view, save, or delete their own saves. The host or a Helper can load or clear within the next " + 30 + " seconds.";
+            return "Chalkboards: " + string.Join("; ", known) + "." + extra + " Anyone can view, save, or delete their own saves. The host or a Helper can load or clear within the next " + ChalkboardCommandPolicy.FreshListSeconds + " seconds.";
         }
 
         /// <summary>

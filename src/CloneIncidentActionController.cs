@@ -524,7 +524,7 @@ namespace GalsaVia.QoLTweaks
                 CloneIncidentResolutionRequest request;
                 if (!CloneIncidentResolutionProtocolPolicy.TryParseLobbyValue(
                         SteamMatchmaking.GetLobbyData(lobby,
-                            "galsavia_clone_resolution") ?? string.Empty,
+                            CloneIncidentResolutionProtocolPolicy.LobbyDataKey) ?? string.Empty,
                         hostSteamId, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), out request) ||
                     string.Equals(_lastLobbyResolutionNonce, request.Nonce, StringComparison.Ordinal))
                 {
@@ -592,7 +592,7 @@ namespace GalsaVia.QoLTweaks
                 string payload = CloneIncidentResolutionProtocolPolicy.BuildLobbyValue(
                     lobbyHost, request);
                 if (!SteamMatchmaking.SetLobbyData(
-                        lobby, "galsavia_clone_resolution", payload))
+                        lobby, CloneIncidentResolutionProtocolPolicy.LobbyDataKey, payload))
                 {
                     message = "Steam didn't accept the update, so the incident stays open.";
                     return false;

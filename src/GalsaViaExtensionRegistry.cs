@@ -255,7 +255,7 @@ namespace GalsaVia.QoLTweaks
                 // third must lie in 100..5000, so the int cast cannot overflow. The last two are
                 // passed through unchecked.
                 if (payload == null || payload.Length != PayloadLength || payload[0] < 0 || payload[0] > 2
-                    || payload[1] < 0 || payload[1] > 2 || payload[2] < 100 || payload[2] > 5000)
+                    || payload[1] < 0 || payload[1] > 2 || payload[2] < GalsaViaDiagnosticsPolicyV1.MinimumIntervalMilliseconds || payload[2] > GalsaViaDiagnosticsPolicyV1.MaximumIntervalMilliseconds)
                     throw new InvalidOperationException("Diagnostics payload failed the public ABI bounds.");
                 return new GalsaViaDiagnosticsSnapshotV1(
                     (GalsaViaDiagnosticsOverlayStateV1)payload[0],

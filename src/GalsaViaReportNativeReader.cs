@@ -279,7 +279,7 @@ namespace GalsaVia.QoLTweaks
         {
             // A cached set is reused only while it still holds exactly five sprites that Unity
             // does not report as destroyed. Otherwise it is resolved again.
-            if (_cached != null && _cached.Count == 5 && _cached.All(item => item != null))
+            if (_cached != null && _cached.Count == JournalMoodFaceResolutionPolicy.RequiredFaceCount && _cached.All(item => item != null))
             {
                 faces = _cached;
                 return true;
@@ -310,9 +310,9 @@ namespace GalsaVia.QoLTweaks
                         // is what catches it. Only the first five sprites are used.
                         var sprites = values.Cast<object>().OfType<UnityEngine.Sprite>().ToList();
                         count = sprites.Count;
-                        var five = sprites.Take(5).ToList();
+                        var five = sprites.Take(JournalMoodFaceResolutionPolicy.RequiredFaceCount).ToList();
                         missing = five.Count(item => item == null);
-                        if (five.Count == 5 && missing == 0)
+                        if (five.Count == JournalMoodFaceResolutionPolicy.RequiredFaceCount && missing == 0)
                         {
                             _cached = five.AsReadOnly();
                             // Clearing the last reason lets a later failure be logged again, even

@@ -186,7 +186,7 @@ namespace GalsaVia.QoLTweaks
         /// <summary>
         /// 512 KiB is 524,288 bytes.
         /// </summary>
-        internal const long DefaultMaxBytes = 512L * 1024L;
+        internal const long DefaultMaxBytes = LocalFileBudgetPolicy.HostJournalMaxBytes;
 
         internal static bool Append(string path, string line, long maxBytes)
         {
@@ -251,7 +251,7 @@ namespace GalsaVia.QoLTweaks
             // The archive name uses local time.
             DateTime now = DateTime.Now;
             string zipPath = Path.Combine(archiveDirectory,
-                ModSuiteLayoutPolicy.ArchiveFileName(now, "host-journal"));
+                ModSuiteLayoutPolicy.ArchiveFileName(now, ModSuiteLayoutPolicy.HostJournalArchiveKind));
             var entries = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string,string>>();
             entries.Add(new System.Collections.Generic.KeyValuePair<string,string>(
                 ModSuiteLayoutPolicy.Stamp(now) + "-host-journal.jsonl", path));

@@ -73,7 +73,7 @@ namespace GalsaVia.QoLTweaks
             if (!LobbyAnnouncementPolicy.CanSend(_lastSentUnixSeconds, now))
             {
                 return "Announce: please wait " +
-                       10L +
+                       LobbyAnnouncementPolicy.MinSecondsBetweenSends +
                        " seconds between announcements.";
             }
             if (!Plugin.TryGetRescueLobby(out CSteamID lobby) || lobby == CSteamID.Nil)

@@ -1,4 +1,5 @@
 using System.IO;
+using GalsaVia.QoLTweaks.Core;
 
 namespace GalsaVia.QoLTweaks
 {
@@ -14,28 +15,28 @@ namespace GalsaVia.QoLTweaks
             BepInExRoot = bepinexRoot;
             ConfigRoot = configRoot;
             LegacyMode = legacyMode;
-            Root = Path.Combine(bepinexRoot, "GalsaViaQoLModSuite");
-            Trackers = Path.Combine(Root, "trackers");
-            Logs = Path.Combine(Root, "logs");
-            Archive = Path.Combine(Root, "archive");
-            string legacyAuditRoot = Path.Combine(bepinexRoot, "GalsaViaAudit");
+            Root = Path.Combine(bepinexRoot, ModSuiteLayoutPolicy.RootFolderName);
+            Trackers = Path.Combine(Root, ModSuiteLayoutPolicy.TrackersFolderName);
+            Logs = Path.Combine(Root, ModSuiteLayoutPolicy.LogsFolderName);
+            Archive = Path.Combine(Root, ModSuiteLayoutPolicy.ArchiveFolderName);
+            string legacyAuditRoot = Path.Combine(bepinexRoot, ModSuiteLayoutPolicy.LegacyAuditFolderName);
             if (legacyMode)
             {
-                WorkRelaxDirectory = Path.Combine(configRoot, "GalsaViaWorkRelax");
+                WorkRelaxDirectory = Path.Combine(configRoot, ModSuiteLayoutPolicy.LegacyWorkRelaxFolderName);
                 // Legacy files sit in their own folder without a prefix. In the new layout they
                 // share trackers with other files, so they get "work-relax-".
                 WorkRelaxFilePrefix = string.Empty;
-                HostJournalPath = Path.Combine(legacyAuditRoot, "host-journal", "host-journal-v1.jsonl");
-                RunMarkerPath = Path.Combine(legacyAuditRoot, "run-marker.v1");
-                AttestationPath = Path.Combine(configRoot, "GalsaViaAudit", "community-ban-source-attestation.json");
+                HostJournalPath = Path.Combine(legacyAuditRoot, ModSuiteLayoutPolicy.LegacyHostJournalFolderName, ModSuiteLayoutPolicy.LegacyHostJournalFileName);
+                RunMarkerPath = Path.Combine(legacyAuditRoot, ModSuiteLayoutPolicy.LegacyRunMarkerFileName);
+                AttestationPath = Path.Combine(configRoot, ModSuiteLayoutPolicy.LegacyAuditFolderName, ModSuiteLayoutPolicy.LegacyAttestationFileName);
             }
             else
             {
                 WorkRelaxDirectory = Trackers;
-                WorkRelaxFilePrefix = "work-relax-";
-                HostJournalPath = Path.Combine(Trackers, "host-journal.jsonl");
-                RunMarkerPath = Path.Combine(Trackers, "session-run-marker.v1");
-                AttestationPath = Path.Combine(Trackers, "community-ban-attestation.json");
+                WorkRelaxFilePrefix = ModSuiteLayoutPolicy.WorkRelaxFilePrefix;
+                HostJournalPath = Path.Combine(Trackers, ModSuiteLayoutPolicy.HostJournalFileName);
+                RunMarkerPath = Path.Combine(Trackers, ModSuiteLayoutPolicy.RunMarkerFileName);
+                AttestationPath = Path.Combine(Trackers, ModSuiteLayoutPolicy.AttestationFileName);
             }
         }
 

@@ -78,7 +78,7 @@ namespace GalsaVia.QoLTweaks
         internal static ModSuiteMigrationResult Run(string bepinexRoot, string configRoot, DateTime localNow, Action<string> log)
         {
             ModSuiteLayout layout = ModSuiteLayout.For(bepinexRoot, configRoot, false);
-            string marker = Path.Combine(layout.Root, "layout-v1.marker");
+            string marker = Path.Combine(layout.Root, ModSuiteLayoutPolicy.MarkerFileName);
             List<KeyValuePair<string, string>> copies = BuildCopyList(bepinexRoot, configRoot, layout);
             List<string> extraZipSources = BuildExtraZipSources(bepinexRoot);
             List<DirectoryInfo> oldSessions = OldSessionFolders(bepinexRoot);
@@ -100,7 +100,7 @@ namespace GalsaVia.QoLTweaks
                         .ToList();
                     if (old.Count > 0)
                     {
-                        string copyArchive = Path.Combine(layout.Archive, ModSuiteLayoutPolicy.ArchiveFileName(localNow, "pre-0.2.7-layout"));
+                        string copyArchive = Path.Combine(layout.Archive, ModSuiteLayoutPolicy.ArchiveFileName(localNow, ModSuiteLayoutPolicy.PreLayoutArchiveKind));
                         List<KeyValuePair<string, string>> oldEntries = old.Select(file => Entry(bepinexRoot, configRoot, file)).ToList();
                         string copyError;
                         // TryCreate refuses a name that already exists, so a second tidy with
@@ -185,7 +185,7 @@ namespace GalsaVia.QoLTweaks
 
                     // Every attempt packs the current files. A retry after a failed start then
                     // also archives what was logged since; an earlier attempt's zip is kept.
-                    string copyArchive = Path.Combine(layout.Archive, ModSuiteLayoutPolicy.ArchiveFileName(localNow, "pre-0.2.7-layout"));
+                    string copyArchive = Path.Combine(layout.Archive, ModSuiteLayoutPolicy.ArchiveFileName(localNow, ModSuiteLayoutPolicy.PreLayoutArchiveKind));
                     string copyError;
                     if (!ModSuiteZip.TryCreate(copyArchive, archiveEntries, out copyError))
                     {
@@ -420,7 +420,7 @@ namespace GalsaVia.QoLTweaks
 
         private static void EnsureReadme(ModSuiteLayout layout)
         {
-            string path = Path.Combine(layout.Root, "README.txt");
+            string path = Path.Combine(layout.Root, ModSuiteLayoutPolicy.ReadmeFileName);
             // The readme is rewritten only when its text differs, and always without a byte order
             // mark.
             if (!File.Exists(path) || File.ReadAllText(path) != ReadmeText)

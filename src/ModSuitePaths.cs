@@ -48,7 +48,7 @@ namespace GalsaVia.QoLTweaks
                 try
                 {
                     string summary = ModSuiteRetention.Run(
-                        layout, currentSessionDirectory, DateTime.UtcNow.Ticks, 1073741824L);
+                        layout, currentSessionDirectory, DateTime.UtcNow.Ticks, Core.ModSuiteLayoutPolicy.FolderCeilingBytes);
                     Plugin.Log?.LogInfo("[GalsaViaFiles] tidy-up: " + summary + ".");
                 }
                 catch (Exception exception)

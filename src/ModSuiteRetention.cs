@@ -20,7 +20,7 @@ internal static class ModSuiteRetention
         ModSuiteLayout layout,
         string currentSessionDirectory,
         long nowUtcTicks,
-        long ceilingBytes = 1024L * 1024L * 1024L)
+        long ceilingBytes = ModSuiteLayoutPolicy.FolderCeilingBytes)
     {
         if (layout.LegacyMode || !Directory.Exists(layout.Root))
         {

@@ -62,7 +62,7 @@ namespace GalsaVia.QoLTweaks.Core
                     long captureEnd = source.Length;
                     // Keeps at most the last 8 MiB. For example, a 10 MiB log starts at offset 2
                     // MiB, while a 3 MiB log is copied whole from 0.
-                    long boundedOffset = Math.Max(0L, captureEnd - (8L * 1024L * 1024L));
+                    long boundedOffset = Math.Max(0L, captureEnd - LocalFileBudgetPolicy.AuditSnapshotMaxBytes);
                     source.Position = boundedOffset;
                     if (boundedOffset > 0L)
                     {

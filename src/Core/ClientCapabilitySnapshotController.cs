@@ -18,7 +18,7 @@ namespace GalsaVia.QoLTweaks.Core
             // The snapshot stays valid for one second: ticks are 100 ns, so 10,000,000 ticks is 1
             // s. This stamp comes from the wall clock, while payload freshness was judged against
             // nowUnixSeconds.
-            snapshot=new GalsaViaClientCapabilitySnapshotV1(resolved.SteamId,resolved.LobbyKey,resolved.LobbyEpoch,resolved.EvidenceGeneration,resolved.CompatibleClientPresent,resolved.RescueReceiverReady,resolved.StatusText,observed,observed+10000000L);
+            snapshot=new GalsaViaClientCapabilitySnapshotV1(resolved.SteamId,resolved.LobbyKey,resolved.LobbyEpoch,resolved.EvidenceGeneration,resolved.CompatibleClientPresent,resolved.RescueReceiverReady,resolved.StatusText,observed,observed+System.TimeSpan.TicksPerSecond);
             return true;
         }
     }

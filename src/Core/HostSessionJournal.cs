@@ -273,12 +273,12 @@ namespace GalsaVia.QoLTweaks.Core
         /// <summary>
         /// Ticks are 100 ns, or 10,000,000 per second, so this is 300 s (5 minutes).
         /// </summary>
-        internal const long HeartbeatTicks = 300L * 10000000L;
+        internal const long HeartbeatTicks = 300L * TimeSpan.TicksPerSecond;
         /// <summary>
         /// With this slack an unchanged status is rewritten after 285 s. A timer that fires
         /// slightly early still triggers the heartbeat.
         /// </summary>
-        internal const long HeartbeatToleranceTicks = 15L * 10000000L;
+        internal const long HeartbeatToleranceTicks = 15L * TimeSpan.TicksPerSecond;
 
         internal static bool ShouldWrite(string lastKey, string key, long lastWriteUtcTicks, long nowUtcTicks)
         {

@@ -31,9 +31,9 @@ namespace GalsaVia.QoLTweaks.Core
             AutomaticCleanup = true,
             ManualCleanupWithOverlappingSweepMod = false,
             MenuScalePercent = MenuDisplayScalePolicy.AutoScalePercent,
-            ChatTextLimit = 4000,
-            ProfileTextLimit = 4000,
-            RoomNameLimit = 4000,
+            ChatTextLimit = InputFieldLimitPolicy.DefaultMaxChatCharacters,
+            ProfileTextLimit = InputFieldLimitPolicy.DefaultMaxProfileCharacters,
+            RoomNameLimit = InputFieldLimitPolicy.DefaultMaxSessionNameCharacters,
             CommunitySafetyList = true,
             // Retired feature: off, and it has no effect either way.
             PlayerRenderSaver = false,

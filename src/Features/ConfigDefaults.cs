@@ -6,8 +6,8 @@ namespace GalsaVia.QoLTweaks.Features
     /// </summary>
     internal static class ConfigDefaults
     {
-        public const int SweepIntervalMinutes = 40;
+        public const int SweepIntervalMinutes = Core.SweepSettingsPolicy.DefaultIntervalMinutes;
         public const int RejoinHoldSeconds = Plugin.LockedReconnectLobbyGraceSeconds;
-        public const int FlyPrecisionPercent = 15;
+        public const int FlyPrecisionPercent = Core.FlyCameraPolicy.DefaultPrecisionPercent;
     }
 }
