@@ -83,7 +83,7 @@ namespace GalsaVia.QoLTweaks
             bool ignoredPrivilegedMode;
             if (!Plugin.CanUseLobbySafety(out ignoredPrivilegedMode))
             {
-                message = "Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.";
+                message = SteamIdModerationController.LobbySafetyDeniedMessage;
                 return false;
             }
             CloneIncident incident;
@@ -106,7 +106,7 @@ namespace GalsaVia.QoLTweaks
             bool ignoredPrivilegedMode;
             if (!Plugin.CanUseLobbySafety(out ignoredPrivilegedMode))
             {
-                message = "Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.";
+                message = SteamIdModerationController.LobbySafetyDeniedMessage;
                 return false;
             }
             CloneIncident incident;
@@ -131,7 +131,7 @@ namespace GalsaVia.QoLTweaks
             bool privilegedAuthority;
             if (!Plugin.CanUseLobbySafety(out privilegedAuthority))
             {
-                message = "Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.";
+                message = SteamIdModerationController.LobbySafetyDeniedMessage;
                 return false;
             }
             CloneIncident incident;
@@ -215,7 +215,7 @@ namespace GalsaVia.QoLTweaks
             bool ignoredPrivilegedMode;
             if (!Plugin.CanUseLobbySafety(out ignoredPrivilegedMode))
             {
-                message = "Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.";
+                message = SteamIdModerationController.LobbySafetyDeniedMessage;
                 return false;
             }
             CloneIncident incident;
@@ -239,7 +239,7 @@ namespace GalsaVia.QoLTweaks
             bool ignoredPrivilegedMode;
             if (!Plugin.CanUseLobbySafety(out ignoredPrivilegedMode))
             {
-                message = "Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.";
+                message = SteamIdModerationController.LobbySafetyDeniedMessage;
                 return false;
             }
 
@@ -306,7 +306,7 @@ namespace GalsaVia.QoLTweaks
             bool ignoredPrivilegedMode;
             if (!Plugin.CanUseLobbySafety(out ignoredPrivilegedMode))
             {
-                message = "Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.";
+                message = SteamIdModerationController.LobbySafetyDeniedMessage;
                 return false;
             }
 

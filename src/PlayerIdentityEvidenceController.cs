@@ -119,7 +119,7 @@ namespace GalsaVia.QoLTweaks
                 CultureInfo.InvariantCulture);
             Dictionary<string, SteamIdTruthAttestationEntry> entries;
             return SteamIdTruthAttestationPolicy.TryParse(
-                    SteamMatchmaking.GetLobbyData(lobby, "galsavia_sidtruth"),
+                    SteamMatchmaking.GetLobbyData(lobby, SteamIdModerationController.SteamIdTruthKey),
                     owner,
                     DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                     out entries
@@ -444,7 +444,7 @@ namespace GalsaVia.QoLTweaks
         {
             if (!Plugin.CanUseLobbySafety(out _))
             {
-                error = "Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.";
+                error = SteamIdModerationController.LobbySafetyDeniedMessage;
                 return Array.Empty<PlayerIdentityEvidence>();
             }
 
@@ -557,7 +557,7 @@ namespace GalsaVia.QoLTweaks
         {
             if (!Plugin.CanUseLobbySafety(out _))
             {
-                status = "Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.";
+                status = SteamIdModerationController.LobbySafetyDeniedMessage;
                 return Array.Empty<PlayerIdentityEvidence>();
             }
 
@@ -1524,8 +1524,8 @@ namespace GalsaVia.QoLTweaks
                 key,
                 !snapshot.CoverageComplete,
                 now,
-                60f,
-                3600f);
+                StableStateLogPolicy.DefaultHoldSeconds,
+                StableStateLogPolicy.DefaultReminderSeconds);
             if (decision == StableStateLogDecision.None) return;
 
             // The reminder shows minutes truncated toward zero, so an age of 150 seconds prints

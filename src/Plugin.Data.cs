@@ -81,7 +81,7 @@ namespace GalsaVia.QoLTweaks
             ManualSweep = 3,
         }
 
-        private readonly Harmony _harmony = new("com.galsavia.ontogether.qoltweaks.beta");
+        private readonly Harmony _harmony = new(PluginGuid);
         private readonly SweepOperationGate _sweepOperationGate = new();
         private readonly SweepSchedulePolicy _sweepSchedule = new();
         /// <summary>
@@ -480,7 +480,7 @@ namespace GalsaVia.QoLTweaks
             // until MarkReconnectGuardIdle is called again.
             _reconnectBudgetIdleSince = -1f;
             Log.LogInfo("Reconnect Guard budget: generation " +
-                _reconnectBudgetGenerationsUsed + "/" + 5 +
+                _reconnectBudgetGenerationsUsed + "/" + LockedReconnectMaxGenerationsPerLobby +
                 " for the saved lobby.");
         }
 
@@ -558,7 +558,7 @@ namespace GalsaVia.QoLTweaks
 
         private IEnumerator DelayedReconnectAnnouncement(string message)
         {
-            int delaySeconds = 3;
+            int delaySeconds = LockedReconnectAnnouncementDelaySeconds;
             if (delaySeconds > 0)
             {
                 // Uses a realtime wait, so the 3 s delay ignores Time.timeScale.

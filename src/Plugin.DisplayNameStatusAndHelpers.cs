@@ -519,7 +519,7 @@ namespace GalsaVia.QoLTweaks
                 PublishRescueReceiverCapability();
                 // Realtime waits ignore Time.timeScale, so publishing continues every 5 seconds
                 // even while game time is paused.
-                yield return new WaitForSecondsRealtime(5f);
+                yield return new WaitForSecondsRealtime(RescueReceiverCapabilityPolicy.PublishIntervalSeconds);
             }
         }
 

@@ -783,7 +783,7 @@ namespace GalsaVia.QoLTweaks
                 serverCount,
                 hostPersona,
                 elapsedHours,
-                12d);
+                LockedHostHealthWarnAfterHours);
         }
 
         private static void RefreshLobbyMetadataHeartbeat(

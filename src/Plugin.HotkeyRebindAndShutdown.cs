@@ -88,7 +88,7 @@ namespace GalsaVia.QoLTweaks
             return string.Format(
                 "Press any key to bind {0} (Esc cancels; times out after {1:0} seconds).",
                 label,
-                15f);
+                HotkeyInputGatePolicy.RebindCaptureTimeoutSeconds);
         }
 
         private void ClearPendingRebind()
@@ -580,7 +580,7 @@ namespace GalsaVia.QoLTweaks
             ChatReadabilityPatch.RestoreChatFontSize();
             ChatReadabilityPatch.RestoreChatWindowHeight();
             _harmony.UnpatchAll(_harmony.Id);
-            Log?.LogInfo("GalsaVia QoL Tweaks - Beta unloaded and Harmony patches removed.");
+            Log?.LogInfo(PluginName + " unloaded and Harmony patches removed.");
             Instance = null;
         }
     }

@@ -801,8 +801,7 @@ namespace GalsaVia.QoLTweaks
         internal string CopySteamIdFromQolMenu(string steamId)
         {
             if (!CanUseLobbySafety(out _))
-                return "Lobby Safety is available only to the current host or a Helper assigned by that host. " +
-                       "No player or incident details were shown.";
+                return SteamIdModerationController.LobbySafetyDeniedMessage;
             if (!PlayerIdentityEvidenceController.TryResolveExact(
                     steamId,
                     out PlayerIdentityEvidence evidence,
@@ -845,8 +844,7 @@ namespace GalsaVia.QoLTweaks
         internal string CopyIdentityEvidenceFromQolMenu(string steamId)
         {
             if (!CanUseLobbySafety(out _))
-                return "Lobby Safety is available only to the current host or a Helper assigned by that host. " +
-                       "No player or incident details were shown.";
+                return SteamIdModerationController.LobbySafetyDeniedMessage;
             if (!PlayerIdentityEvidenceController.TryResolveExact(
                     steamId,
                     out PlayerIdentityEvidence evidence,
@@ -866,8 +864,7 @@ namespace GalsaVia.QoLTweaks
         internal string OpenSteamProfileFromQolMenu(string steamId)
         {
             if (!CanUseLobbySafety(out _))
-                return "Lobby Safety is available only to the current host or a Helper assigned by that host. " +
-                       "No player or incident details were shown.";
+                return SteamIdModerationController.LobbySafetyDeniedMessage;
             if (!PlayerIdentityEvidenceController.TryResolveExact(
                     steamId,
                     out PlayerIdentityEvidence evidence,

@@ -787,7 +787,7 @@ namespace GalsaVia.QoLTweaks
                 // The autosave check only runs when a sweep is due. A timer that cannot be read
                 // does not hold the sweep back.
                 if (due && TryReadAutosaveTimerSeconds(out var autosaveTimerSeconds) &&
-                    AutosaveBoundaryPolicy.ShouldDefer(autosaveTimerSeconds, 180f, 30f, 20f))
+                    AutosaveBoundaryPolicy.ShouldDefer(autosaveTimerSeconds, AutosaveBoundaryPolicy.AutosavePeriodSeconds, AutosaveBoundaryPolicy.BeforeWindowSeconds, AutosaveBoundaryPolicy.AfterWindowSeconds))
                 {
                     // Logged once per run of deferrals. The flag is cleared as soon as a tick is
                     // no longer deferred.
@@ -796,7 +796,7 @@ namespace GalsaVia.QoLTweaks
                         _sweepAutosaveDeferralLogged = true;
                         // Example: a timer reading of 170 logs 10s. Any reading of 180 or more
                         // logs 0.
-                        var remaining = Math.Max(0f, 180f - autosaveTimerSeconds);
+                        var remaining = Math.Max(0f, AutosaveBoundaryPolicy.AutosavePeriodSeconds - autosaveTimerSeconds);
                         Log.LogDebug($"[GalsaViaSweep] automatic sweep deferred: the game autosaves in {remaining:0}s or just did; retrying each second.");
                     }
                     yield return new WaitForSecondsRealtime(1f);

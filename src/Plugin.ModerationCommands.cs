@@ -424,7 +424,7 @@ namespace GalsaVia.QoLTweaks
             return GalsaViaCommandResult.HandledWithMessages(
                 state == LobbySafetyAccessState.HelperWaitingForHost
                     ? detail + " Protected data stayed locked and no moderation request was sent."
-                    : "Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.");
+                    : SteamIdModerationController.LobbySafetyDeniedMessage);
         }
 
         /// <summary>

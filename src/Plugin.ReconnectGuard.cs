@@ -258,8 +258,8 @@ namespace GalsaVia.QoLTweaks
                 EnableReconnectGuard.Value,
                 andrewReconnectLoaded,
                 true,
-                true,
-                true,
+                LockedReconnectRequireVisibleLobby,
+                LockedReconnectUseLobbyGrace,
                 5,
                 LockedReconnectLobbyGraceSeconds,
                 3,
@@ -273,7 +273,7 @@ namespace GalsaVia.QoLTweaks
                 lobbyOccupancy,
                 lobbyCapacity,
                 reconnectGenerationsUsed,
-                5,
+                LockedReconnectMaxGenerationsPerLobby,
                 reconnectBudgetIdleSeconds,
                 LockedReconnectBudgetIdleResetSeconds));
 

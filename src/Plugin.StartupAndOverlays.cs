@@ -134,7 +134,7 @@ namespace GalsaVia.QoLTweaks
             // The handle is kept so this later compatibility refresh can be stopped.
             _compatibilityRefreshCoroutine = StartCoroutine(RefreshCompatibilityAfterLoadSettles());
             StartWelcomeMessageLoop();
-            Log.LogInfo($"{PluginName} 0.2.7 loaded. Build={PluginBuildIdentity}, NativeAssetSweep={NativeAssetSweepDetected}, AutoSweep={AutoSweepAllowed}, ChatTweaksAllowed={ChatTweaksAllowed}.");
+            Log.LogInfo($"{PluginName} {PluginVersion} loaded. Build={PluginBuildIdentity}, NativeAssetSweep={NativeAssetSweepDetected}, AutoSweep={AutoSweepAllowed}, ChatTweaksAllowed={ChatTweaksAllowed}.");
         }
 
         /// <summary>
@@ -399,7 +399,7 @@ namespace GalsaVia.QoLTweaks
             _toasts.Add(new ToastEntry(text, Time.unscaledTime, pinned));
             // At most 4 toasts are kept. Adding a fifth evicts the one chosen by
             // ToastPolicy.IndexToEvict.
-            while (_toasts.Count > 4)
+            while (_toasts.Count > ToastPolicy.MaxVisible)
                 _toasts.RemoveAt(ToastPolicy.IndexToEvict(_toasts));
         }
         private void OnGUI()
@@ -452,7 +452,7 @@ namespace GalsaVia.QoLTweaks
             float totalHeight = 0f;
             for (int i = 0; i < _toasts.Count; i++)
                 totalHeight += Mathf.Max(ToastMinHeight * ToastScale,
-                    _toastStyle.CalcHeight(new GUIContent(_toasts[i].Text), ToastWidth)) + 6f;
+                    _toastStyle.CalcHeight(new GUIContent(_toasts[i].Text), ToastWidth)) + ToastSpacing;
 
             Rect area = new Rect((Screen.width - ToastWidth) / 2f, 24f, ToastWidth, totalHeight);
             // The delegate is cached so a new one is not allocated every frame.
@@ -473,7 +473,7 @@ namespace GalsaVia.QoLTweaks
                     _toastStyle.CalcHeight(new GUIContent(_toasts[i].Text), ToastWidth));
                 GUI.color = new Color(1f, 1f, 1f, alpha);
                 GUI.Box(new Rect(0f, y, ToastWidth, height), _toasts[i].Text, _toastStyle);
-                y += height + 6f;
+                y += height + ToastSpacing;
             }
             GUI.color = originalColor;
         }
@@ -517,7 +517,7 @@ namespace GalsaVia.QoLTweaks
             _welcomeOverlayBodyHeight = _welcomeOverlayBodyStyle.CalcHeight(new GUIContent(_welcomeOverlayBody), 440f - 32f);
             float windowHeight = WelcomeOverlayPolicy.WindowHeight(
                 _welcomeOverlayBoxStyle.padding.vertical, WelcomeOverlayTitleHeight, _welcomeOverlayBodyHeight,
-                /*buttonCount*/ 4, WelcomeOverlayButtonHeight,
+                WelcomeOverlayButtonCount, WelcomeOverlayButtonHeight,
                 _welcomeOverlayBodyStyle.margin.vertical, GUI.skin.button.margin.vertical);
             Rect windowRect = new Rect((Screen.width - 440f) / 2f, (Screen.height - windowHeight) / 2f, 440f, windowHeight);
             GalsaViaWindowHoverScope.RegisterWindow(WelcomeOverlayWindowId, windowRect, 30);

@@ -532,7 +532,7 @@ namespace GalsaVia.QoLTweaks
                     _buttonStyle,
                     GUILayout.Height(30f)))
             {
-                SetTheme("GalsaVia Harbor");
+                SetTheme(GalsaViaUiTheme.DefaultThemeKey);
             }
         }
 

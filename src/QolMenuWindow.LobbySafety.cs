@@ -30,7 +30,7 @@ namespace GalsaVia.QoLTweaks
                 _tab = 0;
                 _contentScroll = Vector2.zero;
                 ClearLobbySafetyTransientState();
-                GUILayout.Label("Lobby Safety is available only to the current host or a Helper assigned by that host. No player or incident details were shown.", _smallStyle);
+                GUILayout.Label(SteamIdModerationController.LobbySafetyDeniedMessage, _smallStyle);
                 return;
             }
 
@@ -167,7 +167,7 @@ namespace GalsaVia.QoLTweaks
 
             if (GUILayout.Button(new GUIContent("Copy last 20", "Copies the newest 20 rows of this view as full lines."), _buttonStyle, GUILayout.Width(110f)))
             {
-                GUIUtility.systemCopyBuffer = HostJournalBoxPolicy.CopyBlock(rows, 20);
+                GUIUtility.systemCopyBuffer = HostJournalBoxPolicy.CopyBlock(rows, HostJournalBoxPolicy.CopyRowCount);
                 MarkAction("Host journal rows copied.");
             }
             GUILayout.EndHorizontal();

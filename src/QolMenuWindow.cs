@@ -250,7 +250,7 @@ namespace GalsaVia.QoLTweaks
         {
             GUI.Box(new Rect(0f, 0f, _windowRect.width, 38f), GUIContent.none, _headerBoxStyle);
             HeaderActionLayout headerLayout = HeaderActionLayoutPolicy.Resolve(_windowRect.width);
-            GUI.Label(ToUnityRect(headerLayout.Title), "▣ GalsaVia QoL Menu  v0.2.7", _headerStyle);
+            GUI.Label(ToUnityRect(headerLayout.Title), "▣ GalsaVia QoL Menu  v" + Plugin.PluginDisplayVersion, _headerStyle);
             if (GUI.Button(ToUnityRect(headerLayout.Website), new GUIContent(headerLayout.WebsiteLabel, "Our website, mapleworks.example, is Coming Soon."), _buttonStyle))
             {
                 Plugin.Instance?.ShowToast("mapleworks.example is Coming Soon ♥ The Discord button has everything for now.");
@@ -305,7 +305,7 @@ namespace GalsaVia.QoLTweaks
         {
             GUILayout.BeginHorizontal();
             GUILayout.FlexibleSpace();
-            GUILayout.Label("v0.2.7  •  Updated 2026-10-25", _smallStyle);
+            GUILayout.Label("v" + Plugin.PluginDisplayVersion + "  •  Updated " + Plugin.PluginReleaseDate, _smallStyle);
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();

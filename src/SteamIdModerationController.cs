@@ -545,7 +545,7 @@ internal static class SteamIdModerationController
         string who = ModerationProtocolPolicy.IsSteamId64(claimedSteamId) ? claimedSteamId : "unknown sender " + senderKey;
         Plugin.Log?.LogWarning("Game-connection moderation request from " + who + " refused: " + reason + ". No action was taken.");
 
-        HostJournalController.BeginSurface("helper relay (game connection) refused");
+        HostJournalController.BeginSurface(NetworkCarriedRequestPolicy.RefusedSurface);
         try
         {
             HostJournalController.RecordAction("request", who, string.Empty, targetSteamId ?? string.Empty, false, "Refused: " + reason + ".");

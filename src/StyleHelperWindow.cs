@@ -257,7 +257,7 @@ namespace GalsaVia.QoLTweaks
         {
             GUI.Box(new Rect(0f, 0f, _windowRect.width, 38f), GUIContent.none, _headerBoxStyle);
             HeaderActionLayout layout = HeaderActionLayoutPolicy.Resolve(_windowRect.width);
-            GUI.Label(ToUnityRect(layout.Title), "▣ GalsaVia Style Helper  v0.2.7", _headerStyle);
+            GUI.Label(ToUnityRect(layout.Title), "▣ GalsaVia Style Helper  v" + Plugin.PluginDisplayVersion, _headerStyle);
             if (GUI.Button(ToUnityRect(layout.Website), new GUIContent(layout.WebsiteLabel, "Our website, rowanmods.example, is Coming Soon."), _buttonStyle))
             {
                 Plugin.Instance?.ShowToast("rowanmods.example is Coming Soon ♥ The Discord button has everything for now.");

@@ -817,7 +817,7 @@ namespace GalsaVia.QoLTweaks
                 MetricKey = metric.Key,
                 Amount = decision.Amount,
                 Mode = WorkRelaxAttributionMode.Unclassified.ToString(),
-                Source = "Native reconciliation"
+                Source = WorkRelaxLedger.ReconciliationSource
             });
         }
 
