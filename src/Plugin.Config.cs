@@ -32,7 +32,7 @@ namespace GalsaVia.QoLTweaks
             // descriptions, so change them together. No acceptable-value range is attached to this
             // or any other binding in this method. The ranges given in the descriptions are only
             // text, and the file can hold any value of the entry's type.
-            SweepIntervalMinutes = Config.Bind("Asset Sweep", "SweepIntervalMinutes", 40,
+            SweepIntervalMinutes = Config.Bind("Asset Sweep", "SweepIntervalMinutes", SweepSettingsPolicy.DefaultIntervalMinutes,
                 "Minutes between GalsaVia automatic cleanups. Safe range 5 to 180. Used only when GalsaVia Automatic Cleanup is explicitly enabled; the game native interval is never changed.");
             NotifyOnSweep = Config.Bind("Asset Sweep", "NotifyOnSweep", false,
                 "Show an in-game notification when GalsaVia runs an automatic cleanup. Off by default since 0.2.7 (a toast every 40 minutes is noise in a cozy session); a cleanup you trigger yourself always confirms.");
@@ -55,7 +55,7 @@ namespace GalsaVia.QoLTweaks
                 "Shows a brief on-screen toast alongside the usual chat notification for hotkey toggles and rebinds, so it's visible even in a busy, fast-scrolling chat.");
             HostMotd = Config.Bind("Host", "HostMotd", string.Empty,
                 "Short welcome QoL players see when they join a lobby you host (toast + chat). Leave empty for \"Welcome to my lobby!\". Set it in-game with /motd or the QoL menu.");
-            ToastHoldSeconds = Config.Bind("Notifications", "ToastHoldSeconds", 3.5f,
+            ToastHoldSeconds = Config.Bind("Notifications", "ToastHoldSeconds", ToastPolicy.DefaultHoldSeconds,
                 "Seconds a toast stays fully visible before it fades (2-15). Raise it if toasts disappear before you finish reading.");
             // 0 is a mode, not a size: it means Auto. Any other value is read as a percent, so 150
             // asks for toasts one and a half times normal size.
@@ -83,21 +83,21 @@ namespace GalsaVia.QoLTweaks
                 "Add local outline and shadow to chat text so white or colored messages stay readable on bright backgrounds.");
             EnablePersistentChatBackdrop = Config.Bind("Chat Readability", "EnablePersistentChatBackdrop", true,
                 "Keep the local chat panel/backdrop easier to read when the game exposes it. Local UI only; does not rewrite messages.");
-            ChatOutlineIntensity = Config.Bind("Chat Readability", "ChatOutlineIntensity", 75,
+            ChatOutlineIntensity = Config.Bind("Chat Readability", "ChatOutlineIntensity", ChatReadabilityStylePolicy.DefaultOutlineIntensityPercent,
                 "Chat outline strength from 25 to 100. Default 75 keeps chat readable with a stronger outline; 100 is the crispest outline.");
-            ChatUiScalePercent = Config.Bind("Chat Readability", "ChatUiScalePercent", 100,
+            ChatUiScalePercent = Config.Bind("Chat Readability", "ChatUiScalePercent", ChatAccessibilityScalePolicy.DefaultScalePercent,
                 "Local chat UI accessibility scale from 75 to 200 percent. Default 100 keeps vanilla sizing; larger values enlarge the chat panel and visible message text.");
             // This follows the same convention as ToastScalePercent: 0 selects Auto and 75-200 is
             // a fixed percent. The default comes from the first-run defaults.
             MenuUiScalePercent = Config.Bind("Accessibility", "MenuUiScalePercent", defaults.MenuScalePercent,
                 "GalsaVia menu and tooltip scale. Default 0 (Auto) picks a display-aware scale; 75-200 sets it by hand. Chat sizing remains separate.");
-            ChatFontSizePercent = Config.Bind("Chat Readability", "ChatFontSizePercent", 100,
+            ChatFontSizePercent = Config.Bind("Chat Readability", "ChatFontSizePercent", ChatFontSizePolicy.DefaultFontSizePercent,
                 "Local chat message font size from 75 to 200 percent. Default 100 keeps vanilla text size; larger values enlarge message text without scaling the whole chat shell.");
-            ChatWindowHeightPercent = Config.Bind("Chat Readability", "ChatWindowHeightPercent", 100,
+            ChatWindowHeightPercent = Config.Bind("Chat Readability", "ChatWindowHeightPercent", ChatWindowHeightPolicy.DefaultHeightPercent,
                 "Local chat window height from 100 to 200 percent. Default 100 keeps vanilla size; larger values add vertical chat space without scaling text.");
-            ChatHistoryRows = Config.Bind("Chat Readability", "ChatHistoryRows", 150,
+            ChatHistoryRows = Config.Bind("Chat Readability", "ChatHistoryRows", ChatHistoryLimitPolicy.DefaultRows,
                 "Retained chat rows from 25 to 250. Default 150 balances useful scrollback with large-lobby UI cost; GalsaVia never lowers a higher vanilla or other-mod limit.");
-            LocalChatRangeMeters = Config.Bind("Chat Readability", "LocalChatRangeMeters", 15f,
+            LocalChatRangeMeters = Config.Bind("Chat Readability", "LocalChatRangeMeters", LocalChatRangePolicy.DefaultMeters,
                 "How far away a local chat line can be and still show in your own chat window, from 5 to 25 meters. Default 15; 5 is the game's own range. This only changes what you see; global chat has no range.");
             ChatOutlineColor = Config.Bind("Chat Readability", "ChatOutlineColor", "000000",
                 "Six-character hex color for the normal local chat outline path. Default 000000.");
@@ -242,7 +242,7 @@ namespace GalsaVia.QoLTweaks
             PerformanceOverlayWidth = Config.Bind("Performance Overlay", "Width", 320f,
                 "Overlay width. Runtime keeps at least 320 pixels so FPS/PING/RAM remain one straight line.");
             PlayerRenderSaverRadiusMeters = Config.Bind("Performance", "PlayerRenderSaverRadiusMeters",
-                LockedReconnectJoinValidationTimeoutSeconds,
+                45,
                 "Player Render Saver keeps remote players inside this distance visible. Safe range 10 to 250 meters.");
             PlayerRenderSaverMaxVisiblePlayers = Config.Bind("Performance", "PlayerRenderSaverMaxVisiblePlayers", 32,
                 "Player Render Saver also keeps this many closest remote players visible. Safe range 1 to 128.");

@@ -298,11 +298,10 @@ namespace GalsaVia.QoLTweaks
         private static string GetSpoonLabel(string value)
         {
             // A null value uses DefaultSpoonLabel. Only letters, digits, '-' and '_' are kept, up
-            // to LockedHostHealthWarnAfterHours characters. If nothing survives the filter, the
-            // default is used.
+            // to 12 characters. If nothing survives the filter, the default is used.
             string filtered = new string((value ?? DefaultSpoonLabel)
                 .Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '_')
-                .Take(LockedHostHealthWarnAfterHours)
+                .Take(12)
                 .ToArray());
             return string.IsNullOrWhiteSpace(filtered) ? DefaultSpoonLabel : filtered;
         }

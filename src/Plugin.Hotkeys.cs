@@ -629,16 +629,16 @@ namespace GalsaVia.QoLTweaks
                 if (!isHost)
                     return Array.Empty<string>();
                 return SteamIdModerationController.GetBannedSteamIds()
-                    .Take(LockedHostHealthWarnAfterHours).ToArray();
+                    .Take(12).ToArray();
             }
 
-            // Reverse puts the end of the incident snapshot first. The list is capped at
-            // LockedHostHealthWarnAfterHours entries, the same cap as the ban list above.
+            // Reverse puts the end of the incident snapshot first. The list is capped at 12
+            // entries, the same cap as the ban list above.
             var suggestions = System.Linq.Enumerable.ToArray(
                 System.Linq.Enumerable.Select(
                     System.Linq.Enumerable.Take(
                         System.Linq.Enumerable.Reverse(CloneIncidentLedger.Snapshot),
-                        LockedHostHealthWarnAfterHours),
+                        12),
                     item => item.Id));
             return suggestions.Length == 0 ? Array.Empty<string>() : suggestions;
         }

@@ -555,7 +555,7 @@ namespace GalsaVia.QoLTweaks
             {
                 // Toggle flips between 100 and 125: any size above 100 goes to 100, and anything
                 // at or below 100 goes to 125. For example, 150 becomes 100 and 90 becomes 125.
-                int toggledPercent = LockedChatFontSizePercent > 100 ? 100 : 125;
+                int toggledPercent = LockedChatFontSizePercent > ChatFontSizePolicy.DefaultFontSizePercent ? ChatFontSizePolicy.DefaultFontSizePercent : ChatFontSizePolicy.EnabledFontSizePercent;
                 ChatFontSizePercent.Value = toggledPercent;
                 Config.Save();
                 ChatReadabilityPatch.RequestRefreshSoon();
@@ -597,7 +597,7 @@ namespace GalsaVia.QoLTweaks
             if (string.Equals(action, "toggle", StringComparison.OrdinalIgnoreCase))
             {
                 // Same two-state toggle as the chat font: above 100 goes to 100, otherwise to 125.
-                int toggledPercent = LockedChatWindowHeightPercent > 100 ? 100 : 125;
+                int toggledPercent = LockedChatWindowHeightPercent > ChatWindowHeightPolicy.DefaultHeightPercent ? ChatWindowHeightPolicy.DefaultHeightPercent : ChatWindowHeightPolicy.EnabledHeightPercent;
                 ChatWindowHeightPercent.Value = toggledPercent;
                 Config.Save();
                 ChatReadabilityPatch.RequestRefreshSoon();
@@ -640,7 +640,7 @@ namespace GalsaVia.QoLTweaks
             if (string.Equals(value, "reset", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(value, "default", StringComparison.OrdinalIgnoreCase))
             {
-                ChatHistoryRows.Value = 150;
+                ChatHistoryRows.Value = ChatHistoryLimitPolicy.DefaultRows;
                 Config.Save();
                 return GalsaViaCommandResult.HandledWithMessages(new[]
                 {

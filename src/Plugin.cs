@@ -135,7 +135,7 @@ namespace GalsaVia.QoLTweaks
         /// Before the entry is bound, the hold time falls back to 3.5 s, which is still passed
         /// through the clamp.
         /// </summary>
-        internal static float LockedToastHoldSeconds => ToastPolicy.ClampHoldSeconds(ToastHoldSeconds?.Value ?? 3.5f);
+        internal static float LockedToastHoldSeconds => ToastPolicy.ClampHoldSeconds(ToastHoldSeconds?.Value ?? ToastPolicy.DefaultHoldSeconds);
         private const float WelcomeOverlayTitleHeight = 26f;
         private const float WelcomeOverlayButtonHeight = 28f;
         private const int WelcomeOverlayButtonCount = 4;
@@ -304,22 +304,22 @@ namespace GalsaVia.QoLTweaks
         /// Each Locked* value is clamped again on every read, so a hand-edited config value outside
         /// the allowed range never reaches game code. The ?? default is used only before binding.
         /// </summary>
-        internal static int LockedMaxIdCardCharacters => InputFieldLimitPolicy.ClampProfileCharacters(MaxProfileCharacters?.Value ?? 4000);
-        internal static int LockedMaxSessionNameCharacters => InputFieldLimitPolicy.ClampSessionNameCharacters(MaxSessionNameCharacters?.Value ?? 4000);
-        internal static int LockedMaxChatCharacters => InputFieldLimitPolicy.ClampChatCharacters(MaxChatCharacters?.Value ?? 4000);
-        internal static int LockedChatOutlineIntensityPercent => ChatReadabilityStylePolicy.ClampOutlineIntensityPercent(ChatOutlineIntensity?.Value ?? 75);
-        internal static int LockedChatUiScalePercent => ChatAccessibilityScalePolicy.ClampScalePercent(ChatUiScalePercent?.Value ?? 100);
+        internal static int LockedMaxIdCardCharacters => InputFieldLimitPolicy.ClampProfileCharacters(MaxProfileCharacters?.Value ?? InputFieldLimitPolicy.DefaultMaxProfileCharacters);
+        internal static int LockedMaxSessionNameCharacters => InputFieldLimitPolicy.ClampSessionNameCharacters(MaxSessionNameCharacters?.Value ?? InputFieldLimitPolicy.DefaultMaxSessionNameCharacters);
+        internal static int LockedMaxChatCharacters => InputFieldLimitPolicy.ClampChatCharacters(MaxChatCharacters?.Value ?? InputFieldLimitPolicy.DefaultMaxChatCharacters);
+        internal static int LockedChatOutlineIntensityPercent => ChatReadabilityStylePolicy.ClampOutlineIntensityPercent(ChatOutlineIntensity?.Value ?? ChatReadabilityStylePolicy.DefaultOutlineIntensityPercent);
+        internal static int LockedChatUiScalePercent => ChatAccessibilityScalePolicy.ClampScalePercent(ChatUiScalePercent?.Value ?? ChatAccessibilityScalePolicy.DefaultScalePercent);
         internal static MenuDisplayScaleResult LockedMenuDisplayScale => MenuDisplayScalePolicy.Resolve(MenuUiScalePercent?.Value ?? 0, Screen.dpi);
-        internal static int LockedChatFontSizePercent => ChatFontSizePolicy.ClampFontSizePercent(ChatFontSizePercent?.Value ?? 100);
-        internal static int LockedChatWindowHeightPercent => ChatWindowHeightPolicy.ClampHeightPercent(ChatWindowHeightPercent?.Value ?? 100);
-        internal static int LockedChatHistoryRows => ChatHistoryLimitPolicy.ClampRows(ChatHistoryRows?.Value ?? 150);
-        internal static float LockedLocalChatRangeMeters => LocalChatRangePolicy.ClampMeters(LocalChatRangeMeters?.Value ?? 15f);
+        internal static int LockedChatFontSizePercent => ChatFontSizePolicy.ClampFontSizePercent(ChatFontSizePercent?.Value ?? ChatFontSizePolicy.DefaultFontSizePercent);
+        internal static int LockedChatWindowHeightPercent => ChatWindowHeightPolicy.ClampHeightPercent(ChatWindowHeightPercent?.Value ?? ChatWindowHeightPolicy.DefaultHeightPercent);
+        internal static int LockedChatHistoryRows => ChatHistoryLimitPolicy.ClampRows(ChatHistoryRows?.Value ?? ChatHistoryLimitPolicy.DefaultRows);
+        internal static float LockedLocalChatRangeMeters => LocalChatRangePolicy.ClampMeters(LocalChatRangeMeters?.Value ?? LocalChatRangePolicy.DefaultMeters);
         /// <summary>
         /// Squared range lets distance checks compare against sqrMagnitude without a square root.
         /// For example, the 15 m default gives 225.
         /// </summary>
         internal static float LocalChatRangeSquaredMeters => LocalChatRangePolicy.ResolveSquaredMeters(LockedLocalChatRangeMeters);
-        internal static int LockedPlayerRenderSaverRadiusMeters => PlayerRenderSaverPolicy.ClampRadiusMeters(PlayerRenderSaverRadiusMeters?.Value ?? LockedReconnectJoinValidationTimeoutSeconds);
+        internal static int LockedPlayerRenderSaverRadiusMeters => PlayerRenderSaverPolicy.ClampRadiusMeters(PlayerRenderSaverRadiusMeters?.Value ?? 45);
         internal static int LockedPlayerRenderSaverMaxVisiblePlayers => PlayerRenderSaverPolicy.ClampMaxVisiblePlayers(PlayerRenderSaverMaxVisiblePlayers?.Value ?? 32);
         internal static float LockedSelfSpeedMultiplier => SelfMovementPolicy.ClampSpeed(SelfSpeedMultiplier?.Value ?? 1.0f);
         internal static float LockedSelfJumpMultiplier => SelfMovementPolicy.ClampJump(SelfJumpMultiplier?.Value ?? 1.0f);

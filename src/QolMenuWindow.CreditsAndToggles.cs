@@ -300,9 +300,9 @@ private void DrawAccessibilityToggles()
             GUILayout.Space(4f);
             // When a config entry is null the shown values fall back to 0.7, 7 and 3.5. Each falls
             // inside the range on its Save button.
-            DrawTextSetting("Fishing Aid bite reaction (seconds)", ref _fishingAidReactionText, "Save 0.1-1.5", SaveFishingAidReaction, () => FormatAidNumber(Plugin.FishingAidReactionSeconds?.Value ?? 0.7f));
-            DrawTextSetting("Fishing Aid last-round clicks per second", ref _fishingAidClicksText, "Save 3-15", SaveFishingAidClicks, () => FormatAidNumber(Plugin.FishingAidClicksPerSecond?.Value ?? 7f));
-            DrawTextSetting("Fishing Aid auto release after catch (seconds)", ref _fishingAidReleaseText, "Save 0.2-5", SaveFishingAidRelease, () => FormatAidNumber(Plugin.FishingAidReleaseSeconds?.Value ?? 3.5f));
+            DrawTextSetting("Fishing Aid bite reaction (seconds)", ref _fishingAidReactionText, "Save 0.1-1.5", SaveFishingAidReaction, () => FormatAidNumber(Plugin.FishingAidReactionSeconds?.Value ?? FishingAidPolicy.DefaultReactionSeconds));
+            DrawTextSetting("Fishing Aid last-round clicks per second", ref _fishingAidClicksText, "Save 3-15", SaveFishingAidClicks, () => FormatAidNumber(Plugin.FishingAidClicksPerSecond?.Value ?? FishingAidPolicy.DefaultClicksPerSecond));
+            DrawTextSetting("Fishing Aid auto release after catch (seconds)", ref _fishingAidReleaseText, "Save 0.2-5", SaveFishingAidRelease, () => FormatAidNumber(Plugin.FishingAidReleaseSeconds?.Value ?? FishingAidPolicy.DefaultReleaseSeconds));
         }
 
         private void DrawTimestampFormatRow()

@@ -111,13 +111,13 @@ namespace GalsaVia.QoLTweaks
 
         private void HydrateFields()
         {
-            _sweepIntervalText = Plugin.SweepIntervalMinutes?.Value.ToString() ?? 40.ToString();
-            _reconnectRejoinHoldText = Plugin.ReconnectRejoinHoldSeconds?.Value.ToString() ?? "20";
-            _flyPrecisionText = Plugin.FlyPrecisionPercent?.Value.ToString() ?? 15.ToString();
+            _sweepIntervalText = Plugin.SweepIntervalMinutes?.Value.ToString() ?? ConfigDefaults.SweepIntervalMinutes.ToString();
+            _reconnectRejoinHoldText = Plugin.ReconnectRejoinHoldSeconds?.Value.ToString() ?? ConfigDefaults.RejoinHoldSeconds.ToString();
+            _flyPrecisionText = Plugin.FlyPrecisionPercent?.Value.ToString() ?? ConfigDefaults.FlyPrecisionPercent.ToString();
             _hostMotdText = Plugin.HostMotd?.Value ?? string.Empty;
-            _fishingAidReactionText = FormatAidNumber(Plugin.FishingAidReactionSeconds?.Value ?? 0.7f);
-            _fishingAidClicksText = FormatAidNumber(Plugin.FishingAidClicksPerSecond?.Value ?? 7f);
-            _fishingAidReleaseText = FormatAidNumber(Plugin.FishingAidReleaseSeconds?.Value ?? 3.5f);
+            _fishingAidReactionText = FormatAidNumber(Plugin.FishingAidReactionSeconds?.Value ?? FishingAidPolicy.DefaultReactionSeconds);
+            _fishingAidClicksText = FormatAidNumber(Plugin.FishingAidClicksPerSecond?.Value ?? FishingAidPolicy.DefaultClicksPerSecond);
+            _fishingAidReleaseText = FormatAidNumber(Plugin.FishingAidReleaseSeconds?.Value ?? FishingAidPolicy.DefaultReleaseSeconds);
             _pingHighlightText = Plugin.PingHighlightColor?.Value ?? "9B59B6";
             _pingMentionText = Plugin.PingMentionColor?.Value ?? "FFD700";
             _pingSoundModeText = Plugin.GetPingSoundMode();
@@ -333,8 +333,8 @@ namespace GalsaVia.QoLTweaks
             hydrate(clamped);
             // Values above 3000 still save but add a warning. For example, 3500 saves with the
             // heads-up, while 3000 does not.
-            _message = clamped > 3000
-                ? label + " saved at " + clamped + ". Heads up: past " + 3000 + " may wrap, clip, or look visually messy."
+            _message = clamped > InputFieldLimitPolicy.ChatWrapWarningCharacters
+                ? label + " saved at " + clamped + ". Heads up: past " + InputFieldLimitPolicy.ChatWrapWarningCharacters + " may wrap, clip, or look visually messy."
                 : label + " saved at " + clamped + ".";
             MarkSaved(label + " saved.");
         }
@@ -422,7 +422,7 @@ namespace GalsaVia.QoLTweaks
             }
             // 0 is stored as-is to mean Auto. Anything else is clamped: 50 becomes 75, 300 becomes
             // 200, and a negative number becomes 75.
-            Plugin.ToastScalePercent.Value = value == 0 ? 0 : Mathf.Clamp(value, 75, 200);
+            Plugin.ToastScalePercent.Value = value == 0 ? 0 : Mathf.Clamp(value, ToastPolicy.MinScalePercent, ToastPolicy.MaxScalePercent);
             Plugin.Instance?.SaveConfigFromQolMenu();
             _toastScaleText = Plugin.ToastScalePercent.Value == 0 ? "Auto" : Plugin.ToastScalePercent.Value.ToString();
             _message = "Toast size saved: " + _toastScaleText + ".";
@@ -500,7 +500,7 @@ namespace GalsaVia.QoLTweaks
             // "reset" and "default" map to 150 before parsing.
             if (string.Equals(token, "reset", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(token, "default", StringComparison.OrdinalIgnoreCase))
-                token = 150.ToString();
+                token = ChatHistoryLimitPolicy.DefaultRows.ToString();
 
             int parsed;
             if (!int.TryParse(token, out parsed))
@@ -527,7 +527,7 @@ namespace GalsaVia.QoLTweaks
                 || string.Equals(token, "default", StringComparison.OrdinalIgnoreCase))
             {
                 // Formatted with invariant culture so the parse below accepts it under any locale.
-                token = 15f.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                token = LocalChatRangePolicy.DefaultMeters.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
 
             float parsed;

@@ -268,7 +268,7 @@ namespace GalsaVia.QoLTweaks
             GUILayout.Label("Name exactly as typed, with its style codes (you can copy it):", _smallStyle);
             // TextArea lets the raw name be selected and copied. Its return value is ignored, so
             // typing never changes the evidence.
-            GUILayout.TextArea(selectedEvidence.DisplayNameRaw ?? string.Empty, _textFieldStyle, GUILayout.MinHeight(ResizeGripSize), GUILayout.MaxHeight(70f));
+            GUILayout.TextArea(selectedEvidence.DisplayNameRaw ?? string.Empty, _textFieldStyle, GUILayout.MinHeight(42f), GUILayout.MaxHeight(70f));
             var selectedIsLocal = selectedEvidence.IsLocal;
             // Roles are '•'-separated. Each part is trimmed and matched by ordinal prefix, so a
             // part like "HOST (you)" still counts.
