@@ -187,7 +187,7 @@ namespace GalsaVia.QoLTweaks
             {
                 RequestRefresh();
             }
-            if (GUI.Button(new Rect(_window.width - FooterHeight, 6f, 56f, 30f), "Close", _buttonStyle))
+            if (GUI.Button(new Rect(_window.width - 72f, 6f, 56f, 30f), "Close", _buttonStyle))
             {
                 Plugin.CloseGalsaViaReport();
             }

@@ -17,8 +17,8 @@ internal static class NativeBanStoreAdapter
     {
         existingCount = 0;
         error = string.Empty;
-        var mp = MonoSingleton<DataManager>.I;
-        var bans = mp?.BanData;
+        var dataManager = MonoSingleton<DataManager>.I;
+        var bans = dataManager?.BanData;
         if (bans?.BanServerPlayers == null || bans.BanServerPlayerNicks == null)
         {
             error = "native paired storage is unavailable";
@@ -46,7 +46,7 @@ internal static class NativeBanStoreAdapter
             }
             if (added > 0)
             {
-                mp.SaveBanData();
+                dataManager.SaveBanData();
             }
             return true;
         }
@@ -57,7 +57,7 @@ internal static class NativeBanStoreAdapter
             try
             {
                 Rollback(bans, existingCount);
-                mp.SaveBanData();
+                dataManager.SaveBanData();
                 recovery = "persisted";
             }
             catch (Exception repairException)

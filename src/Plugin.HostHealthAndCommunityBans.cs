@@ -375,8 +375,7 @@ namespace GalsaVia.QoLTweaks
             while (true)
             {
                 RunHostHealthCheck("automatic timer");
-                int intervalSeconds = LockedHostHealthIntervalSeconds;
-                yield return new WaitForSecondsRealtime(intervalSeconds);
+                yield return new WaitForSecondsRealtime(LockedHostHealthIntervalSeconds);
             }
         }
 

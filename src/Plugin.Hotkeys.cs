@@ -416,10 +416,10 @@ namespace GalsaVia.QoLTweaks
         /// </summary>
         internal static string FormatGalsaViaAction(string action, string detail, bool warning = false)
         {
-            string borderColor = warning ? "FFD45D" : "70D6FF";
+            string labelColor = warning ? "FFD45D" : "70D6FF";
             string safeAction = string.IsNullOrWhiteSpace(action) ? "Notice" : action.Trim();
             string safeDetail = string.IsNullOrWhiteSpace(detail) ? string.Empty : " " + detail.Trim();
-            return "<color=#" + borderColor + "><b>GalsaVia</b></color> " +
+            return "<color=#" + labelColor + "><b>GalsaVia</b></color> " +
                    "<color=#FFD700><b>" + safeAction + "</b></color>" + safeDetail;
         }
 

@@ -375,10 +375,10 @@ internal static class SteamIdModerationController
         }
         // The lobby ID serves as the session key. Joining or hosting a different lobby drops
         // nonces, throttles, mutes and pending kicks, so this state never carries across lobbies.
-        string generation = lobby.ToString();
-        if (!string.Equals(_memberDataLobbyKey, generation, StringComparison.Ordinal))
+        string lobbyKey = lobby.ToString();
+        if (!string.Equals(_memberDataLobbyKey, lobbyKey, StringComparison.Ordinal))
         {
-            _memberDataLobbyKey = generation;
+            _memberDataLobbyKey = lobbyKey;
             SeenNonces.Clear();
             NonceOrder.Clear();
             LastIssuerRequest.Clear();
