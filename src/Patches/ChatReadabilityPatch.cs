@@ -358,7 +358,7 @@ namespace GalsaVia.QoLTweaks.Patches
                     Transform = rectTransform,
                     OriginalSizeDelta = rectTransform.sizeDelta,
                     OriginalAnchoredPosition = rectTransform.anchoredPosition,
-                    OriginalPosition = rectTransform.position,
+                    OriginalPosition = rectTransform.localPosition,
                     OriginalWidth = Mathf.Max(1f, rectTransform.rect.width),
                     OriginalHeight = Mathf.Max(1f, rectTransform.rect.height)
                 };
@@ -368,7 +368,7 @@ namespace GalsaVia.QoLTweaks.Patches
             {
                 state.OriginalSizeDelta = rectTransform.sizeDelta;
                 state.OriginalAnchoredPosition = rectTransform.anchoredPosition;
-                state.OriginalPosition = rectTransform.position;
+                state.OriginalPosition = rectTransform.localPosition;
                 state.OriginalWidth = Mathf.Max(1f, rectTransform.rect.width);
                 state.OriginalHeight = Mathf.Max(1f, rectTransform.rect.height);
             }
@@ -547,8 +547,9 @@ namespace GalsaVia.QoLTweaks.Patches
                 // Restoring sizeDelta undoes the height set with the current anchors.
                 rectTransform.sizeDelta = state.OriginalSizeDelta;
                 rectTransform.anchoredPosition = state.OriginalAnchoredPosition;
-                // The world position is written last, so it is the value that holds.
-                rectTransform.position = state.OriginalPosition;
+                // The local position is written last, so it is the value that holds. It is kept in
+                // the parent's space, so a parent scaled since the capture does not move the window.
+                rectTransform.localPosition = state.OriginalPosition;
                 LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
                 OriginalSurfaceWindowSizes.Remove(id);
             }
@@ -729,7 +730,7 @@ namespace GalsaVia.QoLTweaks.Patches
                 int signature = ComputeReadabilitySignature(text, outlineColor, intensity);
                 if (state.LastAppliedSignature == signature
                     && state.AppliedFontMaterial != null
-                    && text.fontMaterial == state.AppliedFontMaterial)
+                    && text.fontSharedMaterial == state.AppliedFontMaterial)
                 {
                     continue;
                 }

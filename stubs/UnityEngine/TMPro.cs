@@ -1,4 +1,4 @@
-// Stand-in for TextMesh Pro (namespace TMPro): text components and the input field hold their values; events invoke listeners.
+// Stand-in for TextMesh Pro (namespace TMPro): text components and the input field hold their values; fontMaterial hands out a per-text copy; events invoke listeners.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -40,8 +40,21 @@ namespace TMPro
 
         public virtual string text { get => value; set => this.value = value ?? string.Empty; }
         public TMP_FontAsset font { get; set; }
-        public virtual Material fontSharedMaterial { get; set; }
-        public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
+        private Material sharedMaterial, instanceMaterial;
+
+        // A text draws with its font's material until another is assigned; here each text gets a plain one.
+        public virtual Material fontSharedMaterial { get => sharedMaterial ?? (sharedMaterial = new Material((Material)null)); set => sharedMaterial = value; }
+
+        // Reading fontMaterial hands out the text's own copy of its material, and copies again once another material is assigned.
+        public virtual Material fontMaterial
+        {
+            get
+            {
+                if (instanceMaterial == null || instanceMaterial != fontSharedMaterial) sharedMaterial = instanceMaterial = new Material(fontSharedMaterial);
+                return sharedMaterial;
+            }
+            set => sharedMaterial = value;
+        }
         public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;

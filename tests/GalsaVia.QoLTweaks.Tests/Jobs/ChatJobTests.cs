@@ -100,6 +100,15 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 Assert.Equal(0f, outline.b, 3);
                 Assert.NotNull(row.GetComponent<Shadow>());
                 Assert.NotNull(ui.MessagePanel.transform.Find("GlobalScrollView/GalsaVia Chat Backdrop"));
+                // The game's font-outline toggle refreshes the chat; styled rows keep their material and get no new one.
+                ui.SetMessageFontOutline(true);
+                scene.Execute(":wait 1");
+                Material styled = row.fontSharedMaterial;
+                int materials = UnityEngine.Object.FindObjectsOfType<Material>().Length;
+                ui.SetMessageFontOutline(false);
+                scene.Execute(":wait 1");
+                Assert.Same(styled, row.fontSharedMaterial);
+                Assert.Equal(materials, UnityEngine.Object.FindObjectsOfType<Material>().Length);
 
                 Run(scene, "/chatbackdrop", "/chatoutline 5", "/chatoutlinecolor zzz", "/blackoutlinecolor #112233");
                 Assert.Null(ui.MessagePanel.transform.Find("GlobalScrollView/GalsaVia Chat Backdrop"));
@@ -123,6 +132,7 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
             {
                 UIManager ui = MonoSingleton<UIManager>.I;
                 var scrollView = (RectTransform)ui.TextContentGlobalTransform.parent.parent;
+                scrollView.anchoredPosition = new Vector2(30f, 40f);
                 Run(scene, ":join Ann", ":say Ann hello");
                 TMP_Text row = LastRowText(ui.TextContentGlobalTransform);
                 float font = row.fontSize, height = scrollView.rect.height;
@@ -138,6 +148,11 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 Assert.Equal(1f, ui.MessagePanel.transform.localScale.x, 3);
                 Assert.Equal(font, row.fontSize, 3);
                 Assert.Equal(height, scrollView.rect.height, 3);
+
+                // Height back to 100% under a scaled panel returns the scroll view to its own place.
+                Run(scene, "/chatheight 130", "/chatscale 120", "/chatheight 100");
+                Assert.Equal(30f, scrollView.anchoredPosition.x, 3);
+                Assert.Equal(40f, scrollView.anchoredPosition.y, 3);
             });
         }
 
