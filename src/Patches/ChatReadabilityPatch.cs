@@ -212,7 +212,7 @@ namespace GalsaVia.QoLTweaks.Patches
                         OriginalAnchoredPosition = surface is RectTransform rectTransform
                             ? rectTransform.anchoredPosition
                             : Vector2.zero,
-                        OriginalPosition = surface.position
+                        OriginalPosition = surface.localPosition
                     };
                     OriginalSurfaceScales[id] = state;
                 }
@@ -594,19 +594,20 @@ namespace GalsaVia.QoLTweaks.Patches
                     continue;
                 }
 
-                // Scale, anchored position and world position all return to their captured values,
-                // with the world position applied last.
+                // Scale, anchored position and local position all return to their captured values,
+                // with the local position applied last, so a canvas resized since the capture does
+                // not move the panel off its anchors.
                 state.Transform.localScale = state.OriginalScale;
                 RectTransform rectTransform = state.Transform as RectTransform;
                 if (rectTransform != null)
                 {
                     rectTransform.anchoredPosition = state.OriginalAnchoredPosition;
-                    rectTransform.position = state.OriginalPosition;
+                    rectTransform.localPosition = state.OriginalPosition;
                     LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
                 }
                 else
                 {
-                    state.Transform.position = state.OriginalPosition;
+                    state.Transform.localPosition = state.OriginalPosition;
                 }
 
                 OriginalSurfaceScales.Remove(id);

@@ -153,6 +153,16 @@ namespace GalsaVia.QoLTweaks.Tests.Jobs
                 Run(scene, "/chatheight 130", "/chatscale 120", "/chatheight 100");
                 Assert.Equal(30f, scrollView.anchoredPosition.x, 3);
                 Assert.Equal(40f, scrollView.anchoredPosition.y, 3);
+
+                // Scale back to 100% after the game window was resized keeps the panel on its anchors.
+                var panel = (RectTransform)ui.MessagePanel.transform;
+                Vector2 anchored = panel.anchoredPosition;
+                scene.Execute("/chatscale 120");
+                Screen.width = 1280;
+                Screen.height = 720;
+                Run(scene, ":wait 1", "/chatscale 100");
+                Assert.Equal(anchored.x, panel.anchoredPosition.x, 3);
+                Assert.Equal(anchored.y, panel.anchoredPosition.y, 3);
             });
         }
 
