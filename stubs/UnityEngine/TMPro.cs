@@ -50,7 +50,7 @@ namespace TMPro
         {
             get
             {
-                if (instanceMaterial == null || instanceMaterial != fontSharedMaterial) sharedMaterial = instanceMaterial = new Material(fontSharedMaterial);
+                if (instanceMaterial != fontSharedMaterial) sharedMaterial = instanceMaterial = new Material(fontSharedMaterial);
                 return sharedMaterial;
             }
             set => sharedMaterial = value;
